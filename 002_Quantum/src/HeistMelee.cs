@@ -1,0 +1,93 @@
+using System;
+using Photon.Deterministic;
+
+namespace Quantum
+{
+	[Serializable]
+	public class HeistMeleeStrike
+	{
+		public FP Duration;
+		public FP Contact;
+		public FP Damage;
+		public FP Reach;
+		public FP[] Travel = Array.Empty<FP>();
+		public FP Distance(FP elapsed)
+		{
+			if (Travel == null || Travel.Length < 2 || Duration <= 0)
+				return 0;
+			var value = FPMath.Clamp01(elapsed / Duration) * (Travel.Length - 1);
+			var index = Math.Min(Travel.Length - 2, FPMath.FloorToInt(value));
+			return FPMath.Lerp(Travel[index], Travel[index + 1], value - index);
+		}
+		public static HeistMeleeStrike[] Defaults() => new[]
+		{
+			new HeistMeleeStrike { Duration = HeistMath.F(620), Contact = HeistMath.F(250), Damage = 75, Reach = HeistMath.F(1250) },
+			new HeistMeleeStrike { Duration = HeistMath.F(500), Contact = HeistMath.F(200), Damage = 75, Reach = HeistMath.F(1250) },
+			new HeistMeleeStrike { Duration = HeistMath.F(780), Contact = HeistMath.F(320), Damage = 95, Reach = HeistMath.F(1350) },
+		};
+	}
+	public class HeistMelee : SystemMainThread
+	{
+		public static bool Active(Frame frame, EntityRef entity) =>
+			frame.TryGet(entity, out HeistMeleeState melee) && melee.Active;
+		/// <summary>
+		/// A target counts when it is within 0.85 vertically, within reach on the flat, and inside
+		/// a ±60° cone (dot ≥ 0.5). A target almost on top of the attacker always counts.
+		/// </summary>
+		public static bool InArc(FPVector3 origin, FPVector3 forward, FPVector3 target, FP reach)
+		{
+			var delta = target - origin;
+			if (FPMath.Abs(delta.Y) > HeistMath.F(850) || delta.XZ.SqrMagnitude > reach * reach)
+				return false;
+			return delta.XZ.SqrMagnitude < HeistMath.F(1) ||
+				FPVector3.Dot(forward, delta.XZ.XOY.Normalized) >= HeistMath.F(500);
+		}
+		/// <summary>
+		/// Only one victim is struck: the nearest valid zombie, with ties going to the lowest
+		/// Serial, so every peer picks the same one.
+		/// </summary>
+		static unsafe void Contact(Frame frame, EntityRef attacker, HeistMeleeState* melee,
+			FPVector3 origin, HeistHordeConfig config, HeistMeleeStrike strike)
+		{
+			var victim = default(EntityRef);
+			var best = FP.MaxValue;
+			var serial = int.MaxValue;
+			var zombies = frame.Filter<HeistZombie, Transform3D>();
+			while (zombies.Next(out var entity, out var zombie, out var transform))
+			{
+				if (zombie.Health <= 0 || zombie.State == 0 || !HeistMelee.InArc(origin, melee->Facing, transform.Position, strike.Reach))
+					continue;
+				var distance = (transform.Position - origin).SqrMagnitude;
+				// The line-of-attack check runs only for zombies that would beat the current best,
+				// which keeps the costly query rare.
+				if (distance > best || (distance == best && zombie.Serial >= serial) ||
+					!HeistHordeSystem.ClearAttack(frame, attacker, entity, origin, transform.Position))
+					continue;
+				victim = entity;
+				best = distance;
+				serial = zombie.Serial;
+			}
+			if (!victim.IsValid)
+				return;
+			// The hit point is at torso height, 0.55 above the victim's base, the same as carried
+			// loot.
+			var point = frame.Get<Transform3D>(victim).Position + FPVector3.Up * HeistMath.F(550);
+			if (!HeistHordeSystem.Damage(frame, victim, attacker, point, strike.Damage, false, false))
+				return;
+			melee->Hit = victim;
+			var health = frame.Unsafe.GetPointer<HeistZombie>(victim);
+			var defeated = health->Health <= 0;
+			// Zombies that survive in states 1-3 restart the stagger state, with timers reset.
+			// Kind 2 is never staggered.
+			if (!defeated && (health->State == 1 || health->State == 2 || health->State == 3) && health->Kind != 2)
+			{
+				health->State = 1;
+				health->StateFrame = frame.Number;
+				health->Stagger = config.MeleeStagger;
+				health->Repath = 0;
+				health->Clock = 0;
+			}
+			frame.Events.HeistMeleeContact(attacker, victim, point, melee->Sequence, defeated);
+		}
+	}
+}
