@@ -8,7 +8,7 @@ namespace Quantum {
       var doors = frame.Filter<HeistDoor, Transform3D>();
       while (doors.NextUnsafe(out var entity, out var door, out var transform)) {
         var definition = world.Doors[door->Index];
-        if (definition.UnlockRoute >= 0 && world.Horde.IsValid) door->Locked = !HeistProgression.RouteOpen(frame.GetSingleton<HeistHorde>(), definition.UnlockRoute);
+        if (definition.UnlockRoute >= 0 && HeistHordeSystem.Config(frame) != null) door->Locked = !HeistProgression.RouteOpen(frame.GetSingleton<HeistHorde>(), definition.UnlockRoute);
         var rotation = definition.Rotation * FPQuaternion.Euler(0, door->Angle, 0);
         var hinge = definition.Position + rotation * definition.Center;
         var forward = rotation * FPVector3.Forward;

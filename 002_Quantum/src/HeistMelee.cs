@@ -30,6 +30,67 @@ namespace Quantum
 	{
 		public static bool Active(Frame frame, EntityRef entity) =>
 			frame.TryGet(entity, out HeistMeleeState melee) && melee.Active;
+		public override unsafe void Update(Frame frame)
+		{
+			var config = HeistHordeSystem.Config(frame);
+			if (config == null || config.MeleeStrikes.Length == 0)
+				return;
+			var players = frame.Filter<HeistRaccoon, HeistMeleeState, Transform3D>();
+			while (players.NextUnsafe(out var entity, out var player, out var melee, out var pose))
+			{
+				// Seated, riding, caught or downed raccoons drop the swing and the combo.
+				if (!HeistSurvival.CanAct(frame, entity) || player->Caught || player->Vehicle.IsValid || player->Ride.IsValid)
+				{
+					melee->Active = melee->Buffered = false;
+					melee->ComboGrace = 0;
+					continue;
+				}
+				var pressed = frame.GetPlayerInput(player->Player)->Melee.WasPressed;
+				if (!melee->Active)
+				{
+					melee->ComboGrace = FPMath.Max(0, melee->ComboGrace - frame.DeltaTime);
+					// A press inside the grace after a strike continues the combo; otherwise, and
+					// after the last strike, it starts again from the first.
+					if (pressed)
+						Start(frame, melee, *pose, melee->ComboGrace > 0 && melee->Variant < config.MeleeStrikes.Length - 1 ? melee->Variant + 1 : 0);
+					continue;
+				}
+				var strike = config.MeleeStrikes[melee->Variant];
+				var before = melee->Elapsed;
+				melee->Elapsed += frame.DeltaTime;
+				// Presses in the last MeleeBuffer seconds of a strike queue the next one.
+				if (pressed && melee->Elapsed >= strike.Duration - config.MeleeBuffer)
+					melee->Buffered = true;
+				if (before < strike.Contact && melee->Elapsed >= strike.Contact)
+					Contact(frame, entity, melee, pose->Position, config, strike);
+				if (melee->Elapsed < strike.Duration)
+					continue;
+				if (melee->Buffered && melee->Variant < config.MeleeStrikes.Length - 1)
+					Start(frame, melee, *pose, melee->Variant + 1);
+				else
+				{
+					melee->Active = melee->Buffered = false;
+					melee->ComboGrace = config.MeleeComboGrace;
+				}
+			}
+		}
+		/// <summary>
+		/// The swing keeps the flat facing it started with, so the contact cone does not follow a
+		/// turning body.
+		/// </summary>
+		static unsafe void Start(Frame frame, HeistMeleeState* melee, Transform3D pose, int variant)
+		{
+			var facing = (pose.Rotation * FPVector3.Forward).XZ.XOY;
+			melee->Facing = facing.SqrMagnitude < HeistMath.F(1) ? FPVector3.Forward : facing.Normalized;
+			melee->Active = true;
+			melee->Buffered = false;
+			melee->Variant = variant;
+			melee->Elapsed = 0;
+			melee->ComboGrace = 0;
+			melee->Sequence++;
+			melee->StartFrame = frame.Number;
+			melee->Hit = default;
+		}
 		/// <summary>
 		/// A target counts when it is within 0.85 vertically, within reach on the flat, and inside
 		/// a ±60° cone (dot ≥ 0.5). A target almost on top of the attacker always counts.

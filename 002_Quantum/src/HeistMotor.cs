@@ -145,6 +145,106 @@ namespace Quantum {
       motor->TurnRate = HeistMath.DeltaAngle(yaw, data.LookYaw) / dt;
     }
 
+    public void BeforeMove(KCCContext context, KCCProcessorInfo info) {
+      var frame = context.Frame;
+      var motor = frame.Unsafe.GetPointer<HeistRaccoon>(context.Entity);
+      ref var data = ref context.KCC->Data;
+      FP dt = frame.DeltaTime, now = frame.Number * dt;
+      UpdateSurface(context, motor);
+      // A rider is moved by the ride code for the whole frame.
+      if (motor->Ride.IsValid) { HeistRides.BeforeMove(context, motor); return; }
+      var world = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld);
+      var input = *frame.GetPlayerInput(motor->Player);
+      // Caught or downed raccoons get no input, so they brake to a stop but still fall.
+      if (motor->Caught || !HeistSurvival.CanAct(frame, context.Entity)) input = default;
+      // Move is a world-space XZ stick. Its length scales the speed; below 0.05 it counts as no input.
+      var move = input.Move.XOY;
+      var magnitude = FPMath.Min(FP._1, move.Magnitude);
+      motor->Moving = magnitude > HeistMath.F(50);
+      var direction = motor->Moving ? move.Normalized : FPVector3.Zero;
+      motor->Sneaking = input.Sneak.IsDown;
+      motor->Recovery = FPMath.Max(0, motor->Recovery - dt);
+      if (input.Jump.WasPressed) motor->JumpRequested = now;
+      var clearance = HeistTraversal.Sample(context, motor, ref direction);
+      if (motor->Moving) motor->Direction = direction;
+
+      var speed = motor->Velocity.XZ.Magnitude;
+      // A press is remembered for JumpBuffer and still accepted CoyoteTime after leaving the ground.
+      // LastJump after LastGrounded means this ground was already jumped from.
+      if (!motor->Preparing && !motor->Assisting && motor->Recovery <= 0 && now - motor->JumpRequested <= JumpBuffer &&
+          (data.IsGrounded || now - motor->LastGrounded <= CoyoteTime) && motor->LastJump < motor->LastGrounded && JumpClear(context, motor)) {
+        motor->JumpRequested = -1000;
+        motor->Preparing = true; motor->Preparation = 0; motor->AnticipationSequence++;
+        motor->HasPlan = EnableJumpAssist && data.IsGrounded && HeistJumpAssist.TryPlan(context, motor, move, Gravity);
+        // Height and boost are chosen from the speed at the press and applied at launch.
+        motor->JumpHeight = speed <= HeistMath.F(200) ? StandingJumpHeight : speed <= HeistMath.F(2400) ? WalkingJumpHeight : SprintJumpHeight;
+        motor->JumpBoost = motor->HasPlan || speed <= HeistMath.F(200) ? 0 : speed <= HeistMath.F(2400) ? WalkingJumpBoost : SprintJumpBoost;
+        // No tuning gives the crouch before take-off, so plain durations are chosen here: a ledge jump
+        // crouches longest, a standing jump less, a moving one briefly, and a coyote jump not at all.
+        motor->PreparationDuration = !data.IsGrounded ? 0 : motor->HasPlan ? HeistMath.F(160) : speed <= HeistMath.F(200) ? HeistMath.F(100) : HeistMath.F(50);
+      } else if (motor->Preparing) motor->Preparation += dt;
+      var launched = motor->Preparing && (motor->Preparation >= motor->PreparationDuration || !data.IsGrounded);
+      if (launched) Launch(context, motor, ref data, now);
+
+      if (motor->Assisting) {
+        // The assisted arc owns the position; the KCC velocity is whatever reaches the next point.
+        motor->AssistTime += dt;
+        var step = (HeistJumpAssist.Position(*motor, motor->AssistTime, Gravity) - data.TargetPosition) / dt;
+        motor->Velocity = step.XZ.XOY; motor->VerticalSpeed = step.Y;
+        var yaw = data.LookYaw;
+        data.LookYaw = HeistMath.Damp(yaw, yaw + HeistMath.DeltaAngle(yaw, HeistMath.Yaw(motor->AssistEnd - motor->AssistStart)), ref motor->AngularVelocity, TurnSmooth, TurnSpeed, dt);
+        motor->TurnRate = HeistMath.DeltaAngle(yaw, data.LookYaw) / dt;
+        motor->Braking = 0;
+        data.KinematicVelocity = step; data.DynamicVelocity = FPVector3.Zero;
+        return;
+      }
+
+      var combat = frame.Unsafe.TryGetPointer<HeistTurret>(context.Entity, out var turret) && turret->CombatHold > 0;
+      var sprinting = input.Sprint.IsDown && !input.Sneak.IsDown && !combat;
+      var targetSpeed = (input.Sneak.IsDown ? SneakSpeed : combat ? CombatSpeed : sprinting ? SprintSpeed : WalkSpeed) * magnitude;
+      var carried = HeistInteractions.CarriedDefinition(frame, *motor);
+      if (carried != null) targetSpeed *= sprinting ? carried.SprintMultiplier : carried.WalkMultiplier;
+      if (combat) SteerCombat(ref *motor, ref data, direction, turret->AimDirection, targetSpeed, input.Fire.IsDown, world.Turret.YawLimit, dt);
+      else if (!frame.RuntimeConfig.AnimationDrivenMovement || world.Locomotion == null || !world.Locomotion.IsValid ||
+               !HeistLocomotion.Steer(world.Locomotion, this, motor, ref data, direction, targetSpeed, clearance, dt))
+        // As with the clips, speed is capped so the raccoon can still brake before a wall found ahead.
+        Steer(motor, ref data, direction, magnitude, FPMath.Min(targetSpeed, FPMath.Sqrt(2 * Braking * clearance)), dt);
+
+      // Gravity is skipped on the launch frame so the take-off speed stays intact. Releasing jump
+      // while rising doubles gravity, which shortens the jump (a plain factor chosen here).
+      if (data.IsGrounded) motor->VerticalSpeed = 0;
+      else if (!launched) motor->VerticalSpeed -= Gravity * (motor->VerticalSpeed > 0 && !input.Jump.IsDown ? 2 : 1) * dt;
+      var velocity = motor->Velocity.XZ.XOY;
+      // Grounded motion follows the ground plane. The normal's Y is floored because it is the divisor.
+      if (data.IsGrounded) velocity.Y = -FPVector3.Dot(velocity, data.GroundNormal) / FPMath.Max(HeistMath.F(100), data.GroundNormal.Y);
+      data.KinematicVelocity = velocity + motor->SurfaceVelocity;
+      data.DynamicVelocity = FPVector3.Up * motor->VerticalSpeed;
+    }
+
+    /// <summary>
+    /// A planned ledge jump rebuilds its arc from where the crouch ended and falls back to a plain
+    /// jump if the arc no longer fits. A plain jump adds JumpBoost along the current heading.
+    /// </summary>
+    void Launch(KCCContext context, HeistRaccoon* motor, ref KCCData data, FP now) {
+      motor->Preparing = false;
+      motor->Velocity = motor->Velocity.XZ.XOY + motor->SurfaceVelocity.XZ.XOY; motor->SurfaceVelocity = FPVector3.Zero;
+      if (motor->HasPlan && HeistJumpAssist.BuildArc(context, motor, data.TargetPosition, motor->AssistEnd, Gravity)) {
+        motor->Assisting = true; motor->AssistTime = motor->AssistBlocked = 0;
+        motor->VerticalSpeed = motor->AssistLift;
+        motor->JumpTravel = (motor->AssistEnd - motor->AssistStart).XZ.Magnitude;
+      } else {
+        motor->VerticalSpeed = FPMath.Sqrt(2 * Gravity * motor->JumpHeight);
+        var speed = motor->Velocity.Magnitude;
+        if (speed > HeistMath.F(10)) motor->Velocity += motor->Velocity / speed * motor->JumpBoost;
+        // Flat distance covered until the body falls back to take-off height.
+        motor->JumpTravel = motor->Velocity.Magnitude * 2 * motor->VerticalSpeed / Gravity;
+      }
+      motor->HasPlan = false;
+      motor->AirSpeed = FPMath.Max(WalkSpeed, motor->Velocity.Magnitude);
+      motor->LastJump = now; motor->LastGrounded = -1000; motor->JumpSequence++;
+      data.HasJumped = true; data.IsGrounded = false;
+    }
+
     public void AfterMoveStep(KCCContext context, KCCProcessorInfo info, KCCOverlapInfo overlap) {
       var motor = context.Frame.Unsafe.GetPointer<HeistRaccoon>(context.Entity);
       if (motor->Ride.IsValid) {
@@ -180,6 +280,39 @@ namespace Quantum {
 
       EnvironmentProcessor.ProcessAfterMoveStep(context, info, overlap);
       HeistInteractions.ConstrainMouthCarry(context, motor);
+    }
+
+    public void AfterMove(KCCContext context, KCCProcessorInfo info) {
+      var frame = context.Frame;
+      var motor = frame.Unsafe.GetPointer<HeistRaccoon>(context.Entity);
+      if (motor->Ride.IsValid) { HeistRides.AfterMove(context, motor); return; }
+      ref var data = ref context.KCC->Data;
+      FP dt = frame.DeltaTime, now = frame.Number * dt;
+      if (motor->Assisting) {
+        // A finished arc, or one the body has trailed by over 0.1 for 0.1 s, hands over to air control.
+        var expected = HeistJumpAssist.Position(*motor, motor->AssistTime, Gravity);
+        motor->AssistBlocked = (data.TargetPosition - expected).SqrMagnitude > HeistMath.F(10) ? motor->AssistBlocked + dt : 0;
+        if (motor->AssistTime >= motor->AssistDuration || motor->AssistBlocked > HeistMath.F(100)) CancelAssist(motor, ref data);
+      }
+      FP remaining = 1;
+      if (motor->Assisting) remaining = motor->AssistDuration - motor->AssistTime;
+      else if (data.IsGrounded) {
+        // Grounded now but not at the end of the previous frame is a landing.
+        if (motor->LastGrounded < now - dt) { motor->LandingSequence++; motor->LandingSpeed = FPMath.Max(0, -motor->VerticalSpeed); }
+        motor->VerticalSpeed = 0; motor->LastGrounded = now;
+        motor->AirSpeed = FPMath.Max(WalkSpeed, motor->Velocity.XZ.Magnitude);
+      } else {
+        // A ceiling that stops the rise ends it.
+        if (motor->VerticalSpeed > 0 && data.RealVelocity.Y < motor->VerticalSpeed / 2) motor->VerticalSpeed = FPMath.Max(0, data.RealVelocity.Y);
+        if (motor->VerticalSpeed < 0 && HeistQueries.Cast(context, data.TargetPosition + FPVector3.Up * HeistMath.F(100), 0, FPVector3.Down, HeistMath.F(3000), out _, out var drop))
+          remaining = FPMath.Max(0, drop - HeistMath.F(100)) / -motor->VerticalSpeed;
+      }
+      // LandingApproach rises from 0 to 1 over the last 0.3 s before touching down (a plain window
+      // chosen here) and is 0 on the ground.
+      motor->LandingApproach = data.IsGrounded && !motor->Assisting ? 0 : 1 - HeistMath.Inverse(0, HeistMath.F(300), remaining);
+      var world = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld);
+      if (frame.RuntimeConfig.AnimationDrivenMovement && world.Locomotion != null && world.Locomotion.IsValid)
+        HeistLocomotion.AfterMove(world.Locomotion, motor, in data, dt);
     }
 
     /// <summary>

@@ -34,6 +34,95 @@ public unsafe class HeistPurchases : SystemMainThread
         return true;
     }
 
+    public override void Update(Frame frame)
+    {
+        var config = HeistHordeSystem.Config(frame);
+        if (config == null)
+            return;
+        var round = frame.Unsafe.GetPointerSingleton<HeistHorde>();
+        var players = frame.Filter<HeistRaccoon, HeistSurvivor, Transform3D>();
+        while (players.NextUnsafe(out var entity, out var player, out var survivor, out var transform))
+        {
+            survivor->PurchaseCooldown = FPMath.Max(FP._0, survivor->PurchaseCooldown - frame.DeltaTime);
+            // Busy, seated, riding or carrying raccoons have no station; a revive keeps Interact.
+            if (!HeistSurvival.CanAct(frame, entity) || player->Caught || player->Vehicle.IsValid || player->Ride.IsValid
+                || player->CarriedItem.IsValid || survivor->Reviving.IsValid)
+            {
+                Clear(ref *survivor);
+                continue;
+            }
+            var input = *frame.GetPlayerInput(player->Player);
+            var station = Select(frame, entity, transform->Position, input, config);
+            var held = input.Interact.IsDown;
+            var allowed = station >= 0 && survivor->PurchaseCooldown <= 0
+                && HeistSurvival.CanPurchase(config.Supplies[station], *survivor, config)
+                && (config.Supplies[station].Kind != HeistSupplyKind.Route
+                    || HeistProgression.RequirementsMet(*round, config.Routes[config.Supplies[station].Route]));
+            // Holding Interact at a station is a purchase, so loot focus and vehicles ignore it.
+            survivor->Interacting = station >= 0 && held;
+            if (Advance(ref *survivor, station, held, allowed, config.PurchaseHoldTime, frame.DeltaTime))
+                Buy(frame, survivor, round, config, config.Supplies[station]);
+        }
+    }
+
+    static void Buy(Frame frame, HeistSurvivor* survivor, HeistHorde* round, HeistHordeConfig config, HeistSupplyDefinition supply)
+    {
+        // Routes spend through HeistProgression, which also opens the route.
+        if (supply.Kind == HeistSupplyKind.Route)
+        {
+            HeistProgression.Purchase(ref *round, ref *survivor, config, supply.Route);
+            return;
+        }
+        var price = HeistSurvival.Price(supply, *survivor, config);
+        switch (supply.Kind)
+        {
+            case HeistSupplyKind.Weapon:
+                var weapon = config.Weapon(supply.Weapon);
+                if (survivor->HolsteredWeapon == supply.Weapon)
+                    (survivor->HolsteredMagazine, survivor->HolsteredReserve) = (weapon.Magazine, weapon.Reserve);
+                else
+                {
+                    // A new gun goes into the paws. An empty second slot takes the old one;
+                    // otherwise the gun in the paws is traded in.
+                    if (survivor->Weapon != supply.Weapon)
+                    {
+                        if (survivor->HolsteredWeapon < 0)
+                        {
+                            survivor->HolsteredWeapon = survivor->Weapon;
+                            survivor->HolsteredMagazine = survivor->Magazine;
+                            survivor->HolsteredReserve = survivor->Reserve;
+                            survivor->HolsteredUpgrade = survivor->Upgrade;
+                        }
+                        survivor->PreviousWeapon = survivor->Weapon;
+                        survivor->Weapon = supply.Weapon;
+                        survivor->Upgrade = 0;
+                        survivor->Reload = 0;
+                        survivor->Equip = config.WeaponPurchaseTime;
+                        ++survivor->WeaponPurchaseSequence;
+                        survivor->WeaponPurchaseFrame = frame.Number;
+                    }
+                    (survivor->Magazine, survivor->Reserve) = (weapon.Magazine, weapon.Reserve);
+                }
+                break;
+            case HeistSupplyKind.Ammo:
+                var current = config.Weapon(survivor->Weapon);
+                (survivor->Magazine, survivor->Reserve) = (current.Magazine, current.Reserve);
+                (survivor->VehicleMagazine, survivor->VehicleReserve) = (config.MagazineSize, config.ReserveAmmo);
+                break;
+            case HeistSupplyKind.Upgrade:
+                ++survivor->Upgrade;
+                break;
+            default:
+                // Each armor level raises the maximum by 50 and adds that much health.
+                ++survivor->Armor;
+                survivor->Health = FPMath.Min(HeistSurvival.MaxHealth(config, *survivor), survivor->Health + 50);
+                break;
+        }
+        // Spends are reported like route unlocks: a negative LastReward and a new RewardSequence.
+        survivor->Points -= price; survivor->PurchaseCooldown = HeistMath.F(500);
+        ++survivor->RewardSequence; survivor->LastReward = -price;
+    }
+
     public static int Select(Frame frame, EntityRef player, FPVector3 feet, Input input, HeistHordeConfig config)
     {
         // Aim vectors below this squared length are treated as no aim.

@@ -8,6 +8,15 @@ namespace Quantum {
       while (iterator.NextUnsafe(out var entity, out var camera)) {
         HeistCameraDefinition definition = world.Cameras[camera->Index];
         camera->Yaw = Sweep(definition, frame.Number * frame.DeltaTime);
+        var rotation = definition.Heading * FPQuaternion.Euler(0, definition.Aim + camera->Yaw, 0);
+        // The code gives no exposure rates, so plain ones are chosen: a raccoon seen at its body's
+        // centre fills its slot in one second, and out of sight it drains in two.
+        var raccoons = frame.Filter<HeistRaccoon, Transform3D>();
+        while (raccoons.NextUnsafe(out _, out var raccoon, out var transform)) {
+          var slot = (int)raccoon->Player;
+          var seen = Visible(frame, definition, rotation, transform->Position + FPVector3.Up * (raccoon->Height / 2));
+          camera->Exposure[slot] = FPMath.Clamp01(camera->Exposure[slot] + (seen ? frame.DeltaTime : -frame.DeltaTime / 2));
+        }
       }
     }
     /// <summary>
@@ -50,7 +59,7 @@ namespace Quantum {
       // division by distance off zero.
       if (distance <= HeistMath.F(1)) return true;
       var hits = frame.Physics3D.RaycastAll(camera.Origin, delta / distance, distance, camera.ObstructionMask,
-        QueryOptions.HitStatic | QueryOptions.HitKinematic | QueryOptions.HitDynamic | QueryOptions.ComputeDetailedInfo);
+        QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics | QueryOptions.ComputeDetailedInfo);
       for (int i = 0; i < hits.Count; i++) {
         bool ignored = false;
         if (hits[i].IsStatic) {

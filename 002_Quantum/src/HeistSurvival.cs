@@ -10,6 +10,87 @@ namespace Quantum {
     /// </summary>
     public static bool CanAct(Frame frame, EntityRef entity) => !frame.TryGet(entity, out HeistSurvivor survivor) || survivor.Health > 0 && frame.GetSingleton<HeistHorde>().Phase != 3;
     public static bool UsesInteraction(Frame frame, EntityRef entity) => frame.TryGet(entity, out HeistSurvivor survivor) && survivor.Interacting;
+    public override unsafe void Update(Frame frame) {
+      HeistHordeConfig config = HeistHordeSystem.Config(frame);
+      if (config == null) return;
+      var commands = frame.Filter<HeistRaccoon, HeistSurvivor>();
+      while (commands.NextUnsafe(out EntityRef entity, out HeistRaccoon* player, out HeistSurvivor* survivor))
+        if (frame.GetPlayerCommand(player->Player) is HeistCheatCommand cheat) cheat.Execute(frame, entity, survivor, config);
+      // Nothing heals, bleeds, revives or reloads once the run is over.
+      if (frame.GetSingleton<HeistHorde>().Phase == HeistHordeSystem.GameOver) return;
+      FP delta = frame.DeltaTime;
+      // One bit per player slot marks the downed survivors someone is reviving this frame.
+      int revived = 0;
+      var revivers = frame.Filter<HeistRaccoon, HeistSurvivor, Transform3D>();
+      while (revivers.NextUnsafe(out EntityRef entity, out HeistRaccoon* player, out HeistSurvivor* survivor, out Transform3D* pose)) {
+        survivor->Reviving = CanAct(frame, entity) && !player->Caught && frame.GetPlayerInput(player->Player)->Interact.IsDown ? ReviveTarget(frame, entity, pose->Position) : default;
+        survivor->Interacting = survivor->Reviving.IsValid;
+        if (!survivor->Reviving.IsValid) continue;
+        int slot = 1 << (int)frame.Get<HeistRaccoon>(survivor->Reviving).Player;
+        // A second helper on the same survivor does not speed the revive up.
+        if ((revived & slot) != 0) continue;
+        revived |= slot;
+        frame.Unsafe.GetPointer<HeistSurvivor>(survivor->Reviving)->Revive += delta;
+      }
+      var survivors = frame.Filter<HeistRaccoon, HeistSurvivor>();
+      while (survivors.NextUnsafe(out EntityRef entity, out HeistRaccoon* player, out HeistSurvivor* survivor)) {
+        survivor->HurtGrace = FPMath.Max(FP._0, survivor->HurtGrace - delta);
+        if (survivor->Health <= 0) {
+          if (survivor->Eliminated) continue;
+          if ((revived & (1 << (int)player->Player)) == 0) {
+            // Letting go restarts the revive. Bleeding out only runs while nobody helps.
+            survivor->Revive = 0;
+            survivor->Bleedout = FPMath.Max(FP._0, survivor->Bleedout - delta);
+            if (survivor->Bleedout <= 0) survivor->Eliminated = true;
+          } else if (survivor->Revive >= config.ReviveTime) {
+            survivor->Health = MaxHealth(config, *survivor);
+            survivor->Revive = survivor->Bleedout = 0;
+            player->Caught = false;
+          }
+          continue;
+        }
+        survivor->Equip = FPMath.Max(FP._0, survivor->Equip - delta);
+        // A finished reload moves what the magazine lacks from the reserve.
+        if (survivor->Reload > 0) {
+          survivor->Reload = FPMath.Max(FP._0, survivor->Reload - delta);
+          if (survivor->Reload == 0) {
+            int taken = Math.Max(0, Math.Min(config.Weapon(survivor->Weapon).Magazine - survivor->Magazine, survivor->Reserve));
+            survivor->Magazine += taken; survivor->Reserve -= taken;
+          }
+        }
+        if (survivor->VehicleReload > 0) {
+          survivor->VehicleReload = FPMath.Max(FP._0, survivor->VehicleReload - delta);
+          if (survivor->VehicleReload == 0) {
+            int taken = Math.Max(0, Math.Min(config.MagazineSize - survivor->VehicleMagazine, survivor->VehicleReserve));
+            survivor->VehicleMagazine += taken; survivor->VehicleReserve -= taken;
+          }
+        }
+        // Health comes back at RegenPerSecond once RegenDelay has passed without damage.
+        survivor->RegenDelay = FPMath.Max(FP._0, survivor->RegenDelay - delta);
+        FP maximum = MaxHealth(config, *survivor);
+        if (survivor->RegenDelay <= 0 && survivor->Health < maximum) survivor->Health = FPMath.Min(maximum, survivor->Health + config.RegenPerSecond * delta);
+      }
+    }
+    /// <summary>
+    /// The nearest downed, not eliminated teammate closer than 3, seen from 0.6 above the feet to
+    /// 0.35 above theirs; zombies never block the line. The same test shows the revive prompt.
+    /// </summary>
+    static EntityRef ReviveTarget(Frame frame, EntityRef reviver, FPVector3 origin) {
+      EntityRef best = default;
+      FP nearest = 9;
+      var query = frame.Filter<HeistRaccoon, HeistSurvivor, Transform3D>();
+      while (query.Next(out EntityRef target, out _, out HeistSurvivor other, out Transform3D pose)) {
+        FP distance = (pose.Position - origin).SqrMagnitude;
+        if (target == reviver || other.Health > 0 || other.Eliminated || distance >= nearest) continue;
+        FPVector3 eye = origin + FPVector3.Up * HeistMath.F(600), ray = pose.Position + FPVector3.Up * HeistMath.F(350) - eye;
+        var hits = frame.Physics3D.RaycastAll(eye, ray.Normalized, ray.Magnitude, -1, HeistQueries.Solids);
+        bool blocked = false;
+        for (int i = 0; !blocked && i < hits.Count; i++) blocked = hits[i].Entity != reviver && hits[i].Entity != target && !frame.Has<HeistZombie>(hits[i].Entity);
+        if (blocked) continue;
+        best = target; nearest = distance;
+      }
+      return best;
+    }
     public static void AddPlayer(Frame frame, EntityRef entity) {
       HeistHordeConfig config = HeistHordeSystem.Config(frame);
       if (config == null) return;

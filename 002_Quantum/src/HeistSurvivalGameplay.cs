@@ -12,6 +12,22 @@ namespace Quantum {
       frame.Set(entity, new Transform3D { Position = position, Rotation = FPQuaternion.Identity });
       frame.Set(entity, new HeistAmmoDrop { Remaining = config.AmmoDropLifetime });
     }
+    public static unsafe void Update(Frame frame, HeistHordeConfig config, bool gameOver) {
+      var drops = frame.Filter<HeistAmmoDrop, Transform3D>();
+      while (drops.NextUnsafe(out var entity, out var drop, out var transform)) {
+        drop->Remaining -= frame.DeltaTime;
+        if (drop->Remaining <= 0) { frame.Destroy(entity); continue; }
+        if (gameOver) continue;
+        // The first living survivor in reach who is short of reserve ammo takes the whole drop.
+        var survivors = frame.Filter<HeistSurvivor, Transform3D>();
+        while (survivors.NextUnsafe(out _, out var survivor, out var pose)) {
+          if (survivor->Health <= 0 || (pose->Position - transform->Position).SqrMagnitude > config.AmmoPickupRadius * config.AmmoPickupRadius || !NeedsAmmo(*survivor, config)) continue;
+          GiveAmmo(ref *survivor, config);
+          frame.Destroy(entity);
+          break;
+        }
+      }
+    }
     public static bool NeedsAmmo(HeistSurvivor survivor, HeistHordeConfig config) => survivor.Reserve < config.Weapon(survivor.Weapon).Reserve || survivor.HolsteredWeapon >= 0 && survivor.HolsteredReserve < config.Weapon(survivor.HolsteredWeapon).Reserve;
     public static void GiveAmmo(ref HeistSurvivor survivor, HeistHordeConfig config) {
       var definition = config.Weapon(survivor.Weapon);

@@ -67,6 +67,135 @@ namespace Quantum
             return gun.FlashlightActive && !was;
         }
 
+        public override unsafe void Update(Frame frame)
+        {
+            var world = frame.FindAsset(frame.RuntimeConfig.HeistWorld);
+            var config = HeistHordeSystem.Config(frame);
+            var cars = frame.Filter<HeistVehicle>();
+            while (cars.NextUnsafe(out _, out var car))
+                car->WeaponCooldown = FPMath.Max(FP._0, car->WeaponCooldown - frame.DeltaTime);
+            var players = frame.Filter<HeistRaccoon, HeistTurret, Transform3D>();
+            while (players.NextUnsafe(out var entity, out var player, out var gun, out var pose))
+            {
+                gun->Cooldown = FPMath.Max(FP._0, gun->Cooldown - frame.DeltaTime);
+                gun->CombatHold = FPMath.Max(FP._0, gun->CombatHold - frame.DeltaTime);
+                if (!player->Vehicle.IsValid)
+                {
+                    UpdateHandWeapon(frame, entity, player, gun, *pose, world, config);
+                    continue;
+                }
+                // In a car ToggleFlashlight drives the headlights, so the hand light goes dark.
+                UpdateFlashlight(ref *gun, false, false);
+                HeistSurvivor* survivor;
+                var input = frame.GetPlayerInput(player->Player);
+                if (input->Reload.WasPressed && config != null && frame.Unsafe.TryGetPointer(entity, out survivor)
+                    && survivor->VehicleReload <= 0 && survivor->VehicleMagazine < config.MagazineSize && survivor->VehicleReserve > 0)
+                    survivor->VehicleReload = config.ReloadTime;
+                UpdateVehicleWeapon(frame, entity, player, gun);
+            }
+            AdvanceBullets(frame);
+        }
+
+        private static unsafe void UpdateHandWeapon(Frame frame, EntityRef entity, HeistRaccoon* player,
+            HeistTurret* gun, Transform3D pose, HeistWorld world, HeistHordeConfig config)
+        {
+            var input = *frame.GetPlayerInput(player->Player);
+            var alive = HeistSurvival.CanAct(frame, entity) && !player->Caught;
+            if (UpdateFlashlight(ref *gun, input.ToggleFlashlight.WasPressed, alive))
+                frame.Events.HeistFlashlightEnabled(entity);
+            if (!alive) return;
+            var tuning = world.Turret;
+            var skateboarding = IsSkateboarding(frame, *player);
+            // Paws are busy while carrying, swinging, or riding something without a gun mount.
+            var armed = !player->CarriedItem.IsValid && (!player->Ride.IsValid || skateboarding)
+                && !HeistMelee.Active(frame, entity);
+            // Raccoons without HeistSurvivor shoot the world turret tuning (weapon -1).
+            HeistWeaponDefinition weapon = null;
+            if (frame.Unsafe.TryGetPointer(entity, out HeistSurvivor* survivor))
+            {
+                if (armed && input.SwitchWeapon.WasPressed) HeistSurvival.Switch(ref *survivor);
+                weapon = config.Weapon(survivor->Weapon);
+                if (armed && input.Reload.WasPressed && survivor->Reload <= 0 && survivor->Equip <= 0
+                    && survivor->Magazine < weapon.Magazine && survivor->Reserve > 0)
+                    survivor->Reload = weapon.ReloadTime;
+            }
+            HeistProjectileTuning projectile = weapon != null ? weapon : tuning;
+            var pivot = MountPosition(pose, *player, tuning, skateboarding, player->SupportNormal);
+            var facing = AimFacing(input, pivot, projectile.AimRange);
+            var target = pivot + facing * projectile.AimRange;
+            if (input.OverheadAim.IsDown)
+                TryOverheadTarget(input, pivot, projectile.AimRange, out target);
+            else if (ValidAim(facing))
+            {
+                // The camera ray picks the aimed point, starting level with the gun so geometry
+                // behind the raccoon does not count; the gun then turns toward that point.
+                var ray = facing.Normalized;
+                var start = input.AimOrigin + ray * FPMath.Max(FP._0,
+                    FPVector3.Dot(pivot - input.AimOrigin, ray) - HeistMath.F(250));
+                target = start + ray * projectile.AimRange;
+                Quantum.Physics3D.Hit3D obstruction;
+                if (Nearest(frame, entity, start, target - start, FP._0, out obstruction))
+                    target = obstruction.Point;
+                if ((target - pivot).SqrMagnitude > HeistMath.F(1))
+                    facing = (target - pivot).Normalized;
+            }
+            if (!ValidAim(facing)) return;
+            if (armed && (input.Aim.IsDown || input.Fire.IsDown))
+                gun->CombatHold = tuning.CombatHoldDuration;
+            // Outside combat the gun drifts back to rest when the view swings far past the arc.
+            var aim = ConstrainAim(pose.Rotation, facing,
+                skateboarding ? tuning.SkateboardYawLimit : tuning.YawLimit, gun->CombatHold <= 0);
+            gun->AimDirection = aim;
+            gun->AimPoint = pivot + aim * FPMath.Min(projectile.AimRange, (target - pivot).Magnitude);
+
+            // Automatic weapons fire while held; the others need a fresh press for each shot.
+            var trigger = weapon == null || weapon.Automatic ? input.Fire.IsDown : input.Fire.WasPressed;
+            if (!armed || !trigger || gun->Cooldown > 0) return;
+            var active = 0;
+            var bullets = frame.Filter<HeistBullet>();
+            while (bullets.Next(out _, out var live))
+                if (live.Owner == entity) active++;
+            if (active >= tuning.MaximumBulletsPerPlayer || !HeistSurvival.SpendShot(frame, entity)) return;
+
+            gun->Cooldown = projectile.ShotInterval;
+            var shot = ++gun->ShotSequence;
+            var index = survivor != null ? survivor->Weapon : -1;
+            // Odd shots leave the left barrel and even ones the right, as on the vehicle guns.
+            var side = ((shot - 1) & 1) == 0 ? -1 : 1;
+            var barrel = new FPVector3(side * (weapon != null ? weapon.BarrelSeparation : tuning.BarrelSeparation), 0,
+                weapon != null ? weapon.BarrelLength : tuning.BarrelLength);
+            var origin = pivot + FPQuaternion.LookRotation(aim, FPVector3.Up) * barrel;
+            // Bullets carry the upgrade multiplier, because their hits reach HeistHordeSystem.Damage
+            // without it.
+            var scale = survivor != null ? FP._1 + survivor->Upgrade * HeistMath.F(850) : FP._1;
+            var pellets = weapon != null ? Math.Max(1, weapon.Pellets) : 1;
+            var spread = weapon != null ? weapon.Spread : FP._0;
+            Quantum.Physics3D.Hit3D hit;
+            if (Nearest(frame, entity, pivot, origin - pivot, projectile.Radius, out hit))
+            {
+                frame.Events.HeistGunFired(entity, EntityRef.None, false, hit.Point, aim, shot, index);
+                for (var i = 0; i < pellets; i++)
+                    Impact(frame, entity, EntityRef.None, false, PelletDirection(aim, i, pellets, spread, shot),
+                        hit, projectile, scale);
+                return;
+            }
+            frame.Events.HeistGunFired(entity, EntityRef.None, false, origin, aim, shot, index);
+            for (var i = 0; i < pellets; i++)
+            {
+                var bullet = frame.Create(world.BulletPrototype);
+                frame.Set(bullet, new HeistBullet
+                {
+                    Owner = entity,
+                    Weapon = index,
+                    DamageScale = scale,
+                    Position = origin,
+                    Velocity = PelletDirection(aim, i, pellets, spread, shot) * projectile.Speed,
+                    Remaining = projectile.Lifetime,
+                    ShotSequence = shot,
+                });
+            }
+        }
+
         private static unsafe void UpdateVehicleWeapon(Frame frame, EntityRef entity,
             HeistRaccoon* player, HeistTurret* gun)
         {

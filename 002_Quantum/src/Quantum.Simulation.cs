@@ -559,7 +559,7 @@ namespace Quantum {
   /// at offsets 0 to 39 come before EntityRef Target at 40.
   /// </summary>
   [System.Runtime.InteropServices.StructLayoutAttribute(System.Runtime.InteropServices.LayoutKind.Explicit)]
-  public unsafe struct HeistZombie : Quantum.IComponent {
+  public unsafe partial struct HeistZombie : Quantum.IComponent {
     public const Int32 SIZE = 216;
     public const Int32 ALIGNMENT = 8;
     [FieldOffset(24)]

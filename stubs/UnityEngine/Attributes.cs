@@ -24,7 +24,7 @@ namespace UnityEngine {
   [AttributeUsage(AttributeTargets.Class)]
   public class ExecuteAlways : Attribute { }
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-  public class RequireComponent : Attribute { public readonly Type m_Type0; public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; } }
+  public class RequireComponent : Attribute { public readonly Type m_Type0, m_Type1; public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; } public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; } }
   [AttributeUsage(AttributeTargets.Class)]
   public class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
   [AttributeUsage(AttributeTargets.Class)]

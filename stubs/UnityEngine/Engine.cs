@@ -1,0 +1,167 @@
+// Stand-in for Unity's player: the entry the program and tests use to register scenes, prefabs and resources,
+// step frames, run in real time with the terminal as screen and keyboard, and quit with Application.Quit's code.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine {
+  public static class Engine {
+    public static bool QuitRequested { get; internal set; }
+    public static int ExitCode { get; internal set; }
+    // Frame length used by Step when none is given.
+    public static float StepDelta { get; set; } = 1f / 60f;
+    // Prints the screen text (OnGUI lines) when it changes; on for Run, off for tests unless set.
+    public static bool PrintScreen { get; set; }
+
+    public static void RegisterScene(string path, Action build) => SceneManager.Register(path, build);
+    public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
+    // Builds a prefab asset: its objects are in no scene and get no messages until instantiated.
+    public static GameObject CreatePrefab(string name, Action<GameObject> build = null) {
+      PlayerLoop.s_BuildingPrefab++;
+      try { var go = new GameObject(name, true); build?.Invoke(go); return go; }
+      finally { PlayerLoop.s_BuildingPrefab--; }
+    }
+
+    // Clears all runtime state (scenes, objects, input, time, quit flag); registrations are kept.
+    public static void Reset() {
+      foreach (var go in SceneManager.AllRoots()) if (!go.m_Destroyed) go.DestroyNow();
+      SceneManager.Reset();
+      PlayerLoop.Reset();
+      InputState.Reset();
+      GUIHost.Reset();
+      QuitRequested = false; ExitCode = 0;
+      Application.ResetEvents();
+      Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+    }
+    public static void LoadScene(int index) => SceneManager.LoadScene(index);
+    public static void LoadScene(string nameOrPath) => SceneManager.LoadScene(nameOrPath);
+
+    public static void Step() => PlayerLoop.Frame(StepDelta);
+    public static void Step(int frames) { for (int i = 0; i < frames && !QuitRequested; i++) PlayerLoop.Frame(StepDelta); }
+    public static void Step(int frames, float dt) { for (int i = 0; i < frames && !QuitRequested; i++) PlayerLoop.Frame(dt); }
+    // Steps until cond holds (checked after each frame) or maxFrames pass; true if it held.
+    public static bool StepUntil(Func<bool> cond, int maxFrames = 600) {
+      for (int i = 0; i < maxFrames; i++) { if (cond()) return true; if (QuitRequested) return cond(); PlayerLoop.Frame(StepDelta); }
+      return cond();
+    }
+    // Steps for a span of game time, letting background tasks (e.g. Task.Delay) finish in real time when wallClock is set.
+    public static void StepSeconds(float seconds, bool wallClock = false) {
+      int n = Math.Max(1, (int)Math.Ceiling(seconds / StepDelta));
+      for (int i = 0; i < n && !QuitRequested; i++) { PlayerLoop.Frame(StepDelta); if (wallClock) Thread.Sleep((int)(StepDelta * 1000)); }
+    }
+
+    public static void SetFocus(bool focused) {
+      Application.RaiseFocus(focused);
+      PlayerLoop.WithContext(() => { PlayerLoop.SendAll("OnApplicationFocus", focused); return 0; });
+    }
+    // Sends OnApplicationQuit and Application.quitting, then unloads everything (OnDisable/OnDestroy).
+    public static void Shutdown() {
+      PlayerLoop.WithContext(() => {
+        PlayerLoop.SendAll("OnApplicationQuit", null);
+        Application.RaiseQuitting();
+        foreach (var go in SceneManager.AllRoots()) if (!go.m_Destroyed) go.DestroyNow();
+        return 0;
+      });
+    }
+
+    // Screen: the text lines the last OnGUI pass drew, and clicking a drawn button by its label.
+    public static IReadOnlyList<string> ScreenLines => GUIHost.s_Lines;
+    public static string ScreenText => string.Join("\n", GUIHost.s_Lines);
+    public static IReadOnlyList<string> Buttons => GUIHost.s_Buttons;
+    // Clicks the button drawn last frame whose label equals (else starts with, ignoring case) label; it fires next frame.
+    public static bool Click(string label) => GUIHost.QueueClick(label);
+    // Sets the text of the next drawn text field whose label/contents match (or the focused field if null).
+    public static void TypeText(string text, int field = 0) => GUIHost.QueueText(text, field);
+
+    // Input for the next frame: keys and gamepad buttons pressed for one frame, or held until released.
+    public static void Press(Key key) => InputState.Tap(key);
+    public static void Hold(Key key) => InputState.Set(key, true);
+    public static void Release(Key key) => InputState.Set(key, false);
+    public static void Press(GamepadButton button) => InputState.Tap(button);
+    public static void Hold(GamepadButton button) => InputState.Set(button, true);
+    public static void Release(GamepadButton button) => InputState.Set(button, false);
+    public static void SetLeftStick(Vector2 v) => InputState.s_LeftStick = v;
+    public static void SetRightStick(Vector2 v) => InputState.s_RightStick = v;
+    public static void SetTriggers(float left, float right) { InputState.s_LeftTrigger = left; InputState.s_RightTrigger = right; }
+    public static void SetMouse(Vector2 position, Vector2 delta) { InputState.s_MousePos = position; InputState.s_MouseDelta = delta; }
+
+    // Runs the loaded game in real time: terminal keys feed Keyboard/Gamepad, OnGUI text is printed when it changes.
+    // Returns the exit code given to Application.Quit. Loads build scene 0 first when no scene is loaded.
+    public static int Run() {
+      PrintScreen = true;
+      if (SceneManager.sceneCount == 0 && SceneManager.sceneCountInBuildSettings > 0) SceneManager.LoadScene(0);
+      var terminal = new Terminal();
+      terminal.Start();
+      var clock = Stopwatch.StartNew();
+      double last = 0;
+      bool first = true;
+      while (!QuitRequested) {
+        terminal.Drain();
+        double now = clock.Elapsed.TotalSeconds;
+        float dt = first ? StepDelta : (float)Math.Min(now - last, 0.25);
+        last = now;
+        PlayerLoop.Frame(Math.Max(dt, 1e-4f));
+        if (first) { first = false; SetFocus(true); }
+        int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+        double wait = 1.0 / fps - (clock.Elapsed.TotalSeconds - now);
+        if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+      }
+      Shutdown();
+      terminal.Stop();
+      return ExitCode;
+    }
+
+    // Reads the terminal: keys in a terminal; lines of commands when input is piped.
+    sealed class Terminal {
+      readonly ConcurrentQueue<Action> m_Queue = new ConcurrentQueue<Action>();
+      Thread m_Thread;
+      volatile bool m_Stop;
+      string m_Command;
+      public void Start() {
+        m_Thread = new Thread(Read) { IsBackground = true, Name = "terminal input" };
+        m_Thread.Start();
+      }
+      public void Stop() { m_Stop = true; }
+      public void Drain() { while (m_Queue.TryDequeue(out var a)) a(); }
+      void Read() {
+        try {
+          if (Console.IsInputRedirected) {
+            string line;
+            while (!m_Stop && (line = Console.In.ReadLine()) != null) { var l = line; m_Queue.Enqueue(() => Command(l)); }
+            return;
+          }
+          Console.WriteLine("[keys: arrows = d-pad/stick, Enter = confirm, Backspace = back, Esc = menu, ':' then a button label + Enter = click]");
+          while (!m_Stop) { var k = Console.ReadKey(true); m_Queue.Enqueue(() => Key(k)); }
+        } catch (InvalidOperationException) { } catch (System.IO.IOException) { }
+      }
+      void Key(ConsoleKeyInfo k) {
+        if (m_Command != null) {
+          if (k.Key == ConsoleKey.Enter) { var c = m_Command; m_Command = null; Console.WriteLine(); if (!Click(c)) Console.WriteLine("(no button '" + c + "')"); }
+          else if (k.Key == ConsoleKey.Escape) { m_Command = null; Console.WriteLine(" (cancelled)"); }
+          else if (k.Key == ConsoleKey.Backspace) { if (m_Command.Length > 0) { m_Command = m_Command.Substring(0, m_Command.Length - 1); Console.Write("\b \b"); } }
+          else if (k.KeyChar >= ' ') { m_Command += k.KeyChar; Console.Write(k.KeyChar); }
+          return;
+        }
+        if (k.KeyChar == ':') { m_Command = ""; Console.Write("click: "); return; }
+        InputState.FromConsole(k);
+      }
+      void Command(string line) {
+        line = line.Trim();
+        if (line.Length == 0) { InputState.FromConsole(new ConsoleKeyInfo('\r', ConsoleKey.Enter, false, false, false)); return; }
+        int sp = line.IndexOf(' ');
+        string verb = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1);
+        switch (verb) {
+          case "click": if (!Click(arg)) Console.WriteLine("(no button '" + arg + "')"); break;
+          case "type": TypeText(arg); break;
+          case "key": if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b); break;
+          case "quit": Application.Quit(0); break;
+          default: if (!Click(line)) Console.WriteLine("(commands: click LABEL, type TEXT, key NAME, quit)"); break;
+        }
+      }
+    }
+  }
+}
