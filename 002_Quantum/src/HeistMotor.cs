@@ -297,8 +297,8 @@ namespace Quantum {
       FP remaining = 1;
       if (motor->Assisting) remaining = motor->AssistDuration - motor->AssistTime;
       else if (data.IsGrounded) {
-        // Grounded now but not at the end of the previous frame is a landing.
-        if (motor->LastGrounded < now - dt) { motor->LandingSequence++; motor->LandingSpeed = FPMath.Max(0, -motor->VerticalSpeed); }
+        // A landing ends a fall, or a jump whose arc may already have touched ground while assisted.
+        if (!data.WasGrounded || motor->LastJump > motor->LastGrounded) { motor->LandingSequence++; motor->LandingSpeed = FPMath.Max(0, -motor->VerticalSpeed); }
         motor->VerticalSpeed = 0; motor->LastGrounded = now;
         motor->AirSpeed = FPMath.Max(WalkSpeed, motor->Velocity.XZ.Magnitude);
       } else {

@@ -38,7 +38,8 @@ namespace Quantum {
       var runner = new QuantumRunner(game, config.UpdateFPS);
       game.InputProvider = runner.PollInput;
       game.EventRaised += e => QuantumEvent.Dispatch(e);
-      game.Start();
+      try { game.Start(); }
+      catch { game.Destroy(); throw; }
       return Task.FromResult(runner);
     }
 

@@ -57,16 +57,18 @@ namespace Quantum {
       var bp = p - b; FP d3 = FPVector3.Dot(ab, bp), d4 = FPVector3.Dot(ac, bp);
       if (d3 >= 0 && d4 <= d3) return b;
       var vc = d1 * d4 - d3 * d2;
-      if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
+      if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * Ratio(d1, d1 - d3);
       var cp = p - c; FP d5 = FPVector3.Dot(ab, cp), d6 = FPVector3.Dot(ac, cp);
       if (d6 >= 0 && d5 <= d6) return c;
       var vb = d5 * d2 - d1 * d6;
-      if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
+      if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * Ratio(d2, d2 - d6);
       var va = d3 * d6 - d5 * d4;
-      if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+      if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * Ratio(d4 - d3, (d4 - d3) + (d5 - d6));
       var denom = va + vb + vc;
-      return a + ab * (vb / denom) + ac * (vc / denom);
+      return a + ab * Ratio(vb, denom) + ac * Ratio(vc, denom);
     }
+
+    static FP Ratio(FP a, FP b) => b == 0 ? 0 : a / b;
   }
 
   public class NavMeshAgentConfig : AssetObject { }

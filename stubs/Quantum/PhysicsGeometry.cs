@@ -9,7 +9,6 @@ namespace Quantum.Physics3D {
     public FPVector3 Center, Extents, A, B, Normal, Min, Max;
     public FPQuaternion Rotation;
     public FP Radius;
-    public int UserTag;
 
     public bool Round => Type == Shape3DType.Sphere || Type == Shape3DType.Capsule;
 
@@ -30,7 +29,7 @@ namespace Quantum.Physics3D {
         return;
       }
       if (shape.Type == Shape3DType.None) return;
-      var s = new WorldShape { Type = shape.Type, UserTag = shape.UserTag, Radius = shape.Radius };
+      var s = new WorldShape { Type = shape.Type, Radius = shape.Radius };
       s.Center = position + rotation * shape.PositionOffset;
       s.Rotation = Rot(rotation * Rot(shape.RotationOffset));
       switch (shape.Type) {

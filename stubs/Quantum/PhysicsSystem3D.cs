@@ -82,6 +82,7 @@ namespace Quantum {
           if (other.Kind == PhysicsEngine3D.Dynamic) {
             frame.Unsafe.TryGetPointer(other.Entity, out otherBody);
             frame.Unsafe.TryGetPointer(other.Entity, out otherTransform);
+            if (otherBody->Mass <= 0) otherBody = null;
           }
           var share = otherBody == null ? FP._1 : otherBody->Mass / (body->Mass + otherBody->Mass);
           transform->Position += normal * (depth * share);

@@ -179,7 +179,7 @@ namespace UnityEngine {
       bool first = true;
       for (var t = obj.GetType(); t != null && t != typeof(object); t = t.BaseType)
         foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-          if (f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
+          if (f.IsDefined(typeof(NonSerializedAttribute), false) || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
           if (!first) sb.Append(','); first = false;
           sb.Append('"').Append(f.Name).Append("\":");
           WriteValue(sb, f.GetValue(obj), depth + 1);

@@ -68,7 +68,7 @@ namespace UnityEngine {
       var list = new List<FieldInfo>();
       for (var b = t; b != null && b != typeof(Object) && b != typeof(object); b = b.BaseType)
         foreach (var fi in b.GetFields(kFields)) {
-          if (fi.IsNotSerialized || fi.IsInitOnly || fi.IsLiteral) continue;
+          if (fi.IsDefined(typeof(NonSerializedAttribute), false) || fi.IsInitOnly || fi.IsLiteral) continue;
           bool engine = b.Assembly == s_Engine;
           if (engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) list.Add(fi);
         }

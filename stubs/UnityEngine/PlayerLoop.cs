@@ -235,7 +235,10 @@ namespace UnityEngine {
           s_FixedAccum -= Time.fixedDeltaTime;
           Time.fixedTime += Time.fixedDeltaTime;
           Time.inFixedTimeStep = true;
+          float frameDelta = Time.deltaTime;
+          Time.deltaTime = Time.fixedDeltaTime;
           Each(m => m.FixedUpdate);
+          Time.deltaTime = frameDelta;
           Time.inFixedTimeStep = false;
         }
         if (steps >= 8) s_FixedAccum = 0;

@@ -45,7 +45,7 @@ namespace UnityEngine {
       }
       set { this = Euler(value); }
     }
-    static float Wrap(float a) { a %= 360f; if (a < 0) a += 360f; return a >= 360f ? 0 : a; }
+    static float Wrap(float a) { a %= 360f; if (a < 0) a += 360f; return a >= 360f ? 0 : a + 0f; }
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); if (n < Mathf.Epsilon) return identity; return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
     public static float Angle(Quaternion a, Quaternion b) {
       float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);

@@ -163,14 +163,9 @@ namespace UnityEngine {
     public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
   }
 
-  /// <summary>Properties by id, as kept by materials and property blocks.</summary>
-  public class PropertySheet {
+  public class MaterialPropertyBlock {
     internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
-    internal T Get<T>(int id) => values.TryGetValue(id, out var v) && v is T t ? t : default;
-    internal void CopyFrom(PropertySheet other) { foreach (var kv in other.values) values[kv.Key] = kv.Value; }
-  }
-
-  public class MaterialPropertyBlock : PropertySheet {
+    internal void CopyFrom(MaterialPropertyBlock other) { foreach (var kv in other.values) values[kv.Key] = kv.Value; }
     public bool isEmpty => values.Count == 0;
     public void Clear() => values.Clear();
     public void SetFloat(int nameID, float value) => values[nameID] = value;
@@ -184,7 +179,8 @@ namespace UnityEngine {
   }
 
   public class Material : Object {
-    PropertySheet sheet = new PropertySheet();
+    MaterialPropertyBlock sheet = new MaterialPropertyBlock();
+    T Get<T>(int id) => sheet.values.TryGetValue(id, out var v) && v is T t ? t : default;
     static readonly int MainTex = Shader.PropertyToID("_MainTex"), MainColor = Shader.PropertyToID("_Color");
     Shader assigned;
     int queue = -1;
@@ -194,27 +190,27 @@ namespace UnityEngine {
     public int renderQueue { get => queue >= 0 ? queue : 2000; set => queue = value; }
     public Material(Shader shader) { this.shader = shader; name = this.shader.name; }
     public Material(Material source) { assigned = source.assigned; name = source.name; queue = source.queue; sheet.CopyFrom(source.sheet); }
-    protected internal override Object CloneObject() { var c = (Material)base.CloneObject(); c.sheet = new PropertySheet(); c.sheet.CopyFrom(sheet); return c; }
+    protected internal override Object CloneObject() { var c = (Material)base.CloneObject(); c.sheet = new MaterialPropertyBlock(); c.sheet.CopyFrom(sheet); return c; }
     public bool HasProperty(int nameID) => sheet.values.ContainsKey(nameID);
     public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
     public void SetFloat(int nameID, float value) => sheet.values[nameID] = value;
     public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-    public float GetFloat(int nameID) => sheet.Get<float>(nameID);
+    public float GetFloat(int nameID) => Get<float>(nameID);
     public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
     public void SetInt(string name, int value) => SetFloat(name, value);
     public void SetColor(int nameID, Color value) => sheet.values[nameID] = value;
     public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-    public Color GetColor(int nameID) => sheet.values.TryGetValue(nameID, out var v) && v is Vector4 w ? new Color(w.x, w.y, w.z, w.w) : sheet.Get<Color>(nameID);
+    public Color GetColor(int nameID) => sheet.values.TryGetValue(nameID, out var v) && v is Vector4 w ? new Color(w.x, w.y, w.z, w.w) : Get<Color>(nameID);
     public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     public void SetVector(int nameID, Vector4 value) => sheet.values[nameID] = value;
     public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
     public void SetTexture(int nameID, Texture value) => sheet.values[nameID] = value;
     public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-    Texture GetTexture(int nameID) => sheet.Get<Texture>(nameID);
+    Texture GetTexture(int nameID) => Get<Texture>(nameID);
     public void SetTextureScale(string name, Vector2 value) => sheet.values[Shader.PropertyToID(name + "_ST.scale")] = value;
     public void SetTextureOffset(string name, Vector2 value) => sheet.values[Shader.PropertyToID(name + "_ST.offset")] = value;
     Vector2 GetTextureScale(string name) => sheet.values.TryGetValue(Shader.PropertyToID(name + "_ST.scale"), out var v) ? (Vector2)v : Vector2.one;
-    Vector2 GetTextureOffset(string name) => sheet.Get<Vector2>(Shader.PropertyToID(name + "_ST.offset"));
+    Vector2 GetTextureOffset(string name) => Get<Vector2>(Shader.PropertyToID(name + "_ST.offset"));
     public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
     public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
     public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
@@ -358,7 +354,7 @@ namespace UnityEngine {
     }
     public void ResetProjectionMatrix() => customProjection = null;
     /// <summary>World to camera space, OpenGL convention (camera looks down -z).</summary>
-    public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+    Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
     public Vector3 WorldToViewportPoint(Vector3 position) {
       Vector4 view = worldToCameraMatrix * new Vector4(position.x, position.y, position.z, 1f);
       Vector4 clip = projectionMatrix * view;

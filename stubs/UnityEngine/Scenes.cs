@@ -159,7 +159,7 @@ namespace UnityEngine.SceneManagement {
       var (path, build) = s_Registered[index];
       var sd = new SceneData { path = path, name = NameOf(path), buildIndex = index };
       s_Loaded.Add(sd);
-      if (mode == LoadSceneMode.Single || s_Active == null || s_Active.unloaded) SetActiveScene(new Scene(sd));
+      if (mode == LoadSceneMode.Single || s_Active == null || s_Active.unloaded) { var old = s_Active; s_Active = sd; if (old != sd) activeSceneChanged?.Invoke(new Scene(old), new Scene(sd)); }
       var prevBuild = s_Building;
       s_Building = sd;
       PlayerLoop.s_Defer++;

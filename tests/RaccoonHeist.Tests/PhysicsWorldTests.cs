@@ -4,25 +4,11 @@ using Xunit;
 using Assert = Xunit.Assert;
 
 namespace RaccoonHeist.Tests {
-  /// <summary>The game's systems on a small world of static colliders, bodies and a navmesh (RaccoonLevel: ground plane, raccoon at the origin).</summary>
+  /// <summary>The game's systems on a small world of static colliders, bodies and a navmesh (RaccoonLevel: ground plane, raccoon at the origin).
+  /// A camera's sight blocked by a static box is covered by SecurityTests.ObstaclesHideTheRaccoon.</summary>
   public unsafe class PhysicsWorldTests {
     static StaticCollider3D Box(FPVector3 center, FPVector3 extents) =>
       new StaticCollider3D { Position = center, Rotation = FPQuaternion.Identity, Shape = Shape3D.CreateBox(extents) };
-
-    /// <summary>A camera 8 m away looks at the raccoon across a wall (static collider 1); the wall hides it unless the camera ignores that collider.</summary>
-    [Theory]
-    [InlineData(false, false)]
-    [InlineData(true, true)]
-    public void SecurityCameraSightIsBlockedByAStaticBox(bool wallIgnored, bool seen) {
-      using var level = new RaccoonLevel(world => world.Cameras = new[] { new HeistCameraDefinition {
-        Origin = new FPVector3(0, FP._1 + FP._0_50, 8), Heading = FPQuaternion.Euler(0, 180, 0), HorizontalFov = 90, VerticalFov = 60, Range = 20,
-        ObstructionMask = ~(1 << RaccoonLevel.RaccoonLayer), IgnoredColliders = wallIgnored ? new[] { 1 } : new int[0] } },
-        statics: Box(new FPVector3(0, 1, 4), new FPVector3(2, 1, HeistMath.F(100))));
-      level.Step(30);
-      var cameras = level.Frame.Filter<HeistCamera>();
-      cameras.NextUnsafe(out _, out var camera);
-      Assert.Equal(seen, camera->Exposure[0] > 0);
-    }
 
     /// <summary>A car released 1.5 m above the ground falls, lands on its four wheels and settles on its springs.</summary>
     [Fact]
