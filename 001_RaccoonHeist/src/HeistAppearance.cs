@@ -43,6 +43,10 @@ namespace RaccoonHeist
             return new Color32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255);
         }
 
+        // An unset primary shows the default coat under its palette tint, as PrimaryTint shades it.
+        public static Color Primary(int value, int legacy) =>
+            ValidateColor(value) != 0 ? Unpack(value) : (DefaultPrimary.linear * Tint(legacy).linear).gamma;
+
         public static Color Secondary(int value) => ValidateColor(value) != 0 ? Unpack(value) : DefaultSecondary;
 
         // Unset colors fall back to the palette tint; custom colors become ratios against the default coat colors.

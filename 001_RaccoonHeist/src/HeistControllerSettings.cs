@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace RaccoonHeist
 {
@@ -23,6 +24,8 @@ namespace RaccoonHeist
         public float Vibration = .75f;
         public int Curve;
         public bool InvertY, ToggleSprint = true, ToggleCrouch;
+        // Hold time on the west button before an exit press becomes a reload instead.
+        public float LongPressSeconds = .4f;
 
         public static HeistControllerSettings Load()
         {
@@ -77,12 +80,16 @@ namespace RaccoonHeist
         /// keeping the direction. With inner 0.1, outer 0.98 and magnitude 0.54, the output length
         /// is 0.5. The 0.01 floor guards against inner ≥ outer.
         /// </summary>
-        public static Vector2 Deadzone(Vector2 raw, float inner, float outer)
+        public static Vector2 Deadzone(Vector2 raw, float inner, float outer = 1f)
         {
             float m = raw.magnitude;
             if (m <= inner || m < .00001f) return Vector2.zero;
             return raw / m * Mathf.Clamp01((m - inner) / Mathf.Max(.01f, outer - inner));
         }
+
+        // On foot the view button is free (it only works the windows in a vehicle), so it
+        // recenters the camera.
+        public bool RecenterPressed(Gamepad pad) => pad != null && pad.selectButton.wasPressedThisFrame;
 
         // Degrees for this frame. Quantum receives player-specific output deltas.
         public Vector2 LookDegrees(Vector2 stick, float adsBlend, float seconds)

@@ -145,7 +145,7 @@ namespace RaccoonHeist
                 var interactionPoint = default(FPVector3);
                 var interactionSeat = 0;
                 var door = false;
-                HeistVehicles.TryInteraction(frame, view.EntityRef, focused, raccoonPosition, ref interactionPoint, ref interactionSeat, ref door);
+                HeistVehicles.TryInteraction(frame, view.EntityRef, focused, raccoonPosition, out interactionPoint, out interactionSeat, out door);
                 // A door interaction takes priority. With a driver and armament present, the free
                 // seat is offered as gunner.
                 prompt = key + (door ? (vehicle.HeldDoorMask != 0 ? "  CLOSE ENTRANCE" : "  OPEN ENTRANCE") : vehicle.Driver.IsValid && vehicleConfig.Armament.Enabled ? "  ENTER GUNNER SEAT" : "  ENTER VEHICLE");

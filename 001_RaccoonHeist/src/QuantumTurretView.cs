@@ -2,8 +2,6 @@ using System;
 using Quantum;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
-using Range = UnityEngine.RangeAttribute;
-using Tooltip = UnityEngine.TooltipAttribute;
 
 namespace RaccoonHeist
 {

@@ -48,7 +48,7 @@ namespace RaccoonHeist {
 			for (var i = 0; i < 2; i++) rest[i] = RecoilPods[i].localPosition;
 			pool = new GameObject("Roof turret effects (pooled)").transform; pool.SetParent(transform, false);
 			for (var i = 0; i < Capacity; i++) {
-				var trail = new GameObject("Roof projectile " + i), head = new GameObject("Round"); trail.transform.SetParent(pool, false); head.transform.SetParent(pool, false);
+				GameObject trail = new GameObject("Roof projectile " + i), head = new GameObject("Round"); trail.transform.SetParent(pool, false); head.transform.SetParent(pool, false);
 				var line = trail.AddComponent<LineRenderer>(); trails[i] = line; line.sharedMaterial = MachineFeedback.TracerMaterial; line.positionCount = 2; line.useWorldSpace = true; line.shadowCastingMode = ShadowCastingMode.Off; line.receiveShadows = false;
 				line.startColor = new Color(1f, 0.35f, 0.05f, 0f); line.endColor = new Color(1f, 0.85f, 0.4f); line.enabled = false;
 				head.AddComponent<MeshFilter>().sharedMesh = ProjectileMesh; head.AddComponent<MeshRenderer>().sharedMaterial = ProjectileMaterial; head.SetActive(false); heads[i] = head.transform;

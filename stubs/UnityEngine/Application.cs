@@ -40,7 +40,7 @@ namespace UnityEngine {
     internal static void RaiseFocus(bool f) { isFocused = f; focusChanged?.Invoke(f); }
     internal static void RaiseLog(string msg, string stack, LogType type) {
       logMessageReceivedThreaded?.Invoke(msg, stack, type);
-      logMessageReceived?.Invoke(msg, stack, type);
+      if (Environment.CurrentManagedThreadId == PlayerLoop.s_Context.m_ThreadId) logMessageReceived?.Invoke(msg, stack, type);
     }
     internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; focusChanged = null; isFocused = true; targetFrameRate = -1; runInBackground = false; }
   }
@@ -49,7 +49,8 @@ namespace UnityEngine {
     static readonly object s_Lock = new object();
     [ThreadStatic] static bool t_InLog;
     // Where log lines go (the console by default); the program or tests may replace it.
-    public static TextWriter Output { get; set; } = Console.Out;
+    static TextWriter s_Output;
+    public static TextWriter Output { get => s_Output ?? Console.Out; set => s_Output = value; }
     public static bool isDebugBuild => true;
     public static void Log(object message) => Write(LogType.Log, message, null);
     public static void Log(object message, Object context) => Write(LogType.Log, message, null);

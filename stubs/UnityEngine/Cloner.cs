@@ -26,7 +26,7 @@ namespace UnityEngine {
       try {
         root = CreateTree(srcGo, map);
         root.name = srcGo.name + "(Clone)";
-        foreach (var kv in map) if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, (Component)kv.Value, map);
+        foreach (var kv in map) if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, (Component)kv.Value, map, 0);
         var rt = root.transform; var st = srcGo.transform;
         if (pos.HasValue) { rt.m_LocalPosition = pos.Value; rt.m_LocalRotation = rot.Value; }
         if (parent != null) {
@@ -37,7 +37,7 @@ namespace UnityEngine {
           } else rt.SetParent(parent, false);
         }
       } finally { PlayerLoop.s_Defer--; }
-      PlayerLoop.ActivateTree(root);
+      if (PlayerLoop.s_Defer == 0) PlayerLoop.ActivateTree(root);
       return map[original];
     }
 
@@ -68,15 +68,34 @@ namespace UnityEngine {
       var list = new List<FieldInfo>();
       for (var b = t; b != null && b != typeof(Object) && b != typeof(object); b = b.BaseType)
         foreach (var fi in b.GetFields(kFields)) {
-          if (fi.IsDefined(typeof(NonSerializedAttribute), false) || fi.IsInitOnly || fi.IsLiteral) continue;
-          bool engine = b.Assembly == s_Engine;
-          if (engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) list.Add(fi);
+          if (fi.IsDefined(typeof(NonSerializedAttribute), false) || fi.IsLiteral) continue;
+          if (b.Assembly == s_Engine || (!fi.IsInitOnly && (fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) && Serializable(fi.FieldType))) list.Add(fi);
         }
       return s_Fields[t] = list.ToArray();
     }
 
-    static void CopyFields(object src, object dst, Dictionary<Object, Object> map) {
-      foreach (var f in Fields(src.GetType())) f.SetValue(dst, CopyValue(f.GetValue(src), map, 0));
+    // The field types Unity serializes (and so copies on Instantiate) in game scripts.
+    static bool Serializable(Type t) {
+      if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+      if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
+      if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+      if (t.IsValueType || t.Assembly == s_Engine) return !typeof(Delegate).IsAssignableFrom(t);
+      return !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
+    }
+
+    static readonly Dictionary<Type, bool> s_Deep = new Dictionary<Type, bool>();
+    // Whether a struct holds references (which may need remapping or copying).
+    static bool NeedsDeep(Type t) {
+      if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return false;
+      if (!t.IsValueType) return true;
+      if (s_Deep.TryGetValue(t, out var d)) return d;
+      s_Deep[t] = false;
+      foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) if (NeedsDeep(f.FieldType)) { d = true; break; }
+      return s_Deep[t] = d;
+    }
+
+    static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth) {
+      foreach (var f in Fields(src.GetType())) f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
     }
 
     static object CopyValue(object v, Dictionary<Object, Object> map, int depth) {
@@ -95,15 +114,26 @@ namespace UnityEngine {
         return nl;
       }
       if (t.IsValueType) {
-        if (t.Namespace == "UnityEngine" && t.Assembly == s_Engine) return v;
+        if (!NeedsDeep(t)) return v;
         object box = v;
         foreach (var f in Fields(t)) f.SetValue(box, CopyValue(f.GetValue(v), map, depth + 1));
         return box;
       }
-      if (t.IsDefined(typeof(SerializableAttribute), false) && !(v is Delegate)) {
+      if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>)) {
+        var nd = (IDictionary)Activator.CreateInstance(t);
+        foreach (DictionaryEntry e in (IDictionary)v) nd[e.Key] = CopyValue(e.Value, map, depth + 1);
+        return nd;
+      }
+      if (v is Delegate) return v;
+      if (t.Assembly == s_Engine) {
+        var n = RuntimeHelpers.GetUninitializedObject(t);
+        CopyFields(v, n, map, depth + 1);
+        return n;
+      }
+      if (t.IsDefined(typeof(SerializableAttribute), false)) {
         var n = RuntimeHelpers.GetUninitializedObject(t);
         try { n = Activator.CreateInstance(t, true); } catch (MissingMethodException) { }
-        CopyFields(v, n, map);
+        CopyFields(v, n, map, depth + 1);
         return n;
       }
       return v;

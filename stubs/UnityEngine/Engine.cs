@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -26,7 +27,42 @@ namespace UnityEngine {
       finally { PlayerLoop.s_BuildingPrefab--; }
     }
 
-    // Clears all runtime state (scenes, objects, input, time, quit flag); registrations are kept.
+    static List<(MethodInfo m, RuntimeInitializeLoadType when)> s_InitMethods;
+    internal static bool s_AfterSceneLoadPending;
+    // Static [RuntimeInitializeOnLoadMethod] methods of the assemblies built against this engine.
+    static List<(MethodInfo, RuntimeInitializeLoadType)> InitMethods() {
+      if (s_InitMethods != null) return s_InitMethods;
+      var found = new List<(MethodInfo, RuntimeInitializeLoadType)>();
+      var seen = new HashSet<string>();
+      var queue = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+      var entry = Assembly.GetEntryAssembly(); if (entry != null) queue.Enqueue(entry);
+      while (queue.Count > 0) {
+        var a = queue.Dequeue();
+        if (a.IsDynamic || !seen.Add(a.FullName)) continue;
+        var refs = a.GetReferencedAssemblies();
+        if (!Array.Exists(refs, r => r.Name == "UnityEngine")) continue;
+        foreach (var r in refs) { if (seen.Contains(r.FullName)) continue; try { queue.Enqueue(Assembly.Load(r)); } catch (Exception) { } }
+        Type[] types; try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
+        foreach (var t in types)
+          foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+            var at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+            if (at != null && m.GetParameters().Length == 0) found.Add((m, at.loadType));
+          }
+      }
+      found.Sort((x, y) => Rank(x.Item2).CompareTo(Rank(y.Item2)));
+      return s_InitMethods = found;
+    }
+    static int Rank(RuntimeInitializeLoadType t) => t switch {
+      RuntimeInitializeLoadType.SubsystemRegistration => 0, RuntimeInitializeLoadType.AfterAssembliesLoaded => 1,
+      RuntimeInitializeLoadType.BeforeSplashScreen => 2, RuntimeInitializeLoadType.BeforeSceneLoad => 3, _ => 4 };
+    internal static void RunInitMethods(bool afterSceneLoad) {
+      foreach (var (m, when) in InitMethods())
+        if ((when == RuntimeInitializeLoadType.AfterSceneLoad) == afterSceneLoad)
+          try { m.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); } catch (Exception e) { Debug.LogException(e); }
+    }
+
+    // Clears all runtime state (scenes, objects, input, time, quit flag, unsaved PlayerPrefs) and runs the game's [RuntimeInitializeOnLoadMethod]
+    // static resets as at startup; registrations are kept.
     public static void Reset() {
       foreach (var go in SceneManager.AllRoots()) if (!go.m_Destroyed) go.DestroyNow();
       SceneManager.Reset();
@@ -36,6 +72,9 @@ namespace UnityEngine {
       QuitRequested = false; ExitCode = 0;
       Application.ResetEvents();
       Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+      PlayerPrefs.Reload();
+      RunInitMethods(false);
+      s_AfterSceneLoadPending = true;
     }
     public static void LoadScene(int index) => SceneManager.LoadScene(index);
     public static void LoadScene(string nameOrPath) => SceneManager.LoadScene(nameOrPath);
@@ -58,12 +97,13 @@ namespace UnityEngine {
       Application.RaiseFocus(focused);
       PlayerLoop.WithContext(() => { PlayerLoop.SendAll("OnApplicationFocus", focused); return 0; });
     }
-    // Sends OnApplicationQuit and Application.quitting, then unloads everything (OnDisable/OnDestroy).
+    // Sends OnApplicationQuit and Application.quitting, unloads everything (OnDisable/OnDestroy) and writes PlayerPrefs.
     public static void Shutdown() {
       PlayerLoop.WithContext(() => {
         PlayerLoop.SendAll("OnApplicationQuit", null);
         Application.RaiseQuitting();
         foreach (var go in SceneManager.AllRoots()) if (!go.m_Destroyed) go.DestroyNow();
+        PlayerPrefs.Save();
         return 0;
       });
     }
@@ -88,11 +128,18 @@ namespace UnityEngine {
     public static void SetRightStick(Vector2 v) => InputState.s_RightStick = v;
     public static void SetTriggers(float left, float right) { InputState.s_LeftTrigger = left; InputState.s_RightTrigger = right; }
     public static void SetMouse(Vector2 position, Vector2 delta) { InputState.s_MousePos = position; InputState.s_MouseDelta = delta; }
+    // Mouse buttons: 0 left, 1 right, 2 middle.
+    public static void PressMouse(int button) => InputState.Tap("mouse" + button);
+    public static void HoldMouse(int button, bool down) => InputState.Set("mouse" + button, down);
+    // Plugs or unplugs the gamepad (Gamepad.current, InputSystem.onDeviceChange Added/Removed).
+    public static void SetGamepadConnected(bool connected) => InputState.SetGamepadConnected(connected);
 
     // Runs the loaded game in real time: terminal keys feed Keyboard/Gamepad, OnGUI text is printed when it changes.
     // Returns the exit code given to Application.Quit. Loads build scene 0 first when no scene is loaded.
     public static int Run() {
       PrintScreen = true;
+      RunInitMethods(false);
+      s_AfterSceneLoadPending = true;
       if (SceneManager.sceneCount == 0 && SceneManager.sceneCountInBuildSettings > 0) SceneManager.LoadScene(0);
       var terminal = new Terminal();
       terminal.Start();
@@ -134,13 +181,13 @@ namespace UnityEngine {
             while (!m_Stop && (line = Console.In.ReadLine()) != null) { var l = line; m_Queue.Enqueue(() => Command(l)); }
             return;
           }
-          Console.WriteLine("[keys: arrows = d-pad/stick, Enter = confirm, Backspace = back, Esc = menu, ':' then a button label + Enter = click]");
+          Console.WriteLine("[keys: arrows = d-pad/stick, Enter = confirm, Backspace = back, Esc = menu; ':' then a button label + Enter clicks it, ':' N=TEXT types into field N]");
           while (!m_Stop) { var k = Console.ReadKey(true); m_Queue.Enqueue(() => Key(k)); }
         } catch (InvalidOperationException) { } catch (System.IO.IOException) { }
       }
       void Key(ConsoleKeyInfo k) {
         if (m_Command != null) {
-          if (k.Key == ConsoleKey.Enter) { var c = m_Command; m_Command = null; Console.WriteLine(); if (!Click(c)) Console.WriteLine("(no button '" + c + "')"); }
+          if (k.Key == ConsoleKey.Enter) { var c = m_Command; m_Command = null; Console.WriteLine(); Command(c); }
           else if (k.Key == ConsoleKey.Escape) { m_Command = null; Console.WriteLine(" (cancelled)"); }
           else if (k.Key == ConsoleKey.Backspace) { if (m_Command.Length > 0) { m_Command = m_Command.Substring(0, m_Command.Length - 1); Console.Write("\b \b"); } }
           else if (k.KeyChar >= ' ') { m_Command += k.KeyChar; Console.Write(k.KeyChar); }
@@ -152,6 +199,8 @@ namespace UnityEngine {
       void Command(string line) {
         line = line.Trim();
         if (line.Length == 0) { InputState.FromConsole(new ConsoleKeyInfo('\r', ConsoleKey.Enter, false, false, false)); return; }
+        int eq = line.IndexOf('=');
+        if (eq >= 0 && int.TryParse("0" + line.Substring(0, eq), out int field)) { TypeText(line.Substring(eq + 1), Math.Max(0, field - 1)); return; }
         int sp = line.IndexOf(' ');
         string verb = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1);
         switch (verb) {
@@ -159,7 +208,7 @@ namespace UnityEngine {
           case "type": TypeText(arg); break;
           case "key": if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b); break;
           case "quit": Application.Quit(0); break;
-          default: if (!Click(line)) Console.WriteLine("(commands: click LABEL, type TEXT, key NAME, quit)"); break;
+          default: if (!Click(line)) Console.WriteLine("(no button '" + line + "'; commands: LABEL, click LABEL, N=TEXT or type TEXT for field N, key NAME, quit)"); break;
         }
       }
     }

@@ -123,10 +123,12 @@ namespace UnityEngine {
     [NonSerialized] bool m_Enabled = true;
     public bool enabled {
       get => m_Enabled;
-      set { if (m_Enabled == value) return; m_Enabled = value; if (this is MonoBehaviour mb) PlayerLoop.EnabledChanged(mb); }
+      set { if (m_Enabled == value) return; m_Enabled = value; if (this is MonoBehaviour mb) PlayerLoop.EnabledChanged(mb); else OnEnabledChanged(); }
     }
     public bool isActiveAndEnabled => m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy;
     internal void SetEnabledRaw(bool v) { m_Enabled = v; }
+    // Part 2 hook: called when enabled changes on a built-in (non-script) behaviour.
+    protected internal virtual void OnEnabledChanged() { }
   }
 
   public class GameObject : Object {
@@ -163,6 +165,8 @@ namespace UnityEngine {
         return false;
       }
     }
+    // Active through its parents, also inside a prefab asset (component queries use this).
+    internal bool ActiveChain() { for (var t = m_Transform; t != null; t = t.m_Parent) if (!t.m_GameObject.m_ActiveSelf || t.m_GameObject.m_Destroyed) return false; return true; }
     public void SetActive(bool value) {
       if (m_ActiveSelf == value) return;
       var before = PlayerLoop.CaptureActive(this);
@@ -192,7 +196,7 @@ namespace UnityEngine {
     public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t); }
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) {
-      if (!includeInactive && !activeInHierarchy) return default;
+      if (!includeInactive && !ActiveChain()) return default;
       var t = GetComponent<T>(); if (t != null) return t;
       foreach (var ch in m_Transform.m_Children) { var r = ch.m_GameObject.GetComponentInChildren<T>(includeInactive); if (r != null) return r; }
       return default;
@@ -201,14 +205,14 @@ namespace UnityEngine {
     public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); Collect(includeInactive, result); }
     void Collect<T>(bool includeInactive, List<T> result) {
-      if (!includeInactive && !activeInHierarchy) return;
+      if (!includeInactive && !ActiveChain()) return;
       foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) result.Add(t);
       foreach (var ch in m_Transform.m_Children) ch.m_GameObject.Collect(includeInactive, result);
     }
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) {
       for (var t = m_Transform; t != null; t = t.m_Parent) {
-        if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+        if (!includeInactive && !t.m_GameObject.ActiveChain()) continue;
         var r = t.m_GameObject.GetComponent<T>(); if (r != null) return r;
       }
       return default;
@@ -216,7 +220,7 @@ namespace UnityEngine {
     public T[] GetComponentsInParent<T>(bool includeInactive = false) {
       var l = new List<T>();
       for (var t = m_Transform; t != null; t = t.m_Parent)
-        if (includeInactive || t.m_GameObject.activeInHierarchy) foreach (var c in t.m_GameObject.m_Components) if (c is T x && !c.m_Destroyed) l.Add(x);
+        if (includeInactive || t.m_GameObject.ActiveChain()) foreach (var c in t.m_GameObject.m_Components) if (c is T x && !c.m_Destroyed) l.Add(x);
       return l.ToArray();
     }
     public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {

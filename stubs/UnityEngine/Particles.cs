@@ -15,6 +15,7 @@ namespace UnityEngine {
   public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
   public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
 
+  [RequireComponent(typeof(ParticleSystemRenderer))]
   public class ParticleSystem : Component {
     bool playing, paused;
     float clock;

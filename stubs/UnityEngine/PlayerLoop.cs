@@ -61,6 +61,7 @@ namespace UnityEngine {
 
     internal static void Reset() {
       s_Behaviours.Clear(); s_Sorted = null; s_Destroy.Clear(); s_Context.Clear(); Coroutines.Reset();
+      s_Context.m_ThreadId = Environment.CurrentManagedThreadId;
       s_BuildingPrefab = 0; s_Defer = 0; s_RealTime = 0; s_LevelLoadTime = 0; s_FixedAccum = 0;
       Time.deltaTime = 0; Time.unscaledDeltaTime = 0; Time.time = 0; Time.unscaledTime = 0; Time.fixedTime = 0; Time.frameCount = 0; Time.timeScale = 1f;
     }
@@ -96,8 +97,12 @@ namespace UnityEngine {
     }
     static object Call(Object target, MethodInfo m, object[] args = null) {
       if (m == null) return null;
-      try { return WithContext(() => m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null)); }
+      var prev = SynchronizationContext.Current;
+      bool swap = prev != s_Context;
+      if (swap) SynchronizationContext.SetSynchronizationContext(s_Context);
+      try { return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null); }
       catch (Exception e) { Debug.LogException(e, target); return null; }
+      finally { if (swap) SynchronizationContext.SetSynchronizationContext(prev); }
     }
     internal static void SendSimple(Object target, string name) => Call(target, Find(target.GetType(), name, null));
     internal static bool SendMessage(MonoBehaviour mb, string name, object value) {
@@ -160,10 +165,17 @@ namespace UnityEngine {
       }
     }
     // Awake/OnEnable for everything under go that is active and not yet woken (after a scene build or a clone).
-    internal static void ActivateTree(GameObject go) {
-      if (go.m_Destroyed || !go.activeInHierarchy) return;
-      foreach (var c in go.m_Components.ToArray()) if (c is MonoBehaviour mb && mb.m_Registered && go.activeInHierarchy) Activate(mb);
-      foreach (var ch in go.transform.m_Children.ToArray()) ActivateTree(ch.m_GameObject);
+    // Scripts go in DefaultExecutionOrder, then hierarchy order, as when a scene loads.
+    internal static void ActivateTree(GameObject go) => ActivateTrees(new[] { go });
+    internal static void ActivateTrees(IEnumerable<GameObject> roots) {
+      var list = new List<MonoBehaviour>();
+      void Walk(GameObject g) {
+        if (g.m_Destroyed || !g.activeInHierarchy) return;
+        foreach (var c in g.m_Components) if (c is MonoBehaviour mb && mb.m_Registered) list.Add(mb);
+        foreach (var ch in g.transform.m_Children) Walk(ch.m_GameObject);
+      }
+      foreach (var r in roots) Walk(r);
+      foreach (var mb in System.Linq.Enumerable.OrderBy(list, m => m.m_Order)) if (!mb.m_Destroyed && mb.gameObject.activeInHierarchy) Activate(mb);
     }
     internal static void DestroyBehaviour(MonoBehaviour mb) {
       if (mb.m_Destroyed || !mb.m_Registered) return;

@@ -168,8 +168,9 @@ namespace UnityEngine.SceneManagement {
       finally { PlayerLoop.s_Defer--; s_Building = prevBuild; }
       sd.isLoaded = true;
       if (mode == LoadSceneMode.Single) PlayerLoop.s_LevelLoadTime = Time.time;
-      foreach (var root in sd.roots.ToArray()) PlayerLoop.ActivateTree(root);
+      PlayerLoop.ActivateTrees(sd.roots.ToArray());
       sceneLoaded?.Invoke(new Scene(sd), mode);
+      if (Engine.s_AfterSceneLoadPending) { Engine.s_AfterSceneLoadPending = false; Engine.RunInitMethods(true); }
     }
     static void Unload(SceneData sd) {
       if (sd.unloaded) return;

@@ -20,8 +20,8 @@ namespace UnityEngine {
     public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Vector3 position {
-      get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
-      set => localPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+      get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+      set => localPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
     }
     public Quaternion rotation {
       get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
@@ -43,16 +43,29 @@ namespace UnityEngine {
     public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
     public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
-    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+    static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x != 0 ? a.x / s.x : 0, s.y != 0 ? a.y / s.y : 0, s.z != 0 ? a.z / s.z : 0);
+    public Vector3 TransformPoint(Vector3 p) {
+      var l = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
+      return m_Parent == null ? l : m_Parent.TransformPoint(l);
+    }
     public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+    public Vector3 InverseTransformPoint(Vector3 p) {
+      if (m_Parent != null) p = m_Parent.InverseTransformPoint(p);
+      return Div(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
+    }
     public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+    public Vector3 TransformVector(Vector3 v) {
+      var l = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
+      return m_Parent == null ? l : m_Parent.TransformVector(l);
+    }
+    public Vector3 InverseTransformVector(Vector3 v) {
+      if (m_Parent != null) v = m_Parent.InverseTransformVector(v);
+      return Div(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale);
+    }
 
     public void Translate(Vector3 t) => Translate(t, Space.Self);
     public void Translate(Vector3 t, Space relativeTo) { position += relativeTo == Space.World ? t : TransformDirection(t); }
