@@ -104,7 +104,7 @@ namespace RaccoonHeist.Player {
         Rails = new[] { new HeistRailDefinition { Start = new FPVector3(-8, F(450), -6), End = new FPVector3(-8, F(450), 6) } },
         LootPrototype = Prefabs.Bake(Prefabs.LootPrototype),
         Loot = new[] { new HeistLootDefinition {
-          Name = "CASH REGISTER", View = Prefabs.Loot, Position = new FPVector3(-6, F(1150), 10), Extents = new FPVector3(F(250), F(150), F(200)), Rotation = FPQuaternion.Identity,
+          Name = "CASH BAG", View = Prefabs.Loot, Position = new FPVector3(-4, F(200), 7), Extents = new FPVector3(F(300), F(200), F(200)), Rotation = FPQuaternion.Identity,
           MouthCarryCenter = new FPVector3(0, 0, F(150)), MouthCarryRotation = FPQuaternion.Identity, Range = F(1500), Weight = 6,
           WalkMultiplier = F(800), SprintMultiplier = F(700), CarryMode = HeistCarryMode.TwoPaws,
         } },

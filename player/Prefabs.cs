@@ -86,9 +86,9 @@ namespace RaccoonHeist.Player {
         view.Icon = go.Child("Icon", Vector3.up * .4f).Model("Ammo icon");
         view.GlowLight = go.Child("Glow").AddComponent<Light>();
       });
-      Loot = View("Cash register", go => {
-        go.AddComponent<BoxCollider>().size = new Vector3(.5f, .3f, .4f);
-        go.Child("Model").Model("Register");
+      Loot = View("Cash bag", go => {
+        go.AddComponent<BoxCollider>().size = new Vector3(.6f, .4f, .4f);
+        go.Child("Model").Model("Bag");
         go.AddComponent<QuantumLootView>().CarryMode = HeistCarryMode.TwoPaws;
       });
       Skateboard = View("Skateboard", go => BuildRide(go, Level.Skateboard));

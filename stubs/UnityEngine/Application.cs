@@ -11,7 +11,6 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine {
   public enum LogType { Error, Assert, Warning, Log, Exception }
   public enum StackTraceLogType { None, ScriptOnly, Full }
-  public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
 
   public static class Application {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -20,20 +19,12 @@ namespace UnityEngine {
     public static event Action quitting;
     public static event Action<bool> focusChanged;
     public static bool isPlaying => true;
-    public static bool isEditor => false;
     public static bool isFocused { get; internal set; } = true;
     public static bool runInBackground { get; set; }
     public static int targetFrameRate { get; set; } = -1;
-    public static string version => "1.0";
-    public static string productName => "RaccoonHeist";
-    public static string companyName => "RaccoonHeist";
-    public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-    public static string persistentDataPath => PlayerPrefs.Folder;
-    public static string dataPath => AppContext.BaseDirectory;
     public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManager.CanLoad(levelName);
     public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < SceneManager.sceneCountInBuildSettings;
     public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
-    public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.None;
     public static void Quit() => Quit(0);
     public static void Quit(int exitCode) { if (Engine.QuitRequested) return; Engine.QuitRequested = true; Engine.ExitCode = exitCode; }
     internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
@@ -51,16 +42,12 @@ namespace UnityEngine {
     // Where log lines go (the console by default); the program or tests may replace it.
     static TextWriter s_Output;
     public static TextWriter Output { get => s_Output ?? Console.Out; set => s_Output = value; }
-    public static bool isDebugBuild => true;
     public static void Log(object message) => Write(LogType.Log, message, null);
     public static void Log(object message, Object context) => Write(LogType.Log, message, null);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
     public static void LogWarning(object message) => Write(LogType.Warning, message, null);
     public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
-    public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
     public static void LogError(object message) => Write(LogType.Error, message, null);
     public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
-    public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
     public static void LogException(Exception exception) => LogException(exception, null);
     public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
     public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
@@ -126,9 +113,6 @@ namespace UnityEngine {
     public static void SetInt(string key, int value) => Values[key] = value;
     public static void SetFloat(string key, float value) => Values[key] = value;
     public static void SetString(string key, string value) => Values[key] = value ?? "";
-    public static bool HasKey(string key) => Values.ContainsKey(key);
-    public static void DeleteKey(string key) => Values.Remove(key);
-    public static void DeleteAll() => Values.Clear();
     public static void Save() {
       var sb = new StringBuilder();
       foreach (var kv in Values) {
@@ -144,21 +128,12 @@ namespace UnityEngine {
 
   public static class QualitySettings {
     public static int vSyncCount { get; set; } = 1;
-    public static int antiAliasing { get; set; }
-    public static int GetQualityLevel() => 0;
-    public static void SetQualityLevel(int index) { }
   }
 
-  public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-  public struct Resolution { public int width, height; public override string ToString() => width + " x " + height; }
   public static class Screen {
     public static int width { get; internal set; } = 1920;
     public static int height { get; internal set; } = 1080;
     public static bool fullScreen { get; set; } = true;
-    public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-    public static float dpi => 96f;
-    public static Resolution currentResolution => new Resolution { width = width, height = height };
-    public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
   }
 
   public enum CursorLockMode { None, Locked, Confined }

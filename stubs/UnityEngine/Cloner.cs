@@ -76,11 +76,17 @@ namespace UnityEngine {
 
     // The field types Unity serializes (and so copies on Instantiate) in game scripts.
     static bool Serializable(Type t) {
-      if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+      if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || IsQuantumAsset(t)) return true;
       if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
       if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
       if (t.IsValueType || t.Assembly == s_Engine) return !typeof(Delegate).IsAssignableFrom(t);
       return !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
+    }
+
+    // Quantum's AssetObject is a ScriptableObject in the real SDK: a reference that Instantiate keeps as is.
+    static bool IsQuantumAsset(Type t) {
+      for (var b = t; b != null; b = b.BaseType) if (b.Name == "AssetObject" && b.Namespace == "Quantum") return true;
+      return false;
     }
 
     static readonly Dictionary<Type, bool> s_Deep = new Dictionary<Type, bool>();
@@ -124,7 +130,7 @@ namespace UnityEngine {
         foreach (DictionaryEntry e in (IDictionary)v) nd[e.Key] = CopyValue(e.Value, map, depth + 1);
         return nd;
       }
-      if (v is Delegate) return v;
+      if (v is Delegate || IsQuantumAsset(t)) return v;
       if (t.Assembly == s_Engine) {
         var n = RuntimeHelpers.GetUninitializedObject(t);
         CopyFields(v, n, map, depth + 1);

@@ -22,7 +22,6 @@ namespace UnityEngine {
       get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() };
       set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } }
     }
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
     public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
     static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
     static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * MathF.Pow(c, 1f / 2.4f) - 0.055f;
@@ -76,7 +75,6 @@ namespace UnityEngine {
 
   public static class ColorUtility {
     public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-    public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     public static bool TryParseHtmlString(string s, out Color color) {
       color = new Color(0, 0, 0, 1);
       if (string.IsNullOrEmpty(s)) return false;
@@ -116,7 +114,6 @@ namespace UnityEngine {
     }
     public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
     public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-    public void AddKey(float time, float value) { var l = new System.Collections.Generic.List<Keyframe>(keys) { new Keyframe(time, value) }; keys = new AnimationCurve(l.ToArray()).keys; }
     public float Evaluate(float t) {
       if (keys.Length == 0) return 0;
       if (t <= keys[0].time) return keys[0].value;

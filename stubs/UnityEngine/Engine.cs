@@ -207,8 +207,13 @@ namespace UnityEngine {
           case "click": if (!Click(arg)) Console.WriteLine("(no button '" + arg + "')"); break;
           case "type": TypeText(arg); break;
           case "key": if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b); break;
+          case "hold": case "release":
+            bool down = verb == "hold";
+            if (Enum.TryParse<Key>(arg, true, out var hk)) { if (down) Hold(hk); else Release(hk); }
+            else if (Enum.TryParse<GamepadButton>(arg, true, out var hb)) { if (down) Hold(hb); else Release(hb); }
+            break;
           case "quit": Application.Quit(0); break;
-          default: if (!Click(line)) Console.WriteLine("(no button '" + line + "'; commands: LABEL, click LABEL, N=TEXT or type TEXT for field N, key NAME, quit)"); break;
+          default: if (!Click(line)) Console.WriteLine("(no button '" + line + "'; commands: LABEL, click LABEL, N=TEXT or type TEXT for field N, key|hold|release NAME, quit)"); break;
         }
       }
     }

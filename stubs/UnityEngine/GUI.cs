@@ -23,14 +23,9 @@ namespace UnityEngine {
     public Vector2 mousePosition { get; set; } = new Vector2(-1000, -1000);
     public Vector2 delta { get; set; }
     public int button { get; set; }
-    public int clickCount { get; set; }
     public char character { get; set; }
     public bool shift { get; set; }
     public bool control { get; set; }
-    public bool alt { get; set; }
-    public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
-    public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-    public EventType GetTypeForControl(int controlID) => type;
     public void Use() { type = EventType.Used; }
   }
 
@@ -104,13 +99,6 @@ namespace UnityEngine {
       int lines = Math.Max(1, t.Split('\n').Length);
       return new Vector2(MathF.Ceiling(longest * Size * 0.55f) + padding.horizontal, lines * lineHeight + padding.vertical);
     }
-    public float CalcHeight(GUIContent content, float width) {
-      var s = CalcSize(content);
-      if (!wordWrap || width <= 0) return s.y;
-      float inner = Math.Max(1f, width - padding.horizontal);
-      float lines = MathF.Ceiling((s.x - padding.horizontal) / inner);
-      return Math.Max(1f, lines) * lineHeight + padding.vertical;
-    }
     public override string ToString() => "GUIStyle '" + name + "'";
   }
 
@@ -150,11 +138,6 @@ namespace UnityEngine {
     public static void RotateAroundPivot(float angle, Vector2 pivot) {
       GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0, 0, angle)) * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
     }
-    public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) {
-      GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1)) * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
-    }
-    public static Vector2 GUIToScreenPoint(Vector2 p) => GUI.matrix.MultiplyPoint3x4(p);
-    public static Vector2 ScreenToGUIPoint(Vector2 p) => GUI.matrix.inverse.MultiplyPoint3x4(p);
   }
 
   public static class GUI {
@@ -170,14 +153,14 @@ namespace UnityEngine {
     public static string tooltip { get; set; } = "";
     internal static void ResetState() { color = backgroundColor = contentColor = Color.white; matrix = Matrix4x4.identity; enabled = true; changed = false; }
 
-    public static void Label(Rect position, string text) => GUIHost.Text(text, skin.label);
-    public static void Label(Rect position, string text, GUIStyle style) => GUIHost.Text(text, style);
-    public static void Label(Rect position, GUIContent content) => GUIHost.Text(content?.text, skin.label);
-    public static void Label(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text(content?.text, style);
-    public static void Box(Rect position, string text) => GUIHost.Text(text, skin.box);
-    public static void Box(Rect position, string text, GUIStyle style) => GUIHost.Text(text, style);
-    public static void Box(Rect position, GUIContent content) => GUIHost.Text(content?.text, skin.box);
-    public static void Box(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text(content?.text, style);
+    public static void Label(Rect position, string text) => GUIHost.Text(text, skin.label, position);
+    public static void Label(Rect position, string text, GUIStyle style) => GUIHost.Text(text, style, position);
+    public static void Label(Rect position, GUIContent content) => GUIHost.Text(content?.text, skin.label, position);
+    public static void Label(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text(content?.text, style, position);
+    public static void Box(Rect position, string text) => GUIHost.Text(text, skin.box, position);
+    public static void Box(Rect position, string text, GUIStyle style) => GUIHost.Text(text, style, position);
+    public static void Box(Rect position, GUIContent content) => GUIHost.Text(content?.text, skin.box, position);
+    public static void Box(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text(content?.text, style, position);
     public static bool Button(Rect position, string text) => GUIHost.Button(text);
     public static bool Button(Rect position, string text, GUIStyle style) => GUIHost.Button(text);
     public static bool Button(Rect position, GUIContent content) => GUIHost.Button(content?.text);
@@ -198,8 +181,6 @@ namespace UnityEngine {
     public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
     public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
     public static void FocusControl(string name) { GUIUtility.keyboardControl = 0; }
-    public static void SetNextControlName(string name) { }
-    public static string GetNameOfFocusedControl() => "";
     public static void BeginGroup(Rect position) { }
     public static void EndGroup() { }
   }
@@ -207,12 +188,8 @@ namespace UnityEngine {
   public static class GUILayout {
     public static GUILayoutOption Width(float width) => new GUILayoutOption("w", width);
     public static GUILayoutOption Height(float height) => new GUILayoutOption("h", height);
-    public static GUILayoutOption MinWidth(float v) => new GUILayoutOption("minw", v);
-    public static GUILayoutOption MaxWidth(float v) => new GUILayoutOption("maxw", v);
     public static GUILayoutOption MinHeight(float v) => new GUILayoutOption("minh", v);
-    public static GUILayoutOption MaxHeight(float v) => new GUILayoutOption("maxh", v);
     public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ew", expand ? 1 : 0);
-    public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("eh", expand ? 1 : 0);
 
     public static void BeginArea(Rect screenRect) => GUIHost.BeginGroup(false);
     public static void BeginArea(Rect screenRect, GUIStyle style) => GUIHost.BeginGroup(false);
@@ -227,7 +204,6 @@ namespace UnityEngine {
     public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { GUIHost.BeginGroup(false); return scrollPosition; }
     public static void EndScrollView() => GUIHost.EndGroup();
     public static void Space(float pixels) { }
-    public static void FlexibleSpace() { }
 
     public static void Label(string text, params GUILayoutOption[] options) => GUIHost.Text(text, GUI.skin.label);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Text(text, style);
@@ -253,13 +229,11 @@ namespace UnityEngine {
     public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUIHost.Rect(width, height, options);
     public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Rect(width, height, options);
     public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { var s = style.CalcSize(content); return GUIHost.Rect(s.x, s.y, options); }
-    public static Rect GetLastRect() => GUIHost.s_LastRect;
   }
 
   // The IMGUI driver: runs the OnGUI passes and turns what is drawn into text lines.
   static class GUIHost {
     internal static int s_ControlId;
-    internal static Rect s_LastRect;
     internal static List<string> s_Lines = new List<string>();
     internal static List<string> s_Buttons = new List<string>();
     static List<string> s_NewLines, s_NewButtons;
@@ -308,7 +282,9 @@ namespace UnityEngine {
         Event.current = new Event { type = type, rawType = type, mousePosition = InputSystem.InputState.s_MousePos };
         GUI.ResetState();
         s_RectY = 0;
+        s_Placed.Clear();
         PlayerLoop.CallOnGUI(mb);
+        if (s_NewLines != null) FlushPlaced(); else s_Placed.Clear();
         while (s_Rows.Count > 0) EndGroup();
         FlushRow();
       }
@@ -317,9 +293,26 @@ namespace UnityEngine {
     }
     static void Emit(string item) {
       if (s_NewLines == null || string.IsNullOrEmpty(item)) return;
+      FlushPlaced();
       if (s_Row != null) s_Row.Add(item); else s_NewLines.Add(item);
     }
-    static void FlushRow() { if (s_Row != null && s_Row.Count > 0 && s_NewLines != null) s_NewLines.Add(string.Join("  ", s_Row)); s_Row = null; }
+    // Labels placed with a Rect on one screen row are joined left to right; a copy drawn a few pixels off (a shadow) is dropped.
+    static readonly List<(float x, float y, string text)> s_Placed = new List<(float, float, string)>();
+    static void Place(Rect r, string text) {
+      Vector2 p = GUI.matrix.MultiplyPoint3x4(new Vector3(r.x, r.y, 0));
+      if (s_Placed.Count > 0 && Math.Abs(s_Placed[0].y - p.y) > 6f) FlushPlaced();
+      foreach (var e in s_Placed) if (e.text == text && Math.Abs(e.x - p.x) <= 4f && Math.Abs(e.y - p.y) <= 4f) return;
+      s_Placed.Add((p.x, p.y, text));
+    }
+    static void FlushPlaced() {
+      if (s_Placed.Count == 0) return;
+      s_Placed.Sort((a, b) => a.x.CompareTo(b.x));
+      var line = new StringBuilder();
+      foreach (var e in s_Placed) { if (line.Length > 0) line.Append("  "); line.Append(e.text); }
+      s_Placed.Clear();
+      if (s_Row != null) s_Row.Add(line.ToString()); else s_NewLines.Add(line.ToString());
+    }
+    static void FlushRow() { if (s_NewLines != null) FlushPlaced(); if (s_Row != null && s_Row.Count > 0 && s_NewLines != null) s_NewLines.Add(string.Join("  ", s_Row)); s_Row = null; }
     internal static void BeginGroup(bool horizontal) {
       s_Rows.Push(s_Row);
       if (horizontal && s_Row == null) s_Row = new List<string>();
@@ -331,11 +324,12 @@ namespace UnityEngine {
       s_Row = outer;
     }
     static readonly Regex s_Tags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.Compiled);
-    internal static void Text(string text, GUIStyle style) {
+    internal static void Text(string text, GUIStyle style, Rect? position = null) {
       if (s_NewLines == null || string.IsNullOrEmpty(text)) return;
       if (style == null || style.richText) text = s_Tags.Replace(text, "");
       var parts = text.Split('\n');
-      if (s_Row != null) Emit(string.Join(" / ", parts).Trim());
+      if (position.HasValue) { var one = string.Join(" / ", Array.FindAll(parts, p => p.Trim().Length > 0)).Trim(); if (one.Length > 0) Place(position.Value, one); }
+      else if (s_Row != null) Emit(string.Join(" / ", parts).Trim());
       else foreach (var p in parts) if (p.Trim().Length > 0) Emit(p.TrimEnd());
     }
     internal static bool Button(string text) {
@@ -375,9 +369,9 @@ namespace UnityEngine {
     }
     internal static Rect Rect(float w, float h, GUILayoutOption[] options) {
       foreach (var o in options ?? Array.Empty<GUILayoutOption>()) { if (o.kind == "w") w = o.value; else if (o.kind == "h") h = o.value; else if (o.kind == "minh") h = Math.Max(h, o.value); }
-      s_LastRect = new Rect(0, s_RectY, w, h);
+      var r = new Rect(0, s_RectY, w, h);
       s_RectY += h;
-      return s_LastRect;
+      return r;
     }
     static void Print() {
       if (!Engine.PrintScreen) return;

@@ -8,7 +8,6 @@ namespace UnityEngine {
     public Rect(float x, float y, float width, float height) { m_X = x; m_Y = y; m_W = width; m_H = height; }
     public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
     public static Rect zero => default;
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
     public float x { get => m_X; set => m_X = value; }
     public float y { get => m_Y; set => m_Y = value; }
     public float width { get => m_W; set => m_W = value; }
@@ -98,8 +97,6 @@ namespace UnityEngine {
     public static implicit operator int(LayerMask m) => m.m_Mask;
     public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
     static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-    public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
     public static int NameToLayer(string name) => Array.IndexOf(names, name);
-    public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
   }
 }

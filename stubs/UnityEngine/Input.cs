@@ -84,7 +84,6 @@ namespace UnityEngine.InputSystem {
     public string displayName => name;
     public bool added { get; internal set; } = true;
     public bool enabled => added;
-    public int deviceId { get; internal set; }
     internal readonly List<InputControl> m_Controls = new List<InputControl>();
     public IReadOnlyList<InputControl> allControls => m_Controls;
     internal T Add<T>(T c, string name) where T : InputControl {
@@ -138,32 +137,16 @@ namespace UnityEngine.InputSystem {
       }
       anyKey.m_Source = p => m_Keys.Values.Any(kc => (p ? kc.m_Prev : kc.m_Value) >= 0.5f) ? 1f : 0f;
     }
-    public KeyControl this[Key key] => m_Keys[key];
-    public KeyControl spaceKey => m_Keys[Key.Space];
-    public KeyControl enterKey => m_Keys[Key.Enter];
-    public KeyControl tabKey => m_Keys[Key.Tab];
     public KeyControl escapeKey => m_Keys[Key.Escape];
-    public KeyControl backspaceKey => m_Keys[Key.Backspace];
-    public KeyControl leftShiftKey => m_Keys[Key.LeftShift];
-    public KeyControl leftCtrlKey => m_Keys[Key.LeftCtrl];
     public KeyControl leftBracketKey => m_Keys[Key.LeftBracket];
     public KeyControl rightBracketKey => m_Keys[Key.RightBracket];
-    public KeyControl upArrowKey => m_Keys[Key.UpArrow];
-    public KeyControl downArrowKey => m_Keys[Key.DownArrow];
-    public KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
-    public KeyControl rightArrowKey => m_Keys[Key.RightArrow];
-    public KeyControl aKey => m_Keys[Key.A];
-    public KeyControl cKey => m_Keys[Key.C];
-    public KeyControl dKey => m_Keys[Key.D];
     public KeyControl eKey => m_Keys[Key.E];
     public KeyControl fKey => m_Keys[Key.F];
     public KeyControl oKey => m_Keys[Key.O];
     public KeyControl qKey => m_Keys[Key.Q];
     public KeyControl rKey => m_Keys[Key.R];
-    public KeyControl sKey => m_Keys[Key.S];
     public KeyControl tKey => m_Keys[Key.T];
     public KeyControl vKey => m_Keys[Key.V];
-    public KeyControl wKey => m_Keys[Key.W];
   }
   public class Gamepad : InputDevice {
     public static Gamepad current { get; internal set; }
@@ -182,10 +165,6 @@ namespace UnityEngine.InputSystem {
     public DpadControl dpad { get; }
     public StickControl leftStick { get; }
     public StickControl rightStick { get; }
-    public ButtonControl aButton => buttonSouth;
-    public ButtonControl bButton => buttonEast;
-    public ButtonControl xButton => buttonWest;
-    public ButtonControl yButton => buttonNorth;
     public Gamepad() {
       name = "Gamepad";
       buttonSouth = Add(new ButtonControl(), "buttonSouth"); buttonEast = Add(new ButtonControl(), "buttonEast");
@@ -202,12 +181,7 @@ namespace UnityEngine.InputSystem {
       GamepadButton.LeftStick => leftStickButton, GamepadButton.RightStick => rightStickButton, GamepadButton.LeftShoulder => leftShoulder,
       GamepadButton.RightShoulder => rightShoulder, GamepadButton.Start => startButton, GamepadButton.Select => selectButton,
       GamepadButton.LeftTrigger => leftTrigger, _ => rightTrigger };
-    public float lowFrequencyMotor { get; private set; }
-    public float highFrequencyMotor { get; private set; }
-    public void SetMotorSpeeds(float lowFrequency, float highFrequency) { lowFrequencyMotor = lowFrequency; highFrequencyMotor = highFrequency; }
-    public void PauseHaptics() { }
-    public void ResumeHaptics() { }
-    public void ResetHaptics() { lowFrequencyMotor = highFrequencyMotor = 0; }
+    public void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
   }
 
   public static class InputSystem {
@@ -328,9 +302,9 @@ namespace UnityEngine.InputSystem {
     public InputControl activeControl { get; private set; }
     public InputAction(string name = null, InputActionType type = InputActionType.Value) { this.name = name; this.type = type; }
 
-    public BindingSyntax AddBinding(string path) { m_Bindings.Add(new InputBinding { path = path, action = name }); return new BindingSyntax(this); }
+    public BindingSyntax AddBinding(string path) { m_Bindings.Add(new InputBinding { path = path, action = name }); return new BindingSyntax(); }
     public CompositeSyntax AddCompositeBinding(string composite) { m_Bindings.Add(new InputBinding { path = composite, action = name, isComposite = true }); return new CompositeSyntax(this); }
-    public readonly struct BindingSyntax { readonly InputAction a; internal BindingSyntax(InputAction a) { this.a = a; } public BindingSyntax WithGroups(string g) { var b = a.m_Bindings[^1]; b.groups = g; a.m_Bindings[^1] = b; return this; } }
+    public readonly struct BindingSyntax { }
     public readonly struct CompositeSyntax {
       readonly InputAction a; internal CompositeSyntax(InputAction a) { this.a = a; }
       public CompositeSyntax With(string part, string path, string groups = null) { a.m_Bindings.Add(new InputBinding { name = part, path = path, action = a.name, groups = groups, isPartOfComposite = true }); return this; }
@@ -391,8 +365,6 @@ namespace UnityEngine.InputSystem {
     bool Pressed(bool previous) { var v = Evaluate(previous, out _); return v.magnitude >= 0.5f; }
     public bool IsPressed() => enabled && Pressed(false);
     public bool WasPressedThisFrame() => enabled && Pressed(false) && !Pressed(true);
-    public bool WasReleasedThisFrame() => enabled && !Pressed(false) && Pressed(true);
-    public bool triggered => WasPressedThisFrame();
   }
 
   public sealed class InputActionMap {
@@ -419,7 +391,6 @@ namespace UnityEngine.InputSystem {
 
   public sealed class InputActionAsset : ScriptableObject {
     internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-    public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
     public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name) { asset = this }; m_Maps.Add(m); return m; }
     public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) {
       foreach (var m in m_Maps) if (string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase)) return m;

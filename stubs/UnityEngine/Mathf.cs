@@ -30,7 +30,6 @@ namespace UnityEngine {
     public static float Log(float f) => MathF.Log(f);
     public static float Log(float f, float b) => MathF.Log(f, b);
     public static float Log10(float f) => MathF.Log10(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static float Floor(float f) => MathF.Floor(f);
     public static float Round(float f) => MathF.Round(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
@@ -45,13 +44,10 @@ namespace UnityEngine {
     public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float MoveTowards(float c, float t, float d) => MathF.Abs(t - c) <= d ? t : c + MathF.Sign(t - c) * d;
-    public static float MoveTowardsAngle(float c, float t, float d) { float dl = DeltaAngle(c, t); if (-d < dl && dl < d) return t; return MoveTowards(c, c + dl, d); }
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - MathF.Abs(t - length); }
     public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); if (d > 180f) d -= 360f; return d; }
-    public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
     public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime) => SmoothDamp(current, target, ref velocity, smoothTime, Infinity, Time.deltaTime);
     public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed) => SmoothDamp(current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
     public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime) {
@@ -88,13 +84,10 @@ namespace UnityEngine {
 
   public static class Random {
     static System.Random rng = new System.Random(0);
-    public static void InitState(int seed) { rng = new System.Random(seed); }
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
     public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
     public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-    public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-    public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-4f); return v.normalized; } }
     public static Quaternion rotationUniform {
       get {
         float u1 = value, u2 = value * 2 * MathF.PI, u3 = value * 2 * MathF.PI;

@@ -7,7 +7,6 @@ namespace UnityEngine {
   public class MonoBehaviour : Behaviour {
     [NonSerialized] internal bool m_Awoken, m_EnableCalled, m_Started, m_StartQueued, m_Registered;
     [NonSerialized] internal int m_Order, m_Seq;
-    public bool useGUILayout { get; set; } = true;
     public Coroutine StartCoroutine(IEnumerator routine) {
       if (routine == null) throw new NullReferenceException("routine is null");
       if (!gameObject.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!", this); return null; }
@@ -19,7 +18,6 @@ namespace UnityEngine {
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
     public void StopCoroutine(IEnumerator routine) { Coroutines.Stop(this, routine); }
-    public void StopAllCoroutines() { Coroutines.StopAll(this); }
     public static void print(object message) => Debug.Log(message);
   }
 

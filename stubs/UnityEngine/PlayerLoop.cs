@@ -34,11 +34,8 @@ namespace UnityEngine {
     public static float unscaledDeltaTime { get; internal set; }
     public static float time { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static double timeAsDouble => time;
-    public static double unscaledTimeAsDouble => unscaledTime;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float fixedTime { get; internal set; }
-    public static float fixedUnscaledDeltaTime => fixedDeltaTime;
     public static float timeScale { get; set; } = 1f;
     public static float maximumDeltaTime { get; set; } = 1f / 3f;
     public static int frameCount { get; internal set; }

@@ -140,8 +140,6 @@ namespace UnityEngine {
     }
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
     public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-    public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-    public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
     public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
     public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
     public static Matrix4x4 Rotate(Quaternion q) {
@@ -152,7 +150,6 @@ namespace UnityEngine {
         m20 = 2 * (x * z - w * y), m21 = 2 * (y * z + w * x), m22 = 1 - 2 * (x * x + y * y), m33 = 1 };
     }
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
     public static Matrix4x4 Perspective(float fov, float aspect, float near, float far) {
       float f = 1f / MathF.Tan(fov * Mathf.Deg2Rad * 0.5f);
       return new Matrix4x4 { m00 = f / aspect, m11 = f, m22 = -(far + near) / (far - near), m23 = -2f * far * near / (far - near), m32 = -1 };
@@ -160,7 +157,6 @@ namespace UnityEngine {
     public static Matrix4x4 Ortho(float l, float r, float b, float t, float n, float f) => new Matrix4x4 {
       m00 = 2 / (r - l), m11 = 2 / (t - b), m22 = -2 / (f - n), m03 = -(r + l) / (r - l), m13 = -(t + b) / (t - b), m23 = -(f + n) / (f - n), m33 = 1 };
     public Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
-    public bool isIdentity => this == identity;
     public float determinant { get { Inv(out float d); return d; } }
     public Matrix4x4 inverse => Inv(out _);
     Matrix4x4 Inv(out float det) {
@@ -187,11 +183,6 @@ namespace UnityEngine {
       var m = new Matrix4x4();
       for (int i = 0; i < 16; i++) m[i / 4, i % 4] = inv[i] / det;
       return m;
-    }
-    public Vector3 MultiplyPoint(Vector3 p) {
-      var v = MultiplyPoint3x4(p);
-      float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-      return w == 0 ? v : v / w;
     }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
       m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);

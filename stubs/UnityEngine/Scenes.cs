@@ -60,7 +60,6 @@ namespace UnityEngine.SceneManagement {
     public string path => m_Data?.path;
     public int buildIndex => m_Data?.buildIndex ?? -1;
     public bool isLoaded => m_Data != null && m_Data.isLoaded && !m_Data.unloaded;
-    public int rootCount => m_Data?.roots.Count ?? 0;
     public bool IsValid() => m_Data != null && !m_Data.unloaded;
     public GameObject[] GetRootGameObjects() => m_Data != null ? m_Data.roots.ToArray() : new GameObject[0];
     public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); if (m_Data != null) rootGameObjects.AddRange(m_Data.roots); }
@@ -100,7 +99,6 @@ namespace UnityEngine.SceneManagement {
     internal static bool CanLoad(string nameOrPath) => Lookup(nameOrPath) >= 0;
 
     public static int sceneCount => s_Loaded.Count;
-    public static int loadedSceneCount => s_Loaded.FindAll(s => s.isLoaded).Count;
     public static int sceneCountInBuildSettings => s_Registered.Count;
     public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
     public static Scene GetActiveScene() => new Scene(s_Active);
@@ -112,7 +110,6 @@ namespace UnityEngine.SceneManagement {
     }
     public static Scene GetSceneByPath(string scenePath) { foreach (var s in s_Loaded) if (s.path == scenePath) return new Scene(s); return default; }
     public static Scene GetSceneByName(string name) { foreach (var s in s_Loaded) if (s.name == name || s.path == name) return new Scene(s); return default; }
-    public static Scene GetSceneByBuildIndex(int buildIndex) { foreach (var s in s_Loaded) if (s.buildIndex == buildIndex) return new Scene(s); return default; }
 
     public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
     public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
@@ -139,10 +136,6 @@ namespace UnityEngine.SceneManagement {
     }
     public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
     public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
-    public static void MoveGameObjectToScene(GameObject go, Scene scene) {
-      if (go.transform.parent != null || !scene.IsValid()) return;
-      RemoveRoot(go); AddRoot(go, scene.m_Data);
-    }
 
     internal static void ProcessPending() {
       if (s_Pending.Count == 0) return;
@@ -191,7 +184,6 @@ namespace UnityEngine.SceneManagement {
       scene.roots.Add(go);
     }
     internal static void RemoveRoot(GameObject go) { go.m_Scene?.roots.Remove(go); go.m_Scene = null; }
-    internal static int RootIndex(GameObject go) => go.m_Scene?.roots.IndexOf(go) ?? 0;
     internal static void MoveToDontDestroy(GameObject go) {
       s_DontDestroy ??= new SceneData { name = "DontDestroyOnLoad", path = "", isLoaded = true, buildIndex = -1 };
       if (go.m_Scene == s_DontDestroy) return;

@@ -40,8 +40,6 @@ namespace UnityEngine {
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-    public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-    public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
     static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x != 0 ? a.x / s.x : 0, s.y != 0 ? a.y / s.y : 0, s.z != 0 ? a.z / s.z : 0);
     public Vector3 TransformPoint(Vector3 p) {
@@ -85,11 +83,6 @@ namespace UnityEngine {
       if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
       else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
     }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle) {
-      var q = Quaternion.AngleAxis(angle, axis);
-      position = point + q * (position - point);
-      rotation = q * rotation;
-    }
     public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
     public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -102,13 +95,10 @@ namespace UnityEngine {
     public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
     public Transform GetChild(int index) => m_Children[index];
-    public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : SceneManager.RootIndex(m_GameObject);
     public void SetSiblingIndex(int index) {
       if (m_Parent == null) return;
       var l = m_Parent.m_Children; l.Remove(this); l.Insert(Math.Clamp(index, 0, l.Count), this);
     }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
     public Transform Find(string n) {
       Transform cur = this;
@@ -120,7 +110,6 @@ namespace UnityEngine {
       }
       return cur;
     }
-    public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
     public void SetParent(Transform p) => SetParent(p, true);

@@ -87,8 +87,6 @@ namespace UnityEngine {
     public static Vector3 back => new Vector3(0, 0, -1);
     public static Vector3 right => new Vector3(1, 0, 0);
     public static Vector3 left => new Vector3(-1, 0, 0);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);

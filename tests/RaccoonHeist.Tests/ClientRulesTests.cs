@@ -4,6 +4,7 @@ using System.Reflection;
 using Photon.Deterministic;
 using Quantum;
 using RaccoonHeist;
+using RaccoonHeist.Player;
 using UnityEngine;
 using Xunit;
 using Assert = Xunit.Assert;
@@ -15,28 +16,60 @@ namespace RaccoonHeist.Tests {
     static void SetField(object target, string name, object value) =>
       target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
+    /// <summary>Corrupt or out-of-range preferences load clamped, or as the default when not a number.</summary>
     [Fact]
-    public void ControllerSettingsLoadClampedAndSurviveARestart() {
+    public void ControllerSettingsLoadClamped() {
       string folder = Path.Combine(Path.GetTempPath(), "heist-prefs-" + Guid.NewGuid().ToString("N"));
       try {
         PlayerPrefs.Folder = folder;
         PlayerPrefs.SetFloat("Heist.Controller.Horizontal", 9999f);
         PlayerPrefs.SetFloat("Heist.Controller.Vertical", float.NaN);
+        PlayerPrefs.SetFloat("Heist.Controller.MoveDeadzone", -1f);
         PlayerPrefs.SetInt("Heist.Controller.Curve", 7);
         var settings = HeistControllerSettings.Load();
         Assert.Equal(600f, settings.Horizontal);
         Assert.Equal(180f, settings.Vertical);
+        Assert.Equal(0f, settings.MoveDeadzone);
         Assert.Equal(2, settings.Curve);
-        settings.Ads = 1.2f; settings.ToggleSprint = false; settings.InvertY = true;
-        settings.Save();
-        // A new folder assignment drops the values held in memory, as a restart would.
-        PlayerPrefs.Folder = folder;
-        var loaded = HeistControllerSettings.Load();
-        Assert.Equal(1.2f, loaded.Ads);
-        Assert.False(loaded.ToggleSprint);
-        Assert.True(loaded.InvertY);
-        Assert.Equal(600f, loaded.Horizontal);
       } finally {
+        PlayerPrefs.Folder = null;
+      }
+    }
+
+    /// <summary>A player pauses a solo heist, opens the controller page of the comic menu, turns vertical sensitivity up with the pad and saves: the setting is live and survives a restart.</summary>
+    [Fact]
+    public void InHeistMenuChangesAndSavesControllerSettings() {
+      string folder = Path.Combine(Path.GetTempPath(), "heist-menu-" + Guid.NewGuid().ToString("N"));
+      PlayerPrefs.Folder = folder;
+      Program.Setup();
+      Engine.Reset();
+      try {
+        Engine.LoadScene(0);
+        Engine.Step(10);
+        Assert.True(Engine.Click("PLAY"));
+        Engine.Step(10);
+        Assert.True(Engine.Click("SOLO"));
+        HeistSession session = null;
+        Assert.True(Engine.StepUntil(() => (session = UnityEngine.Object.FindFirstObjectByType<HeistSession>()) != null && session.LocalView != null && !session.LoadingPresentation, 6000));
+        Engine.Step(10);
+        Engine.Press(UnityEngine.InputSystem.Key.Escape);
+        Engine.Step(3);
+        Assert.Contains("PAUSED", Engine.ScreenLines);
+        Assert.True(Engine.Click("CONTROLLER SETTINGS"));
+        Engine.Step(3);
+        Assert.Contains(Engine.ScreenLines, l => l.StartsWith("> Horizontal sensitivity"));
+        Engine.Press(UnityEngine.InputSystem.GamepadButton.DpadDown);
+        Engine.Step(3);
+        Engine.Press(UnityEngine.InputSystem.GamepadButton.DpadRight);
+        Engine.Step(3);
+        Assert.Contains(Engine.ScreenLines, l => l.StartsWith("> Vertical sensitivity") && l.Contains("195°/s"));
+        Assert.True(Engine.Click("SAVE & BACK"));
+        Engine.Step(3);
+        Assert.Equal(195f, session.ControllerSettings.Vertical);
+        PlayerPrefs.Folder = folder;
+        Assert.Equal(195f, HeistControllerSettings.Load().Vertical);
+      } finally {
+        Engine.Shutdown();
         PlayerPrefs.Folder = null;
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
       }
@@ -127,6 +160,56 @@ namespace RaccoonHeist.Tests {
       motor.ExternalSimulation = false;
       motor.ApplyExternalState(new RaccoonMotionState());
       Assert.Equal(4.2f, motor.Speed, 4);
+    }
+
+    /// <summary>In a running solo heist, the local raccoon's motor shows the simulated raccoon the view read that frame, and the scene's security camera turns with the simulated sweep.</summary>
+    [Fact]
+    public void ViewsMirrorTheSimulationOfARunningSoloHeist() {
+      PlayerPrefs.Folder = Path.Combine(Path.GetTempPath(), "heist-motor-" + Guid.NewGuid().ToString("N"));
+      Program.Setup("-heist-smoke", "solo", "-heist-seconds", "6");
+      Engine.Reset();
+      int mirrored = 0, jumps = 0, landings = 0, lastJump = -1, lastLanding = -1, swept = 0;
+      float firstYaw = float.NaN;
+      Quaternion firstHead = Quaternion.identity;
+      try {
+        Engine.LoadScene(0);
+        for (int i = 0; i < 60 * 20 && !Engine.QuitRequested; i++) {
+          Engine.Step(1);
+          var session = UnityEngine.Object.FindFirstObjectByType<HeistSession>();
+          var view = session != null ? session.LocalView : null;
+          var frame = view != null ? session.Runner?.Game?.Frames.Predicted : null;
+          if (frame != null && session.Cameras.Length > 0) {
+            var cameras = frame.Filter<HeistCamera>();
+            cameras.Next(out _, out var camera);
+            var head = (Transform)session.Cameras[camera.Index].GetType().GetField("head", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session.Cameras[camera.Index]);
+            // The head turns about its own up by exactly the change in simulated yaw.
+            if (float.IsNaN(firstYaw)) { firstYaw = camera.Yaw.AsFloat; firstHead = head.localRotation; }
+            Assert.True(Quaternion.Angle(firstHead * Quaternion.Euler(0, camera.Yaw.AsFloat - firstYaw, 0), head.localRotation) < .05f);
+            if (Mathf.Abs(camera.Yaw.AsFloat - firstYaw) > 1) swept++;
+          }
+          if (frame == null || !frame.TryGet(view.EntityRef, out HeistRaccoon raccoon) || raccoon.Vehicle.IsValid || raccoon.Ride.IsValid) { lastJump = -1; continue; }
+          var data = frame.Get<KCC>(view.EntityRef).Data;
+          var motor = view.Motor;
+          var velocity = (raccoon.Assisting ? data.RealVelocity : raccoon.Velocity).ToUnityVector3();
+          Assert.Equal((bool)data.IsGrounded, motor.IsGrounded);
+          Assert.Equal(new Vector2(velocity.x, velocity.z).magnitude, motor.Speed, 3);
+          if (lastJump >= 0) {
+            Assert.Equal(raccoon.JumpSequence != lastJump, motor.JumpedThisFrame);
+            Assert.Equal(raccoon.LandingSequence != lastLanding, motor.LandedThisFrame);
+            if (motor.JumpedThisFrame) jumps++;
+            if (motor.LandedThisFrame) landings++;
+            mirrored++;
+          }
+          lastJump = raccoon.JumpSequence; lastLanding = raccoon.LandingSequence;
+        }
+      } finally {
+        Engine.Shutdown();
+        Program.Setup();
+        PlayerPrefs.Folder = null;
+      }
+      Assert.True(mirrored > 120, "frames mirrored: " + mirrored);
+      Assert.True(jumps > 0 && landings > 0, $"jumps {jumps}, landings {landings}");
+      Assert.True(swept > 0, "the camera never swept");
     }
 
     /// <summary>Same rule as HeistLocomotion.AfterMove: the tightest of narrowness, crouch and step height over 0.19 m shortens the stride to as little as 72%.</summary>
