@@ -84,7 +84,7 @@ namespace RaccoonHeist.Player {
         AttackMotions = new[] { new HeistZombieAttackMotion { Travel = new[] { FPVector3.Zero, new FPVector3(0, 0, F(300)), new FPVector3(0, 0, F(200)) } } },
         AttackMotionScales = new[] { FP._1 },
       };
-      Car.Damage = new HeistVehicleDamageTuning();
+      Car.Armament.Enabled = true;
       Skateboard.View = Prefabs.Skateboard;
       Scooter.View = Prefabs.Scooter;
       var car = CarPrototype;

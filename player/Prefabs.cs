@@ -270,6 +270,49 @@ namespace RaccoonHeist.Player {
       view.Engine = go.Child("Engine").AddComponent<AudioSource>();
       view.Tires = go.Child("Tires").AddComponent<AudioSource>();
       view.Engine.clip = Art.Clip("Engine"); view.Tires.clip = Art.Clip("Tires");
+      // Hull damage and the explosion that throws the body panel.
+      var panel = body.GetComponent<MeshFilter>();
+      panel.sharedMesh = Art.Box(new Vector3(1, .5f, 2.6f));
+      var explosion = go.AddComponent<VehicleExplosionView>();
+      explosion.BreakawayParts = new[] { panel }; explosion.BreakawayRoots = new[] { body.transform };
+      explosion.Feedback = Feedback; explosion.BurstMesh = Art.Mesh;
+      var damage = go.AddComponent<VehicleDamageView>();
+      damage.Panels = new[] { panel }; damage.EnginePosition = new Vector3(0, .9f, 1.8f);
+      damage.SmokeMaterial = Art.Material("Engine smoke"); damage.FireMaterial = Art.Material("Engine fire"); damage.Explosion = explosion;
+      view.DamageView = damage;
+      // The roof gun of the gunner seat.
+      var turret = go.AddComponent<VehicleTurretView>();
+      var yaw = go.Child("Roof yaw", new Vector3(0, 1.83f, -.3f)).transform;
+      var pitch = yaw.Bone("Roof pitch", Vector3.zero);
+      turret.Vehicle = view; turret.Yaw = yaw; turret.Pitch = pitch;
+      turret.RecoilPods = new[] { pitch.Bone("Pod L", new Vector3(-.48f, 0, .5f)), pitch.Bone("Pod R", new Vector3(.48f, 0, .5f)) };
+      turret.MachineMuzzles = new Transform[4];
+      for (int i = 0; i < 4; i++) turret.MachineMuzzles[i] = turret.RecoilPods[i % 2].Bone("Machine muzzle " + i, new Vector3(i < 2 ? -.06f : .06f, -.1f, .66f));
+      turret.HeavyMuzzles = new[] { turret.RecoilPods[0].Bone("Cannon muzzle", new Vector3(0, .065f, .72f)), turret.RecoilPods[1].Bone("Cannon muzzle", new Vector3(0, .065f, .72f)) };
+      turret.MachineFeedback = Feedback; turret.HeavyFeedback = Feedback;
+      turret.ProjectileMesh = Art.Mesh; turret.ExplosionMesh = Art.Mesh; turret.ProjectileMaterial = Art.Material("Projectile");
+      view.RoofTurret = turret;
+      // Driver and gunner figures, posed by their rigs and walked in and out by the boarding views.
+      var leftDoor = go.Child("Left door", new Vector3(-.95f, .8f, .6f)).transform;
+      var rightDoor = go.Child("Right door", new Vector3(.95f, .8f, .6f)).transform;
+      view.DoorWindows = new[] { leftDoor.Bone("Window", Vector3.up * .3f), rightDoor.Bone("Window", Vector3.up * .3f) };
+      (RaccoonDriverRig rig, VehicleBoardingView boarding, Transform socket) Occupant(string name, Vector3 seat, Transform grips) {
+        var root = go.Child(name, seat);
+        var skeleton = new RaccoonSkeleton(root);
+        var rig = root.AddComponent<RaccoonDriverRig>().Set("spine", skeleton.Chest).Set("head", skeleton.Head).Set("jaw", skeleton.Jaw)
+          .Set("leftEar", skeleton.LeftEar).Set("rightEar", skeleton.RightEar).Set("tail", skeleton.Tail[0])
+          .Set("leftArm", new[] { skeleton.Legs[0].Upper, skeleton.Legs[0].Middle, skeleton.Legs[0].Lower })
+          .Set("rightArm", new[] { skeleton.Legs[1].Upper, skeleton.Legs[1].Middle, skeleton.Legs[1].Lower })
+          .Set("leftPaw", skeleton.Legs[0].Ankle).Set("rightPaw", skeleton.Legs[1].Ankle)
+          .Set("leftGrip", grips.Bone("Left grip", new Vector3(-.18f, 0, 0))).Set("rightGrip", grips.Bone("Right grip", new Vector3(.18f, 0, 0)));
+        var boarding = go.AddComponent<VehicleBoardingView>().Set("leftDoor", leftDoor).Set("rightDoor", rightDoor);
+        boarding.DriverRoot = skeleton.Visual; boarding.DriverMesh = skeleton.Skin;
+        boarding.IdleClip = Art.Motion("Seated idle", "Body"); boarding.WalkClip = Art.Motion("Boarding walk", "Body");
+        return (rig, boarding, skeleton.Chest.Bone("Weapon socket", new Vector3(0, .12f, 0)));
+      }
+      view.SteeringWheel = go.Child("Steering wheel", new Vector3(-.42f, 1.1f, .5f)).transform;
+      (view.DriverRig, view.Boarding, view.WeaponSocket) = Occupant("Driver", new Vector3(-.42f, .75f, .1f), view.SteeringWheel);
+      (view.GunnerRig, view.GunnerBoarding, view.GunnerWeaponSocket) = Occupant("Gunner", new Vector3(0, 1.4f, -.3f), pitch);
     }
   }
 }

@@ -165,7 +165,8 @@ namespace RaccoonHeist.Tests {
     /// <summary>In a running solo heist, the local raccoon's motor shows the simulated raccoon the view read that frame, and the scene's security camera turns with the simulated sweep.</summary>
     [Fact]
     public void ViewsMirrorTheSimulationOfARunningSoloHeist() {
-      PlayerPrefs.Folder = Path.Combine(Path.GetTempPath(), "heist-motor-" + Guid.NewGuid().ToString("N"));
+      string folder = Path.Combine(Path.GetTempPath(), "heist-motor-" + Guid.NewGuid().ToString("N"));
+      PlayerPrefs.Folder = folder;
       Program.Setup("-heist-smoke", "solo", "-heist-seconds", "6");
       Engine.Reset();
       int mirrored = 0, jumps = 0, landings = 0, lastJump = -1, lastLanding = -1, swept = 0;
@@ -206,6 +207,7 @@ namespace RaccoonHeist.Tests {
         Engine.Shutdown();
         Program.Setup();
         PlayerPrefs.Folder = null;
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
       }
       Assert.True(mirrored > 120, "frames mirrored: " + mirrored);
       Assert.True(jumps > 0 && landings > 0, $"jumps {jumps}, landings {landings}");
