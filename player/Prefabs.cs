@@ -169,11 +169,8 @@ namespace RaccoonHeist.Player {
       carry.Tail = skeleton.Tail; carry.PoseCadence = cadence;
       // The hand gun on the back socket, and the melee/hurt presentation.
       var turret = go.AddComponent<QuantumTurretView>();
-      var back = skeleton.Chest.Bone("Back socket", new Vector3(0, .12f, 0));
-      var mount = back.Bone("Mount", Vector3.zero);
-      var yaw = mount.Bone("Yaw", Vector3.zero);
-      var pitch = yaw.Bone("Pitch", Vector3.zero);
-      turret.BackSocket = back; turret.Mount = mount; turret.Yaw = yaw; turret.Pitch = pitch;
+      var (back, mount, yaw, pitch, models) = Gun(skeleton.Chest);
+      turret.BackSocket = back; turret.Mount = mount; turret.Yaw = yaw; turret.Pitch = pitch; turret.WeaponModels = models;
       turret.Barrels = new[] { pitch.Bone("Barrel L", new Vector3(-.03f, 0, .2f)), pitch.Bone("Barrel R", new Vector3(.03f, 0, .2f)) };
       turret.Muzzles = new[] { turret.Barrels[0].Bone("Muzzle", new Vector3(0, 0, .1f)), turret.Barrels[1].Bone("Muzzle", new Vector3(0, 0, .1f)) };
       turret.Feedback = Feedback; turret.ShotAudio = go.Child("Shot audio").AddComponent<AudioSource>();
@@ -182,6 +179,18 @@ namespace RaccoonHeist.Player {
       var harness = skeleton.Visual.gameObject.Child("Harness").AddComponent<SkinnedMeshRenderer>();
       harness.sharedMesh = new Mesh { name = "Harness" }; harness.bones = new[] { skeleton.Chest }; harness.sharedMaterial = Art.Material("Harness");
       turret.Harness = new[] { harness }; turret.PlayerView = view; turret.BodyRig = rig;
+      var combat = go.AddComponent<QuantumRaccoonCombatView>();
+      combat.Player = view; combat.Weapon = turret; combat.Animator = skeleton.Animator; combat.GroundRig = rig; combat.StopRig = stop;
+      combat.SwingAudio = go.Child("Swing audio").AddComponent<AudioSource>(); combat.ImpactAudio = go.Child("Impact audio").AddComponent<AudioSource>();
+      combat.SwingSound = Art.Clip("Swing"); combat.ContactSound = Art.Clip("Contact"); combat.HurtSound = Art.Clip("Hurt");
+    }
+
+    // The back-mounted gun: socket, mount, yaw and pitch pivots and the four weapon models (HeistHordeConfig.Weapons order).
+    public static (Transform back, Transform mount, Transform yaw, Transform pitch, QuantumTurretView.WeaponModel[] models) Gun(Transform chest) {
+      var back = chest.Bone("Back socket", new Vector3(0, .12f, 0));
+      var mount = back.Bone("Mount", Vector3.zero);
+      var yaw = mount.Bone("Yaw", Vector3.zero);
+      var pitch = yaw.Bone("Pitch", Vector3.zero);
       var models = new QuantumTurretView.WeaponModel[4];
       for (int i = 0; i < 4; i++) {
         var root = pitch.Bone("Weapon " + i, Vector3.zero);
@@ -191,11 +200,7 @@ namespace RaccoonHeist.Player {
         models[i] = new QuantumTurretView.WeaponModel { Root = root.gameObject, Barrels = barrels, Muzzles = new[] { barrels[0].Bone("Muzzle", new Vector3(0, 0, .1f)), barrels[1].Bone("Muzzle", new Vector3(0, 0, .1f)) },
           EjectionPort = root.Bone("Ejection port", new Vector3(.04f, .02f, .05f)), Feedback = Feedback };
       }
-      turret.WeaponModels = models;
-      var combat = go.AddComponent<QuantumRaccoonCombatView>();
-      combat.Player = view; combat.Weapon = turret; combat.Animator = skeleton.Animator; combat.GroundRig = rig; combat.StopRig = stop;
-      combat.SwingAudio = go.Child("Swing audio").AddComponent<AudioSource>(); combat.ImpactAudio = go.Child("Impact audio").AddComponent<AudioSource>();
-      combat.SwingSound = Art.Clip("Swing"); combat.ContactSound = Art.Clip("Contact"); combat.HurtSound = Art.Clip("Hurt");
+      return (back, mount, yaw, pitch, models);
     }
 
     static void BuildZombie(GameObject go) {

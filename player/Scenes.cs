@@ -55,6 +55,7 @@ namespace RaccoonHeist.Player {
     }
 
     static void BuildMainMenu() {
+      var world = Level.World;
       var stage = new GameObject("Menu stage").AddComponent<MenuStage>();
       var cameraObject = stage.gameObject.Child("Menu camera");
       stage.Camera = cameraObject.AddComponent<Camera>();
@@ -63,6 +64,10 @@ namespace RaccoonHeist.Player {
       var cast = stage.gameObject.Child("Cast");
       stage.CastRoot = cast.transform;
       for (int i = 0; i < 4; i++) stage.Crew[i] = Actor(cast, "Crew " + i, new Vector3(i - 1.5f, 0, 0));
+      var gun = stage.Crew[0].gameObject.AddComponent<MenuGun>();
+      (gun.BackSocket, gun.Mount, gun.Yaw, gun.Pitch, gun.Weapons) = Prefabs.Gun(Art.Find(stage.Crew[0].transform, "Chest"));
+      gun.CasingMesh = Art.Mesh; gun.CasingMaterial = Art.Material("Casing");
+      stage.Crew[0].Gun = gun;
       var lobby = stage.gameObject.Child("Lobby").AddComponent<MenuLobbyStage>();
       lobby.CameraPose = lobby.gameObject.Child("Lobby camera", new Vector3(0, 1.6f, -5)).transform;
       for (int i = 0; i < 4; i++) {
@@ -80,7 +85,7 @@ namespace RaccoonHeist.Player {
       atmosphere.LightingSettings = Settings();
       stage.Atmosphere = atmosphere;
       var frontend = new GameObject("Frontend").AddComponent<HeistFrontend>();
-      frontend.ServerSettings = Server(); frontend.World = Level.World; frontend.Stage = stage; frontend.DisplayFont = Art.Font;
+      frontend.ServerSettings = Server(); frontend.World = world; frontend.Stage = stage; frontend.DisplayFont = Art.Font;
       frontend.Music = Music("Menu");
     }
 
@@ -151,6 +156,12 @@ namespace RaccoonHeist.Player {
       foreach (var supply in Level.Supplies)
         if (supply.Kind != HeistSupplyKind.Route) Supply(level, supply);
       Barrier(level, session, Level.Barrier, Level.Supplies[0]);
+      var lamp = level.Child("Street lamp", new Vector3(10, 0, 6));
+      lamp.Model("Lamp post");
+      var head = lamp.Child("Head", Vector3.up * 5);
+      var light = head.AddComponent<Light>();
+      light.type = LightType.Spot;
+      lamp.AddComponent<HeistStreetLamp>().Set("lights", new[] { light }).Set("lenses", new Renderer[] { head.Model("Lamp lens") });
     }
 
     static SwingDoor Door(GameObject level, HeistDoorDefinition definition) {

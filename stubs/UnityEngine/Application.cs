@@ -15,9 +15,7 @@ namespace UnityEngine {
   public static class Application {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static event LogCallback logMessageReceivedThreaded;
     public static event Action quitting;
-    public static event Action<bool> focusChanged;
     public static bool isPlaying => true;
     public static bool isFocused { get; internal set; } = true;
     public static bool runInBackground { get; set; }
@@ -28,12 +26,11 @@ namespace UnityEngine {
     public static void Quit() => Quit(0);
     public static void Quit(int exitCode) { if (Engine.QuitRequested) return; Engine.QuitRequested = true; Engine.ExitCode = exitCode; }
     internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
-    internal static void RaiseFocus(bool f) { isFocused = f; focusChanged?.Invoke(f); }
+    internal static void RaiseFocus(bool f) { isFocused = f; }
     internal static void RaiseLog(string msg, string stack, LogType type) {
-      logMessageReceivedThreaded?.Invoke(msg, stack, type);
       if (Environment.CurrentManagedThreadId == PlayerLoop.s_Context.m_ThreadId) logMessageReceived?.Invoke(msg, stack, type);
     }
-    internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; focusChanged = null; isFocused = true; targetFrameRate = -1; runInBackground = false; }
+    internal static void ResetEvents() { logMessageReceived = null; quitting = null; isFocused = true; targetFrameRate = -1; runInBackground = false; }
   }
 
   public static class Debug {
@@ -54,8 +51,6 @@ namespace UnityEngine {
     public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
     public static void DrawLine(Vector3 start, Vector3 end) { }
     public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0, bool depthTest = true) { }
-    public static void DrawRay(Vector3 start, Vector3 dir) { }
-    public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0, bool depthTest = true) { }
     static void Write(LogType type, object message, string stack) {
       string text = message is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : message?.ToString() ?? "Null";
       lock (s_Lock) {

@@ -42,7 +42,7 @@ namespace UnityEngine {
     }
 
     static GameObject CreateTree(GameObject src, Dictionary<Object, Object> map) {
-      var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, isStatic = src.isStatic, hideFlags = src.hideFlags };
+      var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
       go.m_ActiveSelf = src.m_ActiveSelf;
       map[src] = go;
       var st = src.transform; var t = go.transform;

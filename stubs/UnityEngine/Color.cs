@@ -14,7 +14,6 @@ namespace UnityEngine {
     public static Color blue => new Color(0, 0, 1, 1);
     public static Color yellow => new Color(1, 0.92156863f, 0.015686275f, 1);
     public static Color cyan => new Color(0, 1, 1, 1);
-    public static Color magenta => new Color(1, 0, 1, 1);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
     public static Color grey => gray;
     public static Color clear => new Color(0, 0, 0, 0);
@@ -82,7 +81,7 @@ namespace UnityEngine {
         switch (s.ToLowerInvariant()) {
           case "red": color = Color.red; return true; case "green": color = Color.green; return true; case "blue": color = Color.blue; return true;
           case "white": color = Color.white; return true; case "black": color = Color.black; return true; case "yellow": color = Color.yellow; return true;
-          case "cyan": color = Color.cyan; return true; case "magenta": color = Color.magenta; return true; case "grey": case "gray": color = Color.gray; return true;
+          case "cyan": color = Color.cyan; return true; case "grey": case "gray": color = Color.gray; return true;
           default: return false;
         }
       }

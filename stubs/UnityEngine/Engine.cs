@@ -206,7 +206,12 @@ namespace UnityEngine {
         switch (verb) {
           case "click": if (!Click(arg)) Console.WriteLine("(no button '" + arg + "')"); break;
           case "type": TypeText(arg); break;
-          case "key": if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b); break;
+          case "key":
+            // Terminal keys (Enter, Backspace, Escape, arrows, Tab) map as when typed; other names are a Key or a GamepadButton.
+            if (Enum.TryParse<ConsoleKey>(arg, true, out var ck) && (ck == ConsoleKey.Enter || ck == ConsoleKey.Backspace || ck == ConsoleKey.Escape || ck == ConsoleKey.Tab || (ck >= ConsoleKey.LeftArrow && ck <= ConsoleKey.DownArrow)))
+              InputState.FromConsole(new ConsoleKeyInfo('\0', ck, false, false, false));
+            else if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b);
+            break;
           case "hold": case "release":
             bool down = verb == "hold";
             if (Enum.TryParse<Key>(arg, true, out var hk)) { if (down) Hold(hk); else Release(hk); }

@@ -11,15 +11,12 @@ namespace UnityEngine {
   public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
   public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
   public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-  public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-  public enum TextClipping { Overflow, Clip, Ellipsis }
   public enum FocusType { Native, Keyboard, Passive }
   public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
 
   public sealed class Event {
     public static Event current { get; set; }
     public EventType type { get; set; }
-    public EventType rawType { get; set; }
     public Vector2 mousePosition { get; set; } = new Vector2(-1000, -1000);
     public Vector2 delta { get; set; }
     public int button { get; set; }
@@ -45,8 +42,7 @@ namespace UnityEngine {
   public sealed class GUIStyleState {
     public Color textColor = Color.black;
     public Texture2D background;
-    public Texture2D[] scaledBackgrounds;
-    internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background, scaledBackgrounds = scaledBackgrounds };
+    internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
   }
 
   public sealed class GUIStyle {
@@ -58,8 +54,6 @@ namespace UnityEngine {
     public TextAnchor alignment { get; set; }
     public bool wordWrap { get; set; }
     public bool richText { get; set; } = true;
-    public TextClipping clipping { get; set; }
-    public ImagePosition imagePosition { get; set; }
     public RectOffset padding { get; set; } = new RectOffset();
     public RectOffset margin { get; set; } = new RectOffset();
     public RectOffset border { get; set; } = new RectOffset();
@@ -68,29 +62,17 @@ namespace UnityEngine {
     public GUIStyleState hover { get; set; } = new GUIStyleState();
     public GUIStyleState active { get; set; } = new GUIStyleState();
     public GUIStyleState focused { get; set; } = new GUIStyleState();
-    public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-    public GUIStyleState onHover { get; set; } = new GUIStyleState();
-    public GUIStyleState onActive { get; set; } = new GUIStyleState();
-    public GUIStyleState onFocused { get; set; } = new GUIStyleState();
-    public float fixedWidth { get; set; }
-    public float fixedHeight { get; set; }
-    public bool stretchWidth { get; set; } = true;
-    public bool stretchHeight { get; set; }
-    public Vector2 contentOffset { get; set; }
     public GUIStyle() { }
     public GUIStyle(GUIStyle other) {
       if (other == null) return;
       name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-      wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition;
+      wordWrap = other.wordWrap; richText = other.richText;
       padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
       margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
       border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
       overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
       normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-      onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-      fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; contentOffset = other.contentOffset;
     }
-    public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
     float Size => fontSize > 0 ? fontSize : 13f;
     public float lineHeight => MathF.Ceiling(Size * 1.2f);
     public Vector2 CalcSize(GUIContent content) {
@@ -108,18 +90,8 @@ namespace UnityEngine {
     public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
     public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
     public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 1, 2) };
-    public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
     public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
     public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-    public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-    public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-    public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
-    public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
-    public GUIStyle GetStyle(string styleName) {
-      foreach (var s in new[] { box, label, button, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, scrollView })
-        if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-      return new GUIStyle { name = styleName };
-    }
   }
 
   public sealed class GUILayoutOption {
@@ -130,7 +102,6 @@ namespace UnityEngine {
   public static class GUIUtility {
     public static string systemCopyBuffer { get; set; } = "";
     public static int hotControl { get; set; }
-    public static int keyboardControl { get; set; }
     public static int GetControlID(FocusType focus) => ++GUIHost.s_ControlId;
     public static int GetControlID(int hint, FocusType focus) => ++GUIHost.s_ControlId;
     public static int GetControlID(FocusType focus, Rect position) => ++GUIHost.s_ControlId;
@@ -144,14 +115,10 @@ namespace UnityEngine {
     static GUISkin s_Skin;
     public static GUISkin skin { get => s_Skin ??= ScriptableObject.CreateInstance<GUISkin>(); set => s_Skin = value; }
     public static Color color { get; set; } = Color.white;
-    public static Color backgroundColor { get; set; } = Color.white;
-    public static Color contentColor { get; set; } = Color.white;
     public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
     public static int depth { get; set; }
     public static bool enabled { get; set; } = true;
-    public static bool changed { get; set; }
-    public static string tooltip { get; set; } = "";
-    internal static void ResetState() { color = backgroundColor = contentColor = Color.white; matrix = Matrix4x4.identity; enabled = true; changed = false; }
+    internal static void ResetState() { color = Color.white; matrix = Matrix4x4.identity; enabled = true; }
 
     public static void Label(Rect position, string text) => GUIHost.Text(text, skin.label, position);
     public static void Label(Rect position, string text, GUIStyle style) => GUIHost.Text(text, style, position);
@@ -180,9 +147,7 @@ namespace UnityEngine {
     public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
     public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
     public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
-    public static void FocusControl(string name) { GUIUtility.keyboardControl = 0; }
-    public static void BeginGroup(Rect position) { }
-    public static void EndGroup() { }
+    public static void FocusControl(string name) { }
   }
 
   public static class GUILayout {
@@ -248,7 +213,7 @@ namespace UnityEngine {
 
     internal static void Reset() {
       s_Lines = new List<string>(); s_Buttons = new List<string>(); s_ClickLabel = null; s_PendingText = null; s_Printed = ""; s_PrintedAt = -10f;
-      Event.current = null; GUI.ResetState(); GUIUtility.hotControl = 0; GUIUtility.keyboardControl = 0;
+      Event.current = null; GUI.ResetState(); GUIUtility.hotControl = 0;
     }
     static string Normalize(string label) => (label ?? "").Trim().TrimStart('>').Trim();
 
@@ -279,7 +244,7 @@ namespace UnityEngine {
       s_Rows.Clear(); s_Row = null;
       foreach (var mb in targets) {
         if (!Object.Alive(mb) || !mb.isActiveAndEnabled) continue;
-        Event.current = new Event { type = type, rawType = type, mousePosition = InputSystem.InputState.s_MousePos };
+        Event.current = new Event { type = type, mousePosition = InputSystem.InputState.s_MousePos };
         GUI.ResetState();
         s_RectY = 0;
         s_Placed.Clear();
@@ -342,14 +307,13 @@ namespace UnityEngine {
       if (e == null || e.type != EventType.MouseUp || s_ClickLabel == null || label != s_ClickLabel) return false;
       if (s_ClickSeen++ != s_ClickOccurrence || !GUI.enabled) return false;
       s_ClickLabel = null;
-      GUI.changed = true;
       e.Use();
       return true;
     }
     internal static bool Toggle(bool value, string text) {
       if (s_NewLines != null) { Emit((value ? "[x] " : "[ ] ") + text); if (GUI.enabled) s_NewButtons.Add(Normalize(text)); }
       var e = Event.current;
-      if (e != null && e.type == EventType.MouseUp && s_ClickLabel != null && Normalize(text) == s_ClickLabel && GUI.enabled) { s_ClickLabel = null; GUI.changed = true; e.Use(); return !value; }
+      if (e != null && e.type == EventType.MouseUp && s_ClickLabel != null && Normalize(text) == s_ClickLabel && GUI.enabled) { s_ClickLabel = null; e.Use(); return !value; }
       return value;
     }
     internal static string Field(string text, int maxLength) {
@@ -358,8 +322,7 @@ namespace UnityEngine {
       if (e != null && e.type == EventType.MouseUp && s_PendingText != null && index == s_TextField && GUI.enabled) {
         text = s_PendingText; s_PendingText = null;
         if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
-        GUI.changed = true;
-      }
+        }
       Emit("{field " + (index + 1) + ": " + text + "}" + (GUI.enabled ? "" : " (off)"));
       return text;
     }

@@ -52,8 +52,6 @@ namespace UnityEngine {
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-    public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-    public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
     public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
     public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
@@ -96,7 +94,5 @@ namespace UnityEngine {
     public int value { get => m_Mask; set => m_Mask = value; }
     public static implicit operator int(LayerMask m) => m.m_Mask;
     public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
-    static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-    public static int NameToLayer(string name) => Array.IndexOf(names, name);
   }
 }

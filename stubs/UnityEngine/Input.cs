@@ -13,14 +13,12 @@ namespace UnityEngine.InputSystem.Controls {
     public InputDevice device { get; internal set; }
     public string path => "/" + device?.name + "/" + name;
     internal abstract float Magnitude(bool previous);
-    public abstract object ReadValueAsObject();
     public override string ToString() => path;
   }
   public abstract class InputControl<TValue> : InputControl where TValue : struct {
     public abstract TValue ReadValue();
     public TValue ReadUnprocessedValue() => ReadValue();
     public abstract TValue ReadValueFromPreviousFrame();
-    public override object ReadValueAsObject() => ReadValue();
   }
   public class AxisControl : InputControl<float> {
     internal float m_Value, m_Prev;
@@ -30,7 +28,7 @@ namespace UnityEngine.InputSystem.Controls {
     internal override float Magnitude(bool previous) => Math.Abs(previous ? ReadValueFromPreviousFrame() : ReadValue());
   }
   public class ButtonControl : AxisControl {
-    public float pressPoint { get; set; } = 0.5f;
+    const float pressPoint = 0.5f;
     public bool isPressed => ReadValue() >= pressPoint;
     public bool wasPressedThisFrame => isPressed && !(ReadValueFromPreviousFrame() >= pressPoint);
     public bool wasReleasedThisFrame => !isPressed && ReadValueFromPreviousFrame() >= pressPoint;
@@ -115,11 +113,10 @@ namespace UnityEngine.InputSystem {
     public ButtonControl leftButton { get; }
     public ButtonControl rightButton { get; }
     public ButtonControl middleButton { get; }
-    public Vector2Control scroll { get; }
     public Mouse() {
       name = "Mouse";
       leftButton = Add(new ButtonControl(), "leftButton"); rightButton = Add(new ButtonControl(), "rightButton");
-      middleButton = Add(new ButtonControl(), "middleButton"); scroll = Add(new Vector2Control(), "scroll");
+      middleButton = Add(new ButtonControl(), "middleButton");
     }
   }
   public class Keyboard : InputDevice {
@@ -186,7 +183,6 @@ namespace UnityEngine.InputSystem {
 
   public static class InputSystem {
     public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
-    public static IReadOnlyList<InputDevice> devices => InputState.Devices();
     internal static void RaiseDeviceChange(InputDevice d, InputDeviceChange c) => onDeviceChange?.Invoke(d, c);
     internal static void ResetEvents() => onDeviceChange = null;
   }
@@ -208,11 +204,6 @@ namespace UnityEngine.InputSystem {
       s_Held.Clear(); s_Tapped.Clear(); s_Timed.Clear();
       s_LeftStick = s_RightStick = s_MouseDelta = Vector2.zero; s_MousePos = new Vector2(-1000, -1000); s_LeftTrigger = s_RightTrigger = 0;
       InputSystem.ResetEvents();
-    }
-    internal static IReadOnlyList<InputDevice> Devices() {
-      var l = new List<InputDevice> { s_Keyboard, s_Mouse };
-      if (Gamepad.current != null) l.Add(Gamepad.current);
-      return l;
     }
     internal static void SetGamepadConnected(bool connected) {
       if (connected == (Gamepad.current != null)) return;
@@ -359,7 +350,7 @@ namespace UnityEngine.InputSystem {
       if (!enabled) { activeControl = null; return default; }
       var v = Evaluate(false, out var c);
       activeControl = c;
-      object r = typeof(TValue) == typeof(Vector2) ? v : typeof(TValue) == typeof(float) ? (object)(m_Bindings.Any(b => b.isComposite) ? v.x : v.magnitude * Math.Sign(v.x == 0 ? 1 : v.x)) : default(TValue);
+      object r = typeof(TValue) == typeof(Vector2) ? v : typeof(TValue) == typeof(float) ? (c is Vector2Control ? v.magnitude : v.x) : (object)default(TValue);
       return (TValue)r;
     }
     bool Pressed(bool previous) { var v = Evaluate(previous, out _); return v.magnitude >= 0.5f; }

@@ -29,7 +29,6 @@ namespace UnityEngine {
     public static float Exp(float p) => MathF.Exp(p);
     public static float Log(float f) => MathF.Log(f);
     public static float Log(float f, float b) => MathF.Log(f, b);
-    public static float Log10(float f) => MathF.Log10(f);
     public static float Floor(float f) => MathF.Floor(f);
     public static float Round(float f) => MathF.Round(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);

@@ -28,12 +28,9 @@ namespace UnityEngine {
     internal bool done;
     internal Func<bool> waitUntil;
     internal int resumeFrame;
-    internal bool endOfFrame;
   }
   public class YieldInstruction { }
   public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-  public sealed class WaitForEndOfFrame : YieldInstruction { }
-  public sealed class WaitForFixedUpdate : YieldInstruction { }
   public abstract class CustomYieldInstruction : IEnumerator {
     public abstract bool keepWaiting { get; }
     public object Current => null;
@@ -54,8 +51,6 @@ namespace UnityEngine {
     }
     public override void Reset() { m_Until = -1; }
   }
-  public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
-  public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
 
   static class Coroutines {
     static readonly List<Coroutine> s_All = new List<Coroutine>();
@@ -74,21 +69,20 @@ namespace UnityEngine {
     internal static void StopAll(MonoBehaviour owner) {
       foreach (var c in s_All.ToArray()) if (ReferenceEquals(c.owner, owner)) Stop(c);
     }
-    static bool Ready(Coroutine c, bool endOfFrame) {
-      if (c.endOfFrame != endOfFrame) return false;
+    static bool Ready(Coroutine c) {
       if (Time.frameCount < c.resumeFrame) return false;
       if (c.waitUntil != null && !c.waitUntil()) return false;
       return true;
     }
-    internal static void Run(bool endOfFrame) {
+    internal static void Run() {
       foreach (var c in s_All.ToArray()) {
         if (c.done) continue;
         if (!Object.Alive(c.owner)) { Stop(c); continue; }
-        if (Ready(c, endOfFrame)) Advance(c);
+        if (Ready(c)) Advance(c);
       }
     }
     static void Advance(Coroutine c) {
-      c.waitUntil = null; c.endOfFrame = false; c.resumeFrame = 0;
+      c.waitUntil = null; c.resumeFrame = 0;
       while (true) {
         if (c.done) return;
         var top = c.stack.Peek();
@@ -103,7 +97,6 @@ namespace UnityEngine {
         switch (top.Current) {
           case null: c.resumeFrame = Time.frameCount + 1; return;
           case WaitForSeconds w: { float until = Time.time + w.seconds; c.waitUntil = () => Time.time >= until; c.resumeFrame = Time.frameCount + 1; return; }
-          case WaitForEndOfFrame _: c.endOfFrame = true; return;
           case Coroutine other: c.waitUntil = () => other.done; return;
           case AsyncOperation op: c.waitUntil = () => op.isDone; return;
           case CustomYieldInstruction cy: c.waitUntil = () => !cy.keepWaiting; if (cy.keepWaiting) return; c.waitUntil = null; c.resumeFrame = Time.frameCount + 1; return;

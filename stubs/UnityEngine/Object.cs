@@ -9,9 +9,7 @@ namespace UnityEngine {
   [Flags]
   public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
   public enum FindObjectsSortMode { None, InstanceID }
-  public enum FindObjectsInactive { Exclude, Include }
   public enum Space { World, Self }
-  public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
   public class Object {
     static int s_NextId;
@@ -67,11 +65,10 @@ namespace UnityEngine {
       go = go.transform.root.gameObject;
       SceneManager.MoveToDontDestroy(go);
     }
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object {
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object {
       var res = new List<T>();
       foreach (var go in SceneManager.AllSceneObjects())
-        if (inactive == FindObjectsInactive.Include || go.activeInHierarchy) {
+        if (go.activeInHierarchy) {
           if (go is T g) res.Add(g);
           foreach (var c in go.m_Components) if (c is T tc && !c.m_Destroyed) res.Add(tc);
         }
@@ -79,9 +76,6 @@ namespace UnityEngine {
       return res.ToArray();
     }
     public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-    public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-    public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-    public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.None).FirstOrDefault();
   }
 
   public class ScriptableObject : Object {
@@ -101,7 +95,6 @@ namespace UnityEngine {
     public Transform transform => m_GameObject.transform;
     public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
     public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-    public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
     public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
@@ -115,8 +108,6 @@ namespace UnityEngine {
     public void GetComponentsInChildren<T>(List<T> result) => m_GameObject.GetComponentsInChildren(false, result);
     public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-    public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.SendMessage(methodName, value, options);
   }
 
   public class Behaviour : Component {
@@ -139,7 +130,6 @@ namespace UnityEngine {
     Transform m_Transform;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool isStatic { get; set; }
 
     public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, false) { }
@@ -173,7 +163,6 @@ namespace UnityEngine {
       m_ActiveSelf = value;
       PlayerLoop.ApplyActivation(this, before);
     }
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type) {
@@ -216,18 +205,6 @@ namespace UnityEngine {
         var r = t.m_GameObject.GetComponent<T>(); if (r != null) return r;
       }
       return default;
-    }
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-      var l = new List<T>();
-      for (var t = m_Transform; t != null; t = t.m_Parent)
-        if (includeInactive || t.m_GameObject.ActiveChain()) foreach (var c in t.m_GameObject.m_Components) if (c is T x && !c.m_Destroyed) l.Add(x);
-      return l.ToArray();
-    }
-    public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-      bool found = false;
-      foreach (var c in m_Components.ToArray())
-        if (c is MonoBehaviour mb && !c.m_Destroyed) found |= PlayerLoop.SendMessage(mb, methodName, value);
-      if (!found && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
     }
     public static GameObject Find(string name) {
       foreach (var go in SceneManager.AllSceneObjects()) if (go.name == name && go.activeInHierarchy) return go;

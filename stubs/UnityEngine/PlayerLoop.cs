@@ -42,7 +42,6 @@ namespace UnityEngine {
     public static float timeSinceLevelLoad => time - PlayerLoop.s_LevelLoadTime;
     public static float realtimeSinceStartup => (float)PlayerLoop.s_RealTime;
     public static double realtimeSinceStartupAsDouble => PlayerLoop.s_RealTime;
-    public static bool inFixedTimeStep { get; internal set; }
   }
 
   static class PlayerLoop {
@@ -102,16 +101,6 @@ namespace UnityEngine {
       finally { if (swap) SynchronizationContext.SetSynchronizationContext(prev); }
     }
     internal static void SendSimple(Object target, string name) => Call(target, Find(target.GetType(), name, null));
-    internal static bool SendMessage(MonoBehaviour mb, string name, object value) {
-      MethodInfo m = null;
-      for (var t = mb.GetType(); t != null && m == null; t = t.BaseType) {
-        foreach (var c in t.GetMethods(kFlags)) if (c.Name == name && c.GetParameters().Length == (value == null ? 0 : 1)) { m = c; break; }
-        if (m == null && value != null) m = t.GetMethod(name, kFlags, null, Type.EmptyTypes, null);
-      }
-      if (m == null) return false;
-      Call(mb, m, m.GetParameters().Length == 1 ? new[] { value } : null);
-      return true;
-    }
 
     // ---- life cycle ----
     internal static void Register(MonoBehaviour mb, bool activateNow) {
@@ -243,20 +232,17 @@ namespace UnityEngine {
         while (s_FixedAccum >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0 && steps++ < 8) {
           s_FixedAccum -= Time.fixedDeltaTime;
           Time.fixedTime += Time.fixedDeltaTime;
-          Time.inFixedTimeStep = true;
           float frameDelta = Time.deltaTime;
           Time.deltaTime = Time.fixedDeltaTime;
           Each(m => m.FixedUpdate);
           Time.deltaTime = frameDelta;
-          Time.inFixedTimeStep = false;
         }
         if (steps >= 8) s_FixedAccum = 0;
         Each(m => m.Update);
-        Coroutines.Run(false);
+        Coroutines.Run();
         s_Context.Pump();
         Each(m => m.LateUpdate);
         GUIHost.RunFrame();
-        Coroutines.Run(true);
         RunDestroys();
       } finally {
         SynchronizationContext.SetSynchronizationContext(prev);

@@ -13,7 +13,6 @@ namespace UnityEngine {
     Action<AsyncOperation> m_Completed;
     public bool isDone => m_Done;
     public float progress => m_Done ? 1f : m_Progress;
-    public bool allowSceneActivation { get; set; } = true;
     public int priority { get; set; }
     public event Action<AsyncOperation> completed {
       add { if (m_Done) value(this); else m_Completed += value; }
@@ -41,13 +40,11 @@ namespace UnityEngine {
 
 namespace UnityEngine.SceneManagement {
   public enum LoadSceneMode { Single, Additive }
-  public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
   sealed class SceneData {
     static int s_Handle;
     public readonly int handle = ++s_Handle;
     public string name, path;
-    public int buildIndex = -1;
     public bool isLoaded, unloaded;
     public readonly List<GameObject> roots = new List<GameObject>();
   }
@@ -58,7 +55,6 @@ namespace UnityEngine.SceneManagement {
     public int handle => m_Data?.handle ?? 0;
     public string name => m_Data?.name;
     public string path => m_Data?.path;
-    public int buildIndex => m_Data?.buildIndex ?? -1;
     public bool isLoaded => m_Data != null && m_Data.isLoaded && !m_Data.unloaded;
     public bool IsValid() => m_Data != null && !m_Data.unloaded;
     public GameObject[] GetRootGameObjects() => m_Data != null ? m_Data.roots.ToArray() : new GameObject[0];
@@ -78,11 +74,10 @@ namespace UnityEngine.SceneManagement {
 
     public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
     public static event UnityAction<Scene> sceneUnloaded;
-    public static event UnityAction<Scene, Scene> activeSceneChanged;
 
     internal static void Reset() {
       s_Loaded.Clear(); s_Pending.Clear(); s_Active = null; s_Building = null; s_DontDestroy = null;
-      sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
+      sceneLoaded = null; sceneUnloaded = null;
     }
     internal static void Register(string path, Action build) {
       s_Registered.RemoveAll(r => r.path == path);
@@ -101,15 +96,12 @@ namespace UnityEngine.SceneManagement {
     public static int sceneCount => s_Loaded.Count;
     public static int sceneCountInBuildSettings => s_Registered.Count;
     public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
-    public static Scene GetActiveScene() => new Scene(s_Active);
     public static bool SetActiveScene(Scene scene) {
       if (!scene.isLoaded) return false;
-      var old = s_Active; s_Active = scene.m_Data;
-      if (old != s_Active) activeSceneChanged?.Invoke(new Scene(old), scene);
+      s_Active = scene.m_Data;
       return true;
     }
     public static Scene GetSceneByPath(string scenePath) { foreach (var s in s_Loaded) if (s.path == scenePath) return new Scene(s); return default; }
-    public static Scene GetSceneByName(string name) { foreach (var s in s_Loaded) if (s.name == name || s.path == name) return new Scene(s); return default; }
 
     public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
     public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
@@ -134,15 +126,12 @@ namespace UnityEngine.SceneManagement {
       s_Pending.Add((op, () => Unload(scene.m_Data)));
       return op;
     }
-    public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-    public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
 
     internal static void ProcessPending() {
       if (s_Pending.Count == 0) return;
       var list = s_Pending.ToArray();
       s_Pending.Clear();
       foreach (var (op, run) in list) {
-        if (!op.allowSceneActivation) { s_Pending.Add((op, run)); continue; }
         run();
         op.Complete();
       }
@@ -150,9 +139,9 @@ namespace UnityEngine.SceneManagement {
     static void Load(int index, LoadSceneMode mode) {
       if (mode == LoadSceneMode.Single) foreach (var s in s_Loaded.ToArray()) Unload(s);
       var (path, build) = s_Registered[index];
-      var sd = new SceneData { path = path, name = NameOf(path), buildIndex = index };
+      var sd = new SceneData { path = path, name = NameOf(path) };
       s_Loaded.Add(sd);
-      if (mode == LoadSceneMode.Single || s_Active == null || s_Active.unloaded) { var old = s_Active; s_Active = sd; if (old != sd) activeSceneChanged?.Invoke(new Scene(old), new Scene(sd)); }
+      if (mode == LoadSceneMode.Single || s_Active == null || s_Active.unloaded) s_Active = sd;
       var prevBuild = s_Building;
       s_Building = sd;
       PlayerLoop.s_Defer++;
@@ -185,7 +174,7 @@ namespace UnityEngine.SceneManagement {
     }
     internal static void RemoveRoot(GameObject go) { go.m_Scene?.roots.Remove(go); go.m_Scene = null; }
     internal static void MoveToDontDestroy(GameObject go) {
-      s_DontDestroy ??= new SceneData { name = "DontDestroyOnLoad", path = "", isLoaded = true, buildIndex = -1 };
+      s_DontDestroy ??= new SceneData { name = "DontDestroyOnLoad", path = "", isLoaded = true };
       if (go.m_Scene == s_DontDestroy) return;
       RemoveRoot(go); AddRoot(go, s_DontDestroy);
     }

@@ -12,11 +12,10 @@ namespace UnityEngine {
     internal Quaternion m_LocalRotation = Quaternion.identity;
     internal Vector3 m_LocalScale = Vector3.one;
     internal Transform() { }
-    public bool hasChanged { get; set; } = true;
 
-    public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-    public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; hasChanged = true; } }
-    public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+    public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+    public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
+    public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
     public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Vector3 position {
@@ -95,10 +94,6 @@ namespace UnityEngine {
     public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
     public Transform GetChild(int index) => m_Children[index];
-    public void SetSiblingIndex(int index) {
-      if (m_Parent == null) return;
-      var l = m_Parent.m_Children; l.Remove(this); l.Insert(Math.Clamp(index, 0, l.Count), this);
-    }
     public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
     public Transform Find(string n) {
       Transform cur = this;
@@ -130,7 +125,6 @@ namespace UnityEngine {
         var ps = p != null ? p.lossyScale : Vector3.one;
         localScale = new Vector3(ps.x != 0 ? ws.x / ps.x : ws.x, ps.y != 0 ? ws.y / ps.y : ws.y, ps.z != 0 ? ws.z / ps.z : ws.z);
       }
-      hasChanged = true;
       PlayerLoop.ApplyActivation(go, before);
     }
   }

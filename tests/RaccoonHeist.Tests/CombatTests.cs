@@ -63,13 +63,15 @@ namespace RaccoonHeist.Tests
             Step(1);
         }
 
-        /// <summary>A zombie frozen in place (a long stagger), with the capsule the horde gives it.</summary>
-        public EntityRef Zombie(FPVector3 position, FP health, int kind = 0)
+        /// <summary>A zombie frozen in place (a long stagger, unless given 0), with the capsule and navigation the horde gives it; it stands (speed 0).</summary>
+        public EntityRef Zombie(FPVector3 position, FP health, int kind = 0, int stagger = 1000)
         {
             var entity = Frame.Create();
             Frame.Add(entity, new Transform3D { Position = position, Rotation = FPQuaternion.LookRotation(-FPVector3.Forward) });
-            Frame.Add(entity, new HeistZombie { Kind = kind, Health = health, MaximumHealth = health, State = HeistHordeSystem.Chasing, Stagger = 1000, Serial = 1 });
+            Frame.Add(entity, new HeistZombie { Kind = kind, Health = health, MaximumHealth = health, State = HeistHordeSystem.Chasing, Stagger = stagger, Serial = 1 });
             Frame.Add(entity, PhysicsCollider3D.Create(Frame, Shape3D.CreateCapsule(HeistMath.F(280), HeistMath.F(595), FPVector3.Up * HeistMath.F(875)), null, false));
+            Frame.Add(entity, NavMeshPathfinder.Create(Frame, entity, new NavMeshAgentConfig()));
+            Frame.Add(entity, new NavMeshSteeringAgent());
             Frame.Unsafe.GetPointerSingleton<HeistHorde>()->Alive++;
             return entity;
         }
