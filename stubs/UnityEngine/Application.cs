@@ -128,7 +128,8 @@ namespace UnityEngine {
   public static class Screen {
     public static int width { get; internal set; } = 1920;
     public static int height { get; internal set; } = 1080;
-    public static bool fullScreen { get; set; } = true;
+    // The player keeps the window mode between runs in its preferences (written with them).
+    public static bool fullScreen { get => PlayerPrefs.GetInt("Screenmanager Fullscreen mode", 1) != 3; set => PlayerPrefs.SetInt("Screenmanager Fullscreen mode", value ? 1 : 3); }
   }
 
   public enum CursorLockMode { None, Locked, Confined }

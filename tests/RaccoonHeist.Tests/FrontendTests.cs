@@ -96,10 +96,10 @@ namespace RaccoonHeist.Tests {
       Assert.Contains("GREEN  <1>  255", Engine.ScreenLines);
       Click("DONE");
       Click("MULTIPLAYER");
-      Shows("BRING YOUR CREW");
-      // Esc backs out page by page: Multiplayer, Play, Home, then the quit page.
+      // The stage camera turns to the lobby pedestals first; Esc then backs out page by page: Multiplayer, Play, Home, then the quit page.
+      Shows("[ >  CREATE LOBBY ]");
       Press(Key.Escape);
-      Shows("CHOOSE YOUR RUN");
+      Shows("[ >  CUSTOMIZE COLORS ]");
       Press(Key.Escape);
       Press(Key.Escape);
       Shows("CLOCK OUT?");
@@ -117,6 +117,66 @@ namespace RaccoonHeist.Tests {
       Click("QUIT");
       Click("QUIT TO DESKTOP");
       Assert.True(Engine.QuitRequested);
+      Assert.Empty(problems);
+    }
+
+    /// <summary>Job 2: the settings page steps master and music volume, switches to windowed and raises the frame limit; each applies at once and SAVE &amp; BACK keeps them for the next run.</summary>
+    [Fact]
+    public void SettingsPageAppliesAndSavesVolumeDisplayAndFrameLimit() {
+      Click("SETTINGS");
+      Shows("MASTER VOLUME  /  100%");
+      // A click steps by a tenth and wraps: 100% → 0% → 10%.
+      Click("MASTER VOLUME");
+      Click("MASTER VOLUME");
+      Click("MUSIC VOLUME  /  80%");
+      Click("DISPLAY  /  FULLSCREEN");
+      Click("FRAME LIMIT  /  60 FPS");
+      Shows("FRAME LIMIT  /  90 FPS");
+      Assert.Equal(.1f, AudioListener.volume, 4);
+      Assert.False(Screen.fullScreen);
+      Assert.Equal(90, Application.targetFrameRate);
+      Click("SAVE & BACK");
+      Shows("PLAY");
+
+      AudioListener.volume = 1;
+      Start();
+      Assert.Equal(.1f, AudioListener.volume, 4);
+      Assert.Equal(90, Application.targetFrameRate);
+      Assert.False(Screen.fullScreen);
+      Click("SETTINGS");
+      Assert.Contains(Engine.ScreenLines, l => l.Contains("MASTER VOLUME  /  10%"));
+      Assert.Contains(Engine.ScreenLines, l => l.Contains("MUSIC VOLUME  /  90%"));
+      Assert.Contains(Engine.ScreenLines, l => l.Contains("DISPLAY  /  WINDOWED"));
+      Assert.Empty(problems);
+    }
+
+    /// <summary>Job 4: a code without its region is refused with the format message; CREATE LOBBY shows the room code, and READY UP then START RUN take the crew into a running online heist in that room.</summary>
+    [Fact]
+    public void LobbyRefusesABadCodeThenCreatesReadiesAndStartsAnOnlineRun() {
+      Click("PLAY");
+      Click("MULTIPLAYER");
+      Shows("[ >  CREATE LOBBY ]");
+      Engine.TypeText("0A1B2C3D");
+      Engine.Step(2);
+      Click("JOIN LOBBY");
+      Shows("Use the full room code, including the region prefix.");
+      Assert.True(Drawn("BRING YOUR CREW"));
+      Click("CREATE LOBBY");
+      Shows("PRIVATE CREW");
+      var party = Object.FindFirstObjectByType<HeistFrontend>().Party;
+      string code = party.Code;
+      Assert.Matches("^[A-Z]{2,5}-[0-9A-F]{8}$", code);
+      Assert.Contains(code, Engine.ScreenLines);
+      Assert.True(Drawn("( START RUN )"));
+      Click("READY UP");
+      Click("START RUN");
+      var session = Running();
+      Assert.Equal(DeterministicGameMode.Multiplayer, session.Runner.Game.Session.GameMode);
+      Assert.Equal(code, session.RoomCode);
+      Assert.True(session.Client.InRoom);
+      Press(Key.Escape);
+      Shows("ONLINE — THE SESSION CONTINUES");
+      Assert.Contains("Invite code: " + code, Engine.ScreenLines);
       Assert.Empty(problems);
     }
   }

@@ -99,12 +99,13 @@ namespace RaccoonHeist.Tests {
       Assert.Equal((quality, score), (Ride(level)->LandingQuality, Ride(level)->Score));
     }
 
-    static HeistRailDefinition Rail(FPVector3 end, int height = 300) => new HeistRailDefinition { Start = new FPVector3(0, HeistMath.F(height), 0), End = end + FPVector3.Up * HeistMath.F(height) };
+    static HeistRailDefinition Rail(int x0, int z0, int x1, int z1, int height = 300) =>
+      new HeistRailDefinition { Start = new FPVector3(HeistMath.F(x0), HeistMath.F(height), HeistMath.F(z0)), End = new FPVector3(HeistMath.F(x1), HeistMath.F(height), HeistMath.F(z1)) };
 
     /// <summary>A hop at speed over a rail running along the ride: it lands on the rail, grinds to its end and scores the grind time.</summary>
     [Fact]
     public void HopOntoARailGrindsToItsEnd() {
-      using var level = Mounted(rails: Rail(new FPVector3(0, 0, 8)));
+      using var level = Mounted(rails: Rail(0, 0, 0, 8000));
       level.Input = new Input { Drive = new FPVector2(0, 1) };
       level.Step(60);
       Press(level, (ref Input input) => input.Jump = true);
@@ -114,7 +115,7 @@ namespace RaccoonHeist.Tests {
         // The tick it lands on the rail the raccoon is still where it came down; from the next it rides the rail's line.
         if (Ride(level)->Grinding && Ride(level)->GrindTime > 0) {
           grind = Ride(level)->GrindTime;
-          Assert.Equal(HeistMath.F(325), level.Position.Y);
+          Assert.Equal(.325f, level.Position.Y.AsFloat, 3);
           Assert.Equal(0, level.Position.X.AsFloat, 3);
         }
       }
@@ -123,6 +124,29 @@ namespace RaccoonHeist.Tests {
       Assert.True(level.Position.Z > 8);
       Assert.Equal(1, Ride(level)->Combo);
       Assert.InRange(Ride(level)->Score, (grind * 100).AsInt - 5, (grind * 100).AsInt + 5);
+    }
+
+    /// <summary>
+    /// Hopping at speed under a rail that runs the other way grinds it backwards; a rail crossing the path at 45° where the hop comes down, one 1 m up
+    /// (above the hop), or a hop from standstill does not catch.
+    /// </summary>
+    [Theory]
+    [InlineData(0, 8000, 0, 0, 300, 60, true)]
+    [InlineData(-4000, -750, 4000, 7250, 300, 60, false)]
+    [InlineData(0, 0, 0, 8000, 1000, 60, false)]
+    [InlineData(0, 0, 0, 8000, 300, 0, false)]
+    public void RailIsCaughtOnlyAlongItAtSpeedFromAbove(int x0, int z0, int x1, int z1, int height, int pushTicks, bool grinds) {
+      using var level = Mounted(rails: Rail(x0, z0, x1, z1, height));
+      level.Input = new Input { Drive = new FPVector2(0, 1) };
+      level.Step(pushTicks);
+      Press(level, (ref Input input) => input.Jump = true);
+      var caught = false;
+      for (var i = 0; i < 60 && !caught; i++) {
+        level.Step(1);
+        caught = Ride(level)->Grinding;
+      }
+      Assert.Equal(grinds, caught);
+      if (grinds) Assert.Equal(-1, Ride(level)->RailDirection.AsInt);
     }
   }
 }
