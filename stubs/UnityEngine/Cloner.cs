@@ -83,7 +83,7 @@ namespace UnityEngine {
       return !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
     }
 
-    // Quantum's AssetObject is a ScriptableObject in the real SDK: a reference that Instantiate keeps as is.
+    // Quantum assets (AssetObject) are shared asset data, like ScriptableObjects: a reference that Instantiate keeps as is.
     static bool IsQuantumAsset(Type t) {
       for (var b = t; b != null; b = b.BaseType) if (b.Name == "AssetObject" && b.Namespace == "Quantum") return true;
       return false;

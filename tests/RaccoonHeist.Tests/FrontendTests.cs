@@ -179,5 +179,114 @@ namespace RaccoonHeist.Tests {
       Assert.Contains("Invite code: " + code, Engine.ScreenLines);
       Assert.Empty(problems);
     }
+
+    /// <summary>Job 5: Esc pauses a solo heist and RETURN TO HEIST resumes it; the menu raises the frame limit, turns master volume down with the pad,
+    /// and queues +1000 scraps that the simulation grants once play resumes; Leave heist goes back to the main menu with both settings saved.</summary>
+    [Fact]
+    public void InHeistMenuPausesChangesSettingsCheatsAndLeaves() {
+      var session = Solo();
+      Press(Key.Escape);
+      Shows("PAUSED");
+      int paused = Verified(session).Number;
+      Engine.Step(30);
+      Assert.Equal(paused, Verified(session).Number);
+      Click("RETURN TO HEIST");
+      Assert.False(session.MenuOpen);
+      Engine.Step(30);
+      Assert.True(Verified(session).Number > paused);
+
+      Press(Key.Escape);
+      Click("FRAME LIMIT: 60 FPS");
+      Shows("FRAME LIMIT: 90 FPS");
+      Assert.Equal(90, Application.targetFrameRate);
+      Click("AUDIO SETTINGS");
+      Shows("> MASTER");
+      Engine.Press(GamepadButton.DpadLeft);
+      Engine.Step(3);
+      Assert.Equal(254 / 255f, AudioListener.volume, 4);
+      Click("SAVE & BACK");
+
+      var survivor = Verified(session).Get<HeistSurvivor>(session.LocalView.EntityRef);
+      Click("+1000 SCRAPS");
+      Shows("(pending changes)");
+      Click("RETURN TO HEIST");
+      Assert.True(Engine.StepUntil(() => Verified(session).Get<HeistSurvivor>(session.LocalView.EntityRef).LastCheatRequest == survivor.LastCheatRequest + 1, 120));
+      Assert.Equal(survivor.Points + 1000, Verified(session).Get<HeistSurvivor>(session.LocalView.EntityRef).Points);
+
+      Press(Key.Escape);
+      Click("Leave heist");
+      Shows("You left the heist.");
+      Assert.True(Drawn("PLAY"));
+      Assert.Null(Object.FindFirstObjectByType<HeistSession>());
+      Assert.Empty(problems);
+
+      Start();
+      Assert.Equal(90, Application.targetFrameRate);
+      Assert.Equal(254 / 255f, AudioListener.volume, 4);
+    }
+
+    /// <summary>Job 19: in a running solo heist the local raccoon's view is bound, each spawned zombie gets its view, the HUD draws the wave, zombie count and ammo
+    /// of the simulation, walking up to the skateboard shows its prompt, and weather, day and night and the heist music run from the game's clock without errors.</summary>
+    [Fact]
+    public void RunningSoloHeistPresentsItsEntitiesHudAndPrompt() {
+      var session = Solo();
+      var raccoon = session.LocalView;
+      Assert.True(Verified(session).Has<HeistRaccoon>(raccoon.EntityRef));
+      Assert.Same(raccoon, session.ViewUpdater.GetView(raccoon.EntityRef));
+      var weather = Object.FindFirstObjectByType<HeistWeather>();
+      var dayNight = Object.FindFirstObjectByType<HeistDayNightCycle>();
+      float hour = dayNight.Hour;
+
+      // Walk left to the skateboard's line, then up to it.
+      Engine.Hold(Key.A);
+      Engine.Hold(Key.LeftShift);
+      Assert.True(Engine.StepUntil(() => raccoon.transform.position.x < -3, 600));
+      Engine.Release(Key.A);
+      Engine.Hold(Key.W);
+      Shows("E  RIDE  ·  SKATEBOARD");
+      Engine.Release(Key.W);
+      Engine.Release(Key.LeftShift);
+
+      Shows("Wave 1");
+      Frame frame = null;
+      Assert.True(Engine.StepUntil(() => {
+        frame = session.Runner.Game.Frames.Predicted;
+        var zombies = frame.Filter<HeistZombie>();
+        int count = 0;
+        while (zombies.Next(out var zombie, out _)) {
+          if (!(session.ViewUpdater.GetView(zombie) is QuantumZombieView)) return false;
+          count++;
+        }
+        return count > 0;
+      }, 600), "a zombie has no view");
+      Engine.Step(1);
+      frame = Verified(session);
+      var survivor = frame.Get<HeistSurvivor>(raccoon.EntityRef);
+      var round = frame.GetSingleton<HeistHorde>();
+      Assert.Contains(survivor.Magazine.ToString("00"), Engine.ScreenLines);
+      Assert.Contains("/ " + survivor.Reserve.ToString("000"), Engine.ScreenLines);
+      Assert.Contains((round.Alive + round.ToSpawn).ToString(), Engine.ScreenLines);
+
+      Assert.Equal(frame.Number * frame.DeltaTime.AsDouble, weather.Seconds, 6);
+      Assert.NotEqual(hour, dayNight.Hour);
+      Assert.True(dayNight.isActiveAndEnabled && weather.isActiveAndEnabled);
+      Assert.Equal("Heist", Object.FindFirstObjectByType<HeistMusicPlayer>().CurrentPlaylist.name);
+      Assert.Empty(problems);
+    }
+
+    /// <summary>Job 7: Tab cycles the follow camera through third person, top down and isometric, and the next input tells the simulation to aim overhead.</summary>
+    [Fact]
+    public void TabCyclesTheCameraView() {
+      var session = Solo();
+      var camera = session.LocalView.FollowCamera;
+      Assert.Equal(RaccoonCamera.CameraView.ThirdPerson, camera.View);
+      Press(Key.Tab);
+      Assert.Equal(RaccoonCamera.CameraView.TopDown, camera.View);
+      Assert.True(camera.OverheadAim);
+      Press(Key.Tab);
+      Assert.Equal(RaccoonCamera.CameraView.Isometric, camera.View);
+      Press(Key.Tab);
+      Assert.Equal(RaccoonCamera.CameraView.ThirdPerson, camera.View);
+    }
   }
 }

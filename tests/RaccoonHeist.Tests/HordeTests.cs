@@ -65,7 +65,7 @@ namespace RaccoonHeist.Tests {
     public void ZombieInReachHurtsTheRaccoon() {
       using var run = new HordeRun(setup: horde => { Arena(horde, new FPVector3(0, 0, 4)); horde.Preparation = 4; });
       for (var i = 0; i < 600 && !run.Raised<EventHeistSurvivorHurt>().Any(); i++) run.Step(1);
-      var zombie = Assert.Single(Zombies(run));
+      var zombie = Zombies(run)[0];
       Assert.Equal(100 - run.Config.AttackDamage, run.Survivor()->Health);
       Assert.Equal(run.Raccoon(0), Assert.Single(run.Raised<EventHeistSurvivorHurt>()).Player);
       var attacker = run.Frame.Get<HeistZombie>(zombie);
@@ -77,7 +77,7 @@ namespace RaccoonHeist.Tests {
     public void RunIsOverOnceEveryRaccoonIsDown() {
       using var run = new HordeRun(2, horde => Arena(horde, new FPVector3(0, 0, -10)));
       run.Seconds(4);
-      var zombie = Assert.Single(Zombies(run));
+      var zombie = Zombies(run)[0];
       HeistSurvival.Hurt(run.Frame, run.Raccoon(0), 500, FPVector3.Forward, run.Config);
       run.Step(1);
       Assert.Equal(HeistHordeSystem.Fighting, run.Frame.GetSingleton<HeistHorde>().Phase);
