@@ -27,6 +27,7 @@ namespace RaccoonHeist.Tests {
 
     public void Dispose() {
       Engine.Shutdown();
+      AudioListener.volume = 1;
       PlayerPrefs.Folder = null;
       if (Directory.Exists(folder)) Directory.Delete(folder, true);
     }
@@ -52,10 +53,10 @@ namespace RaccoonHeist.Tests {
 
     static void Press(Key key) { Engine.Press(key); Engine.Step(3); }
 
-    static HeistSession Running(int frames = 1200) {
+    static HeistSession Running() {
       HeistSession session = null;
       Assert.True(Engine.StepUntil(() => (session = Object.FindFirstObjectByType<HeistSession>()) != null && session.Runner != null
-        && session.LocalView != null && !session.LoadingPresentation && !session.MenuOpen, frames), "the heist never ran\n" + Engine.ScreenText);
+        && session.LocalView != null && !session.LoadingPresentation && !session.MenuOpen, 1200), "the heist never ran\n" + Engine.ScreenText);
       // Gameplay reads keys only after every key has been up once.
       Engine.Step(3);
       return session;
@@ -232,7 +233,7 @@ namespace RaccoonHeist.Tests {
       var session = Solo();
       var raccoon = session.LocalView;
       Assert.True(Verified(session).Has<HeistRaccoon>(raccoon.EntityRef));
-      Assert.Same(raccoon, session.ViewUpdater.GetView(raccoon.EntityRef));
+      Assert.Same(raccoon.gameObject, session.ViewUpdater.GetView(raccoon.EntityRef).gameObject);
       var weather = Object.FindFirstObjectByType<HeistWeather>();
       var dayNight = Object.FindFirstObjectByType<HeistDayNightCycle>();
       float hour = dayNight.Hour;
@@ -254,7 +255,8 @@ namespace RaccoonHeist.Tests {
         var zombies = frame.Filter<HeistZombie>();
         int count = 0;
         while (zombies.Next(out var zombie, out _)) {
-          if (!(session.ViewUpdater.GetView(zombie) is QuantumZombieView)) return false;
+          var view = session.ViewUpdater.GetView(zombie);
+          if (view == null || view.GetComponent<QuantumZombieView>() == null) return false;
           count++;
         }
         return count > 0;
@@ -270,6 +272,12 @@ namespace RaccoonHeist.Tests {
       Assert.Equal(frame.Number * frame.DeltaTime.AsDouble, weather.Seconds, 6);
       Assert.NotEqual(hour, dayNight.Hour);
       Assert.True(dayNight.isActiveAndEnabled && weather.isActiveAndEnabled);
+      // The street lamp is presented by the cycle each frame: in the morning it stays dark, with full shadow strength this close to the raccoon.
+      var lamp = Object.FindFirstObjectByType<HeistStreetLamp>();
+      var bulb = lamp.GetComponentInChildren<Light>();
+      Assert.True(lamp.isActiveAndEnabled && dayNight.Hour > 8 && dayNight.Hour < 9);
+      Assert.False(bulb.enabled);
+      Assert.Equal(.8f, bulb.shadowStrength, 4);
       Assert.Equal("Heist", Object.FindFirstObjectByType<HeistMusicPlayer>().CurrentPlaylist.name);
       Assert.Empty(problems);
     }

@@ -91,6 +91,18 @@ namespace RaccoonHeist.Tests {
       Assert.False(HeistHordeSystem.Damage(run.Frame, zombie, run.Raccoon(0), where, 1000, false));
     }
 
+    [Fact]
+    public void ZombieStrayingFarFromItsTargetGoesBackIntoTheBudget() {
+      using var run = new HordeRun(setup: horde => Arena(horde, new FPVector3(0, 0, -10)));
+      run.Seconds(2);
+      var zombie = Zombies(run)[0];
+      var before = run.Frame.GetSingleton<HeistHorde>();
+      run.Frame.Unsafe.GetPointer<Transform3D>(zombie)->Position = new FPVector3(0, 0, -200);
+      run.Step(1);
+      Assert.False(run.Frame.Exists(zombie));
+      Assert.Equal((before.Alive - 1, before.ToSpawn + 1, 0), (run.Frame.GetSingleton<HeistHorde>().Alive, run.Frame.GetSingleton<HeistHorde>().ToSpawn, run.Frame.GetSingleton<HeistHorde>().Kills));
+    }
+
     [Theory]
     [InlineData(1, 4, 3)]
     [InlineData(2, 1, 5)]

@@ -39,7 +39,7 @@ namespace RaccoonHeist.Tests
         }
 
         [Fact]
-        public void Session_builds_the_world_and_spawns_a_joining_raccoon()
+        public void SessionBuildsTheWorldAndSpawnsAJoiningRaccoon()
         {
             var world = World();
             var game = Start(world);
@@ -68,7 +68,7 @@ namespace RaccoonHeist.Tests
         }
 
         [Fact]
-        public void Leaving_removes_the_raccoon_and_rejoining_gives_exactly_one()
+        public void LeavingRemovesTheRaccoonAndRejoiningGivesExactlyOne()
         {
             var game = Start(World());
             var frame = game.Frames.Verified;
@@ -90,7 +90,7 @@ namespace RaccoonHeist.Tests
         }
 
         [Fact]
-        public void A_world_without_four_spawns_refuses_the_player()
+        public void AWorldWithoutFourSpawnsRefusesThePlayer()
         {
             var game = Start(World(spawns: 3));
             game.AddPlayer(new RuntimePlayer());
@@ -99,7 +99,7 @@ namespace RaccoonHeist.Tests
         }
 
         [Fact]
-        public void Cheat_command_sent_through_the_session_grants_scrap_once()
+        public void CheatCommandSentThroughTheSessionGrantsScrapOnce()
         {
             var game = Start(World(horde: new HeistHordeConfig()));
             var frame = game.Frames.Verified;
@@ -118,7 +118,7 @@ namespace RaccoonHeist.Tests
         }
 
         [Fact]
-        public void Events_the_game_raises_reach_subscribers_with_their_game()
+        public void EventsTheGameRaisesReachSubscribersWithTheirGame()
         {
             var game = Start(World(horde: new HeistHordeConfig()));
             var shots = new List<EventHeistGunFired>();

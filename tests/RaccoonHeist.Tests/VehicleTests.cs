@@ -192,6 +192,27 @@ namespace RaccoonHeist.Tests {
       Assert.Equal(taken, seats.Driver == run.Raccoon(1));
     }
 
+    /// <summary>The seated driver (boarded from the left) presses Interact with a 1.8 m crate on the left exit, or while rolling at 3 m/s.</summary>
+    [Theory]
+    [InlineData(true, 0, 1)]
+    [InlineData(false, 3, 0)]
+    public void DriverExitsByAFreeDoorOnlyWhenSlow(bool crate, int rolling, int side) {
+      using var level = new RaccoonLevel(world => world.Vehicles = new[] { Car(new FPVector3(HeistMath.F(2500), 0, 0)) });
+      var car = Board(level);
+      if (crate) {
+        var box = level.Frame.Create();
+        level.Frame.Add(box, new Transform3D { Position = new FPVector3(HeistMath.F(750), HeistMath.F(900), 0), Rotation = FPQuaternion.Identity });
+        level.Frame.Add(box, PhysicsCollider3D.Create(level.Frame, Shape3D.CreateBox(new FPVector3(HeistMath.F(500), HeistMath.F(900), HeistMath.F(500)))));
+      }
+      level.Frame.Unsafe.GetPointer<PhysicsBody3D>(car)->Velocity = FPVector3.Forward * rolling;
+      Press(level, new Input { Interact = true });
+      // The right door's walk out takes 4.8 s.
+      level.Step(FPMath.CeilToInt(HeistVehicles.TransferDurationFor(1, HeistVehicles.Exiting) * 60));
+      var hull = level.Frame.Get<HeistVehicle>(car);
+      Assert.Equal(side == 0, hull.Driver == level.Raccoon);
+      if (side != 0) Assert.InRange((level.Position.X - level.Frame.Get<Transform3D>(car).Position.X).AsFloat * side, 1.6f, 1.9f);
+    }
+
     /// <summary>A shot takes the car below its fire threshold; it burns out (9 HP/s), wrecks, then explodes: the shooter takes
     /// blast damage 5.6 m away and is credited with the zombie the blast kills behind the car.</summary>
     [Fact]
