@@ -129,7 +129,8 @@ namespace UnityEngine {
     public static int width { get; internal set; } = 1920;
     public static int height { get; internal set; } = 1080;
     // The player keeps the window mode between runs in its preferences (written with them).
-    public static bool fullScreen { get => PlayerPrefs.GetInt("Screenmanager Fullscreen mode", 1) != 3; set => PlayerPrefs.SetInt("Screenmanager Fullscreen mode", value ? 1 : 3); }
+    // The player keeps the display mode between runs.
+    public static bool fullScreen { get => PlayerPrefs.GetInt("Screen.FullScreen", 1) == 1; set => PlayerPrefs.SetInt("Screen.FullScreen", value ? 1 : 0); }
   }
 
   public enum CursorLockMode { None, Locked, Confined }

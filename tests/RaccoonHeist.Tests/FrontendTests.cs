@@ -272,7 +272,7 @@ namespace RaccoonHeist.Tests {
       Assert.Equal(frame.Number * frame.DeltaTime.AsDouble, weather.Seconds, 6);
       Assert.NotEqual(hour, dayNight.Hour);
       Assert.True(dayNight.isActiveAndEnabled && weather.isActiveAndEnabled);
-      // The street lamp is presented by the cycle each frame: in the morning it stays dark, with full shadow strength this close to the raccoon.
+      // The street lamp is presented by the cycle each frame: in the morning it stays dark, its shadow strength at the near value this close to the raccoon.
       var lamp = Object.FindFirstObjectByType<HeistStreetLamp>();
       var bulb = lamp.GetComponentInChildren<Light>();
       Assert.True(lamp.isActiveAndEnabled && dayNight.Hour > 8 && dayNight.Hour < 9);
