@@ -129,7 +129,6 @@ namespace UnityEngine {
     public static int width { get; internal set; } = 1920;
     public static int height { get; internal set; } = 1080;
     // The player keeps the window mode between runs in its preferences (written with them).
-    // The player keeps the display mode between runs.
     public static bool fullScreen { get => PlayerPrefs.GetInt("Screen.FullScreen", 1) == 1; set => PlayerPrefs.SetInt("Screen.FullScreen", value ? 1 : 0); }
   }
 
