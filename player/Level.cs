@@ -15,12 +15,11 @@ namespace RaccoonHeist.Player {
     public static readonly HeistRideConfig Scooter = new HeistRideConfig { Kind = HeistRideKind.Scooter };
     // Ground size (half extents) and the boxes placed on it: a wall, a counter and a loading ledge.
     public static readonly FPVector3 Extents = new FPVector3(40, 0, 40);
-    static readonly (FPVector3 position, FPVector3 half)[] Boxes = {
+    public static readonly (FPVector3 position, FPVector3 half)[] Boxes = {
       (new FPVector3(-14, 2, 0), new FPVector3(F(250), 2, 10)),
       (new FPVector3(-6, F(500), 10), new FPVector3(2, F(500), F(600))),
       (new FPVector3(8, F(300), 12), new FPVector3(2, F(300), 1)),
     };
-    public static (FPVector3 position, FPVector3 half)[] StaticBoxes => Boxes;
     public static readonly HeistDoorDefinition Door = new HeistDoorDefinition {
       Position = new FPVector3(-14, 0, 11), Rotation = FPQuaternion.Identity, Center = new FPVector3(F(500), F(1010), 0), Extents = new FPVector3(F(500), 1, F(50)),
       OpeningAngle = 90, OpeningSpeed = 180, ClosingSpeed = 180, Response = F(100), HoldTime = 1, PushReach = F(300), Layer = 0,

@@ -20,6 +20,7 @@ namespace RaccoonHeist.Player {
       Engine.RegisterScene(MainMenu, BuildMainMenu);
       Engine.RegisterScene(Loading, BuildLoading);
       Engine.RegisterScene(ShopCoop, BuildShopCoop);
+      Engine.RegisterResource("StreetlampBeam", Art.Material("Streetlamp beam"));
     }
 
     static PhotonServerSettings Server() {
@@ -144,7 +145,7 @@ namespace RaccoonHeist.Player {
 
       var level = new GameObject("Level");
       level.Child("Ground").Model("Asphalt").transform.localScale = new Vector3(Level.Extents.X.AsFloat * 2, .01f, Level.Extents.Z.AsFloat * 2);
-      foreach (var (position, half) in Level.StaticBoxes) {
+      foreach (var (position, half) in Level.Boxes) {
         var box = level.Child("Box", position.ToUnityVector3());
         box.Model("Concrete");
         box.transform.localScale = half.ToUnityVector3() * 2;

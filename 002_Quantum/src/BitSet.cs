@@ -239,65 +239,6 @@ namespace Quantum {
     public const Int32 ALIGNMENT = 8;
     [FieldOffset(0)] public fixed UInt64 Bits[128 / sizeof(ulong)];
 
-    public const int BitsSize  = 1024;
-
-    public readonly int Length {
-      get { return BitsSize; }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public void Set(int bit) {
-      Assert.Check(bit >= 0 && bit < BitsSize, "bit >= 0 && bit < 1024");
-      fixed (ulong* _Bits = Bits) {
-        ulong* p = _Bits + (bit / (sizeof(ulong) * 8));
-        *p |= 1UL << (bit % (sizeof(ulong) * 8));
-      }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public void Clear(int bit) {
-      Assert.Check(bit >= 0 && bit < BitsSize, "bit >= 0 && bit < 1024");
-      fixed (ulong* _Bits = Bits) {
-        ulong* p = _Bits + (bit / (sizeof(ulong) * 8));
-        *p &= ~(1UL << (bit % (sizeof(ulong) * 8)));
-      }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public void ClearAll() {
-      fixed (ulong* _Bits = Bits) {
-        Photon.Deterministic.Native.Utils.Clear(_Bits, SIZE);
-      }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public readonly bool IsSet(int bit) {
-      fixed (ulong* _Bits = Bits) {
-        return (_Bits[bit / (sizeof(ulong) * 8)] & (ulong)1 << (bit % (sizeof(ulong) * 8))) != 0;
-      }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public readonly int GetSetCount() {
-      int count = 0;
-      fixed (ulong* _Bits = Bits) {
-        for (Int32 i = 0; i < SIZE / sizeof(ulong); i++) {
-          count += Photon.Deterministic.Maths.CountSetBits(_Bits[i]);
-        }
-        return count;
-      }
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public readonly bool IsAnySet() {
-      fixed (ulong* _Bits = Bits) {
-        for (Int32 i = 0; i < SIZE / sizeof(ulong); i++) {
-          if (_Bits[i] != 0) return true;
-        }
-      }
-      return false;
-    }
-
     public override readonly int GetHashCode() {
       unchecked {
         int hash = 11551;

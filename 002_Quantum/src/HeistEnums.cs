@@ -12,11 +12,7 @@ namespace Quantum
 	/// </summary>
 	public enum HeistRideTrick
 	{
-		None = 0,
-		BoardFlip = 1,
-		Tailwhip = 2,
-		PopShuvit = 3,
-		BoardSlide = PopShuvit,
+		BoardSlide = 3,
 	}
 
 	public enum HeistCarryMode
@@ -29,12 +25,10 @@ namespace Quantum
 
 	public enum HeistContentCategory
 	{
-		None = 0,
 	}
 
 	public enum HeistContentKind
 	{
-		Scenery = 0,
 		QuantumPrototype = 1,
 	}
 
@@ -55,25 +49,21 @@ namespace Quantum
 	}
 
 	/// <summary>
-	/// None opens upward. Every opening that is not vertical slides along X; the client calls
-	/// the two horizontal ones West and East.
+	/// None opens upward. Every opening that is not vertical slides along X: HorizontalLeft (the
+	/// client's West) toward -X, East toward +X.
 	/// </summary>
 	public enum HeistGateOpening
 	{
 		None = 0,
 		VerticalDown = 1,
 		HorizontalLeft = 2,
-		HorizontalRight = 3,
+		East = 3,
 		West = HorizontalLeft,
-		East = HorizontalRight,
 	}
 
 	/// <summary>HeistHorde.Phase, as HeistHordeSystem numbers it.</summary>
 	public enum HeistHordePhase
 	{
-		Preparing = HeistHordeSystem.Preparing,
-		Fighting = HeistHordeSystem.Fighting,
-		Intermission = HeistHordeSystem.Intermission,
 		Failed = HeistHordeSystem.GameOver,
 	}
 
@@ -89,13 +79,7 @@ namespace Quantum
 	/// <summary>HeistZombie.State, as HeistHordeSystem numbers it.</summary>
 	public enum HeistZombieState
 	{
-		Emerging = HeistHordeSystem.Emerging,
-		Chasing = HeistHordeSystem.Chasing,
-		Attacking = HeistHordeSystem.Attacking,
-		Recovering = HeistHordeSystem.Recovering,
 		Dead = HeistHordeSystem.Dead,
-		KnockedDown = HeistHordeSystem.KnockedDown,
-		GettingUp = HeistHordeSystem.GettingUp,
 	}
 
 	/// <summary>A zombie launched by a car or a blast is knocked down.</summary>
@@ -104,11 +88,9 @@ namespace Quantum
 		public const int Impacted = HeistHordeSystem.KnockedDown;
 	}
 
-	/// <summary>HeistZombie.Kind: kind 1 is the fast one, kind 2 the special.</summary>
+	/// <summary>HeistZombie.Kind: kind 2 is the special.</summary>
 	public enum HeistZombieKind
 	{
-		Walker = 0,
-		Runner = 1,
 		Brute = 2,
 	}
 
@@ -116,20 +98,12 @@ namespace Quantum
 	{
 		public enum States
 		{
-			Emerging = HeistHordeSystem.Emerging,
-			Chasing = HeistHordeSystem.Chasing,
-			Attacking = HeistHordeSystem.Attacking,
-			Recovering = HeistHordeSystem.Recovering,
 			Dead = HeistHordeSystem.Dead,
-			KnockedDown = HeistHordeSystem.KnockedDown,
-			GettingUp = HeistHordeSystem.GettingUp,
 			Eating = 7,
 		}
 
 		public enum Kinds
 		{
-			Walker = 0,
-			Runner = 1,
 			Boss = 2,
 		}
 	}

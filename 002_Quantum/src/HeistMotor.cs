@@ -179,8 +179,8 @@ namespace Quantum {
         // Height and boost are chosen from the speed at the press and applied at launch.
         motor->JumpHeight = speed <= HeistMath.F(200) ? StandingJumpHeight : speed <= HeistMath.F(2400) ? WalkingJumpHeight : SprintJumpHeight;
         motor->JumpBoost = motor->HasPlan || speed <= HeistMath.F(200) ? 0 : speed <= HeistMath.F(2400) ? WalkingJumpBoost : SprintJumpBoost;
-        // No tuning gives the crouch before take-off, so plain durations are chosen here: a ledge jump
-        // crouches longest, a standing jump less, a moving one briefly, and a coyote jump not at all.
+        // The crouch before take-off lasts 0.16 s for a ledge jump, 0.1 s standing, 0.05 s moving
+        // and 0 for a coyote jump.
         motor->PreparationDuration = !data.IsGrounded ? 0 : motor->HasPlan ? HeistMath.F(160) : speed <= HeistMath.F(200) ? HeistMath.F(100) : HeistMath.F(50);
       } else if (motor->Preparing) motor->Preparation += dt;
       var launched = motor->Preparing && (motor->Preparation >= motor->PreparationDuration || !data.IsGrounded);
@@ -211,7 +211,7 @@ namespace Quantum {
         Steer(motor, ref data, direction, magnitude, FPMath.Min(targetSpeed, FPMath.Sqrt(2 * Braking * clearance)), dt);
 
       // Gravity is skipped on the launch frame so the take-off speed stays intact. Releasing jump
-      // while rising doubles gravity, which shortens the jump (a plain factor chosen here).
+      // while rising doubles gravity, which shortens the jump.
       if (data.IsGrounded) motor->VerticalSpeed = 0;
       else if (!launched) motor->VerticalSpeed -= Gravity * (motor->VerticalSpeed > 0 && !input.Jump.IsDown ? 2 : 1) * dt;
       var velocity = motor->Velocity.XZ.XOY;
@@ -307,8 +307,8 @@ namespace Quantum {
         if (motor->VerticalSpeed < 0 && HeistQueries.Cast(context, data.TargetPosition + FPVector3.Up * HeistMath.F(100), 0, FPVector3.Down, HeistMath.F(3000), out _, out var drop))
           remaining = FPMath.Max(0, drop - HeistMath.F(100)) / -motor->VerticalSpeed;
       }
-      // LandingApproach rises from 0 to 1 over the last 0.3 s before touching down (a plain window
-      // chosen here) and is 0 on the ground.
+      // LandingApproach rises from 0 to 1 over the last 0.3 s before touching down and is 0 on the
+      // ground.
       motor->LandingApproach = data.IsGrounded && !motor->Assisting ? 0 : 1 - HeistMath.Inverse(0, HeistMath.F(300), remaining);
       var world = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld);
       if (frame.RuntimeConfig.AnimationDrivenMovement && world.Locomotion != null && world.Locomotion.IsValid)

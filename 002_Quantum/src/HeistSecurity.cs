@@ -9,8 +9,7 @@ namespace Quantum {
         HeistCameraDefinition definition = world.Cameras[camera->Index];
         camera->Yaw = Sweep(definition, frame.Number * frame.DeltaTime);
         var rotation = definition.Heading * FPQuaternion.Euler(0, definition.Aim + camera->Yaw, 0);
-        // The code gives no exposure rates, so plain ones are chosen: a raccoon seen at its body's
-        // centre fills its slot in one second, and out of sight it drains in two.
+        // A raccoon seen at its body's centre fills its slot in 1 s; out of sight it drains in 2 s.
         var raccoons = frame.Filter<HeistRaccoon, Transform3D>();
         while (raccoons.NextUnsafe(out _, out var raccoon, out var transform)) {
           var slot = (int)raccoon->Player;

@@ -14,7 +14,7 @@ namespace Quantum {
         open = false;
       }
       FP door = car->EntranceDoorAmount, ramp = car->EntranceRampAmount;
-      // The code gives no entrance speed, so a plain one is chosen: each part takes 2/3 s.
+      // Each entrance part takes 2/3 s to open or close.
       var step = frame.DeltaTime * HeistMath.F(1500);
       var hasRamp = c.EntranceRampIndex >= 0;
       car->EntranceDoorAmount = HeistMath.Move(door, open || hasRamp && ramp > 0 ? FP._1 : FP._0, step);

@@ -63,7 +63,7 @@ namespace Quantum {
     public override readonly int GetHashCode() => Value;
   }
 
-  /// A button sample: IsDown now, WasPressed/WasReleased against the previous tick (the session updates them).
+  /// A button sample: IsDown now, WasPressed against the previous tick (the session updates them).
   [Serializable, StructLayout(LayoutKind.Explicit)]
   public struct Button : IEquatable<Button> {
     public const int SIZE = 12;
@@ -72,7 +72,6 @@ namespace Quantum {
     [FieldOffset(8)] int _released;
     public readonly bool IsDown => _down != 0;
     public readonly bool WasPressed => _pressed != 0;
-    public readonly bool WasReleased => _released != 0;
     public static implicit operator Button(bool down) => new Button { _down = down ? 1 : 0, _pressed = down ? 1 : 0 };
     /// Recomputes the edges from the previous tick's state.
     public void Update(Button previous) {

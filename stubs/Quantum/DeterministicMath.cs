@@ -117,7 +117,7 @@ namespace Photon.Deterministic {
     public override readonly string ToString() => $"({X}, {Y}, {Z})";
   }
 
-  /// Unity conventions: left-handed, Y up, Euler angles in degrees applied Z, then X, then Y.
+  /// Left-handed, Y up; Euler angles in degrees, applied Z, then X, then Y.
   [Serializable]
   public struct FPQuaternion : IEquatable<FPQuaternion> {
     public const int SIZE = 32;

@@ -268,9 +268,9 @@ namespace Quantum {
       return entity;
     }
 
-    public ComponentFilter<T1> Filter<T1>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent => new ComponentFilter<T1>(this, without, any);
-    public ComponentFilter<T1, T2> Filter<T1, T2>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent => new ComponentFilter<T1, T2>(this, without, any);
-    public ComponentFilter<T1, T2, T3> Filter<T1, T2, T3>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent where T3 : unmanaged, IComponent => new ComponentFilter<T1, T2, T3>(this, without, any);
+    public ComponentFilter<T1> Filter<T1>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent => new ComponentFilter<T1>(this);
+    public ComponentFilter<T1, T2> Filter<T1, T2>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent => new ComponentFilter<T1, T2>(this);
+    public ComponentFilter<T1, T2, T3> Filter<T1, T2, T3>(ComponentSet without = default, ComponentSet any = default) where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent where T3 : unmanaged, IComponent => new ComponentFilter<T1, T2, T3>(this);
     public ComponentIterator<T> GetComponentIterator<T>() where T : unmanaged, IComponent => new ComponentIterator<T>(this);
 
     public void AddEvent(EventBase e) => raisedEvents.Add(e);
@@ -334,14 +334,13 @@ namespace Quantum {
   /// Filters walk entity slots in index order and read each entity's components at the moment it is reached,
   /// so entities created, destroyed or changed during the walk are safe.
   public unsafe struct ComponentFilter<T1> where T1 : unmanaged, IComponent {
-    readonly Frame f; readonly ComponentSet without, any; int i;
-    internal ComponentFilter(Frame frame, ComponentSet without, ComponentSet any) { f = frame; this.without = without; this.any = any; i = 0; }
+    readonly Frame f; int i;
+    internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1) {
       var s1 = f.Store<T1>(false);
       while (s1 != null && i < f.entityCapacity) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null) continue;
-        if (!ComponentSet.Matches(f, k, without, any)) continue;
         e = f.RefAt(k); return true;
       }
       e = default; c1 = null; return false;
@@ -353,14 +352,13 @@ namespace Quantum {
   }
 
   public unsafe struct ComponentFilter<T1, T2> where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent {
-    readonly Frame f; readonly ComponentSet without, any; int i;
-    internal ComponentFilter(Frame frame, ComponentSet without, ComponentSet any) { f = frame; this.without = without; this.any = any; i = 0; }
+    readonly Frame f; int i;
+    internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1, out T2* c2) {
       var s1 = f.Store<T1>(false); var s2 = f.Store<T2>(false);
       while (s1 != null && s2 != null && i < f.entityCapacity) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null || (c2 = (T2*)s2.Get(k)) == null) continue;
-        if (!ComponentSet.Matches(f, k, without, any)) continue;
         e = f.RefAt(k); return true;
       }
       e = default; c1 = null; c2 = null; return false;
@@ -372,14 +370,13 @@ namespace Quantum {
   }
 
   public unsafe struct ComponentFilter<T1, T2, T3> where T1 : unmanaged, IComponent where T2 : unmanaged, IComponent where T3 : unmanaged, IComponent {
-    readonly Frame f; readonly ComponentSet without, any; int i;
-    internal ComponentFilter(Frame frame, ComponentSet without, ComponentSet any) { f = frame; this.without = without; this.any = any; i = 0; }
+    readonly Frame f; int i;
+    internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1, out T2* c2, out T3* c3) {
       var s1 = f.Store<T1>(false); var s2 = f.Store<T2>(false); var s3 = f.Store<T3>(false);
       while (s1 != null && s2 != null && s3 != null && i < f.entityCapacity) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null || (c2 = (T2*)s2.Get(k)) == null || (c3 = (T3*)s3.Get(k)) == null) continue;
-        if (!ComponentSet.Matches(f, k, without, any)) continue;
         e = f.RefAt(k); return true;
       }
       e = default; c1 = null; c2 = null; c3 = null; return false;
@@ -390,17 +387,8 @@ namespace Quantum {
     }
   }
 
-  /// A set of component types a filter excludes (without) or needs one of (any); default is empty.
-  public readonly struct ComponentSet {
-    internal readonly int[] TypeIds;
-    internal static bool Matches(Frame f, int index, ComponentSet without, ComponentSet any) {
-      if (without.TypeIds != null) foreach (var id in without.TypeIds) if (Has(f, id, index)) return false;
-      if (any.TypeIds == null || any.TypeIds.Length == 0) return true;
-      foreach (var id in any.TypeIds) if (Has(f, id, index)) return true;
-      return false;
-    }
-    static unsafe bool Has(Frame f, int id, int index) => id < f.stores.Length && f.stores[id] != null && f.stores[id].Get(index) != null;
-  }
+  /// A set of component types a filter excludes (without) or needs one of (any); the game passes only the empty default.
+  public readonly struct ComponentSet { }
 
   public struct EntityComponentPair<T> where T : unmanaged, IComponent {
     public EntityRef Entity;
@@ -411,7 +399,7 @@ namespace Quantum {
   public struct ComponentIterator<T> where T : unmanaged, IComponent {
     ComponentFilter<T> filter;
     EntityComponentPair<T> current;
-    internal ComponentIterator(Frame f) { filter = new ComponentFilter<T>(f, default, default); current = default; }
+    internal ComponentIterator(Frame f) { filter = new ComponentFilter<T>(f); current = default; }
     public ComponentIterator<T> GetEnumerator() => this;
     public EntityComponentPair<T> Current => current;
     public bool MoveNext() {

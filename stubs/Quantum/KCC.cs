@@ -142,7 +142,7 @@ namespace Quantum {
       if (KCCSystem.Blocked(context, raised)) return;
       var cast = KCCShapeCastInfo.Get();
       try {
-        context.KCC->CapsuleCast(context, cast, raised, d.Radius, d.Height, FPVector3.Down, StepHeight, HeistSolids);
+        context.KCC->CapsuleCast(context, cast, raised, d.Radius, d.Height, FPVector3.Down, StepHeight, PhysicsSystem3D.Solids);
         foreach (var hit in cast.ColliderHits) {
           if (hit.CollisionType != EKCCCollisionType.Ground) continue;
           var landing = raised + FPVector3.Down * (hit.PhysicsHit.CastDistanceNormalized * StepHeight);
@@ -153,8 +153,6 @@ namespace Quantum {
         }
       } finally { KCCShapeCastInfo.Return(cast); }
     }
-
-    internal const QueryOptions HeistSolids = QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics;
   }
 
   /// Keeps a character that was grounded on the ground below it, up to SnapDistance down.
@@ -166,7 +164,7 @@ namespace Quantum {
       if (d.IsGrounded || !d.WasGrounded || d.HasJumped) return;
       var cast = KCCShapeCastInfo.Get();
       try {
-        context.KCC->CapsuleCast(context, cast, d.TargetPosition, d.Radius, d.Height, FPVector3.Down, SnapDistance, StepUpProcessor.HeistSolids);
+        context.KCC->CapsuleCast(context, cast, d.TargetPosition, d.Radius, d.Height, FPVector3.Down, SnapDistance, PhysicsSystem3D.Solids);
         foreach (var hit in cast.ColliderHits) {
           if (hit.CollisionType != EKCCCollisionType.Ground) continue;
           d.TargetPosition += FPVector3.Down * (hit.PhysicsHit.CastDistanceNormalized * SnapDistance);
@@ -288,7 +286,7 @@ namespace Quantum {
       ref var d = ref context.KCC->Data;
       var minimum = FP._1 / 2000;
       for (var pass = 0; pass < 4; pass++) {
-        var hits = context.Frame.Physics3D.Overlap(d.TargetPosition, FPQuaternion.Identity, KCC.Capsule(d.Radius, d.Height), -1, StepUpProcessor.HeistSolids, context.Entity);
+        var hits = context.Frame.Physics3D.Overlap(d.TargetPosition, FPQuaternion.Identity, KCC.Capsule(d.Radius, d.Height), -1, PhysicsSystem3D.Solids, context.Entity);
         var moved = false;
         for (var i = 0; i < hits.Count; i++) {
           var hit = hits[i];
@@ -304,7 +302,7 @@ namespace Quantum {
     /// Contacts within a small skin of the capsule, and the ground among them (none on a frame that jumped).
     internal static void Detect(KCCContext context, KCCOverlapInfo overlap) {
       ref var d = ref context.KCC->Data;
-      context.KCC->CapsuleOverlap(context, overlap, d.TargetPosition - FPVector3.Up * Skin, d.Radius + Skin, d.Height + 2 * Skin, StepUpProcessor.HeistSolids);
+      context.KCC->CapsuleOverlap(context, overlap, d.TargetPosition - FPVector3.Up * Skin, d.Radius + Skin, d.Height + 2 * Skin, PhysicsSystem3D.Solids);
       var found = false; var normal = FPVector3.Up; var point = d.TargetPosition; FP gap = 0;
       foreach (var hit in overlap.ColliderHits)
         if (hit.CollisionType == EKCCCollisionType.Ground && (!found || hit.PhysicsHit.Normal.Y > normal.Y)) {
@@ -319,7 +317,7 @@ namespace Quantum {
 
     internal static bool Blocked(KCCContext context, FPVector3 position) {
       ref var d = ref context.KCC->Data;
-      var hits = context.Frame.Physics3D.Overlap(position, FPQuaternion.Identity, KCC.Capsule(d.Radius, d.Height), -1, StepUpProcessor.HeistSolids, context.Entity);
+      var hits = context.Frame.Physics3D.Overlap(position, FPQuaternion.Identity, KCC.Capsule(d.Radius, d.Height), -1, PhysicsSystem3D.Solids, context.Entity);
       for (var i = 0; i < hits.Count; i++) if (hits[i].OverlapPenetration > FP._1 / 1000) return true;
       return false;
     }

@@ -9,7 +9,7 @@ namespace Quantum {
   public unsafe class PhysicsSystem3D : SystemMainThread {
     static readonly FPVector3 Gravity = new FPVector3(0, -(FP)981 / 100, 0);
     static readonly FP Friction = FP._0_50;
-    const QueryOptions Solids = QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics;
+    internal const QueryOptions Solids = QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics;
 
     struct Contact { public CollisionInfo3D Info; public FPVector3 Sum; }
 

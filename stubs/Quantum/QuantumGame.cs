@@ -10,7 +10,6 @@ namespace Photon.Deterministic {
   public sealed class DeterministicSession {
     public DeterministicGameMode GameMode;
     public DeterministicSessionConfig SessionConfig;
-    public bool IsPaused;
   }
 }
 
@@ -28,8 +27,6 @@ namespace Quantum {
     public Func<PlayerRef, int, Input> InputProvider;
     /// Raised after each tick for every event the tick raised (the event's Game is this game).
     public event Action<EventBase> EventRaised;
-    /// Raised after each tick with the simulated frame.
-    public event Action<Frame> FrameSimulated;
     public bool Started { get; private set; }
     /// Set by Service (or by a runner that calls Step itself): how far real time is into the next tick, 0..1.
     public float InterpolationFactor { get; set; }
@@ -105,7 +102,6 @@ namespace Quantum {
     /// Advances real time; runs as many ticks as fit (at most 8 per call). Returns the number of ticks run.
     public int Service(double seconds) {
       if (!Started) Start();
-      if (Session.IsPaused) return 0;
       accumulator += seconds;
       int ticks = 0;
       while (accumulator >= DeltaSeconds && ticks < 8) { accumulator -= DeltaSeconds; Step(); ticks++; }
@@ -179,7 +175,6 @@ namespace Quantum {
         frame.raisedEvents.Clear();
         foreach (var e in events) { e.Game = this; e.Tick = frame.Number; EventRaised?.Invoke(e); }
       }
-      FrameSimulated?.Invoke(frame);
     }
 
     /// Ends the session: systems' OnDeinit, frame memory freed.

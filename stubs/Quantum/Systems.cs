@@ -31,7 +31,7 @@ namespace Quantum {
     public QuantumGame Game { get; set; }
   }
 
-  /// The game's system list: 002's SystemSetup.User.cs adds its systems (in run order) through AddSystemsUser.
+  /// The game's system list: 002's Quantum.User.cs adds its systems (in run order) through AddSystemsUser.
   public static partial class DeterministicSystemSetup {
     public static List<SystemBase> CreateSystems(RuntimeConfig config) {
       var systems = new List<SystemBase>();
@@ -41,7 +41,7 @@ namespace Quantum {
     static partial void AddSystemsUser(ICollection<SystemBase> systems, RuntimeConfig gameConfig);
   }
 
-  /// The game's commands: 002's CommandSetup.User.cs adds a factory per command type through AddCommandFactoriesUser.
+  /// The game's commands: 002's Quantum.User.cs adds a factory per command type through AddCommandFactoriesUser.
   public static partial class DeterministicCommandSetup {
     static List<Func<DeterministicCommand>> factories;
     static List<Func<DeterministicCommand>> Factories {

@@ -76,10 +76,10 @@ namespace UnityEngine {
   }
 
   public struct AnimatorStateInfo {
-    internal int hash, tag;
+    internal int hash;
     internal float time;
     public int shortNameHash => hash;
-    public int tagHash => tag;
+    public int tagHash => 0;
     public float normalizedTime => time;
   }
 
@@ -197,9 +197,8 @@ namespace UnityEngine.Animations {
 
   public struct AnimationClipPlayable : IPlayable {
     PlayableHandle handle;
-    AnimationClip clip;
     public PlayableHandle GetHandle() => handle;
-    public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { handle = graph.Add(0), clip = clip };
+    public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { handle = graph.Add(0) };
     public void SetApplyFootIK(bool value) { }
     public void SetApplyPlayableIK(bool value) { }
   }
@@ -212,8 +211,7 @@ namespace UnityEngine.Animations {
 
   public struct AnimationPlayableOutput {
     PlayableHandle source;
-    Animator target;
-    public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { target = target };
+    public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput();
     public void SetSourcePlayable<U>(U value) where U : struct, IPlayable => source = value.GetHandle();
   }
 }

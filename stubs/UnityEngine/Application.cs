@@ -71,13 +71,11 @@ namespace UnityEngine {
   public static class PlayerPrefs {
     static Dictionary<string, object> s_Values;
     static string s_Folder;
-    // The folder holding prefs.txt: RACCOONHEIST_PREFS_DIR if set, else the user's data folder; tests may set it.
+    // The folder holding prefs.txt: a folder named after the entry assembly in the user's data folder; tests may set it.
     public static string Folder {
       get {
         if (s_Folder != null) return s_Folder;
-        var env = Environment.GetEnvironmentVariable("RACCOONHEIST_PREFS_DIR");
-        if (!string.IsNullOrEmpty(env)) return env;
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RaccoonHeist");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), Assembly.GetEntryAssembly()?.GetName().Name ?? "Player");
       }
       set { s_Folder = value; s_Values = null; }
     }
@@ -180,7 +178,6 @@ namespace UnityEngine {
   public static class Resources {
     static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>();
     internal static void Register(string path, Object asset) => s_Assets[path] = asset;
-    internal static void Clear() => s_Assets.Clear();
     public static T Load<T>(string path) where T : Object => s_Assets.TryGetValue(path, out var o) ? o as T : null;
     public static Object Load(string path) => s_Assets.TryGetValue(path, out var o) ? o : null;
     public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's audio (AudioSource, AudioClip, AudioListener, filters, AudioSettings, UnityEngine.Audio mixers):
+// Stand-in for Unity's audio (AudioSource, AudioClip, AudioListener, filters, AudioSettings, UnityEngine.Audio mixer groups):
 // settings are kept and playback is tracked on the DSP clock; no sound is made.
 using System;
 using System.Diagnostics;
@@ -88,11 +88,5 @@ namespace UnityEngine {
 }
 
 namespace UnityEngine.Audio {
-  public class AudioMixer : Object {
-    readonly System.Collections.Generic.Dictionary<string, float> parameters = new System.Collections.Generic.Dictionary<string, float>();
-    public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
-    public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-  }
-
   public class AudioMixerGroup : Object { }
 }

@@ -74,7 +74,7 @@ namespace UnityEngine {
       return s_Fields[t] = list.ToArray();
     }
 
-    // The field types Unity serializes (and so copies on Instantiate) in game scripts.
+    // Field types copied on Instantiate.
     static bool Serializable(Type t) {
       if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || IsQuantumAsset(t)) return true;
       if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player: the entry the program and tests use to register scenes, prefabs and resources,
+// Stand-in for Unity's player: the entry the program and tests use to register scenes and prefabs,
 // step frames, run in real time with the terminal as screen and keyboard, and quit with Application.Quit's code.
 using System;
 using System.Collections.Concurrent;
@@ -19,6 +19,7 @@ namespace UnityEngine {
     public static bool PrintScreen { get; set; }
 
     public static void RegisterScene(string path, Action build) => SceneManager.Register(path, build);
+    // What Resources.Load finds under a path.
     public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
     // Builds a prefab asset: its objects are in no scene and get no messages until instantiated.
     public static GameObject CreatePrefab(string name, Action<GameObject> build = null) {
@@ -87,13 +88,8 @@ namespace UnityEngine {
       for (int i = 0; i < maxFrames; i++) { if (cond()) return true; if (QuitRequested) return cond(); PlayerLoop.Frame(StepDelta); }
       return cond();
     }
-    // Steps for a span of game time, letting background tasks (e.g. Task.Delay) finish in real time when wallClock is set.
-    public static void StepSeconds(float seconds, bool wallClock = false) {
-      int n = Math.Max(1, (int)Math.Ceiling(seconds / StepDelta));
-      for (int i = 0; i < n && !QuitRequested; i++) { PlayerLoop.Frame(StepDelta); if (wallClock) Thread.Sleep((int)(StepDelta * 1000)); }
-    }
 
-    public static void SetFocus(bool focused) {
+    static void SetFocus(bool focused) {
       Application.RaiseFocus(focused);
       PlayerLoop.WithContext(() => { PlayerLoop.SendAll("OnApplicationFocus", focused); return 0; });
     }
@@ -111,7 +107,6 @@ namespace UnityEngine {
     // Screen: the text lines the last OnGUI pass drew, and clicking a drawn button by its label.
     public static IReadOnlyList<string> ScreenLines => GUIHost.s_Lines;
     public static string ScreenText => string.Join("\n", GUIHost.s_Lines);
-    public static IReadOnlyList<string> Buttons => GUIHost.s_Buttons;
     // Clicks the button drawn last frame whose label equals (else starts with, ignoring case) label; it fires next frame.
     public static bool Click(string label) => GUIHost.QueueClick(label);
     // Sets the text of the next drawn text field whose label/contents match (or the focused field if null).
@@ -124,15 +119,6 @@ namespace UnityEngine {
     public static void Press(GamepadButton button) => InputState.Tap(button);
     public static void Hold(GamepadButton button) => InputState.Set(button, true);
     public static void Release(GamepadButton button) => InputState.Set(button, false);
-    public static void SetLeftStick(Vector2 v) => InputState.s_LeftStick = v;
-    public static void SetRightStick(Vector2 v) => InputState.s_RightStick = v;
-    public static void SetTriggers(float left, float right) { InputState.s_LeftTrigger = left; InputState.s_RightTrigger = right; }
-    public static void SetMouse(Vector2 position, Vector2 delta) { InputState.s_MousePos = position; InputState.s_MouseDelta = delta; }
-    // Mouse buttons: 0 left, 1 right, 2 middle.
-    public static void PressMouse(int button) => InputState.Tap("mouse" + button);
-    public static void HoldMouse(int button, bool down) => InputState.Set("mouse" + button, down);
-    // Plugs or unplugs the gamepad (Gamepad.current, InputSystem.onDeviceChange Added/Removed).
-    public static void SetGamepadConnected(bool connected) => InputState.SetGamepadConnected(connected);
 
     // Runs the loaded game in real time: terminal keys feed Keyboard/Gamepad, OnGUI text is printed when it changes.
     // Returns the exit code given to Application.Quit. Loads build scene 0 first when no scene is loaded.

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners.
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.Events {
   public delegate void UnityAction();
@@ -9,8 +8,7 @@ namespace UnityEngine.Events {
 
   [Serializable]
   public class UnityEvent {
-    [NonSerialized] readonly List<UnityAction> m_Calls = new List<UnityAction>();
-    public void AddListener(UnityAction call) => m_Calls.Add(call);
-    public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
+    // No listener is ever added, so Invoke calls nothing.
+    public void Invoke() { }
   }
 }

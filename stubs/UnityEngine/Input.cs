@@ -183,7 +183,6 @@ namespace UnityEngine.InputSystem {
 
   public static class InputSystem {
     public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
-    internal static void RaiseDeviceChange(InputDevice d, InputDeviceChange c) => onDeviceChange?.Invoke(d, c);
     internal static void ResetEvents() => onDeviceChange = null;
   }
 
@@ -204,12 +203,6 @@ namespace UnityEngine.InputSystem {
       s_Held.Clear(); s_Tapped.Clear(); s_Timed.Clear();
       s_LeftStick = s_RightStick = s_MouseDelta = Vector2.zero; s_MousePos = new Vector2(-1000, -1000); s_LeftTrigger = s_RightTrigger = 0;
       InputSystem.ResetEvents();
-    }
-    internal static void SetGamepadConnected(bool connected) {
-      if (connected == (Gamepad.current != null)) return;
-      s_Gamepad.added = connected;
-      Gamepad.current = connected ? s_Gamepad : null;
-      InputSystem.RaiseDeviceChange(s_Gamepad, connected ? InputDeviceChange.Added : InputDeviceChange.Removed);
     }
     internal static void Tap(object key) { lock (s_Tapped) s_Tapped.Add(key); }
     internal static void Set(object key, bool down) { lock (s_Tapped) { if (down) s_Held.Add(key); else s_Held.Remove(key); } }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine {
   public class MonoBehaviour : Behaviour {
-    [NonSerialized] internal bool m_Awoken, m_EnableCalled, m_Started, m_StartQueued, m_Registered;
+    [NonSerialized] internal bool m_Awoken, m_EnableCalled, m_Started, m_Registered;
     [NonSerialized] internal int m_Order, m_Seq;
     public Coroutine StartCoroutine(IEnumerator routine) {
       if (routine == null) throw new NullReferenceException("routine is null");
@@ -18,7 +18,6 @@ namespace UnityEngine {
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
     public void StopCoroutine(IEnumerator routine) { Coroutines.Stop(this, routine); }
-    public static void print(object message) => Debug.Log(message);
   }
 
   public sealed class Coroutine : YieldInstruction {

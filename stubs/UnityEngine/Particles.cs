@@ -78,7 +78,7 @@ namespace UnityEngine {
     public void Clear(bool withChildren) { if (withChildren) foreach (var c in Children()) c.Clear(false); }
     public void Emit(int count) { }
     public void Emit(EmitParams emitParams, int count) { }
-    /// <summary>Fast-forwards the clock; with restart the system starts from zero. It is left paused, as in Unity.</summary>
+    /// <summary>Fast-forwards the clock; with restart the system starts from zero. It is left paused.</summary>
     public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) {
       clock = restart ? t : clock + t; playing = paused = true;
       if (withChildren) foreach (var c in Children()) c.Simulate(t, false, restart, fixedTimeStep);

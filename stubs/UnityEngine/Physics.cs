@@ -11,9 +11,8 @@ namespace UnityEngine {
   public struct RaycastHit {
     public Vector3 point, normal;
     public float distance;
-    internal Collider m_Collider;
-    public Collider collider => m_Collider;
-    public Transform transform => m_Collider != null ? m_Collider.transform : null;
+    public Collider collider => null;
+    public Transform transform => null;
   }
 
   public class PhysicsMaterial : Object {
@@ -36,12 +35,6 @@ namespace UnityEngine {
   public class BoxCollider : Collider {
     public Vector3 center, size = Vector3.one;
     internal override Bounds LocalBounds => new Bounds(center, size);
-  }
-
-  public class SphereCollider : Collider {
-    public Vector3 center;
-    public float radius = .5f;
-    internal override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
   }
 
   public class CapsuleCollider : Collider {

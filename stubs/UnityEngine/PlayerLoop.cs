@@ -13,13 +13,6 @@ namespace UnityEngine {
     readonly ConcurrentQueue<(SendOrPostCallback, object)> m_Queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
     internal int m_ThreadId = Environment.CurrentManagedThreadId;
     public override void Post(SendOrPostCallback d, object state) => m_Queue.Enqueue((d, state));
-    public override void Send(SendOrPostCallback d, object state) {
-      if (Environment.CurrentManagedThreadId == m_ThreadId) { d(state); return; }
-      using var done = new ManualResetEventSlim();
-      Post(s => { try { d(s); } finally { done.Set(); } }, state);
-      done.Wait();
-    }
-    public override SynchronizationContext CreateCopy() => this;
     internal void Pump() {
       int n = m_Queue.Count;
       while (n-- > 0 && m_Queue.TryDequeue(out var item)) {

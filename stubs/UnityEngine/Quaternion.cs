@@ -188,7 +188,6 @@ namespace UnityEngine {
       m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 p) => new Vector3(
       m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
     public Quaternion rotation => Quaternion.FromBasis(GetColumn(0).normalized, GetColumn(1).normalized, GetColumn(2).normalized);
     public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 {

@@ -184,7 +184,7 @@ namespace UnityEngine {
     static readonly int MainTex = Shader.PropertyToID("_MainTex"), MainColor = Shader.PropertyToID("_Color");
     Shader assigned;
     int queue = -1;
-    /// <summary>A material without a shader gets the error shader, as in Unity.</summary>
+    /// <summary>A material given no shader gets the error shader, so its shader (and its name) is never null.</summary>
     public Shader shader { get => assigned; set => assigned = value != null ? value : Shader.Find("Hidden/InternalErrorShader"); }
     /// <summary>-1 means the shader's queue; these shaders keep the geometry queue.</summary>
     public int renderQueue { get => queue >= 0 ? queue : 2000; set => queue = value; }
@@ -335,7 +335,6 @@ namespace UnityEngine {
     public int cullingMask = -1, depth;
     public Vector2 lensShift;
     public RenderTexture targetTexture;
-    public Color backgroundColor;
     float? fixedAspect;
     public Rect pixelRect {
       get => targetTexture != null ? new Rect(0, 0, targetTexture.width, targetTexture.height) : new Rect(0, 0, Screen.width, Screen.height);
@@ -387,7 +386,6 @@ namespace UnityEngine {
     public Color startColor = Color.white, endColor = Color.white;
     public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
     public void SetPosition(int index, Vector3 position) => positions[index] = position;
-    public Vector3 GetPosition(int index) => positions[index];
   }
 
   public class TrailRenderer : Renderer {

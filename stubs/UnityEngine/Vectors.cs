@@ -106,7 +106,6 @@ namespace UnityEngine {
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
     public static Vector3 ClampMagnitude(Vector3 v, float max) { float s = v.sqrMagnitude; if (s > max * max) return v * (max / MathF.Sqrt(s)); return v; }
     public static Vector3 MoveTowards(Vector3 c, Vector3 t, float d) { var diff = t - c; float m = diff.magnitude; if (m <= d || m == 0) return t; return c + diff / m * d; }
-    public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); if (s < Mathf.Epsilon) return zero; return n * (Dot(v, n) / s); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = Dot(n, n); if (s < Mathf.Epsilon) return v; return v - n * (Dot(v, n) / s); }
     public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(n, d) * n;
     public static float Angle(Vector3 a, Vector3 b) {

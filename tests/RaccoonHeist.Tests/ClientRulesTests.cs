@@ -167,7 +167,8 @@ namespace RaccoonHeist.Tests {
     public void ViewsMirrorTheSimulationOfARunningSoloHeist() {
       string folder = Path.Combine(Path.GetTempPath(), "heist-motor-" + Guid.NewGuid().ToString("N"));
       PlayerPrefs.Folder = folder;
-      Program.Setup("-heist-smoke", "solo", "-heist-seconds", "6");
+      ProgramTests.CommandLine("-heist-smoke", "solo", "-heist-seconds", "6");
+      Program.Setup();
       Engine.Reset();
       int mirrored = 0, jumps = 0, landings = 0, lastJump = -1, lastLanding = -1, swept = 0;
       float firstYaw = float.NaN;
@@ -205,7 +206,7 @@ namespace RaccoonHeist.Tests {
         }
       } finally {
         Engine.Shutdown();
-        Program.Setup();
+        ProgramTests.CommandLine();
         PlayerPrefs.Folder = null;
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
       }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using RaccoonHeist.Player;
 using UnityEngine;
 using Xunit;
@@ -11,16 +12,25 @@ namespace RaccoonHeist.Tests {
   /// <summary>The program started in-process as the player would: its command line, scene 0, then the game's own smoke command.</summary>
   [Collection("Engine")]
   public class ProgramTests {
+    /// <summary>Sets what Environment.GetCommandLineArgs returns to the program's path followed by args.</summary>
+    internal static void CommandLine(params string[] args) {
+      var line = new string[args.Length + 1];
+      line[0] = Environment.ProcessPath ?? "RaccoonHeist.Player";
+      args.CopyTo(line, 1);
+      typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, line);
+    }
+
     static (int code, List<string> log) Run(params string[] args) {
       PlayerPrefs.Folder = Path.Combine(Path.GetTempPath(), "heist-program-" + Guid.NewGuid().ToString("N"));
-      Program.Setup(args);
+      CommandLine(args);
+      Program.Setup();
       Engine.Reset();
       var log = new List<string>();
       Application.logMessageReceived += (message, trace, type) => log.Add(message);
       Engine.LoadScene(0);
       Engine.StepUntil(() => Engine.QuitRequested, 60 * 20);
       Engine.Shutdown();
-      Program.Setup();
+      CommandLine();
       return (Engine.ExitCode, log);
     }
 
