@@ -167,7 +167,7 @@ namespace UnityEngine {
             while (!m_Stop && (line = Console.In.ReadLine()) != null) { var l = line; m_Queue.Enqueue(() => Command(l)); }
             return;
           }
-          Console.WriteLine("[keys: arrows = d-pad/stick, Enter = confirm, Backspace = back, Esc = menu; ':' then a button label + Enter clicks it, ':' N=TEXT types into field N]");
+          Console.WriteLine("[keys: arrows = d-pad/stick, Enter = confirm, Backspace = back, Esc = menu; J/L/I/K = look, Z/X/M = left/right/middle mouse button; ':' then a button label + Enter clicks it, ':' N=TEXT types into field N]");
           while (!m_Stop) { var k = Console.ReadKey(true); m_Queue.Enqueue(() => Key(k)); }
         } catch (InvalidOperationException) { } catch (System.IO.IOException) { }
       }
@@ -193,15 +193,17 @@ namespace UnityEngine {
           case "click": if (!Click(arg)) Console.WriteLine("(no button '" + arg + "')"); break;
           case "type": TypeText(arg); break;
           case "key":
-            // Terminal keys (Enter, Backspace, Escape, arrows, Tab) map as when typed; other names are a Key or a GamepadButton.
+            // Terminal keys (Enter, Backspace, Escape, arrows, Tab) map as when typed; other names are a Key, a GamepadButton or a mouse name (MouseLeft/Right/Middle, LookLeft/Right/Up/Down).
             if (Enum.TryParse<ConsoleKey>(arg, true, out var ck) && (ck == ConsoleKey.Enter || ck == ConsoleKey.Backspace || ck == ConsoleKey.Escape || ck == ConsoleKey.Tab || (ck >= ConsoleKey.LeftArrow && ck <= ConsoleKey.DownArrow)))
               InputState.FromConsole(new ConsoleKeyInfo('\0', ck, false, false, false));
             else if (Enum.TryParse<Key>(arg, true, out var key)) Press(key); else if (Enum.TryParse<GamepadButton>(arg, true, out var b)) Press(b);
+            else if (InputState.MouseControl(arg) is string mouse) InputState.Tap(mouse);
             break;
           case "hold": case "release":
             bool down = verb == "hold";
             if (Enum.TryParse<Key>(arg, true, out var hk)) { if (down) Hold(hk); else Release(hk); }
             else if (Enum.TryParse<GamepadButton>(arg, true, out var hb)) { if (down) Hold(hb); else Release(hb); }
+            else if (InputState.MouseControl(arg) is string hm) InputState.Set(hm, down);
             break;
           case "quit": Application.Quit(0); break;
           default: if (!Click(line)) Console.WriteLine("(no button '" + line + "'; commands: LABEL, click LABEL, N=TEXT or type TEXT for field N, key|hold|release NAME, quit)"); break;

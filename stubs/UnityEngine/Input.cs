@@ -195,6 +195,12 @@ namespace UnityEngine.InputSystem {
     internal static Vector2 s_LeftStick, s_RightStick, s_MousePos, s_MouseDelta;
     internal static float s_LeftTrigger, s_RightTrigger;
     const double kTerminalHold = 0.12;
+    // The mouse as held names: its buttons, and the look moving its delta by kLookSpeed pixels a second while held.
+    // Terminal letters the game does not read stand for them, in this order: Z, X, M, J, L, I, K.
+    static readonly string[] s_MouseControls = { "MouseLeft", "MouseRight", "MouseMiddle", "LookLeft", "LookRight", "LookUp", "LookDown" };
+    const string kMouseLetters = "ZXMJLIK";
+    const float kLookSpeed = 900f;
+    internal static string MouseControl(string name) => Array.Find(s_MouseControls, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
 
     static InputState() { Reset(); }
     internal static void Reset() {
@@ -221,7 +227,10 @@ namespace UnityEngine.InputSystem {
         case ConsoleKey.Spacebar: HoldFor(Key.Space); return;
       }
       char c = char.ToUpperInvariant(k.KeyChar);
-      if (c >= 'A' && c <= 'Z') { HoldFor(Key.A + (c - 'A')); if (char.IsUpper(k.KeyChar)) HoldFor(Key.LeftShift); }
+      if (c >= 'A' && c <= 'Z') {
+        HoldFor(Key.A + (c - 'A')); if (char.IsUpper(k.KeyChar)) HoldFor(Key.LeftShift);
+        int mouse = kMouseLetters.IndexOf(c); if (mouse >= 0) HoldFor(s_MouseControls[mouse]);
+      }
       else if (c >= '1' && c <= '9') HoldFor(Key.Digit1 + (c - '1'));
       else if (c == '0') HoldFor(Key.Digit0);
       else if (c == '[') HoldFor(Key.LeftBracket);
@@ -251,10 +260,11 @@ namespace UnityEngine.InputSystem {
         pad.rightStick.m_Prev = pad.rightStick.m_Value; pad.rightStick.m_Value = s_RightStick;
         var m = s_Mouse;
         m.position.m_Prev = m.position.m_Value; m.position.m_Value = s_MousePos;
+        s_MouseDelta += new Vector2((D("LookRight") ? 1 : 0) - (D("LookLeft") ? 1 : 0), (D("LookUp") ? 1 : 0) - (D("LookDown") ? 1 : 0)) * (kLookSpeed * Time.unscaledDeltaTime);
         m.delta.m_Prev = m.delta.m_Value; m.delta.m_Value = s_MouseDelta; s_MouseDelta = Vector2.zero;
-        m.leftButton.m_Prev = m.leftButton.m_Value; m.leftButton.m_Value = D("mouse0") ? 1 : 0;
-        m.rightButton.m_Prev = m.rightButton.m_Value; m.rightButton.m_Value = D("mouse1") ? 1 : 0;
-        m.middleButton.m_Prev = m.middleButton.m_Value; m.middleButton.m_Value = D("mouse2") ? 1 : 0;
+        m.leftButton.m_Prev = m.leftButton.m_Value; m.leftButton.m_Value = D("MouseLeft") ? 1 : 0;
+        m.rightButton.m_Prev = m.rightButton.m_Value; m.rightButton.m_Value = D("MouseRight") ? 1 : 0;
+        m.middleButton.m_Prev = m.middleButton.m_Value; m.middleButton.m_Value = D("MouseMiddle") ? 1 : 0;
         s_Tapped.Clear();
         var expired = new List<object>(); foreach (var kv in s_Timed) if (kv.Value < now) expired.Add(kv.Key);
         foreach (var k in expired) s_Timed.Remove(k);
