@@ -144,7 +144,9 @@ namespace RaccoonHeist.Player {
         Bounds = new Bounds(Vector3.zero, new Vector3(Level.Extents.X.AsFloat * 2, 10, Level.Extents.Z.AsFloat * 2)) } };
 
       var level = new GameObject("Level");
-      level.Child("Ground").Model("Asphalt").transform.localScale = new Vector3(Level.Extents.X.AsFloat * 2, .01f, Level.Extents.Z.AsFloat * 2);
+      var ground = level.Child("Ground");
+      ground.Model("Asphalt").transform.localScale = new Vector3(Level.Extents.X.AsFloat * 2, .01f, Level.Extents.Z.AsFloat * 2);
+      ground.AddComponent<BoxCollider>();
       foreach (var (position, half) in Level.Boxes) {
         var box = level.Child("Box", position.ToUnityVector3());
         box.Model("Concrete");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Photon.Deterministic;
 using Quantum;
 using RaccoonHeist;
@@ -279,6 +280,27 @@ namespace RaccoonHeist.Tests {
       Assert.False(bulb.enabled);
       Assert.Equal(.8f, bulb.shadowStrength, 4);
       Assert.Equal("Heist", Object.FindFirstObjectByType<HeistMusicPlayer>().CurrentPlaylist.name);
+      Assert.Empty(problems);
+    }
+
+    /// <summary>Job 19: the raccoon hides behind the long wall, where the zombies it draws stop on the far side out of sight; after 15 s unseen the HUD's
+    /// indicator lays its trail dashes on the ground toward the nearest one.</summary>
+    [Fact]
+    public void ZombieTrailIsDrawnOnTheGroundWhileAZombieStaysOutOfSight() {
+      var session = Solo();
+      var raccoon = session.LocalView.transform;
+      Engine.Hold(Key.LeftShift);
+      foreach (var (key, arrived) in new (Key, Func<bool>)[] { (Key.S, () => raccoon.position.z < -13), (Key.A, () => raccoon.position.x < -26), (Key.W, () => raccoon.position.z > -8) }) {
+        Engine.Hold(key);
+        Assert.True(Engine.StepUntil(arrived, 600));
+        Engine.Release(key);
+      }
+      Engine.Release(Key.LeftShift);
+      var indicator = typeof(HeistSurvivalHud).GetField("zombieIndicator", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Object.FindFirstObjectByType<HeistSurvivalHud>());
+      object Field(string name) => indicator.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(indicator);
+      Assert.True(Engine.StepUntil(() => (int)Field("dashCount") > 0, 60 * 20), "no trail dashes");
+      // Each dash lies 2.5 cm above the ground's top face (y 0.005).
+      Assert.All(((Mesh)Field("mesh")).vertices, v => Assert.Equal(.03f, v.y, 3));
       Assert.Empty(problems);
     }
 
