@@ -10,22 +10,35 @@ namespace RaccoonHeist.Player {
     public static readonly HeistWorld World;
     public static readonly HeistHordeConfig Horde;
     public static readonly Map Map;
-    public static readonly HeistVehicleConfig Car = new HeistVehicleConfig();
+    public static readonly HeistVehicleConfig Car = new HeistVehicleConfig { SwitchableHeadlights = true };
+    // A walk-in van shown with the car's view: a floor box, the ramp slot and the door blocker on its left (-X) side.
+    public static readonly HeistVehicleConfig Van = new HeistVehicleConfig {
+      WalkableInterior = true, BodyExtents = new FPVector3(1, 1, F(2500)), BodyCenter = FPVector3.Up,
+      Entrance = new FPVector3(F(-1100), F(200), 0), DriverAccessPoint = new FPVector3(0, F(200), F(1500)),
+      CabinCollision = new[] {
+        new HeistVehicleConfig.CabinBox { Center = new FPVector3(0, F(100), 0), Extents = new FPVector3(1, F(100), F(2500)) },
+        new HeistVehicleConfig.CabinBox { Center = new FPVector3(F(-1400), F(50), 0), Extents = new FPVector3(F(400), F(50), F(600)) },
+      },
+      EntranceRampIndex = 1,
+      EntranceRampStowed = new HeistVehicleConfig.CabinBox { Center = new FPVector3(F(-1050), F(700), 0), Extents = new FPVector3(F(20), F(500), F(600)) },
+      EntranceBlocker = new HeistVehicleConfig.CabinBox { Center = new FPVector3(F(-950), F(700), 0), Extents = new FPVector3(F(50), F(500), F(600)) },
+    };
     public static readonly HeistRideConfig Skateboard = new HeistRideConfig { Kind = HeistRideKind.Skateboard };
     public static readonly HeistRideConfig Scooter = new HeistRideConfig { Kind = HeistRideKind.Scooter };
-    // Ground size (half extents) and the boxes placed on it: a wall, a counter and a loading ledge.
+    // Ground size (half extents) and the boxes placed on it: a wall, a counter, a loading ledge and a curb.
     public static readonly FPVector3 Extents = new FPVector3(40, 0, 40);
     public static readonly (FPVector3 position, FPVector3 half)[] Boxes = {
       (new FPVector3(-14, 2, 0), new FPVector3(F(250), 2, 10)),
       (new FPVector3(-6, F(500), 10), new FPVector3(2, F(500), F(600))),
       (new FPVector3(8, F(300), 12), new FPVector3(2, F(300), 1)),
+      (new FPVector3(3, F(100), 3), new FPVector3(5, F(100), F(500))),
     };
     public static readonly HeistDoorDefinition Door = new HeistDoorDefinition {
       Position = new FPVector3(-14, 0, 11), Rotation = FPQuaternion.Identity, Center = new FPVector3(F(500), F(1010), 0), Extents = new FPVector3(F(500), 1, F(50)),
       OpeningAngle = 90, OpeningSpeed = 180, ClosingSpeed = 180, Response = F(100), HoldTime = 1, PushReach = F(300), Layer = 0,
     };
     public static readonly HeistCameraDefinition Camera = new HeistCameraDefinition {
-      Origin = new FPVector3(-10, 3, -10), Heading = FPQuaternion.Euler(0, 45, 0), Tilt = 25, Start = -40, End = 40, Speed = 20, Pause = 1,
+      Origin = new FPVector3(-10, 3, 0), Heading = FPQuaternion.Euler(0, 45, 0), Tilt = 25, Start = -40, End = 40, Speed = 20, Pause = 1,
       HorizontalFov = 60, VerticalFov = 45, Range = 18, Near = F(100), ObstructionMask = 1,
     };
     public static readonly HeistRouteBarrierDefinition Barrier = new HeistRouteBarrierDefinition {
@@ -66,13 +79,13 @@ namespace RaccoonHeist.Player {
       var zombieViews = new AssetRef<EntityView>[] { Prefabs.Zombie };
       Horde = new HeistHordeConfig {
         Name = "ShopCoop Horde", ZombieViews = zombieViews, RegularVariants = 1,
-        SpawnPoints = new[] { new FPVector3(16, 0, 16), new FPVector3(-10, 0, 18), new FPVector3(18, 0, -12), new FPVector3(-4, 0, -32) },
+        SpawnPoints = new[] { new FPVector3(16, 0, 16), new FPVector3(-2, 0, 18), new FPVector3(18, 0, -12), new FPVector3(-4, 0, -32) },
         SpawnZones = new[] { 0, 0, 0, 1 },
         SpawnRegions = new[] {
           new HeistSpawnRegion { Name = "Street", Mask = 1, First = 0, Count = 3 },
           new HeistSpawnRegion { Name = "Yard", Mask = 2, First = 3, Count = 1 },
         },
-        Routes = new[] { new HeistUnlockRoute { Name = "Yard gate", PlacedGate = true, Price = 750, RequiredRegions = 1, OpensRegions = 2, LockedHint = "Open the gate" } },
+        Routes = new[] { new HeistUnlockRoute { Name = "Yard gate", PlacedGate = true, NavigationRegion = 1, Price = 750, RequiredRegions = 1, OpensRegions = 2, LockedHint = "Open the gate" } },
         Barriers = new[] { Barrier },
         NavigationZones = new[] { new HeistNavigationZone { Neighbors = new[] { 1 } }, new HeistNavigationZone { Routes = 1, Neighbors = new[] { 0 } } },
         TriangleZones = new[] { 0, 0, 1, 1 },
@@ -91,7 +104,10 @@ namespace RaccoonHeist.Player {
       World = new HeistWorld {
         Name = "ShopCoop World", Controller = controller, PlayerView = Prefabs.Raccoon, ContentVersion = "shopcoop-1",
         Spawns = new[] { new FPVector3(0, 0, 0), new FPVector3(2, 0, 0), new FPVector3(4, 0, 0), new FPVector3(6, 0, 0) },
-        Vehicles = new[] { new HeistVehicleDefinition { Prototype = (AssetRef<EntityPrototype>)car, Config = Car, Position = new FPVector3(24, 0, 0), Rotation = FPQuaternion.Identity } },
+        Vehicles = new[] {
+          new HeistVehicleDefinition { Prototype = (AssetRef<EntityPrototype>)car, Config = Car, Position = new FPVector3(24, 0, 0), Rotation = FPQuaternion.Identity },
+          new HeistVehicleDefinition { Prototype = (AssetRef<EntityPrototype>)car, Config = Van, Position = new FPVector3(24, 0, -10), Rotation = FPQuaternion.Euler(0, -90, 0) },
+        },
         VehicleStations = new[] { new HeistVehicleStationDefinition {
           Position = new FPVector3(20, 0, 20), SpawnPosition = new FPVector3(26, 0, 20), SpawnRotation = FPQuaternion.Identity, Range = 3,
           Choices = new[] { new HeistVehicleChoice { Name = "HATCHBACK", Prototype = (AssetRef<EntityPrototype>)car, Config = Car } },

@@ -162,7 +162,7 @@ namespace RaccoonHeist.Player {
       var head = lamp.Child("Head", Vector3.up * 5);
       var light = head.AddComponent<Light>();
       light.type = LightType.Spot;
-      lamp.AddComponent<HeistStreetLamp>().Set("lights", new[] { light }).Set("lenses", new Renderer[] { head.Model("Lamp lens") });
+      lamp.AddComponent<HeistStreetLamp>().Set("lights", new[] { light }).Set("visibleCone", true).Set("lenses", new Renderer[] { head.Model("Lamp lens") });
     }
 
     static SwingDoor Door(GameObject level, HeistDoorDefinition definition) {

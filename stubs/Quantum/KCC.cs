@@ -138,7 +138,8 @@ namespace Quantum {
       var blocked = false;
       foreach (var hit in overlapInfo.ColliderHits) blocked |= (hit.CollisionType & (EKCCCollisionType.Wall | EKCCCollisionType.Slope)) != 0;
       if (!blocked) return;
-      var raised = d.TargetPosition + FPVector3.Up * StepHeight + lost;
+      // Forward by at least the radius, so the capsule's bottom comes over the step's top even after a short (walking) move step.
+      var raised = d.TargetPosition + FPVector3.Up * StepHeight + lost.Normalized * FPMath.Max(lost.Magnitude, d.Radius);
       if (KCCSystem.Blocked(context, raised)) return;
       var cast = KCCShapeCastInfo.Get();
       try {

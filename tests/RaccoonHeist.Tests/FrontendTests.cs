@@ -282,6 +282,14 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
+    /// <summary>Job 19: the menu's music player starts a track of the menu playlist.</summary>
+    [Fact]
+    public void MenuMusicStartsATrack() {
+      HeistMusicPlayer music = null;
+      Assert.True(Engine.StepUntil(() => (music = Object.FindFirstObjectByType<HeistMusicPlayer>()) != null && music.CurrentTrack != null), "no track started");
+      Assert.Equal("Menu theme", music.CurrentTrack.name);
+    }
+
     /// <summary>Job 7: Tab cycles the follow camera through third person, top down and isometric, and the next input tells the simulation to aim overhead.</summary>
     [Fact]
     public void TabCyclesTheCameraView() {

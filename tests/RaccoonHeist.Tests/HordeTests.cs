@@ -7,6 +7,7 @@ using Assert = Xunit.Assert;
 namespace RaccoonHeist.Tests {
   /// <summary>Horde waves (HeistHordeSystem, HeistSurvival.CompleteWave, HeistProgression.ReachableZones) on a 100 m navmesh
   /// around raccoon 0 at the origin. A chasing zombie and kills by gunfire are covered by PhysicsWorldTests and CombatTests.</summary>
+  [Collection("Engine")]
   public unsafe class HordeTests {
     /// <summary>One zone over the whole navmesh, one spawn region over the points, a motionless attack; 1 s preparation.</summary>
     static void Arena(HeistHordeConfig horde, params FPVector3[] points) {
@@ -142,6 +143,24 @@ namespace RaccoonHeist.Tests {
       });
       run.Seconds(4);
       Assert.Equal((1, 3, 0), (run.Frame.GetSingleton<HeistHorde>().Wave, run.Frame.GetSingleton<HeistHorde>().ToSpawn, run.Frame.ComponentCount<HeistZombie>()));
+    }
+
+    /// <summary>The program's level: with the yard gate's route bought before wave 1, a zombie of the wave spawns at the yard's point behind the gate.</summary>
+    [Fact]
+    public void YardSpawnsOnceItsRouteIsBought() {
+      using var level = ProgramTests.ShopCoop();
+      var config = HeistHordeSystem.Config(level.Frame);
+      var survivor = level.Frame.Unsafe.GetPointer<HeistSurvivor>(level.Raccoon);
+      survivor->Points = config.Routes[0].Price;
+      Assert.True(HeistProgression.Purchase(ref *level.Frame.Unsafe.GetPointerSingleton<HeistHorde>(), ref *survivor, config, 0));
+      var yard = config.SpawnPoints[config.SpawnRegions[1].First];
+      bool Spawned() {
+        var zombies = level.Frame.Filter<HeistZombie, Transform3D>();
+        while (zombies.Next(out _, out _, out var pose)) if ((pose.Position - yard).SqrMagnitude < 1) return true;
+        return false;
+      }
+      for (var i = 0; i < 60 * 10 && !Spawned(); i++) level.Step(1);
+      Assert.True(Spawned());
     }
   }
 }

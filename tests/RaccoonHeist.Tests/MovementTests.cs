@@ -24,6 +24,17 @@ namespace RaccoonHeist.Tests {
       var ground = new StaticCollider3D { Rotation = FPQuaternion.Identity, Shape = new Shape3D { Type = Shape3DType.Plane } };
       var map = new Map { StaticColliders3D = [ground, .. statics] };
       Game = new QuantumGame(new RuntimeConfig { Map = map, HeistWorld = World, AnimationDrivenMovement = animationDriven });
+      Begin();
+    }
+
+    /// <summary>A given world and map, as a scene of the program hands them to its session.</summary>
+    public RaccoonLevel(HeistWorld world, AssetRef<Map> map) {
+      World = world;
+      Game = new QuantumGame(new RuntimeConfig { Map = map, HeistWorld = world });
+      Begin();
+    }
+
+    void Begin() {
       Game.InputProvider = (player, tick) => Input;
       Game.Start();
       Game.AddPlayer(0, new RuntimePlayer());
@@ -36,6 +47,7 @@ namespace RaccoonHeist.Tests {
     public void Dispose() => Game.Destroy();
   }
 
+  [Collection("Engine")]
   public unsafe class MovementTests {
     [Theory]
     [InlineData(false, false, 1400)]
@@ -214,6 +226,16 @@ namespace RaccoonHeist.Tests {
       Assert.True(ride.Speed > 1);
       Assert.True(level.Position.Z > FP._1 + FP._0_50);
       Assert.Equal(level.Position, level.Frame.Get<Transform3D>(level.Motor->Ride).Position);
+    }
+
+    /// <summary>The program's level: walking (not sprinting) from spawn 0 into the 0.2 m curb 2.5 m ahead, the raccoon steps up onto it.</summary>
+    [Fact]
+    public void WalkingRaccoonStepsUpOntoTheLevelsCurb() {
+      using var level = ProgramTests.ShopCoop();
+      level.Input = new Input { Move = new FPVector2(0, 1) };
+      level.Step(120);
+      Assert.InRange(level.Position.Z.AsFloat, 2.5f, 3.5f);
+      Assert.InRange(level.Position.Y.AsFloat, .19f, .21f);
     }
   }
 }

@@ -20,6 +20,16 @@ namespace RaccoonHeist.Tests {
       typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, line);
     }
 
+    /// <summary>The level as the program's ShopCoop scene (scene 2 of the build) hands it to its session, run without the session.</summary>
+    internal static RaccoonLevel ShopCoop() {
+      Program.Setup();
+      Engine.Reset();
+      Engine.LoadScene(2);
+      HeistSession session = null;
+      Assert.True(Engine.StepUntil(() => (session = UnityEngine.Object.FindFirstObjectByType<HeistSession>()) != null));
+      return new RaccoonLevel(session.World, session.Map.Asset);
+    }
+
     static (int code, List<string> log) Run(params string[] args) {
       PlayerPrefs.Folder = Path.Combine(Path.GetTempPath(), "heist-program-" + Guid.NewGuid().ToString("N"));
       CommandLine(args);
