@@ -98,7 +98,9 @@ namespace RaccoonHeist
 
         internal void BindOwner(int playerSlot)
         {
+            var held = mountedOwner;
             ClearOwner();
+            SetMountedOwner(held);
             // Only slots 0 to 3 have owner layers, 8 to 11. Any other slot leaves the owner
             // cleared.
             if (playerSlot < 0 || playerSlot >= 4) return;
@@ -108,6 +110,7 @@ namespace RaccoonHeist
             Light.cullingMask = ~(1 << ownerLayer);
             foreach (var renderer in ownerRenderers)
                 if (renderer != null) renderer.gameObject.layer = ownerLayer;
+            if (mountedOwner != null) mountedOwner.gameObject.layer = ownerLayer;
         }
 
         /// <summary>Moves an extra held renderer onto the owner layer and restores its layer when it is replaced.</summary>
