@@ -99,14 +99,14 @@ namespace RaccoonHeist
                 Physics.IgnoreCollision(leafCollider, hingeFrame[i], true);
             }
 
-            // Absolute world scale is used for box queries and hinge offsets, so a mirrored
+            // Absolute world scale is used for box queries, so a mirrored
             // (negative) scale still yields positive half extents.
             scale = transform.lossyScale;
             scale = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
             // Hinge point in the parent's space at the closed pose, fixed once here so later yaw
             // changes rotate about it instead of drifting with the leaf's own position.
             closedHingeLocalPosition = transform.localPosition +
-                closedLocalRotation * Vector3.Scale(hingeOffset, transform.localScale);
+                transform.localRotation * Vector3.Scale(hingeOffset, transform.localScale);
 
             // Adopt authored poses as their nearest native yaw. This keeps stock blockout doors interactive even
             // when their scenes were arranged directly in Unity rather than through a generator.
@@ -235,8 +235,8 @@ namespace RaccoonHeist
             Quaternion rotation = WorldRotation(angle);
             Vector3 boxCenter = WorldPosition(angle) + rotation * Vector3.Scale(leafCollider.center, scale);
             Vector3 halfExtents = Vector3.Scale(leafCollider.size, scale) * 0.5f +
-                new Vector3(0.035f, 0.025f, pushReach);
-            // The leaf box is widened by pushReach along local Z only, so pushers are found just
+                (WidthAlongZ ? new Vector3(pushReach, 0.025f, 0.035f) : new Vector3(0.035f, 0.025f, pushReach));
+            // The leaf box is widened by pushReach along the leaf's face normal only, so pushers are found just
             // in front of or behind the leaf face.
             int found = Physics.OverlapBoxNonAlloc(boxCenter, halfExtents, pushers, rotation,
                 obstacleLayers, QueryTriggerInteraction.Ignore);
@@ -345,7 +345,7 @@ namespace RaccoonHeist
         /// The leaf's pivot orbits the fixed world hinge, so the hinge stays in place at any yaw.
         /// </summary>
         private Vector3 WorldPosition(float yaw) =>
-            WorldHinge - WorldRotation(yaw) * Vector3.Scale(hingeOffset, scale);
+            WorldHinge - WorldRotation(yaw) * Vector3.Scale(hingeOffset, transform.lossyScale);
 
         private bool WouldBlock(float from, float to)
         {
