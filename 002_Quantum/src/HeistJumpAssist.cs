@@ -34,7 +34,7 @@ namespace Quantum
 			for (var turn = 0; turn < 3; turn++)
 			{
 				var yaw = turn == 0 ? 0 : turn == 1 ? 10 : -10;
-				var shifted = FPQuaternion.Euler(0, yaw, 0) * direction;
+				var shifted = FPQuaternion.Euler(0, yaw, 0) * direction.Normalized;
 				var origin = start + shifted * HeistMath.F(scan) + FPVector3.Up * HeistMath.F(1700);
 				if (!HeistQueries.Cast(context, origin, 0, FPVector3.Down, HeistMath.F(1900), out var landing, out _))
 					continue;

@@ -112,15 +112,17 @@ namespace RaccoonHeist.Tests {
       Assert.Equal(jumps ? jumpsBefore + 1 : jumpsBefore, level.Motor->JumpSequence);
     }
 
-    /// <summary>A 0.6 m ledge 1.5 m ahead: the jump is planned onto it and flown as an assisted arc.</summary>
-    [Fact]
-    public void JumpTowardALedgeIsAssistedOntoIt() {
-      var ledge = new StaticCollider3D { Position = new FPVector3(0, HeistMath.F(300), HeistMath.F(2500)), Rotation = FPQuaternion.Identity, Shape = Shape3D.CreateBox(new FPVector3(2, HeistMath.F(300), 1)) };
+    /// <summary>A 0.6 m ledge 1.5 m ahead: the jump is planned onto it and flown as an assisted arc. With the stick pushed three quarters, one 1.7 m ahead is still reached.</summary>
+    [Theory]
+    [InlineData(1000, 2500)]
+    [InlineData(750, 2700)]
+    public void JumpTowardALedgeIsAssistedOntoIt(int stick, int ledgeZ) {
+      var ledge = new StaticCollider3D { Position = new FPVector3(0, HeistMath.F(300), HeistMath.F(ledgeZ)), Rotation = FPQuaternion.Identity, Shape = Shape3D.CreateBox(new FPVector3(2, HeistMath.F(300), 1)) };
       using var level = new RaccoonLevel(statics: ledge);
       level.Step(10);
-      level.Input = new Input { Move = new FPVector2(0, 1) };
+      level.Input = new Input { Move = new FPVector2(0, HeistMath.F(stick)) };
       level.Step(10);
-      level.Input = new Input { Move = new FPVector2(0, 1), Jump = true };
+      level.Input = new Input { Move = new FPVector2(0, HeistMath.F(stick)), Jump = true };
       level.Step(1);
       Assert.True(level.Motor->HasPlan);
       var assisted = false;
