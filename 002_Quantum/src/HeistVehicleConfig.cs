@@ -79,10 +79,10 @@ public class HeistVehicleConfig : AssetObject {
   /// </summary>
   public bool UsesSteps => BoardingSteps != null && BoardingSteps.Length >= 6;
   /// <summary>
-  /// Negative sides use the left path only when it has at least two points. Otherwise both sides
+  /// Negative sides use the left path only when it has at least six points. Otherwise both sides
   /// share BoardingSteps.
   /// </summary>
-  public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length > 1 ? LeftBoardingSteps : BoardingSteps;
+  public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length >= 6 ? LeftBoardingSteps : BoardingSteps;
   /// <summary>
   /// EntrySides is a bit mask: bit 1 allows the left side (negative) and bit 2 the right. The
   /// default of 3 allows both sides, and 0 blocks entry.
