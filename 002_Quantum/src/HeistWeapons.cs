@@ -516,7 +516,7 @@ namespace Quantum
                     if (frame.TryGet(entity, out loot) && loot.Carrier.IsValid) continue;
                     var seen = false;
                     // Several colliders on one entity would otherwise apply splash more than once.
-                    for (var prior = 0; prior < index; prior++) if (hits[prior].Entity == entity) { seen = true; break; }
+                    for (var prior = 0; prior < index; prior++) if (hits[prior].Entity == entity && (!hits[prior].IsTrigger || frame.Has<HeistZombie>(entity))) { seen = true; break; }
                     if (seen) continue;
                     var offset = pose.Position - center;
                     var distance = offset.Magnitude;
