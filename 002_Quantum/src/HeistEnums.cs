@@ -7,7 +7,7 @@ namespace Quantum
 	}
 
 	/// <summary>
-	/// Ride trick ids as stored in HeistRide.Trick (HeistRides.2.cs). BoardSlide is the pop shuvit:
+	/// Ride trick ids as stored in HeistRide.Trick (HeistRides.cs). BoardSlide is the pop shuvit:
 	/// the only trick whose finished rotation lets a grind start and keeps the deck reversed.
 	/// </summary>
 	public enum HeistRideTrick
