@@ -31,9 +31,9 @@ namespace UnityEngine {
     public static bool operator !=(Object a, Object b) => !(a == b);
     public static implicit operator bool(Object o) => Alive(o);
 
-    // Copy for Instantiate of non-GameObject objects (meshes, materials, assets); part 2 may override.
+    // Copy for Instantiate of non-GameObject objects (meshes, materials, assets); a subclass may override.
     protected internal virtual Object CloneObject() { var c = (Object)MemberwiseClone(); c.m_Id = ++s_NextId; return c; }
-    // Called when the object is destroyed; part 2 may override to release what it holds.
+    // Called when the object is destroyed; a subclass may override to release what it holds.
     protected internal virtual void OnObjectDestroyed() { }
 
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
@@ -118,7 +118,7 @@ namespace UnityEngine {
     }
     public bool isActiveAndEnabled => m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy;
     internal void SetEnabledRaw(bool v) { m_Enabled = v; }
-    // Part 2 hook: called when enabled changes on a built-in (non-script) behaviour.
+    // Called when enabled changes on a built-in (non-script) behaviour.
     protected internal virtual void OnEnabledChanged() { }
   }
 

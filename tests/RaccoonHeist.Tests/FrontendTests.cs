@@ -71,7 +71,7 @@ namespace RaccoonHeist.Tests {
 
     static Frame Verified(HeistSession session) => session.Runner.Game.Frames.Verified;
 
-    /// <summary>Job 1: every main-menu page is reached with its buttons and keys; the name and colours picked on the appearance page are saved and shown again after a restart, and QUIT TO DESKTOP quits.</summary>
+    /// <summary>Every main-menu page is reached with its buttons and keys; the name and colours picked on the appearance page are saved and shown again after a restart, and QUIT TO DESKTOP quits.</summary>
     [Fact]
     public void MainMenuPagesAreReachedAndTheLookIsSaved() {
       Click("SETTINGS");
@@ -122,7 +122,7 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
-    /// <summary>Job 2: the settings page steps master and music volume, switches to windowed and raises the frame limit; each applies at once and SAVE &amp; BACK keeps them for the next run.</summary>
+    /// <summary>The settings page steps master and music volume, switches to windowed and raises the frame limit; each applies at once and SAVE &amp; BACK keeps them for the next run.</summary>
     [Fact]
     public void SettingsPageAppliesAndSavesVolumeDisplayAndFrameLimit() {
       Click("SETTINGS");
@@ -152,7 +152,7 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
-    /// <summary>Job 4: a code without its region is refused with the format message; CREATE LOBBY shows the room code, and READY UP then START RUN take the crew into a running online heist in that room.</summary>
+    /// <summary>A code without its region is refused with the format message; CREATE LOBBY shows the room code, and READY UP then START RUN take the crew into a running online heist in that room.</summary>
     [Fact]
     public void LobbyRefusesABadCodeThenCreatesReadiesAndStartsAnOnlineRun() {
       Click("PLAY");
@@ -182,7 +182,7 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
-    /// <summary>Job 5: Esc pauses a solo heist and RETURN TO HEIST resumes it; the menu raises the frame limit, turns master volume down with the pad,
+    /// <summary>Esc pauses a solo heist and RETURN TO HEIST resumes it; the menu raises the frame limit, turns master volume down with the pad,
     /// and queues +1000 scraps that the simulation grants once play resumes; Leave heist goes back to the main menu with both settings saved.</summary>
     [Fact]
     public void InHeistMenuPausesChangesSettingsCheatsAndLeaves() {
@@ -227,7 +227,7 @@ namespace RaccoonHeist.Tests {
       Assert.Equal(254 / 255f, AudioListener.volume, 4);
     }
 
-    /// <summary>Job 19: in a running solo heist the local raccoon's view is bound, each spawned zombie gets its view, the HUD draws the wave, zombie count and ammo
+    /// <summary>In a running solo heist the local raccoon's view is bound, each spawned zombie gets its view, the HUD draws the wave, zombie count and ammo
     /// of the simulation, walking up to the skateboard shows its prompt, and weather, day and night and the heist music run from the game's clock without errors.</summary>
     [Fact]
     public void RunningSoloHeistPresentsItsEntitiesHudAndPrompt() {
@@ -283,7 +283,7 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
-    /// <summary>Job 19: the raccoon hides behind the long wall, where the zombies it draws stop on the far side out of sight; after 15 s unseen the HUD's
+    /// <summary>The raccoon hides behind the long wall, where the zombies it draws stop on the far side out of sight; after 15 s unseen the HUD's
     /// indicator lays its trail dashes on the ground toward the nearest one.</summary>
     [Fact]
     public void ZombieTrailIsDrawnOnTheGroundWhileAZombieStaysOutOfSight() {
@@ -304,7 +304,7 @@ namespace RaccoonHeist.Tests {
       Assert.Empty(problems);
     }
 
-    /// <summary>Job 19: the menu's music player starts a track of the menu playlist.</summary>
+    /// <summary>The menu's music player starts a track of the menu playlist.</summary>
     [Fact]
     public void MenuMusicStartsATrack() {
       HeistMusicPlayer music = null;
@@ -312,7 +312,7 @@ namespace RaccoonHeist.Tests {
       Assert.Equal("Menu theme", music.CurrentTrack.name);
     }
 
-    /// <summary>Job 7: Tab cycles the follow camera through third person, top down and isometric, and the next input tells the simulation to aim overhead.</summary>
+    /// <summary>Tab cycles the follow camera through third person, top down and isometric, and the next input tells the simulation to aim overhead.</summary>
     [Fact]
     public void TabCyclesTheCameraView() {
       var session = Solo();
