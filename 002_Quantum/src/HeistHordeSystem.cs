@@ -91,8 +91,8 @@ namespace Quantum
             if (config.SpawnPoints.Length == 0 || config.ZombieViews.Length == 0) return false;
             // The zone count must fit the 512-entry reachability buffer below. SpawnZones must
             // also pair one-to-one with SpawnPoints, because they are indexed by the same choice.
-            if (config.NavigationZones.Length == 0 || config.NavigationZones.Length > 512 || config.SpawnZones.Length != config.SpawnPoints.Length) return false;
-            var reachable = stackalloc bool[512];
+            if (config.NavigationZones.Length == 0 || config.NavigationZones.Length > HeistProgression.MaximumNavigationZones || config.SpawnZones.Length != config.SpawnPoints.Length) return false;
+            var reachable = stackalloc bool[HeistProgression.MaximumNavigationZones];
             HeistProgression.ReachableZones(frame, config, reachable);
             // Spawn points of all unlocked regions are treated as one flattened index range, so
             // every eligible point is tried once.

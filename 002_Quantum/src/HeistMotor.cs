@@ -85,7 +85,7 @@ namespace Quantum {
       motor.TurnIntent = delta;
       motor.TurnRate = HeistMath.DeltaAngle(yaw, data.LookYaw) / dt;
       motor.Pivoting = false;
-      motor.Motion = 0;
+      motor.Motion = HeistLocomotion.Cruise;
       var velocity = motor.Velocity.XZ.XOY;
       // orbit runs from -1 (moving against the aim) to 1 (moving along it). The speed factor
       // blends from the reduced back-pedal scale up to full speed as orbit rises.

@@ -8,7 +8,7 @@ namespace Quantum {
     /// Entities without HeistSurvivor can always act. Survivors need health left, and no one acts
     /// while the horde is in phase 3.
     /// </summary>
-    public static bool CanAct(Frame frame, EntityRef entity) => !frame.TryGet(entity, out HeistSurvivor survivor) || survivor.Health > 0 && frame.GetSingleton<HeistHorde>().Phase != 3;
+    public static bool CanAct(Frame frame, EntityRef entity) => !frame.TryGet(entity, out HeistSurvivor survivor) || survivor.Health > 0 && frame.GetSingleton<HeistHorde>().Phase != HeistHordeSystem.GameOver;
     public static bool UsesInteraction(Frame frame, EntityRef entity) => frame.TryGet(entity, out HeistSurvivor survivor) && survivor.Interacting;
     public override unsafe void Update(Frame frame) {
       HeistHordeConfig config = HeistHordeSystem.Config(frame);
@@ -97,7 +97,7 @@ namespace Quantum {
       HeistHorde horde = frame.GetSingleton<HeistHorde>();
       frame.Add(entity, new HeistMeleeState());
       // Players joining during phase 3 start eliminated with zero health.
-      bool defeated = horde.Phase == 3;
+      bool defeated = horde.Phase == HeistHordeSystem.GameOver;
       // Starting points grow 150 per wave, capped at 3000 extra, e.g. wave 10 gives 2000.
       // HolsteredWeapon -1 means the second slot is empty.
       frame.Add(entity, new HeistSurvivor { Health = defeated ? FP._0 : config.PlayerHealth, Eliminated = defeated, Points = 500 + Math.Min(3000, horde.Wave * 150), Magazine = config.Weapon(0).Magazine, Reserve = config.Weapon(0).Reserve, Weapon = 0, HolsteredWeapon = -1, VehicleMagazine = config.MagazineSize, VehicleReserve = config.ReserveAmmo, HurtGrace = 4, Station = -1 });

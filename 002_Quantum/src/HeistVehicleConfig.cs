@@ -105,7 +105,7 @@ public class HeistVehicleConfig : AssetObject {
   /// The hop phase ends later when step 4 sits higher and earlier when the transfer is longer. A
   /// zero transfer duration or a zero TransferTimeScale divides by zero.
   /// </summary>
-  public FP CabHopEnd(int side) => F(260) + (F(300) + Steps(side)[4].Y * F(100)) / (HeistVehicles.TransferDurationFor(side,1) * TransferTimeScale);
+  public FP CabHopEnd(int side) => F(260) + (F(300) + Steps(side)[4].Y * F(100)) / (HeistVehicles.TransferDurationFor(side,HeistVehicles.Entering) * TransferTimeScale);
   /// <summary>
   /// Piecewise climb over normalised progress, in this order: walk to step 0, pause, arc hop to
   /// step 2, settle to the grip point, move to step 3, then slide into the seat. Each phase begins

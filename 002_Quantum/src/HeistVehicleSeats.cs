@@ -41,14 +41,14 @@ namespace Quantum
             var rawT = HeistVehicles.TransferProgress(car->TransferElapsed, car->DoorSide, car->TransferPhase, config);
             // Only phase 1 uses live progress. Any other phase treats the transfer as complete (t
             // = 1) in the final branch.
-            var t = car->TransferPhase == 1 ? rawT : FP._1;
+            var t = car->TransferPhase == HeistVehicles.Entering ? rawT : FP._1;
             var localPoint = FPQuaternion.Inverse(pose->Rotation) * (car->TransferPoint - pose->Position);
 
             if (config.WalkableInterior && car->TransferPhase != 0)
             {
                 // Phase 1 walks in and the other phases walk out, so progress is reversed to keep
                 // 0 at the transfer point.
-                var walkPhase = car->TransferPhase == 1 ? rawT : FP._1 - rawT;
+                var walkPhase = car->TransferPhase == HeistVehicles.Entering ? rawT : FP._1 - rawT;
                 // Smoothstep 3t² − 2t³, for example 0.5 gives 0.5 and 0.25 gives 0.15625.
                 var ease = walkPhase * walkPhase * (3 - 2 * walkPhase);
                 raccoonPose->Position = FPVector3.Lerp(car->TransferPoint, seatPosition, ease)
@@ -57,12 +57,12 @@ namespace Quantum
             }
             else if (config.UsesSteps && car->TransferPhase != 0)
             {
-                var climbPhase = car->TransferPhase == 1 ? rawT : FP._1 - rawT;
+                var climbPhase = car->TransferPhase == HeistVehicles.Entering ? rawT : FP._1 - rawT;
                 var point = config.CabClimbPoint(climbPhase, car->DoorSide, localPoint, seat);
                 raccoonPose->Position = pose->Position + pose->Rotation * point;
                 raccoonPose->Rotation = pose->Rotation;
             }
-            else if (car->TransferPhase == 2)
+            else if (car->TransferPhase == HeistVehicles.Exiting)
             {
                 // Progress at which the occupant reaches the boarding point. It depends on which
                 // side the door is.

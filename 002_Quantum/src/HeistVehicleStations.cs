@@ -35,7 +35,7 @@ namespace Quantum {
           // Adding choices before the modulo keeps a backward step from index 0 non-negative. With
           // 4 choices, (0 - 1 + 4) % 4 = 3 wraps to the last entry.
           state->Selection = (state->Selection + step + choices) % choices;
-          state->Feedback = 0;
+          state->Feedback = Ready;
         }
         // Returning true whenever a station is in range claims the input, so a player stands at
         // most at one station; the first in-range station in filter order wins.
@@ -48,7 +48,7 @@ namespace Quantum {
         state->Cooldown = HeistMath.F(350);
         if (frame.TryGet(state->Spawned, out HeistVehicle current) &&
             (current.Driver.IsValid || current.Gunner.IsValid || PeopleNear(frame, frame.Get<Transform3D>(state->Spawned), frame.FindAsset<HeistVehicleConfig>(current.Config)))) {
-          state->Feedback = 2;
+          state->Feedback = Occupied;
           return true;
         }
 
@@ -64,12 +64,12 @@ namespace Quantum {
           // Any overlap blocks the pad except the station's own current vehicle, which is about to
           // be replaced. With no current vehicle, every hit blocks.
           if (!state->Spawned.IsValid || pad[i].Entity != state->Spawned) {
-            state->Feedback = 3;
+            state->Feedback = PadBlocked;
             return true;
           }
         }
         if (PeopleNear(frame, pose, config)) {
-          state->Feedback = 3;
+          state->Feedback = PadBlocked;
           return true;
         }
 
@@ -84,7 +84,7 @@ namespace Quantum {
           Position = pose.Position,
           Rotation = pose.Rotation,
         });
-        state->Feedback = 1;
+        state->Feedback = Spawned;
         return true;
       }
 
