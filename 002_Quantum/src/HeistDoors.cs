@@ -10,33 +10,33 @@ namespace Quantum {
         var definition = world.Doors[door->Index];
         if (definition.UnlockRoute >= 0 && HeistHordeSystem.Config(frame) != null) door->Locked = !HeistProgression.RouteOpen(frame.GetSingleton<HeistHorde>(), definition.UnlockRoute);
         var rotation = definition.Rotation * FPQuaternion.Euler(0, door->Angle, 0);
-        var hinge = definition.Position + rotation * definition.Center;
+        var panelCenter = definition.Position + rotation * definition.Center;
         var forward = rotation * FPVector3.Forward;
-        var portalLength = FP._1;
+        var openingSpeedScale = FP._1;
         door->Hold = FPMath.Max(0, door->Hold - frame.DeltaTime);
         var touching = frame.Filter<HeistRaccoon, Transform3D>();
         while (touching.NextUnsafe(out _, out var motor, out var motorTransform)) {
-          var local = FPQuaternion.Inverse(rotation) * (motorTransform->Position + FPVector3.Up * (motor->Height / 2) - hinge);
+          var local = FPQuaternion.Inverse(rotation) * (motorTransform->Position + FPVector3.Up * (motor->Height / 2) - panelCenter);
           var trigger = definition.Extents + new FPVector3(HeistMath.F(265), motor->Height / 2, definition.PushReach + HeistMath.F(230));
           if (FPMath.Abs(local.X) > trigger.X || FPMath.Abs(local.Y) > trigger.Y || FPMath.Abs(local.Z) > trigger.Z) continue;
           if (FPMath.Abs(door->Angle) > 2) door->Hold = definition.HoldTime;
           if (door->Locked || !motor->Moving) continue;
-          var side = FPVector3.Dot(motorTransform->Position - hinge, forward) >= 0 ? FP._1 : -FP._1;
+          var side = FPVector3.Dot(motorTransform->Position - panelCenter, forward) >= 0 ? FP._1 : -FP._1;
           if (FPVector3.Dot(motor->Direction, forward) * side > -HeistMath.F(200)) continue;
-          var turn = FPVector3.Dot(FPVector3.Cross(hinge - definition.Position, motor->Direction), rotation * FPVector3.Up);
+          var turn = FPVector3.Dot(FPVector3.Cross(panelCenter - definition.Position, motor->Direction), rotation * FPVector3.Up);
           if (FPMath.Abs(turn) < HeistMath.F(50)) continue;
           door->Target = (turn >= 0 ? 1 : -1) * definition.OpeningAngle;
           door->Hold = definition.HoldTime;
-          portalLength = motor->Sneaking ? HeistMath.F(600) : FPMath.Lerp(FP._1, HeistMath.F(1550), FPMath.Clamp01(motor->Velocity.Magnitude / HeistMath.F(4200)));
+          openingSpeedScale = motor->Sneaking ? HeistMath.F(600) : FPMath.Lerp(FP._1, HeistMath.F(1550), FPMath.Clamp01(motor->Velocity.Magnitude / HeistMath.F(4200)));
         }
         if (!door->Locked && world.Horde.IsValid) {
           var nearby = frame.Filter<HeistZombie, Transform3D>();
           while (nearby.Next(out _, out var zombie, out var zombieTransform)) {
-            if (zombie.State == (int)HeistZombieState.Dead || (zombieTransform.Position - hinge).SqrMagnitude > 9) continue;
+            if (zombie.State == (int)HeistZombieState.Dead || (zombieTransform.Position - panelCenter).SqrMagnitude > 9) continue;
             var plane = FPQuaternion.Inverse(definition.Rotation) * (zombieTransform.Position - definition.Position - FPVector3.Up * HeistMath.F(300));
             if (FPMath.Abs(plane.Y) > 2 || FPMath.Abs(plane.Z) > 2) continue;
-            var toHand = (hinge - zombieTransform.Position).XZ.XOY;
-            var toward = FPVector3.Cross(hinge - definition.Position, toHand);
+            var toHand = (panelCenter - zombieTransform.Position).XZ.XOY;
+            var toward = FPVector3.Cross(panelCenter - definition.Position, toHand);
             var side = FPVector3.Dot(toward, FPVector3.Up);
             door->Target = (side >= 0 ? 1 : -1) * definition.OpeningAngle;
             door->Hold = definition.HoldTime;
@@ -47,7 +47,7 @@ namespace Quantum {
         if (FPMath.Abs(door->Angle - door->Target) < HeistMath.F(1) && FPMath.Abs(door->AngularVelocity) < HeistMath.F(10)) {
           door->Blocked = false;
         } else {
-          var limit = door->Target == 0 ? FPMath.Lerp(14, definition.ClosingSpeed, HeistMath.Inverse(FP._0, 18, FPMath.Abs(door->Angle))) : definition.OpeningSpeed * portalLength;
+          var limit = door->Target == 0 ? FPMath.Lerp(14, definition.ClosingSpeed, HeistMath.Inverse(FP._0, 18, FPMath.Abs(door->Angle))) : definition.OpeningSpeed * openingSpeedScale;
           var requested = HeistMath.Damp(door->Angle, door->Target, ref door->AngularVelocity, definition.Response, limit, frame.DeltaTime);
           door->Blocked = false;
           var steps = Math.Max(1, FPMath.CeilToInt(FPMath.Abs(requested - door->Angle) / HeistMath.F(1500)));
@@ -84,9 +84,9 @@ namespace Quantum {
       var actors = frame.Filter<HeistRaccoon, Transform3D>();
       while (actors.Next(out _, out var actor, out var transform)) {
         var height = actor.Height;
-        var athOld = CapsuleBoxDistance(definition, definition.Rotation * FPQuaternion.Euler(0, from, 0), transform.Position, height);
+        var previousDistance = CapsuleBoxDistance(definition, definition.Rotation * FPQuaternion.Euler(0, from, 0), transform.Position, height);
         var distance = CapsuleBoxDistance(definition, definition.Rotation * FPQuaternion.Euler(0, to, 0), transform.Position, height);
-        if (distance < HeistMath.F(230) && distance < athOld - HeistMath.F(1)) return true;
+        if (distance < HeistMath.F(230) && distance < previousDistance - HeistMath.F(1)) return true;
       }
       return false;
     }

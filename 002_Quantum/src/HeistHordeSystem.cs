@@ -208,13 +208,13 @@ namespace Quantum
                 var best = default(EntityRef); var bestDistance = FP.MaxValue;
                 // Player slots are scanned in order 0 to 3 with a strict comparison, so ties go to
                 // the lowest slot. Players in other slots are never chosen.
-                for (int count = 0; count < 4; ++count)
+                for (int slot = 0; slot < 4; ++slot)
                 {
                     var players = frame.Filter<HeistRaccoon, HeistSurvivor, Transform3D>();
-                    while (players.Next(out var player, out var raccoon, out var survivor, out var position))
+                    while (players.Next(out var player, out var raccoon, out var survivor, out var playerTransform))
                     {
-                        if ((int)raccoon.Player != count || survivor.Health <= 0) continue;
-                        var distance = (position.Position - pose->Position).SqrMagnitude;
+                        if ((int)raccoon.Player != slot || survivor.Health <= 0) continue;
+                        var distance = (playerTransform.Position - pose->Position).SqrMagnitude;
                         if (distance < bestDistance) { bestDistance = distance; best = player; }
                     }
                 }
@@ -298,27 +298,27 @@ namespace Quantum
             if (travel == FPVector3.Zero) return;
             // The vector is scaled up before normalizing so that very small per-frame travel still
             // yields a usable direction.
-            var directionCm = (travel * 1024).Normalized;
-            var walked = FPVector3.Dot(travel, directionCm); if (walked <= 0) return;
+            var direction = (travel * 1024).Normalized;
+            var walked = FPVector3.Dot(travel, direction); if (walked <= 0) return;
             var reach = attacking ? HeistMath.F(30) : FP._0;
             // An attack lunge casts slightly past its travel so the body stops short of walls and
             // players instead of touching them.
-            var castDirection = attacking ? directionCm * (walked + reach) : travel;
+            var castDirection = attacking ? direction * (walked + reach) : travel;
             var radius = zombie->Kind == 2 ? HeistMath.F(400) : HeistMath.F(260);
-            var halfHeight = zombie->Kind == 2 ? HeistMath.F(2300) : HeistMath.F(1750);
+            var bodyHeight = zombie->Kind == 2 ? HeistMath.F(2300) : HeistMath.F(1750);
             var groundClearance = HeistMath.F(300);
-            var body = frame.Physics3D.ShapeCastAll((*pose).Position + FPVector3.Up * ((halfHeight + groundClearance) / 2),
-                FPQuaternion.Identity, Shape3D.CreateCapsule(radius, (halfHeight - groundClearance) / 2 - radius),
+            var hits = frame.Physics3D.ShapeCastAll((*pose).Position + FPVector3.Up * ((bodyHeight + groundClearance) / 2),
+                FPQuaternion.Identity, Shape3D.CreateCapsule(radius, (bodyHeight - groundClearance) / 2 - radius),
                 castDirection, -1, QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics | QueryOptions.ComputeDetailedInfo);
             var movement = FP._1;
-            for (int hit = 0; hit < body.Count; ++hit)
+            for (int index = 0; index < hits.Count; ++index)
             {
-                var obstacle = body[hit];
+                var obstacle = hits[index];
                 // Floor-like surfaces are ignored here because Ground handles height. Other
                 // zombies and players block only attack motion, not walking.
                 if (obstacle.Entity == entity || !attacking && (frame.Has<HeistZombie>(obstacle.Entity) || frame.Has<HeistRaccoon>(obstacle.Entity))
                     || obstacle.Normal.Y > HeistMath.F(650)) continue;
-                if (attacking && FPVector3.Dot(obstacle.Normal, directionCm) >= 0) continue;
+                if (attacking && FPVector3.Dot(obstacle.Normal, direction) >= 0) continue;
                 // During an attack the collider maintains its combat distance from walls and
                 // player bodies instead of being allowed to swing through fixtures.
                 var allowed = attacking

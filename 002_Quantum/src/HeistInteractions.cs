@@ -75,8 +75,8 @@ namespace Quantum {
       if (along <= 0) return;
       // The allowed off-axis radius grows with distance along the aim, capped at 4 units along the
       // ray. So farther targets tolerate more miss.
-      var maxAngle = HeistMath.F(160) + FPMath.Min(along, (FP)4) * HeistMath.F(140);
-      var rayScore = (toPoint - direction * along).SqrMagnitude / (maxAngle * maxAngle);
+      var maxOffset = HeistMath.F(160) + FPMath.Min(along, (FP)4) * HeistMath.F(140);
+      var rayScore = (toPoint - direction * along).SqrMagnitude / (maxOffset * maxOffset);
       if (rayScore >= 1) return;
       // The previous focus gets its score scaled by F(800), which gives hysteresis so focus does
       // not flicker between close candidates.
@@ -339,7 +339,7 @@ namespace Quantum {
           var targetSpeed = input->Sprint.IsDown ? (FP)3 : HeistMath.F(1300);
           // The impulse only makes up the gap to the target speed, capped at 2, so items already
           // moving fast get no further push.
-          var forwardSpeed = FPMath.Clamp(targetSpeed - FPVector3.Dot(body->Velocity, direction), 0, 2);
+          var speedShortfall = FPMath.Clamp(targetSpeed - FPVector3.Dot(body->Velocity, direction), 0, 2);
           var definition = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Loot[loot.Index];
           var mass = definition.Weight;
           var point = hits[hit].Point;
@@ -353,7 +353,7 @@ namespace Quantum {
           body->WakeUp();
           // The mass is clamped between F(50) and 2 so that heavy items are not pushed out of
           // proportion. The impulse is applied off-centre, so items can tip and turn.
-          body->AddLinearImpulseAtPosition(direction * forwardSpeed * FPMath.Clamp(mass, HeistMath.F(50), 2) * frame.DeltaTime * 24, point, pose);
+          body->AddLinearImpulseAtPosition(direction * speedShortfall * FPMath.Clamp(mass, HeistMath.F(50), 2) * frame.DeltaTime * 24, point, pose);
           remaining--;
         }
       }

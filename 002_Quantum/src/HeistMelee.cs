@@ -116,7 +116,7 @@ namespace Quantum
 			var zombies = frame.Filter<HeistZombie, Transform3D>();
 			while (zombies.Next(out var entity, out var zombie, out var transform))
 			{
-				if (zombie.Health <= 0 || zombie.State == 0 || !HeistMelee.InArc(origin, melee->Facing, transform.Position, strike.Reach))
+				if (zombie.Health <= 0 || zombie.State == HeistHordeSystem.Emerging || !HeistMelee.InArc(origin, melee->Facing, transform.Position, strike.Reach))
 					continue;
 				var distance = (transform.Position - origin).SqrMagnitude;
 				// The line-of-attack check runs only for zombies that would beat the current best,
@@ -136,17 +136,17 @@ namespace Quantum
 			if (!HeistHordeSystem.Damage(frame, victim, attacker, point, strike.Damage, false, false))
 				return;
 			melee->Hit = victim;
-			var health = frame.Unsafe.GetPointer<HeistZombie>(victim);
-			var defeated = health->Health <= 0;
+			var struck = frame.Unsafe.GetPointer<HeistZombie>(victim);
+			var defeated = struck->Health <= 0;
 			// Zombies that survive in states 1-3 restart the stagger state, with timers reset.
 			// Kind 2 is never staggered.
-			if (!defeated && (health->State == 1 || health->State == 2 || health->State == 3) && health->Kind != 2)
+			if (!defeated && (struck->State == HeistHordeSystem.Chasing || struck->State == HeistHordeSystem.Attacking || struck->State == HeistHordeSystem.Recovering) && struck->Kind != 2)
 			{
-				health->State = 1;
-				health->StateFrame = frame.Number;
-				health->Stagger = config.MeleeStagger;
-				health->Repath = 0;
-				health->Clock = 0;
+				struck->State = HeistHordeSystem.Chasing;
+				struck->StateFrame = frame.Number;
+				struck->Stagger = config.MeleeStagger;
+				struck->Repath = 0;
+				struck->Clock = 0;
 			}
 			frame.Events.HeistMeleeContact(attacker, victim, point, melee->Sequence, defeated);
 		}

@@ -112,22 +112,22 @@ namespace Quantum {
       motor->Pivoting = data.IsGrounded && motor->Moving && turn > (motor->Pivoting ? (FP)25 : motor->SupportVehicle.IsValid ? (FP)50 : PivotAngle);
 
       if (data.IsGrounded) {
-        var lowSpeed = HeistMath.Inverse(WalkSpeed, SprintSpeed, FPMath.Max(speed, targetSpeed));
+        var sprintBlend = HeistMath.Inverse(WalkSpeed, SprintSpeed, FPMath.Max(speed, targetSpeed));
         // Turn rate is capped by LateralAcceleration / speed, converted to degrees (a = v·ω).
         // Faster running gives wider turns. The speed floor keeps the divisor from reaching zero
         // at a standstill.
-        var turnSpeed = FPMath.Min(FPMath.Lerp(WalkTurnSpeed, TurnSpeed, lowSpeed), LateralAcceleration / FPMath.Max(speed, HeistMath.F(250)) * FP.Rad2Deg);
+        var turnSpeed = FPMath.Min(FPMath.Lerp(WalkTurnSpeed, TurnSpeed, sprintBlend), LateralAcceleration / FPMath.Max(speed, HeistMath.F(250)) * FP.Rad2Deg);
         if (motor->Pivoting && speed > HeistMath.F(350)) turnSpeed = FPMath.Min(turnSpeed, 90);
-        data.LookYaw = HeistMath.Damp(yaw, yaw + delta, ref motor->AngularVelocity, FPMath.Lerp(WalkTurnSmooth, TurnSmooth, lowSpeed), turnSpeed, dt);
+        data.LookYaw = HeistMath.Damp(yaw, yaw + delta, ref motor->AngularVelocity, FPMath.Lerp(WalkTurnSmooth, TurnSmooth, sprintBlend), turnSpeed, dt);
         var facing = FPMath.Clamp01(FPMath.Cos(HeistMath.DeltaAngle(data.LookYaw, target) * FP.Deg2Rad));
         // Speed scales with how far the character faces the target. At walk speed the factor is
         // cos; toward sprint speed it becomes cos², so off-angle sprinting slows harder. Example:
         // 60 degrees off gives 0.5 at walk and 0.25 at sprint.
-        targetSpeed *= FPMath.Lerp(facing, facing * facing, lowSpeed);
+        targetSpeed *= FPMath.Lerp(facing, facing * facing, sprintBlend);
         // A pivot brakes to a stop first; the character accelerates again once facing the new
         // direction.
         if (motor->Pivoting) targetSpeed = 0;
-        var brake = motor->Pivoting ? FPMath.Lerp(WalkCornerBraking * 2, PivotBraking, lowSpeed) : motor->Moving && turn > 35 ? FPMath.Lerp(WalkCornerBraking, Braking, lowSpeed) : Braking;
+        var brake = motor->Pivoting ? FPMath.Lerp(WalkCornerBraking * 2, PivotBraking, sprintBlend) : motor->Moving && turn > 35 ? FPMath.Lerp(WalkCornerBraking, Braking, sprintBlend) : Braking;
         var rate = targetSpeed < speed ? brake : Acceleration * FPMath.Lerp(HeistMath.F(400), 1, FPMath.Clamp01(targetSpeed / SprintSpeed));
         var next = HeistMath.Move(speed, targetSpeed, rate * dt);
         motor->Braking = FPMath.Clamp01((speed - next) / FPMath.Max(HeistMath.F(10), dt * Braking));

@@ -117,13 +117,13 @@ namespace Quantum
             // A voluntary dismount is refused while airborne or above the speed limit.
             if (!forced && (!kcc->Data.IsGrounded || ride->Speed > HeistMath.F(3500))) return false;
             var transform = f.Unsafe.GetPointer<Transform3D>(motor->Ride);
-            FPVector3 feet = kcc->Data.TargetPosition, spawn = feet, vector = FPVector3.Cross(FPVector3.Up, transform->Rotation * FPVector3.Forward);
+            FPVector3 feet = kcc->Data.TargetPosition, spawn = feet, right = FPVector3.Cross(FPVector3.Up, transform->Rotation * FPVector3.Forward);
             bool found = false;
             // Dismount spots are tried in order: right, left, front, then back. The first one that
             // has ground, is clear and is visible wins.
             for (int i = 0; i < 4; i++)
             {
-                var offset = i < 2 ? vector * (i == 0 ? HeistMath.F(750) : -HeistMath.F(750)) : transform->Rotation * FPVector3.Forward * (i == 2 ? HeistMath.F(950) : -HeistMath.F(950));
+                var offset = i < 2 ? right * (i == 0 ? HeistMath.F(750) : -HeistMath.F(750)) : transform->Rotation * FPVector3.Forward * (i == 2 ? HeistMath.F(950) : -HeistMath.F(950));
                 if (!(Ground(f, player, motor->Ride, feet + offset + FPVector3.Up * HeistMath.F(350), HeistMath.F(700), out var point) && Clear(f, player, motor->Ride, point, HeistMath.F(230), HeistMath.F(620))) || !HeistInteractions.Visible(f, player, motor->Ride, feet + FPVector3.Up * HeistMath.F(350), point + FPVector3.Up * HeistMath.F(350))) continue;
                 spawn = point; found = true; break;
             }
@@ -246,19 +246,19 @@ namespace Quantum
             HeistRideConfig config = Config(f, *ride); ref KCCData d = ref ctx.KCC->Data;
             if (HeistGrind.AfterMove(ctx, motor, ride)) return;
             var movement = motor->Velocity.XZ.XOY; var speed = movement.Magnitude;
-            var commanded = d.RealVelocity.XZ.XOY - motor->SurfaceVelocity.XZ.XOY;
+            var achieved = d.RealVelocity.XZ.XOY - motor->SurfaceVelocity.XZ.XOY;
             // Forward speed is what the controller actually achieved along the intended direction,
             // clamped to the intended speed.
-            FP forwardSpeed = speed > HeistMath.F(10) ? FPMath.Clamp(FPVector3.Dot(commanded, movement / speed), 0, speed) : 0;
-            var impactSpeed = motor->Velocity.Magnitude; var grounded = impactSpeed;
+            FP forwardSpeed = speed > HeistMath.F(10) ? FPMath.Clamp(FPVector3.Dot(achieved, movement / speed), 0, speed) : 0;
+            var impactSpeed = motor->Velocity.Magnitude; var groundSpeed = impactSpeed;
             if (d.IsGrounded && d.WasGrounded && impactSpeed > HeistMath.F(10))
             {
                 var normal = d.GroundNormal.Normalized; var tangent = movement; tangent.Y = -FPVector3.Dot(tangent, normal) / FPMath.Max(HeistMath.F(100), normal.Y);
-                grounded = FPMath.Clamp(FPVector3.Dot(d.RealVelocity - motor->SurfaceVelocity, tangent.Normalized), 0, impactSpeed);
+                groundSpeed = FPMath.Clamp(FPVector3.Dot(d.RealVelocity - motor->SurfaceVelocity, tangent.Normalized), 0, impactSpeed);
                 // The actual progress along the slope is only used while obstructed. Otherwise
                 // full speed is kept, so small slope mismatches do not bleed speed.
-                if (!ride->Obstructed) grounded = impactSpeed;
-                forwardSpeed = grounded * (speed / impactSpeed);
+                if (!ride->Obstructed) groundSpeed = impactSpeed;
+                forwardSpeed = groundSpeed * (speed / impactSpeed);
             }
             // An impact means more forward speed was lost than CrashSpeed. Ground snapping is
             // excluded so that snap corrections do not count as crashes.
@@ -267,7 +267,7 @@ namespace Quantum
             if (d.IsGrounded)
             {
                 d.GroundNormal = d.GroundNormal.Normalized;
-                motor->Velocity.Y = -FPVector3.Dot(motor->Velocity, d.GroundNormal) / FPMath.Max(HeistMath.F(100), d.GroundNormal.Y); if (d.WasGrounded && motor->Velocity.SqrMagnitude > HeistMath.F(1)) motor->Velocity = motor->Velocity.Normalized * grounded;
+                motor->Velocity.Y = -FPVector3.Dot(motor->Velocity, d.GroundNormal) / FPMath.Max(HeistMath.F(100), d.GroundNormal.Y); if (d.WasGrounded && motor->Velocity.SqrMagnitude > HeistMath.F(1)) motor->Velocity = motor->Velocity.Normalized * groundSpeed;
                 // This launches off a lip. The last tangent was climbing steeply, but the ground
                 // velocity now rises much less, so the ride leaves the ground with that tangent
                 // instead of sticking to the new surface.

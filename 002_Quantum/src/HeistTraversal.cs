@@ -9,21 +9,21 @@ namespace Quantum {
       HeistLootDefinition carryObject = HeistInteractions.CarriedDefinition(context.Frame, *motor);
       data.Radius = carryObject != null ? HeistInteractions.CarryRadius(carryObject) : context.Settings.Radius;
       FPVector3 forward = data.TransformDirection, right = FPVector3.Cross(FPVector3.Up, forward);
-      FP left = HeistMath.F(550), forwardDistance = HeistMath.F(550), roof = HeistMath.F(820), blockedMovement = 100;
+      FP leftClearance = HeistMath.F(550), rightClearance = HeistMath.F(550), roof = HeistMath.F(820), blockedMovement = 100;
       // Side and ceiling probes run from points ahead of and behind the body, and the smallest
       // clearance is kept.
       for (int index = 0; index < 2; index++) {
         FPVector3 point = origin + FPVector3.Up * HeistMath.F(300) + forward * (index == 0 ? HeistMath.F(200) : -HeistMath.F(220));
         if (HeistQueries.Cast(context, point, HeistMath.F(55), -right, HeistMath.F(550), out _, out FP cast))
-          left = FPMath.Min(left, cast);
+          leftClearance = FPMath.Min(leftClearance, cast);
         if (HeistQueries.Cast(context, point, HeistMath.F(55), right, HeistMath.F(550), out _, out cast))
-          forwardDistance = FPMath.Min(forwardDistance, cast);
+          rightClearance = FPMath.Min(rightClearance, cast);
         if (HeistQueries.Cast(context, point, HeistMath.F(100), FPVector3.Up, HeistMath.F(620), out var upper, out _) && upper.Normal.Y < -HeistMath.F(300))
           roof = FPMath.Min(roof, upper.Point.Y - origin.Y - HeistMath.F(35));
       }
       // Narrowness rises as the side gaps add up to less.
-      motor->Narrowness = FPMath.Lerp(motor->Narrowness, 1 - HeistMath.Inverse(HeistMath.F(580), HeistMath.F(900), left + forwardDistance), response);
-      motor->WallBias = FPMath.Lerp(motor->WallBias, FPMath.Clamp((left - forwardDistance) / HeistMath.F(550), -1, 1), response);
+      motor->Narrowness = FPMath.Lerp(motor->Narrowness, 1 - HeistMath.Inverse(HeistMath.F(580), HeistMath.F(900), leftClearance + rightClearance), response);
+      motor->WallBias = FPMath.Lerp(motor->WallBias, FPMath.Clamp((leftClearance - rightClearance) / HeistMath.F(550), -1, 1), response);
       FP cavityLimit = FPMath.Clamp(roof, HeistMath.F(485), HeistMath.F(620));
       if (carryObject != null) cavityLimit = HeistInteractions.CarryHeight(carryObject);
       FP targetHeight = HeistMath.Move(data.Height, cavityLimit, delta * HeistMath.F(900));

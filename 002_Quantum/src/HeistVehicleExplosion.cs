@@ -10,7 +10,7 @@ public static class HeistVehicleExplosion {
     // sequence sees a change.
     car->DentLeft=car->DentRight=car->DentFront=car->DentRear=1;car->DentRoof=F(800);car->DamageSequence++;car->DamageFrame=frame.Number;
     // Kills are credited to the last damage owner and otherwise to the driver.
-    EntityRef owner=car->DamageOwner.IsValid?car->DamageOwner:car->Driver;HeistVehicleDamageTuning g=config.Damage;HeistHordeConfig hordeConfig=HeistHordeSystem.Config(frame);
+    EntityRef owner=car->DamageOwner.IsValid?car->DamageOwner:car->Driver;HeistVehicleDamageTuning tuning=config.Damage;HeistHordeConfig hordeConfig=HeistHordeSystem.Config(frame);
     if(hordeConfig!=null) {
       var survivors=frame.Filter<HeistSurvivor,Transform3D>();
       while(survivors.NextUnsafe(out EntityRef survivor,out HeistSurvivor* survivorState,out Transform3D* survivorTransform)) {
@@ -19,32 +19,32 @@ public static class HeistVehicleExplosion {
         if(survivorState->Health<=0)continue;EntityRef hull=HeistVehicleDamage.OccupiedHull(frame,survivor);if(hull!=source&&frame.TryGet(hull,out HeistVehicle owningVehicle)&&owningVehicle.Health>0)continue;
         // The test point is raised above the feet, so low floor geometry does not block line of
         // sight.
-        FPVector3 point=survivorTransform->Position+FPVector3.Up*F(800);FP strength=Strength(center,point,g.ExplosionRadius);if(strength<=0||!Clear(frame,source,survivor,center,point))continue;
-        HeistSurvival.Hurt(frame,survivor,g.ExplosionDamage*strength,center-point,hordeConfig);
+        FPVector3 point=survivorTransform->Position+FPVector3.Up*F(800);FP strength=Strength(center,point,tuning.ExplosionRadius);if(strength<=0||!Clear(frame,source,survivor,center,point))continue;
+        HeistSurvival.Hurt(frame,survivor,tuning.ExplosionDamage*strength,center-point,hordeConfig);
       }
       var zombies=frame.Filter<HeistZombie,Transform3D>();
       while(zombies.NextUnsafe(out EntityRef zombie,out HeistZombie* zombieState,out Transform3D* zombieTransform)) {
-        if(zombieState->State==ZombieState.Impacted)continue;FPVector3 point=zombieTransform->Position+FPVector3.Up*F(800);FP strength=Strength(center,point,g.ExplosionRadius);if(strength<=0||!Clear(frame,source,zombie,center,point))continue;
-        if(HeistHordeSystem.Damage(frame,zombie,owner,point,g.ExplosionDamage*strength,false,false))
+        if(zombieState->State==ZombieState.Impacted)continue;FPVector3 point=zombieTransform->Position+FPVector3.Up*F(800);FP strength=Strength(center,point,tuning.ExplosionRadius);if(strength<=0||!Clear(frame,source,zombie,center,point))continue;
+        if(HeistHordeSystem.Damage(frame,zombie,owner,point,tuning.ExplosionDamage*strength,false,false))
           HeistZombieVehicleImpacts.Launch(frame,zombie,point,Direction(center,point),5+strength*10,hordeConfig,false);
       }
     }
     // Hits are sorted nearest first and capped at 64, so a crowded blast keeps the closest bodies.
-    HitCollection3D hits=frame.Physics3D.OverlapShape(center,FPQuaternion.Identity,Shape3D.CreateSphere(g.ExplosionRadius),-1,QueryOptions.HitKinematics|QueryOptions.HitDynamics|QueryOptions.ComputeDetailedInfo);hits.Sort(center);int count=System.Math.Min(64,hits.Count);
+    HitCollection3D hits=frame.Physics3D.OverlapShape(center,FPQuaternion.Identity,Shape3D.CreateSphere(tuning.ExplosionRadius),-1,QueryOptions.HitKinematics|QueryOptions.HitDynamics|QueryOptions.ComputeDetailedInfo);hits.Sort(center);int count=System.Math.Min(64,hits.Count);
     for(int index=0;index<count;index++) {
       // A compound body can return several hits, and only its first hit is processed.
       EntityRef hit=hits[index].Entity;bool duplicate=false;for(int first=0;first<index;first++) if(hits[first].Entity==hit){duplicate=true;break;}
       // Players and zombies were handled above. Loot being carried is left alone.
       if(!hit.IsValid||hit==source||duplicate||!frame.TryGet(hit,out Transform3D transform)||frame.Has<HeistRaccoon>(hit)||frame.Has<HeistZombie>(hit)||frame.TryGet(hit,out HeistLoot loot)&&loot.Carrier.IsValid)continue;
-      FPVector3 point=frame.Has<HeistVehicle>(hit)?HeistVehicleDamage.HullPoint(frame,hit,center):transform.Position;FP strength=Strength(center,point,g.ExplosionRadius);
-      if(strength<=0||!Clear(frame,source,hit,center,point))continue;HeistVehicleDamage.Apply(frame,hit,g.ExplosionDamage*strength,point,owner);
-      if(frame.Unsafe.TryGetPointer(hit,out HeistContent* content))content->Health=FPMath.Max(0,content->Health-g.ExplosionDamage*strength);
+      FPVector3 point=frame.Has<HeistVehicle>(hit)?HeistVehicleDamage.HullPoint(frame,hit,center):transform.Position;FP strength=Strength(center,point,tuning.ExplosionRadius);
+      if(strength<=0||!Clear(frame,source,hit,center,point))continue;HeistVehicleDamage.Apply(frame,hit,tuning.ExplosionDamage*strength,point,owner);
+      if(frame.Unsafe.TryGetPointer(hit,out HeistContent* content))content->Health=FPMath.Max(0,content->Health-tuning.ExplosionDamage*strength);
       if(frame.Unsafe.TryGetPointer(hit,out PhysicsBody3D* body)) {
         // Loot is made dynamic, so a blast knocks loose loot that was resting kinematically.
         if(frame.Has<HeistLoot>(hit))body->IsKinematic=false;
         // Impulse is capped at 8 times the body's mass, so light props do not gain more than about
         // 8 units of velocity.
-        if(!body->IsKinematic){body->WakeUp();FP impulse=FPMath.Min(g.ExplosionImpulse*strength,body->Mass*8);body->AddLinearImpulse((Direction(center,point)+FPVector3.Up*F(400)).Normalized*impulse);}
+        if(!body->IsKinematic){body->WakeUp();FP impulse=FPMath.Min(tuning.ExplosionImpulse*strength,body->Mass*8);body->AddLinearImpulse((Direction(center,point)+FPVector3.Up*F(400)).Normalized*impulse);}
       }
     }
   }

@@ -221,8 +221,8 @@ namespace Quantum {
         car->Brake         = FP._1;
         car->HeadlightsOn  = false;
       }
-      var speed = FPMath.Lerp(c.LowSpeedSteer, c.HighSpeedSteer, FPMath.Clamp01(FPMath.Abs(car->Speed) / 24));
-      car->Steering   = HeistMath.Move(car->Steering, steer * speed, dt * c.SteerRate);
+      var steerAngle = FPMath.Lerp(c.LowSpeedSteer, c.HighSpeedSteer, FPMath.Clamp01(FPMath.Abs(car->Speed) / 24));
+      car->Steering   = HeistMath.Move(car->Steering, steer * steerAngle, dt * c.SteerRate);
       car->GroundedWheels = 0;
       car->Slip           = 0;
       // An exploded car still updates steering and resets its wheel state but gets no wheel, drag
@@ -239,7 +239,7 @@ namespace Quantum {
         car->Suspension[i] = c.SuspensionLength;
         // A wheel with no hit, or on ground steeper than the normal threshold, is left fully
         // extended and applies no force.
-        if (!Ground(frame, entity, anchor, -up, distance, out var floor, default) ||
+        if (!ClosestHit(frame, entity, anchor, -up, distance, out var floor, default) ||
             FPVector3.Dot(floor.Normal, up) < HeistMath.F(250)) continue;
         car->GroundedWheels++;
         var ride = FPMath.Clamp((floor.Point - anchor).Magnitude - wheelRadius, FP._0, c.SuspensionLength);
@@ -305,8 +305,8 @@ namespace Quantum {
             c.SuspensionLength) body->AddForceAtPosition(up * antiRollForce, transform->Position + transform->Rotation * c.Wheels[right], transform);
       }
 
-      var speed2 = body->Velocity.Magnitude;
-      body->AddForce(-body->Velocity * speed2 * c.AeroDrag);
+      var speed = body->Velocity.Magnitude;
+      body->AddForce(-body->Velocity * speed * c.AeroDrag);
       if (car->GroundedWheels >= 2)
         body->AddForce(-up * FPMath.Min((FP)7000, car->Speed * car->Speed * c.Downforce));
       // Parking clamp: once nearly stopped on all wheels, upright and with no input, planar
@@ -461,7 +461,7 @@ namespace Quantum {
           var entrySegment = entry - origin;
           // A ray from chest height to the entry point rejects entries behind walls. Hits on the
           // vehicle itself are allowed.
-          if (entrySegment.Magnitude > HeistMath.F(10) && Ground(frame, player, origin, entrySegment.Normalized,
+          if (entrySegment.Magnitude > HeistMath.F(10) && ClosestHit(frame, player, origin, entrySegment.Normalized,
                                                        entrySegment.Magnitude, out var entryBlock)
                                          && entryBlock.Entity != entity)
             continue;
@@ -525,7 +525,7 @@ namespace Quantum {
         // Walkable vehicles exit onto the interior floor without a ground probe. Others need level
         // ground below the exit point.
         if (config.WalkableInterior) target = point + transform.Rotation * FPVector3.Up * HeistMath.F(25);
-        else if (!Ground(frame, raccoon->Vehicle, point + FPVector3.Up, FPVector3.Down, 3, out var land) ||
+        else if (!ClosestHit(frame, raccoon->Vehicle, point + FPVector3.Up, FPVector3.Down, 3, out var land) ||
             land.Normal.Y < HeistMath.F(700)) continue;
         else target = land.Point + FPVector3.Up * HeistMath.F(50);
         if (!ClearExit(frame, raccoon->Vehicle, player, transform, target)) continue;
@@ -603,12 +603,12 @@ namespace Quantum {
       // The door is treated as a hinge corner. Distance is measured to the clamped quarter-disc
       // that the opening door sweeps, mirrored by side.
       var door = new FPVector2(side * local.X - HeistMath.F(960), HeistMath.F(800) - local.Z);
-      var y    = new FPVector2(FPMath.Max(FP._0, door.X), FPMath.Max(FP._0, door.Y));
-      var distance = y.Magnitude;
+      var swept = new FPVector2(FPMath.Max(FP._0, door.X), FPMath.Max(FP._0, door.Y));
+      var distance = swept.Magnitude;
       // The swept point is clamped to the door's reach radius, so players beyond the swing arc do
       // not hold the door.
-      if (distance > HeistMath.F(1400)) y *= HeistMath.F(1400) / distance;
-      return (door - y).SqrMagnitude < HeistMath.F(650)*HeistMath.F(650);
+      if (distance > HeistMath.F(1400)) swept *= HeistMath.F(1400) / distance;
+      return (door - swept).SqrMagnitude < HeistMath.F(650)*HeistMath.F(650);
     }
 
     private static Shape3D EntranceShape(HeistVehicleConfig c) {
@@ -622,10 +622,10 @@ namespace Quantum {
       var config = frame.FindAsset<HeistVehicleConfig>(car->Config);
       // Bit 2 doubles as the open flag of the walk-in entrance. Closing is refused while anyone on
       // foot stands in the doorway box.
-      var shut = (car->HeldDoorMask & 2) != 0;
+      var open = (car->HeldDoorMask & 2) != 0;
       // Opening is never blocked; only shutting needs a clear doorway.
-      if (shut && !EntranceClear(frame, frame.Get<Transform3D>(entity), config)) return;
-      car->HeldDoorMask = shut ? 0 : 2;
+      if (open && !EntranceClear(frame, frame.Get<Transform3D>(entity), config)) return;
+      car->HeldDoorMask = open ? 0 : 2;
     }
 
     private static unsafe bool EntranceClear(Frame frame, Transform3D pose, HeistVehicleConfig c) {
@@ -653,7 +653,7 @@ namespace Quantum {
         // The walk-in exit is refused while the vehicle tilts past the upright threshold.
         if (upright.Y < HeistMath.F(700)) return false;
       } else {
-        if (!Ground(frame, vehicle, position + FPVector3.Up * HeistMath.F(350), FPVector3.Down, HeistMath.F(500),
+        if (!ClosestHit(frame, vehicle, position + FPVector3.Up * HeistMath.F(350), FPVector3.Down, HeistMath.F(500),
                     out var landing) ||
             landing.Normal.Y < HeistMath.F(700)) return false;
       }
@@ -661,7 +661,7 @@ namespace Quantum {
       var exitVector = position + FPVector3.Up * HeistMath.F(320) - seat;
       // The line from seat to head height at the exit must be free of everything but the car and
       // the player.
-      if (Ground(frame, vehicle, seat, exitVector.Normalized, exitVector.Magnitude, out _, player)) return false;
+      if (ClosestHit(frame, vehicle, seat, exitVector.Normalized, exitVector.Magnitude, out _, player)) return false;
       var blockers = frame.Physics3D.OverlapShape(position + FPVector3.Up * HeistMath.F(360), FPQuaternion.Identity,
                                                   Shape3D.CreateCapsule(HeistMath.F(260), HeistMath.F(110)), -1, Solids);
       for (var i = 0; i < blockers.Count; i++)
@@ -674,7 +674,7 @@ namespace Quantum {
       return true;
     }
 
-    private static bool Ground(Frame frame, EntityRef ignore, FPVector3 origin, FPVector3 direction, FP distance,
+    private static bool ClosestHit(Frame frame, EntityRef ignore, FPVector3 origin, FPVector3 direction, FP distance,
                                out Hit3D closest, EntityRef ignoreAlso = default) {
       // RaycastAll returns hits in no guaranteed order, so the nearest valid hit is picked by
       // squared distance after the ignored entities are skipped.

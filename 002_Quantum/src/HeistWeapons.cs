@@ -234,7 +234,6 @@ namespace Quantum
                     correction = target - muzzle;
                     if (correction.SqrMagnitude > HeistMath.F(1))
                     {
-                        correction = target - muzzle;
                         forward = correction.Normalized;
                     }
                 }
@@ -259,10 +258,10 @@ namespace Quantum
             var heavy = car->WeaponMode == 1;
             var rotation = FPQuaternion.LookRotation(forward, pose.Rotation * FPVector3.Up);
             var origin = muzzle + rotation * tuning.MuzzleOffset(shot, car->WeaponMode);
-            var served = car->WeaponAimPoint - origin;
+            var toAimPoint = car->WeaponAimPoint - origin;
             // Aims from the offset barrel toward the shared aim point. It falls back to forward
             // when that point is not ahead of the barrel.
-            var shotDirection = FPVector3.Dot(served, forward) > HeistMath.F(10) ? VehicleAim(pose.Rotation, served.Normalized, tuning) : forward;
+            var shotDirection = FPVector3.Dot(toAimPoint, forward) > HeistMath.F(10) ? VehicleAim(pose.Rotation, toAimPoint.Normalized, tuning) : forward;
             Quantum.Physics3D.Hit3D hit;
             // Sweeps from the pivot to the barrel so a muzzle inside a wall hits at once instead
             // of spawning a bullet.

@@ -8,11 +8,11 @@ namespace Quantum {
     private const Int32 DeadState = 4;
     private const Int32 KnockdownState = 5;
     private const Int32 GetUpState = 6;
-    private const Int32 RaccoonKind = 2;
+    private const Int32 BossKind = 2;
 
     public override void Update(Frame frame) {
       HeistHordeConfig config = HeistHordeSystem.Config(frame);
-      if (config == null || frame.GetSingleton<HeistHorde>().Phase == 3) {
+      if (config == null || frame.GetSingleton<HeistHorde>().Phase == HeistHordeSystem.GameOver) {
         return;
       }
 
@@ -45,7 +45,7 @@ namespace Quantum {
           // second, so each contact hits only once.
           if (zombie->State == DeadState ||
               zombie->VehicleImpactCooldown > (FP)0 ||
-              !Contact(*transform, carConfig, zombiePose->Position, zombie->Kind == RaccoonKind, travel, out FP fraction, out FPVector3 point, out FPVector3 contactNormal) ||
+              !Contact(*transform, carConfig, zombiePose->Position, zombie->Kind == BossKind, travel, out FP fraction, out FPVector3 point, out FPVector3 contactNormal) ||
               fraction > environmentFraction) {
             continue;
           }
@@ -81,9 +81,9 @@ namespace Quantum {
             knockback = (knockback + transform->Rotation * FPVector3.Right * sideScale * HeistMath.F(550)).Normalized;
           }
           Hit(frame, zombieEntity, vehicle->Driver, point, knockback, closing, config, windscreenSmash);
-          // The car takes 4 + 0.5*closing damage, tripled for raccoons. For example, a closing
-          // speed of 10 gives 9, or 27 against a raccoon.
-          HeistVehicleDamage.Apply(frame, entity, ((FP)4 + closing * HeistMath.F(500)) * (zombie->Kind == RaccoonKind ? 3 : 1), point);
+          // The car takes 4 + 0.5*closing damage, tripled for bosses. For example, a closing
+          // speed of 10 gives 9, or 27 against a boss.
+          HeistVehicleDamage.Apply(frame, entity, ((FP)4 + closing * HeistMath.F(500)) * (zombie->Kind == BossKind ? 3 : 1), point);
         }
       }
     }
@@ -183,12 +183,12 @@ namespace Quantum {
       zombie->ImpactOffset = point - frame.Get<Transform3D>(target).Position;
       zombie->ImpactOverHood = overHood;
       zombie->ImpactSpeed = speed;
-      FP mass = zombie->Kind == RaccoonKind ? HeistMath.F(850) : FP._1;
+      FP launchScale = zombie->Kind == BossKind ? HeistMath.F(850) : FP._1;
       // The horizontal speed is 0.4x (hood) or 1.15x the closing speed, clamped to 3..32. The
-      // upward speed is clamped to 2.5..8. Both are scaled by 0.85 for raccoons. For example, a
+      // upward speed is clamped to 2.5..8. Both are scaled by 0.85 for bosses. For example, a
       // non-hood hit at speed 10 gives 11.5 across and 4.2 up.
-      zombie->ImpactVelocity = direction * FPMath.Clamp(speed * (overHood ? HeistMath.F(400) : HeistMath.F(1150)), (FP)3, (FP)32) * mass +
-                               FPVector3.Up * FPMath.Clamp(overHood ? HeistMath.F(1500) + speed * HeistMath.F(400) : 1 + speed * HeistMath.F(320), HeistMath.F(2500), (FP)8) * mass;
+      zombie->ImpactVelocity = direction * FPMath.Clamp(speed * (overHood ? HeistMath.F(400) : HeistMath.F(1150)), (FP)3, (FP)32) * launchScale +
+                               FPVector3.Up * FPMath.Clamp(overHood ? HeistMath.F(1500) + speed * HeistMath.F(400) : 1 + speed * HeistMath.F(320), HeistMath.F(2500), (FP)8) * launchScale;
       zombie->KnockbackVelocity = zombie->ImpactVelocity;
       zombie->VehicleImpactCooldown = config.VehicleKnockdownTime + config.VehicleGetUpTime + FP._1;
       // Dead zombies still get impact data for presentation, but they keep their state, collider
@@ -205,7 +205,7 @@ namespace Quantum {
       PhysicsCollider3D* collider = frame.Unsafe.GetPointer<PhysicsCollider3D>(target);
       // The collider shrinks to a low trigger sphere so the downed body doesn't block cars or
       // players while ragdolled.
-      collider->Shape = Shape3D.CreateSphere(zombie->Kind == RaccoonKind ? HeistMath.F(500) : HeistMath.F(350), FPVector3.Up * HeistMath.F(350));
+      collider->Shape = Shape3D.CreateSphere(zombie->Kind == BossKind ? HeistMath.F(500) : HeistMath.F(350), FPVector3.Up * HeistMath.F(350));
       collider->IsTrigger = true;
     }
 
@@ -269,13 +269,13 @@ namespace Quantum {
       while (vehicles.Next(out EntityRef _, out HeistVehicle vehicle, out Transform3D carTransform)) {
         // A zero sweep only tests for overlap, so the zombie waits 0.2 s and tries again while any
         // car sits on it.
-        if (Contact(carTransform, frame.FindAsset<HeistVehicleConfig>(vehicle.Config), pose->Position, zombie->Kind == RaccoonKind, FPVector3.Zero, out _, out _, out _)) {
+        if (Contact(carTransform, frame.FindAsset<HeistVehicleConfig>(vehicle.Config), pose->Position, zombie->Kind == BossKind, FPVector3.Zero, out _, out _, out _)) {
           zombie->Clock = HeistMath.F(200);
           return;
         }
       }
-      FP radius = zombie->Kind == RaccoonKind ? HeistMath.F(420) : HeistMath.F(280);
-      FP height = zombie->Kind == RaccoonKind ? HeistMath.F(2300) : HeistMath.F(1750);
+      FP radius = zombie->Kind == BossKind ? HeistMath.F(420) : HeistMath.F(280);
+      FP height = zombie->Kind == BossKind ? HeistMath.F(2300) : HeistMath.F(1750);
       // The standing capsule is raised by 0.03 so the floor it rests on doesn't count as blocking.
       // Any static that isn't a zombie delays getting up.
       Shape3D shape = Shape3D.CreateCapsule(radius, height / 2 - radius, FPVector3.Up * (height / 2 + HeistMath.F(30)));
