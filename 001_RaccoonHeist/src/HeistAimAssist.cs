@@ -23,11 +23,11 @@ namespace RaccoonHeist
       /// </summary>
       public Vector2 Apply(Ray ray, Vector2 lookDegrees, float dt)
       {
-         var system = session.LocalView; var input = system != null ? system.Input : null; var frame = session.Runner?.Game?.Frames.Verified;
+         var view = session.LocalView; var input = view != null ? view.Input : null; var frame = session.Runner?.Game?.Frames.Verified;
          if (input == null || frame == null || !input.UsingController || !input.GameplayActive ||
-            input.ControllerSettings.Assist <= 0f || !system.FollowCamera.AimReady || system.FollowCamera.OverheadAim ||
-            session.LocalVehicle != null || !frame.TryGet(system.EntityRef, out HeistSurvivor survivor) || survivor.Health <= 0 ||
-            !frame.TryGet(system.EntityRef, out HeistRaccoon raccoon) || raccoon.Vehicle.IsValid || raccoon.Ride.IsValid) { Reset(); return lookDegrees; }
+            input.ControllerSettings.Assist <= 0f || !view.FollowCamera.AimReady || view.FollowCamera.OverheadAim ||
+            session.LocalVehicle != null || !frame.TryGet(view.EntityRef, out HeistSurvivor survivor) || survivor.Health <= 0 ||
+            !frame.TryGet(view.EntityRef, out HeistRaccoon raccoon) || raccoon.Vehicle.IsValid || raccoon.Ride.IsValid) { Reset(); return lookDegrees; }
          // Three slots sorted by ascending score; float.MaxValue marks an empty slot.
          for (int i = 0; i < 3; i++) { scores[i] = float.MaxValue; candidates[i] = EntityRef.None; }
          var filter = frame.Filter<HeistZombie, Transform3D>();
@@ -37,8 +37,8 @@ namespace RaccoonHeist
          {
             if (zombie.Health <= 0 || zombie.State == (int)HeistZombie.States.Dead || zombie.State == (int)HeistZombie.States.Eating) continue;
             Vector3 position = transform.Position.ToUnityVector3(); float height = zombie.Kind == (int)HeistZombie.Kinds.Boss ? 2.3f : 1.75f;
-            Vector3 near = position + Vector3.up * (height * 0.6f);
-            float rayDistance = Vector3.Dot(near - ray.origin, ray.direction); if (rayDistance <= 0f) continue;
+            Vector3 center = position + Vector3.up * (height * 0.6f);
+            float rayDistance = Vector3.Dot(center - ray.origin, ray.direction); if (rayDistance <= 0f) continue;
             // Aims at the height the ray already crosses, clamped to 25%-94% of the body; for 1.75
             // m that is 0.44 m to 1.65 m.
             float verticalPosition = Mathf.Clamp(ray.GetPoint(rayDistance).y - position.y, height * 0.25f, height * 0.94f);
@@ -52,10 +52,10 @@ namespace RaccoonHeist
                   // Insertion shift: the entry at slot 2 is dropped, and the four parallel arrays
                   // must move together.
                   for (int later = 2; later > slot; later--) { scores[later] = scores[later - 1]; candidates[later] = candidates[later - 1]; points[later] = points[later - 1]; centers[later] = centers[later - 1]; }
-                  scores[slot] = score; candidates[slot] = entity; points[slot] = point; centers[slot] = near; break;
+                  scores[slot] = score; candidates[slot] = entity; points[slot] = point; centers[slot] = center; break;
                }
          }
-         Vector3 eye = frame.Get<Transform3D>(system.EntityRef).Position.ToUnityVector3() + Vector3.up * 0.7f;
+         Vector3 eye = frame.Get<Transform3D>(view.EntityRef).Position.ToUnityVector3() + Vector3.up * 0.7f;
          for (int i = 0; i < 3; i++)
          {
             // Slots fill in order, so the first empty slot ends the list.
@@ -63,8 +63,8 @@ namespace RaccoonHeist
             // Must be visible both from the camera ray origin and from the survivor's eye, 0.7 m
             // above the entity position. This stops assist through walls that only one viewpoint
             // sees past.
-            if (!Visible(frame, system.EntityRef, candidates[i], ray.origin, points[i]) ||
-               !Visible(frame, system.EntityRef, candidates[i], eye, points[i])) continue;
+            if (!Visible(frame, view.EntityRef, candidates[i], ray.origin, points[i]) ||
+               !Visible(frame, view.EntityRef, candidates[i], eye, points[i])) continue;
 
             Vector3 offset = points[i] - ray.origin; float limit = AssistCone(offset.magnitude), normalizedAngle = Vector3.Angle(ray.direction, offset) / limit;
             // Full pull inside 40% of the cone, easing to zero at the cone's edge.

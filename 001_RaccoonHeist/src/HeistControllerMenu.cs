@@ -95,8 +95,8 @@ namespace RaccoonHeist
             value = GUILayout.HorizontalSlider(value, 0f, 1f, GUILayout.Height(25f));
             // Steps sets both the displayed number and the size of one left/right nudge. With 255
             // steps, a nudge moves the value by 1/255.
-            int percent = Mathf.RoundToInt(value * steps);
-            GUILayout.Label(percent + (steps == 100 ? "%" : ""), label,
+            int stepValue = Mathf.RoundToInt(value * steps);
+            GUILayout.Label(stepValue + (steps == 100 ? "%" : ""), label,
                 GUILayout.Width(42f), GUILayout.Height(25f));
             GUILayout.EndHorizontal();
             if (GUI.enabled && index == selected && Event.current.type == EventType.Repaint && horizontal != 0)

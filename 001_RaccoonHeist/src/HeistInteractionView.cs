@@ -175,12 +175,12 @@ namespace RaccoonHeist
             // The riding panel is wider and taller to fit the third line of details.
             var width = riding ? 670 : 420;
             var height = riding ? 94 : 68;
-            var rect2 = new Rect(Screen.width / 2f - width / 2f, Screen.height - (riding ? 138 : 118), width, height);
-            ComicGui.Panel(rect2, ComicGui.Paper, true);
-            GUI.Label(new Rect(rect2.x + 8, rect2.y + 10, rect2.width - 16, 25), prompt, label);
-            GUI.Label(new Rect(rect2.x + 8, rect2.y + 37, rect2.width - 16, 20), secondary, detail);
+            var panel = new Rect(Screen.width / 2f - width / 2f, Screen.height - (riding ? 138 : 118), width, height);
+            ComicGui.Panel(panel, ComicGui.Paper, true);
+            GUI.Label(new Rect(panel.x + 8, panel.y + 10, panel.width - 16, 25), prompt, label);
+            GUI.Label(new Rect(panel.x + 8, panel.y + 37, panel.width - 16, 20), secondary, detail);
             if (riding)
-                GUI.Label(new Rect(rect2.x + 8, rect2.y + 62, rect2.width - 16, 20), ridingDetails, detail);
+                GUI.Label(new Rect(panel.x + 8, panel.y + 62, panel.width - 16, 20), ridingDetails, detail);
         }
     }
 }

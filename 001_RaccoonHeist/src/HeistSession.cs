@@ -271,8 +271,8 @@ namespace RaccoonHeist {
         // Only downed, non-eliminated teammates within 3 units count. The comparison uses squared
         // distance, so the threshold is 9.
         if (target == LocalView.EntityRef || other.Health > 0 || other.Eliminated || (otherTransform.Position - origin).SqrMagnitude >= 3 * 3) continue;
-        FPVector3 downedFocus = origin + FPVector3.Up * FP.FromFloat_UNSAFE(0.6f), targetPoint = otherTransform.Position + FPVector3.Up * FP.FromFloat_UNSAFE(0.35f) - downedFocus;
-        var cover = frame.Physics3D.RaycastAll(downedFocus, targetPoint.Normalized, targetPoint.Magnitude, -1, QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics | QueryOptions.ComputeDetailedInfo);
+        FPVector3 downedFocus = origin + FPVector3.Up * FP.FromFloat_UNSAFE(0.6f), toTarget = otherTransform.Position + FPVector3.Up * FP.FromFloat_UNSAFE(0.35f) - downedFocus;
+        var cover = frame.Physics3D.RaycastAll(downedFocus, toTarget.Normalized, toTarget.Magnitude, -1, QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics | QueryOptions.ComputeDetailedInfo);
         bool coverHit = false;
         // Any hit blocks the line except the local raccoon, the target, and zombies, so a zombie
         // standing over a downed player does not hide the revive prompt.
@@ -399,9 +399,8 @@ namespace RaccoonHeist {
         throw new InvalidOperationException("Bake Active Co-op Level to prepare locomotion clips.");
       if (Streaming != null) await Streaming.PrepareAsync(token, p => progress?.Invoke(p * .65f, "Loading the starting area…"));
       progress?.Invoke(.65f, "Preparing the horde…");
-      var updater = ViewUpdater;
-      if (updater is HeistEntityViewUpdater zombies && World.Horde.IsValid)
-        await zombies.PrepareAsync(QuantumUnityDB.GetGlobalAsset(World.Horde), token, p => progress?.Invoke(.65f + p * .35f, "Preparing the horde…"));
+      if (ViewUpdater is HeistEntityViewUpdater viewUpdater && World.Horde.IsValid)
+        await viewUpdater.PrepareAsync(QuantumUnityDB.GetGlobalAsset(World.Horde), token, p => progress?.Invoke(.65f + p * .35f, "Preparing the horde…"));
       token.ThrowIfCancellationRequested();
       frontendPrepared = true;
       progress?.Invoke(1, "World ready");

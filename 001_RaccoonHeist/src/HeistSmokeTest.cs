@@ -129,8 +129,8 @@ namespace RaccoonHeist {
       // skipped frame does not cause catch-up reports.
       if (f is object && f.Number >= lastReport + 120) {
         lastReport = f.Number;
-        int players = 0; var players2 = f.Filter<HeistRaccoon, Transform3D>();
-        while (players2.Next(out var entity, out var r, out var transform)) {
+        int players = 0; var raccoons = f.Filter<HeistRaccoon, Transform3D>();
+        while (raccoons.Next(out var entity, out var r, out var transform)) {
           ++players; Debug.Log($"HEIST_PLAYER frame={f.Number} slot={(int)r.Player} position={transform.Position} jumps={r.JumpSequence} caught={r.Caught}");
           // A raccoon below -10 on Y ends the run at once with exit code 3, skipping the final
           // summary.

@@ -113,7 +113,7 @@ namespace RaccoonHeist
 			// Frame time is capped at 0.1 s so a hitch or a paused editor does not snap the
 			// smoothed health bar and weapon icons in one step. Health is a 0..1 share of the
 			// survivor's own maximum, so 50 of 200 gives 0.25.
-			float time = Mathf.Min(Time.unscaledDeltaTime, .1f), fraction = Mathf.Clamp01(survivor.Health.AsFloat / HeistSurvival.MaxHealth(config, survivor).AsFloat);
+			float deltaTime = Mathf.Min(Time.unscaledDeltaTime, .1f), fraction = Mathf.Clamp01(survivor.Health.AsFloat / HeistSurvival.MaxHealth(config, survivor).AsFloat);
 			mounted = frame.TryGet<HeistRaccoon>(owner, out var raccoon) && raccoon.Vehicle.IsValid;
 			// On the first frame, health and weapon icons jump straight to their current values,
 			// so the HUD does not animate from empty or play a hurt shake for old damage.
@@ -127,16 +127,16 @@ namespace RaccoonHeist
 			// A change in the damage counter starts a 0.4 s shake. The red trail holds for 0.35 s
 			// before it drains toward the fill.
 			if (survivor.DamageSequence != damageSequence) { damageSequence = survivor.DamageSequence; hurtUntil = Time.unscaledTime + .4f; trailDelay = Time.unscaledTime + .35f; }
-			healthFill = Mathf.SmoothDamp(healthFill, fraction, ref healthVelocity, .11f, float.PositiveInfinity, time);
+			healthFill = Mathf.SmoothDamp(healthFill, fraction, ref healthVelocity, .11f, float.PositiveInfinity, deltaTime);
 			// Healing pulls the trail up with the fill at once. Damage leaves the trail behind and
 			// it drains at 0.65 of full health per second, so a drop from 1.0 to 0.35 takes about
 			// one second after the hold.
 			if (fraction >= healthTrail) healthTrail = healthFill;
-			else if (Time.unscaledTime > trailDelay) healthTrail = Mathf.MoveTowards(healthTrail, healthFill, time * .65f);
+			else if (Time.unscaledTime > trailDelay) healthTrail = Mathf.MoveTowards(healthTrail, healthFill, deltaTime * .65f);
 			for (int i = 0; i < prominence.Length; i++)
 			{
-				prominence[i] = Mathf.SmoothDamp(prominence[i], survivor.Weapon == i ? 1 : 0, ref iconVelocity[i], .14f, float.PositiveInfinity, time);
-				iconAlpha[i] = Mathf.MoveTowards(iconAlpha[i], survivor.Weapon == i || survivor.HolsteredWeapon == i ? 1 : 0, time * 5f);
+				prominence[i] = Mathf.SmoothDamp(prominence[i], survivor.Weapon == i ? 1 : 0, ref iconVelocity[i], .14f, float.PositiveInfinity, deltaTime);
+				iconAlpha[i] = Mathf.MoveTowards(iconAlpha[i], survivor.Weapon == i || survivor.HolsteredWeapon == i ? 1 : 0, deltaTime * 5f);
 			}
 			// An unlock counter that changes while the survivor was last focused on a gate for the
 			// unlocked route starts the unlock animation at that gate. The check against -1 skips
@@ -212,12 +212,12 @@ namespace RaccoonHeist
 			bool stockWeapon = kind == HeistSupplyKind.Vending && (survivor.Weapon == supply.Weapon || survivor.HolsteredWeapon == supply.Weapon);
 			promptTitle = kind == HeistSupplyKind.Vending ? config.Weapon(supply.Weapon).Name + (stockWeapon ? " ammo" : "") : kind == HeistSupplyKind.Gate ? config.Routes[supply.Route].Name : kind == HeistSupplyKind.Tactical ? weapon.Name + " upgrade" : kind == HeistSupplyKind.Armor ? "Armor" : weapon.Name + " ammo";
 			int price = HeistSurvival.Price(supply, survivor, config);
-			string held = Session.LocalView != null && Session.LocalView.Input.UsingController ? Session.LocalView.Input.InteractButtonLabel : "E";
+			string interactLabel = Session.LocalView != null && Session.LocalView.Input.UsingController ? Session.LocalView.Input.InteractButtonLabel : "E";
 			// The checks run in order of priority: fully upgraded, then a locked route, then ammo
 			// full (a purchase refused even though the scrap is enough), then not enough scrap,
 			// then a hold still latched from the last purchase, and last the normal hold prompt
 			// with its price.
-			promptDetail = full ? "Fully upgraded" : (kind == HeistSupplyKind.Gate && !HeistProgression.RequirementsMet(round, config.Routes[supply.Route])) ? config.Routes[supply.Route].LockedHint : (!HeistSurvival.CanPurchase(supply, survivor, config) && survivor.Points >= price) ? "Ammo full" : survivor.Points < price ? "Need " + (price - survivor.Points).ToString("N0") + " more scrap" : survivor.PurchaseLatched ? "Release " + held : "Hold " + held + "  ·  " + price.ToString("N0") + " scrap";
+			promptDetail = full ? "Fully upgraded" : (kind == HeistSupplyKind.Gate && !HeistProgression.RequirementsMet(round, config.Routes[supply.Route])) ? config.Routes[supply.Route].LockedHint : (!HeistSurvival.CanPurchase(supply, survivor, config) && survivor.Points >= price) ? "Ammo full" : survivor.Points < price ? "Need " + (price - survivor.Points).ToString("N0") + " more scrap" : survivor.PurchaseLatched ? "Release " + interactLabel : "Hold " + interactLabel + "  ·  " + price.ToString("N0") + " scrap";
 		}
 
 		private void Styles()
@@ -341,10 +341,10 @@ namespace RaccoonHeist
 				int count = Mathf.CeilToInt(round.Clock.AsFloat);
 				// This is the time already gone in the current whole second. Each number fades
 				// over its last 0.28 s and starts 17% larger before it shrinks back over 0.45 s.
-				float remaining = count - round.Clock.AsFloat;
-				float fade = Mathf.Clamp01((1f - remaining) / .28f);
+				float elapsed = count - round.Clock.AsFloat;
+				float fade = Mathf.Clamp01((1f - elapsed) / .28f);
 				var matrix = GUI.matrix;
-				float scale = 1f + .17f * Mathf.Pow(1f - Mathf.Clamp01(remaining / .45f), 3f);
+				float scale = 1f + .17f * Mathf.Pow(1f - Mathf.Clamp01(elapsed / .45f), 3f);
 				var center = new Vector2(width / 2, height * .22f + 46f);
 				// Scaling about the label centre keeps the number in place while its size pulses.
 				GUI.matrix = matrix * Matrix4x4.Translate(center) * Matrix4x4.Scale(new Vector3(scale, scale, 1)) * Matrix4x4.Translate(-center);
@@ -369,18 +369,18 @@ namespace RaccoonHeist
 			else if (unlockedStation >= 0 && unlockedStation < config.Supplies.Length)
 			{
 				float age = Time.unscaledTime - unlockStarted;
-				if (age < 1.25f && PromptPosition(config.Supplies[unlockedStation], width, height, out Vector2 locked))
+				if (age < 1.25f && PromptPosition(config.Supplies[unlockedStation], width, height, out Vector2 unlockedPosition))
 				{
 					var definition = config.Supplies[unlockedStation];
 					float reveal = Mathf.SmoothStep(0, 1, Mathf.Clamp01(age / .3f));
 					float visible = Mathf.Clamp01((1.25f - age) / .35f);
 					float settle = Mathf.Sin(Mathf.Clamp01(age / .55f) * Mathf.PI) * 6f;
 					float pop = 1f + Mathf.Sin(Mathf.Clamp01(age / .45f) * Mathf.PI) * .2f;
-					Rect icon = new Rect(locked.x - 36 - (pop - 1) * 12, locked.y + 4 - settle, 23 * pop, 29 * pop);
+					Rect icon = new Rect(unlockedPosition.x - 36 - (pop - 1) * 12, unlockedPosition.y + 4 - settle, 23 * pop, 29 * pop);
 					DrawIcon(icon, Locked, new Color(1, 1, 1, (1 - reveal) * visible));
 					DrawIcon(icon, Unlocked, new Color(1, 1, 1, reveal * visible));
-					ShadowLabel(new Rect(locked.x, locked.y, 330, 25), config.Routes[definition.Route].Name, text, visible);
-					ShadowLabel(new Rect(locked.x, locked.y + 27, 330, 22), "Unlocked", detail, visible);
+					ShadowLabel(new Rect(unlockedPosition.x, unlockedPosition.y, 330, 25), config.Routes[definition.Route].Name, text, visible);
+					ShadowLabel(new Rect(unlockedPosition.x, unlockedPosition.y + 27, 330, 22), "Unlocked", detail, visible);
 				}
 			}
 		}
@@ -457,10 +457,10 @@ namespace RaccoonHeist
 		{
 			Rect source = Crop(icon);
 			float width = source.width * icon.Texture.width, height = source.height * icon.Texture.height;
-			float abs = Mathf.Abs(Mathf.Sin(icon.Rotation * Mathf.Deg2Rad)), cos = Mathf.Abs(Mathf.Cos(icon.Rotation * Mathf.Deg2Rad));
+			float sin = Mathf.Abs(Mathf.Sin(icon.Rotation * Mathf.Deg2Rad)), cos = Mathf.Abs(Mathf.Cos(icon.Rotation * Mathf.Deg2Rad));
 			// The scale fits the rotated bounding box of the cropped texture, so a rotated icon
 			// stays inside its rect. A 90-degree turn swaps width and height.
-			float scale = Mathf.Min(bounds.width / (width * cos + height * abs), bounds.height / (width * abs + height * cos));
+			float scale = Mathf.Min(bounds.width / (width * cos + height * sin), bounds.height / (width * sin + height * cos));
 			scale *= icon.Size > 0 ? icon.Size : 1f;
 			return new Rect(bounds.center.x - width * scale / 2, bounds.center.y - height * scale / 2, width * scale, height * scale);
 		}

@@ -16,10 +16,10 @@ namespace RaccoonHeist {
     /// most MaxDashes quads.
     /// </summary>
     private readonly Vector3[] path = new Vector3[128];
-    private readonly Vector3[] vertices = new Vector3[24 * 4];
-    private readonly Vector2[] uvs = new Vector2[24 * 4];
-    private readonly Color[] colors = new Color[24 * 4];
-    private readonly int[] triangles = new int[24 * 6];
+    private readonly Vector3[] vertices = new Vector3[MaxDashes * 4];
+    private readonly Vector2[] uvs = new Vector2[MaxDashes * 4];
+    private readonly Color[] colors = new Color[MaxDashes * 4];
+    private readonly int[] triangles = new int[MaxDashes * 6];
     private readonly RaycastHit[] groundHits = new RaycastHit[16];
     private const int MaxDashes = 24;
     private EntityRef target;

@@ -172,8 +172,8 @@ namespace RaccoonHeist
             // Each hour turns the sun 15 degrees, with the -90 offset putting it at the horizon at
             // 6:00 and overhead at 12:00; at 18.5 the pitch is 187.5 degrees, just below the
             // horizon.
-            Quaternion sunway = Quaternion.Euler(Hour * 15f - 90f, SunHeading, 0f);
-            Vector3 sunDirection = sunway * Vector3.back;
+            Quaternion sunRotation = Quaternion.Euler(Hour * 15f - 90f, SunHeading, 0f);
+            Vector3 sunDirection = sunRotation * Vector3.back;
             float sunHeight = sunDirection.y;
             float day01 = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.15f, 0.30f, sunHeight));
             float twilight = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.05f, 0.5f, sunHeight));
@@ -181,7 +181,7 @@ namespace RaccoonHeist
             float moonUp = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.30f, -sunHeight));
             // Below the horizon the light is flipped by 180 degrees of pitch so it shines down
             // from the opposite side as moonlight.
-            Sun.transform.rotation = sunDirection.y >= 0f ? sunway : Quaternion.Euler(Hour * 15f + 90f, SunHeading, 0f);
+            Sun.transform.rotation = sunDirection.y >= 0f ? sunRotation : Quaternion.Euler(Hour * 15f + 90f, SunHeading, 0f);
             Sun.color = sunHeight >= 0f ? Color.Lerp(day.Sunlight, day.Twilight, twilight) : day.Moonlight;
             Sun.intensity = sunHeight >= 0f ? day.SunIntensity * sunUp : day.MoonIntensity * moonUp;
             // A full flash adds 1.8 to the intensity before Exposure scales the whole sum.

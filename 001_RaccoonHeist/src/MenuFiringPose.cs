@@ -71,8 +71,8 @@ namespace RaccoonHeist
                     support = Quaternion.Slerp(support, Quaternion.FromToRotation(Vector3.up, hit.normal) * support, weight);
                     leg.Paw.rotation = support;
                     // Lift the paw so its lowest sole point clears the surface.
-                    float distance = SupportHeight(leg, hit.normal);
-                    target.y = Mathf.Lerp(target.y, hit.point.y + distance, weight);
+                    float lift = SupportHeight(leg, hit.normal);
+                    target.y = Mathf.Lerp(target.y, hit.point.y + lift, weight);
                 }
                 var boneRotations = new Quaternion[3] { leg.Upper.localRotation, leg.Middle.localRotation, leg.Lower.localRotation };
                 // The solve stops after 16 passes or once the paw is within 0.0005 of the target

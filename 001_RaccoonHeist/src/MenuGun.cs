@@ -92,10 +92,10 @@ namespace RaccoonHeist {
         tracers[i].SetPosition(0,fired - source.forward * Mathf.Min(TracerLength,travel));
         tracers[i].SetPosition(1,fired);
         var arc = (i + ShotMoment + .1f) * .12f;
-        var serviceSide = model.EjectionPort != null ? model.EjectionPort : source;
+        var ejectionOrigin = model.EjectionPort != null ? model.EjectionPort : source;
         // Casings follow a fixed parabola off the ejection port, using the muzzle when no port is
         // set: arc 0.054 for shot 0 gives about 0.11 m sideways and 0.12 m up.
-        brass[i].position = serviceSide.position + serviceSide.right * (arc * 2.1f) + Vector3.up * (arc * 2.3f - 2.5f * arc * arc) + serviceSide.forward * (.08f * i);
+        brass[i].position = ejectionOrigin.position + ejectionOrigin.right * (arc * 2.1f) + Vector3.up * (arc * 2.3f - 2.5f * arc * arc) + ejectionOrigin.forward * (.08f * i);
         // The multipliers only vary the tumble between casings so neighbours don't look identical.
         brass[i].rotation = Quaternion.Euler(i * 79 + ShotMoment * 240,i * 41,i * 113);
       }
