@@ -49,9 +49,9 @@ public sealed class QuantumRaccoonCombatView : QuantumEntityViewComponent<HeistS
 			if (meleeLayer < 0 || hurtLayer < 0) { Debug.LogError("Raccoon controller is missing its Melee/Hurt presentation layers.", this); enabled = false; return; }
 		}
 		bool alive = PredictedFrame.TryGet(EntityRef, out HeistSurvivor health) && health.Health > 0;
-		bool groundable = PredictedFrame.TryGet(EntityRef, out HeistRaccoon combatState) && !combatState.Vehicle.IsValid && !combatState.Ride.IsValid;
-		bool snap = alive && groundable && PredictedFrame.TryGet(EntityRef, out HeistMeleeState melee) && (bool)melee.Active;
-		if (snap) {
+		bool groundable = PredictedFrame.TryGet(EntityRef, out HeistRaccoon raccoon) && !raccoon.Vehicle.IsValid && !raccoon.Ride.IsValid;
+		bool swinging = alive && groundable && PredictedFrame.TryGet(EntityRef, out HeistMeleeState melee) && (bool)melee.Active;
+		if (swinging) {
 			melee = PredictedFrame.Get<HeistMeleeState>(EntityRef);
 			var strike = HeistHordeSystem.Config(PredictedFrame).MeleeStrikes[melee.Variant];
 			float timeInClip = melee.Elapsed.AsFloat;
@@ -71,8 +71,7 @@ public sealed class QuantumRaccoonCombatView : QuantumEntityViewComponent<HeistS
 			// Fades in over the first .065 s and out over the last .13 s of the strike; for
 			// example at 0.03 s into a 0.5 s strike the first factor is partial and the second is
 			// 1.
-			float targetWeight = Mathf.SmoothStep(0, 1, timeInClip / .065f) * Mathf.SmoothStep(0, 1, (strike.Duration.AsFloat - timeInClip) / .13f);
-			meleeWeight = targetWeight;
+			meleeWeight = Mathf.SmoothStep(0, 1, timeInClip / .065f) * Mathf.SmoothStep(0, 1, (strike.Duration.AsFloat - timeInClip) / .13f);
 			HeistMeleeState eventState = melee;
 			// Remote players only trigger swing audio from the verified frame, so a mispredicted
 			// swing never plays a sound; the local player uses the predicted state for
@@ -89,7 +88,7 @@ public sealed class QuantumRaccoonCombatView : QuantumEntityViewComponent<HeistS
 		if (hurtWeight > 0) { Animator.Play(hurts[hurtVariant], hurtLayer, 0); Animator.SetFloat(HurtTime, Mathf.Clamp01(hurtAge)); }
 		// Hurt is damped to 48% during a melee swing so the attack pose stays readable, and uses
 		// 90% otherwise.
-		Animator.SetLayerWeight(meleeLayer, meleeWeight); Animator.SetLayerWeight(hurtLayer, hurtWeight * (snap ? .48f : .9f));
+		Animator.SetLayerWeight(meleeLayer, meleeWeight); Animator.SetLayerWeight(hurtLayer, hurtWeight * (swinging ? .48f : .9f));
 		GroundRig.MeleePoseWeight = meleeWeight; GroundRig.HurtPoseWeight = hurtWeight;
 		// Full snap-to-stop would tug impact-frozen hands forward; zero that single handoff only while an action is visible.
 		StopRig.ActionPose = meleeWeight > .01f || hurtWeight > .01f;

@@ -121,7 +121,7 @@ public sealed class QuantumRaccoonView : QuantumEntityViewComponent<HeistSession
 				if (previous != null && previous.TryGet(EntityRef, out HeistRaccoon older)) {
 					// Detects a run restart, where gait phase jumps and must not be interpolated
 					// or turned into a rate.
-					bool restartedRun = animation.Motion == 1 && (older.Motion != animation.Motion || older.MotionTime > animation.MotionTime);
+					bool restartedRun = animation.Motion == HeistLocomotion.Start && (older.Motion != animation.Motion || older.MotionTime > animation.MotionTime);
 					// Shortest signed phase step, wrapping through 1 to 0; for example 0.95 to
 					// 0.05 gives +0.1.
 					float phaseDelta = (Mathf.DeltaAngle(older.GaitPhase.AsFloat * 360, gaitPhase * 360) / 360);
@@ -135,11 +135,11 @@ public sealed class QuantumRaccoonView : QuantumEntityViewComponent<HeistSession
 					// forward, so a restarted clip snaps.
 					if (older.Motion == animation.Motion && older.MotionVariant == animation.MotionVariant && older.MotionTime <= animation.MotionTime && older.MotionDuration > 0) motionPhase = Mathf.Lerp((older.MotionTime / older.MotionDuration).AsFloat, motionPhase, Game.InterpolationFactor);
 				}
-				if (animation.Motion == 2) {
-					var script = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Locomotion;
+				if (animation.Motion == HeistLocomotion.Stop) {
+					var locomotion = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Locomotion;
 					// Travel left in the clip, scaled from the clip's reference speed to the
 					// actual motion speed.
-					var clip = script.Clips[animation.MotionVariant]; remainingTravel = ((clip.Sample(Photon.Deterministic.FP._1) - clip.Sample(animation.MotionTime / animation.MotionDuration)) * animation.MotionSpeed / clip.ReferenceSpeed).AsFloat;
+					var clip = locomotion.Clips[animation.MotionVariant]; remainingTravel = ((clip.Sample(Photon.Deterministic.FP._1) - clip.Sample(animation.MotionTime / animation.MotionDuration)) * animation.MotionSpeed / clip.ReferenceSpeed).AsFloat;
 				}
 			}
 			Motor.ApplyExternalState(new RaccoonMotionState {
@@ -155,7 +155,7 @@ public sealed class QuantumRaccoonView : QuantumEntityViewComponent<HeistSession
 			Traversal.ApplyExternalPosture(animation.Crouch.AsFloat, animation.Narrowness.AsFloat, animation.WallBias.AsFloat, animation.BodyOffset.AsFloat, animation.StepHeight.AsFloat, animation.SupportNormal.ToUnityVector3(), kcc.Data.Height.AsFloat);
 			// Caught status comes only from the verified frame so a mispredicted catch is never
 			// shown.
-			if (VerifiedFrame != null && VerifiedFrame.TryGet(EntityRef, out HeistRaccoon speculative)) Target.ApplyExternalCaught(speculative.Caught);
+			if (VerifiedFrame != null && VerifiedFrame.TryGet(EntityRef, out HeistRaccoon verified)) Target.ApplyExternalCaught(verified.Caught);
 		}
 	}
 	void OnGUI() {

@@ -252,7 +252,7 @@ namespace RaccoonHeist
           rideState.Pushing, rideState.Grounded, rideState.Braking,
           Mathf.Max(rideState.Grinding ? 0.32f : rideState.Grounded ? Mathf.InverseLerp(0.94f, 0.5f, worldUp.y) * 0.3f : 0.0f,
             rideState.Charge.AsFloat / Config.ChargeTime.AsFloat),
-          rideState.Recovery.AsFloat, airTime, rotating, worldUp, rideState.Trick == 3, progress,
+          rideState.Recovery.AsFloat, airTime, rotating, worldUp, rideState.Trick == HeistRides.PopShuvit, progress,
           RoadContact != null ? RoadContact.BodyOffset : 0.0f, RoadContact != null ? RoadContact.BodyAngles : Vector3.zero);
       }
       else if (ScooterRig != null)
@@ -298,13 +298,13 @@ namespace RaccoonHeist
 
     public static Quaternion DeckRotation(int trick, float progress, bool reversed)
     {
-      float forward = reversed ? 180.0f : 0.0f;
+      float yaw = reversed ? 180.0f : 0.0f;
       // Trick 3 turns 180 degrees about the up axis, eased only across 10%-88% of progress. Trick
       // 2 spins a full 360 degrees. Trick 1 flips 360 degrees about the local z axis.
-      if (trick == 3) forward += Mathf.SmoothStep(0.0f, 1.0f, Mathf.InverseLerp(0.1f, 0.88f, progress)) * 180.0f;
-      else if (trick == 2) forward += Mathf.SmoothStep(0.0f, 1.0f, progress) * 360.0f;
-      float pitch = trick == 1 ? Mathf.SmoothStep(0.0f, 1.0f, progress) * 360.0f : 0.0f;
-      return Quaternion.Euler(0.0f, forward, pitch);
+      if (trick == HeistRides.PopShuvit) yaw += Mathf.SmoothStep(0.0f, 1.0f, Mathf.InverseLerp(0.1f, 0.88f, progress)) * 180.0f;
+      else if (trick == HeistRides.Tailwhip) yaw += Mathf.SmoothStep(0.0f, 1.0f, progress) * 360.0f;
+      float roll = trick == HeistRides.BoardFlip ? Mathf.SmoothStep(0.0f, 1.0f, progress) * 360.0f : 0.0f;
+      return Quaternion.Euler(0.0f, yaw, roll);
     }
   }
 }

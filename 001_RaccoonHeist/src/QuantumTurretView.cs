@@ -263,8 +263,8 @@ namespace RaccoonHeist
           new GradientAlphaKey(0, 1)
         });
       color.color = gradient;
-      var size2 = particles.sizeOverLifetime; size2.enabled = true;
-      size2.size = new ParticleSystem.MinMaxCurve(1,
+      var sizeOverLifetime = particles.sizeOverLifetime; sizeOverLifetime.enabled = true;
+      sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1,
         AnimationCurve.Linear(0, .5f, 1, 1.5f));
       var rendererComponent = particles.GetComponent<ParticleSystemRenderer>();
       rendererComponent.sharedMaterial = material;

@@ -204,7 +204,7 @@ namespace RaccoonHeist
         SoleMarker[] CacheSole(Transform foot, Transform toes)
         {
             var markers = new List<SoleMarker>();
-            float bindMinimum = float.MaxValue;
+            float lowestSoleY = float.MaxValue;
             foreach (var renderer in VisualRoot.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
                 var mesh = renderer.sharedMesh;
@@ -234,7 +234,7 @@ namespace RaccoonHeist
                     }
                     // The marker's height in the current pose, not the bind pose, sets the lowest
                     // sole point used by the filter below.
-                    bindMinimum = Mathf.Min(bindMinimum, marker.Position().y);
+                    lowestSoleY = Mathf.Min(lowestSoleY, marker.Position().y);
                     markers.Add(marker);
                 }
             }
@@ -252,7 +252,7 @@ namespace RaccoonHeist
                     var point = marker.Position();
                     // The 0.018 m band above the lowest marker keeps raised ankle or sock vertices
                     // out of the ring.
-                    if (point.y > bindMinimum + 0.018f) continue;
+                    if (point.y > lowestSoleY + 0.018f) continue;
                     float distance = Vector3.Dot(point - foot.position, axis);
                     if (distance <= best) continue;
                     best = distance;
@@ -362,10 +362,10 @@ namespace RaccoonHeist
             VisualRoot.localPosition = Vector3.zero; VisualRoot.localRotation = Quaternion.identity;
             // During spawn the grounding weight stays 0 until 90 % progress and reaches 1 at 100
             // %, so the emerge pose is not pinned to the floor.
-            float appearing = state.State == 0 ? Mathf.InverseLerp(0.9f, 1f, spawnProgress) : 1f;
+            float appearing = state.State == HeistHordeSystem.Emerging ? Mathf.InverseLerp(0.9f, 1f, spawnProgress) : 1f;
             if (appearing < 1f)
                 VisualRoot.position += Vector3.up * (0.05f * Animator.humanScale * (1f - appearing));
-            if (state.State != 4 && !Mathf.Approximately(strideWarp, 1f))
+            if (state.State != HeistHordeSystem.Dead && !Mathf.Approximately(strideWarp, 1f))
             {
                 var forward = transform.forward;
                 // Each foot is pushed along facing by its offset from the hips times (strideWarp -
@@ -383,13 +383,13 @@ namespace RaccoonHeist
                 {
                     shadow.position = support.point + support.normal * 0.009f;
                     shadow.rotation = Quaternion.FromToRotation(Vector3.up, support.normal);
-                    float wider = state.Kind == 2 ? 1.15f : 0.82f;
+                    float wider = state.Kind == (int)HeistZombie.Kinds.Boss ? 1.15f : 0.82f;
                     shadow.localScale = new Vector3(wider, 1f, wider * 0.78f);
                 }
             }
             // State 4 keeps its authored death pose without grounding, and a missing hip or foot
             // bone skips the solve.
-            if (appearing <= 0f || state.State == 4 || hips == null || leftFoot == null || rightFoot == null) return;
+            if (appearing <= 0f || state.State == HeistHordeSystem.Dead || hips == null || leftFoot == null || rightFoot == null) return;
 
             bool leftSupported = ProbeFoot(leftFoot, leftToes, leftSoleUp, out var leftSupport);
             bool rightSupported = ProbeFoot(rightFoot, rightToes, rightSoleUp, out var rightSupport);
@@ -551,11 +551,11 @@ namespace RaccoonHeist
         void LateUpdate()
         {
             if (!presenting || !initialized || !graph.IsValid() || !enabled) return;
-            if (Time.time >= nextVoice && state.State != 4 && ViewContext.LocalView != null
+            if (Time.time >= nextVoice && state.State != HeistHordeSystem.Dead && ViewContext.LocalView != null
                 && (ViewContext.LocalView.transform.position - transform.position).sqrMagnitude < 18f * 18f
                 && Voices != null && Voices.Length > 0)
             {
-                voice.pitch = (state.Kind == 2 ? 0.72f : 0.92f) + state.Serial % 5 * 0.045f;
+                voice.pitch = (state.Kind == (int)HeistZombie.Kinds.Boss ? 0.72f : 0.92f) + state.Serial % 5 * 0.045f;
                 voice.PlayOneShot(Voices[state.Serial % Voices.Length]);
                 nextVoice = Time.time + 7f + state.Serial % 6;
             }
@@ -575,15 +575,15 @@ namespace RaccoonHeist
             visualClock += deltaTime;
             float targetFlash = Mathf.Clamp01((flashUntil - Time.unscaledTime) / 0.05f);
             if (!Mathf.Approximately(targetFlash, lastFlash)) SetFlash(targetFlash);
-            if (VerifiedFrame != null && VerifiedFrame.TryGet<HeistZombie>(EntityRef, out var corpseState))
+            if (VerifiedFrame != null && VerifiedFrame.TryGet<HeistZombie>(EntityRef, out var verifiedState))
             {
                 float targetFade = 0f;
-                if (corpseState.State == 4)
+                if (verifiedState.State == HeistHordeSystem.Dead)
                 {
-                    var cleanupSeconds = corpseState.Clock.AsFloat;
+                    var cleanupSeconds = verifiedState.Clock.AsFloat;
                     // The predicted cleanup clock is used only while it belongs to the same death
                     // frame, so a mispredicted death never speeds up the fade.
-                    if (state.State == 4 && state.StateFrame == corpseState.StateFrame)
+                    if (state.State == HeistHordeSystem.Dead && state.StateFrame == verifiedState.StateFrame)
                         cleanupSeconds = Mathf.Min(cleanupSeconds, state.Clock.AsFloat);
                     // With 1.25 s of fade and a 0.25 s lead, fading runs from 1.5 s of cleanup
                     // left to 0.25 s left, and is fully faded for the last 0.25 s.
@@ -593,21 +593,21 @@ namespace RaccoonHeist
                 if (!Mathf.Approximately(targetFade, corpseFade)) SetCorpseFade(targetFade);
                 // A Verified late join may already contain this hit. Push its remaining
                 // impulse into the same host-owned pelvis instead of replaying an old hit.
-                if (corpseState.VehicleImpactSequence != lastVehicleImpact)
+                if (verifiedState.VehicleImpactSequence != lastVehicleImpact)
                 {
-                    lastVehicleImpact = corpseState.VehicleImpactSequence;
-                    if ((corpseState.State == 5 || corpseState.State == 6)
-                        || corpseState.State == 4)
+                    lastVehicleImpact = verifiedState.VehicleImpactSequence;
+                    if ((verifiedState.State == HeistHordeSystem.KnockedDown || verifiedState.State == HeistHordeSystem.GettingUp)
+                        || verifiedState.State == HeistHordeSystem.Dead)
                     {
                         // The ragdoll is made only on the first vehicle impact and reused after
                         // that.
                         ragdoll ??= new ZombieRagdoll(Animator, Animations.PosesPerSecond);
                         var elapsed = reconstructingImpact
-                            ? (VerifiedFrame.Number - corpseState.VehicleImpactFrame)
+                            ? (VerifiedFrame.Number - verifiedState.VehicleImpactFrame)
                               * VerifiedFrame.DeltaTime.AsFloat : 0f;
-                        ragdoll.Begin(corpseState.ImpactVelocity.ToUnityVector3(),
-                            transform.position + corpseState.ImpactOffset.ToUnityVector3(), elapsed,
-                            corpseState.ImpactSpeed.AsFloat, corpseState.ImpactOverHood);
+                        ragdoll.Begin(verifiedState.ImpactVelocity.ToUnityVector3(),
+                            transform.position + verifiedState.ImpactOffset.ToUnityVector3(), elapsed,
+                            verifiedState.ImpactSpeed.AsFloat, verifiedState.ImpactOverHood);
                         leftPlant.Clear(); rightPlant.Clear();
                     }
                 }
@@ -619,8 +619,8 @@ namespace RaccoonHeist
                 // still eased back to its pose, blend the current state as one segment
                 // over the vehicle get-up duration.
                 if (ragdoll != null && ragdoll.Active
-                    && corpseState.State != 5
-                    && corpseState.State != 4)
+                    && verifiedState.State != HeistHordeSystem.KnockedDown
+                    && verifiedState.State != HeistHordeSystem.Dead)
                 {
                     ragdoll.BeginRecovery(
                         HeistHordeSystem.Config(VerifiedFrame).VehicleGetUpTime.AsFloat);
@@ -628,7 +628,7 @@ namespace RaccoonHeist
                     speed = 0f;
                 }
                 if (ragdoll != null && ragdoll.Recovering
-                    && corpseState.State == 4)
+                    && verifiedState.State == HeistHordeSystem.Dead)
                     ragdoll.Begin(Vector3.zero, hips.position, 0f, 0f, false);
             }
             if (ragdoll != null && ragdoll.Active)
@@ -641,13 +641,13 @@ namespace RaccoonHeist
             }
             if (state.HitSequence != lastHit) { lastHit = state.HitSequence; hitUntil = visualClock + 0.23f; }
             var config = HeistHordeSystem.Config(PredictedFrame);
-            spawnProgress = state.State == 0 ? Mathf.Clamp01(1f - state.Clock.AsFloat / Mathf.Max(0.1f, config.SpawnDuration.AsFloat)) : 1f;
+            spawnProgress = state.State == HeistHordeSystem.Emerging ? Mathf.Clamp01(1f - state.Clock.AsFloat / Mathf.Max(0.1f, config.SpawnDuration.AsFloat)) : 1f;
             // Groups are 0 idle, 1 walk, 2 run, 3 attack, 4 hit, 5 death, 6 emerge, 7 spawn stand,
             // matching the order of the array in Build.
             int target = ragdoll != null && ragdoll.Recovering ? 0
-                : state.State == 4 ? 5
-                : state.State == 0 ? (spawnProgress < Animations.EmergenceFraction ? 6 : 7) // emerge, then visibly stopped
-                : state.State == 2 || state.State == 3 ? 3
+                : state.State == HeistHordeSystem.Dead ? 5
+                : state.State == HeistHordeSystem.Emerging ? (spawnProgress < Animations.EmergenceFraction ? 6 : 7) // emerge, then visibly stopped
+                : state.State == HeistHordeSystem.Attacking || state.State == HeistHordeSystem.Recovering ? 3
                 : visualClock < hitUntil && speed < 0.12f ? 4
                 : speed < 0.12f ? 0
                 : state.Kind == 1 || speed > 1.85f ? 2 : 1;

@@ -99,14 +99,14 @@ public sealed class RaccoonAnimation : MonoBehaviour {
 
     // Detects a jump state that is current or being blended into, so locomotion does not overwrite
     // a jump mid-transition.
-    bool jumpSequence = usingHybrid &&
+    bool inJumpState = usingHybrid &&
       (IsJumpState(animator.GetCurrentAnimatorStateInfo(0).shortNameHash) ||
        (animator.IsInTransition(0) && IsJumpState(animator.GetNextAnimatorStateInfo(0).shortNameHash)));
     bool authoredLocomotion = usingHybrid && motor.IsGrounded && !motor.PreparingJump &&
-                              !motor.JumpAnticipatedThisFrame && !jumpSequence;
+                              !motor.JumpAnticipatedThisFrame && !inJumpState;
 
     if (authoredLocomotion) {
-      turning = motor.Motion == 3;
+      turning = motor.Motion == Quantum.HeistLocomotion.Pivot;
       UpdateHybridLocomotion();
     } else {
       if (usingHybrid && hybridState != 0 && hybridState != LocomotionState &&
@@ -223,7 +223,7 @@ public sealed class RaccoonAnimation : MonoBehaviour {
       // Wrapped phase step in cycles: going from 0.95 to 0.05 gives +0.1, not -0.9, so a normal
       // wrap is not read as a jump.
       float delta = Mathf.DeltaAngle(previousGaitSample * 360f, phase * 360f) / 360f;
-      bool enteredLocomotion = motion == 1 && motion != previousMotion;
+      bool enteredLocomotion = motion == Quantum.HeistLocomotion.Start && motion != previousMotion;
       // A backward step or one larger than twice the expected advance counts as a discontinuity;
       // the offset is re-based so the rendered gait keeps its current phase instead of popping.
       if (enteredLocomotion || delta < -0.01f || delta > Mathf.Max(0.2f, motor.GaitRate * Time.deltaTime * 2f))
@@ -235,8 +235,8 @@ public sealed class RaccoonAnimation : MonoBehaviour {
     previousGaitSample = phase;
     previousMotion = motion;
 
-    bool pivoting = motion == 3;
-    bool stoppedNow = motion == 2;
+    bool pivoting = motion == Quantum.HeistLocomotion.Pivot;
+    bool stoppedNow = motion == Quantum.HeistLocomotion.Stop;
     bool stopAvailable = stopTransition != null && stopTransition.isActiveAndEnabled;
     bool stopping = stopAvailable && stopTransition.IsStopping;
     bool pivotResumed = pivoting ||
@@ -251,7 +251,7 @@ public sealed class RaccoonAnimation : MonoBehaviour {
                      motor.MotionPhase >= 0.5f && motor.MotionRemainingTravel <= 0.1f;
     // Nearly stationary outside plain locomotion counts as settled even without a finishing stop
     // motion.
-    bool settled = motor.Speed < 0.025f && motion != 1;
+    bool settled = motor.Speed < 0.025f && motion != Quantum.HeistLocomotion.Start;
     bool enteredStop = !stopping && !pivoting && (finishing || settled) &&
                        hybridState == LocomotionState;
     if (enteredStop && stopAvailable && stopTransition.HasHistory) {

@@ -238,10 +238,10 @@ namespace RaccoonHeist
             // a Cinemachine or return blend. In those cases LateUpdate would clear the kick
             // anyway.
             if (!(isActiveAndEnabled && input.GameplayActive && (!riding || armedRide) && view == CameraView.ThirdPerson && feedback.CameraKick && !brain.IsBlending) || returnDuration > 0f) return;
-            float behind = Mathf.Lerp(1f, feedback.AimedKickScale, aimBlend);
+            float kickScale = Mathf.Lerp(1f, feedback.AimedKickScale, aimBlend);
             // The side kick alternates direction by shot parity, so repeated fire wobbles rather
             // than drifts. The kick shrinks toward AimedKickScale as aiming blends in.
-            shotKick += new Vector2(-feedback.CameraKickDegrees, (sequence % 2 == 0 ? -1f : 1f) * feedback.CameraSideKick) * behind;
+            shotKick += new Vector2(-feedback.CameraKickDegrees, (sequence % 2 == 0 ? -1f : 1f) * feedback.CameraSideKick) * kickScale;
             // Caps stacked kicks at 2 degrees overall, so rapid fire cannot spin the camera.
             shotKick = Vector2.ClampMagnitude(shotKick, 2f);
             shotKickVelocity = Vector2.zero;
@@ -309,11 +309,11 @@ namespace RaccoonHeist
             if (revealFrame != Time.frameCount)
             {
                 revealFrame = Time.frameCount;
-                float rate = obstructed ? revealInDuration : revealOutDuration;
+                float duration = obstructed ? revealInDuration : revealOutDuration;
                 // Advances at most once per frame even if called from several cameras. The step is
                 // capped at 0.05 s of unscaled time, so a hitch cannot jump the opening. A
                 // duration of zero finishes the ease in one step.
-                revealProgress = Mathf.MoveTowards(revealProgress, obstructed ? 1f : 0f, rate > 0f ? Mathf.Min(Time.unscaledDeltaTime, 0.05f) / rate : 1f);
+                revealProgress = Mathf.MoveTowards(revealProgress, obstructed ? 1f : 0f, duration > 0f ? Mathf.Min(Time.unscaledDeltaTime, 0.05f) / duration : 1f);
             }
             // SmoothStep eases both ends of the linear progress.
             return Mathf.SmoothStep(0f, 1f, revealProgress);

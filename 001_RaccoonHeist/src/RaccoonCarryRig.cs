@@ -554,27 +554,27 @@ namespace RaccoonHeist
             // least one foot.
             if (!View.Motor.IsGrounded || View.Motor.GroundNormal.y >= .9f ||
                 (feet[0].surfaceMotion == null && feet[1].surfaceMotion == null)) return;
-            BodyReach(HindLegs[0], feet[0].lastTarget, out float forwardMinimum, out float forwardMaximum);
-            BodyReach(HindLegs[1], feet[1].lastTarget, out float backMinimum, out float backMaximum);
-            if (Mathf.Max(forwardMinimum, backMinimum) <= Mathf.Min(forwardMaximum, backMaximum)) return;
+            BodyReach(HindLegs[0], feet[0].lastTarget, out float leftMinimum, out float leftMaximum);
+            BodyReach(HindLegs[1], feet[1].lastTarget, out float rightMinimum, out float rightMaximum);
+            if (Mathf.Max(leftMinimum, rightMinimum) <= Mathf.Min(leftMaximum, rightMaximum)) return;
 
             // Picks the foot with the higher target and tries moving it toward the other foot
             // along the horizontal part of the ground normal, in quarter steps of up to .25 m,
             // until both legs' reach ranges overlap.
-            int backfoot = feet[0].lastTarget.y > feet[1].lastTarget.y ? 0 : 1;
-            var leg = feet[backfoot];
-            var other = feet[1 - backfoot];
+            int higherFoot = feet[0].lastTarget.y > feet[1].lastTarget.y ? 0 : 1;
+            var foot = feet[higherFoot];
+            var other = feet[1 - higherFoot];
             Vector3 uphill = Vector3.ProjectOnPlane(View.Motor.GroundNormal, Vector3.up).normalized;
-            float available = Mathf.Clamp(Vector3.Dot(other.lastTarget - leg.lastTarget, uphill), -.25f, .25f);
-            BodyReach(HindLegs[1 - backfoot], other.lastTarget, out float otherMinimum, out float otherMaximum);
+            float available = Mathf.Clamp(Vector3.Dot(other.lastTarget - foot.lastTarget, uphill), -.25f, .25f);
+            BodyReach(HindLegs[1 - higherFoot], other.lastTarget, out float otherMinimum, out float otherMaximum);
             for (int iteration = 1; iteration <= 4; iteration++)
             {
-                Vector3 candidate = GroundPoint(leg.lastTarget + uphill * (available * iteration / 4),
-                    HindLegs[backfoot], leg.targetRotation, out var surface, out _, alignRotation: false);
-                BodyReach(HindLegs[backfoot], candidate, out float minimum, out float maximum);
+                Vector3 candidate = GroundPoint(foot.lastTarget + uphill * (available * iteration / 4),
+                    HindLegs[higherFoot], foot.targetRotation, out var surface, out _, alignRotation: false);
+                BodyReach(HindLegs[higherFoot], candidate, out float minimum, out float maximum);
                 if (Mathf.Max(minimum, otherMinimum) > Mathf.Min(maximum, otherMaximum)) continue;
-                leg.lastTarget = candidate;
-                if (!leg.swinging) SetPlant(leg, surface, candidate);
+                foot.lastTarget = candidate;
+                if (!foot.swinging) SetPlant(foot, surface, candidate);
                 return;
             }
         }
@@ -690,8 +690,8 @@ namespace RaccoonHeist
                 float t = Mathf.Lerp(SwingTravel.Evaluate(cycleStep), SmootherStep(cycleStep), sneakBlend);
                 target = Vector3.Lerp(foot.liftOff, landing, t);
                 Quaternion targetBase = Quaternion.Slerp(foot.liftRotation, landingRotation, t);
-                Quaternion targetLocalBox = targetBase * Quaternion.Inverse(index == 0 ? LeftFootRotation : RightFootRotation);
-                targetBase = Quaternion.AngleAxis(rollIntention, targetLocalBox * Vector3.right) * targetBase;
+                Quaternion swingFootFrame = targetBase * Quaternion.Inverse(index == 0 ? LeftFootRotation : RightFootRotation);
+                targetBase = Quaternion.AngleAxis(rollIntention, swingFootFrame * Vector3.right) * targetBase;
                 targetRotation = targetBase;
                 // Rises over the first 35% of the swing and falls over the second half.
                 float footfall = SmootherStep(Mathf.Clamp01(cycleStep / .35f)) *
@@ -699,25 +699,25 @@ namespace RaccoonHeist
                 // Adds up to a 3.5 cm bump in the last 20% of each half cycle.
                 float sneakScrape = .035f * Mathf.Sin(Mathf.PI * Mathf.InverseLerp(.8f, 1, Mathf.Repeat(phase * 2, 1))) * sneakBlend;
                 target.y += Mathf.Lerp(SwingLift.Evaluate(cycleStep), footfall, sneakBlend) * liftHeight + sneakScrape;
-                Vector3 normalized = GroundPoint(target, leg, targetBase,
+                Vector3 groundUnderSwing = GroundPoint(target, leg, targetBase,
                     out _, out Quaternion normalizedRotation, alignRotation: false);
                 // Keeps the swinging foot above the ground along its path.
-                target.y = Mathf.Max(target.y, normalized.y + footfall * liftHeight * sneakBlend + sneakScrape);
+                target.y = Mathf.Max(target.y, groundUnderSwing.y + footfall * liftHeight * sneakBlend + sneakScrape);
             }
             else
             {
                 if (foot.swinging)
                 {
                     // A swing that just ended is re-planted where it landed.
-                    var restingSurface = GroundPoint(foot.lastTarget, leg, authorModel, out var surface, out var r);
-                    SetPlant(foot, surface, restingSurface);
-                    surfacePoint = restingSurface;
+                    var restingPoint = GroundPoint(foot.lastTarget, leg, authorModel, out var surface, out var r);
+                    SetPlant(foot, surface, restingPoint);
+                    surfacePoint = restingPoint;
                     foot.rotation = r;
                 }
-                Quaternion riserBase = foot.rotation * Quaternion.Inverse(index == 0 ? LeftFootRotation : RightFootRotation);
-                Quaternion rollOnlyBase = Quaternion.AngleAxis(rollIntention, riserBase * Vector3.right);
+                Quaternion plantedFootFrame = foot.rotation * Quaternion.Inverse(index == 0 ? LeftFootRotation : RightFootRotation);
+                Quaternion rollOnlyBase = Quaternion.AngleAxis(rollIntention, plantedFootFrame * Vector3.right);
                 // In stance the foot rolls about a point .19 m forward of the plant.
-                Vector3 pivotPoint = surfacePoint + riserBase * new Vector3(0, 0, .19f);
+                Vector3 pivotPoint = surfacePoint + plantedFootFrame * new Vector3(0, 0, .19f);
                 target = pivotPoint + rollOnlyBase * (surfacePoint - pivotPoint);
                 targetRotation = rollOnlyBase * foot.rotation;
                 target = GroundPoint(target, leg, targetRotation,
@@ -838,12 +838,12 @@ namespace RaccoonHeist
 
         static float MinimumLegReach(float thigh, float shin, float tuck)
         {
-            float hip = thigh * Mathf.Lerp(1, .76f, tuck);
+            float upperLength = thigh * Mathf.Lerp(1, .76f, tuck);
             float angle = Mathf.Lerp(120, 155, tuck) * Mathf.Deg2Rad;
             // Third side of a triangle whose segment directions differ by the given angle. For
             // example, at tuck 0 with both segments .2 m, cos 120° = −.5 gives √(.04 + .04 − .04)
             // = .2.
-            return Mathf.Sqrt(hip * hip + shin * shin + 2 * hip * shin * Mathf.Cos(angle));
+            return Mathf.Sqrt(upperLength * upperLength + shin * shin + 2 * upperLength * shin * Mathf.Cos(angle));
         }
 
         static Vector3 BendPoint(Vector3 start, Vector3 end, float first, float second, Vector3 forward)
@@ -873,8 +873,8 @@ namespace RaccoonHeist
             // slack at full stretch.
             float reach = Mathf.Clamp(current.magnitude, Mathf.Abs(upper - lower) + .005f, (upper + lower) * .985f);
             target = shoulder.position + current.normalized * reach;
-            Vector3 knee = BendPoint(shoulder.position, target, upper, lower, elbowHint);
-            shoulder.rotation = Quaternion.FromToRotation(elbow.position - shoulder.position, knee - shoulder.position) * shoulder.rotation;
+            Vector3 elbowPosition = BendPoint(shoulder.position, target, upper, lower, elbowHint);
+            shoulder.rotation = Quaternion.FromToRotation(elbow.position - shoulder.position, elbowPosition - shoulder.position) * shoulder.rotation;
             elbow.rotation = Quaternion.FromToRotation(tip.position - elbow.position, target - elbow.position) * elbow.rotation;
         }
 

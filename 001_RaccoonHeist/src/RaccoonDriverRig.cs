@@ -93,8 +93,8 @@ namespace RaccoonHeist
             // onward.
             var reverseGaze = Mathf.Clamp01(-speed / 2f) * 38f;
             var gazeYaw = steering * 0.28f - talk * 32f + think * 28f + reverseGaze;
-            var gazeRoll = seat * 7f - anticipate * 7f + surprise * 24f;
-            Offset(head, new Vector3(gazeRoll, Mathf.Clamp(gazeYaw, -42f, 48f),
+            var gazePitch = seat * 7f - anticipate * 7f + surprise * 24f;
+            Offset(head, new Vector3(gazePitch, Mathf.Clamp(gazeYaw, -42f, 48f),
                                      talk * -7f + think * 6f + seat * 3f));
             jaw.localRotation *= Quaternion.Euler(-12f * anticipate - 5f * surprise, 0f, 0f);
             var ear = Mathf.Sin(time * 24f) * Gesture(cycle, 5.5f, 6.1f) + surprise;

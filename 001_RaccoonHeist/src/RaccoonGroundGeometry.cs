@@ -58,7 +58,7 @@ namespace RaccoonHeist
             Vector3 direction = toLocal.MultiplyVector(Vector3.down);
             // Transposed world-to-local maps local normals back to world space, keeping them
             // perpendicular under non-uniform scale.
-            var toLocalNormal = toLocal.transpose;
+            var normalToWorld = toLocal.transpose;
 
             // Search window is twice the correction: with correction 0.12 the ray starts 0.12 m
             // above the contact and accepts floor down to 0.12 m below it.
@@ -79,13 +79,13 @@ namespace RaccoonHeist
                 if (Mathf.Abs(determinant) < 1e-07f) continue;
 
                 float inverse = 1f / determinant;
-                Vector3 stagger = origin - a;
-                float u = Vector3.Dot(stagger, h) * inverse;
+                Vector3 toOrigin = origin - a;
+                float u = Vector3.Dot(toOrigin, h) * inverse;
                 // u and v are barycentric coordinates; both must stay in [0,1] with u + v ≤ 1 for
                 // the hit to lie inside the triangle.
                 if (u < 0f || u > 1f) continue;
 
-                Vector3 q = Vector3.Cross(stagger, edgeOne);
+                Vector3 q = Vector3.Cross(toOrigin, edgeOne);
                 float v = Vector3.Dot(direction, q) * inverse;
                 if (v < 0f || u + v > 1f) continue;
 
@@ -94,7 +94,7 @@ namespace RaccoonHeist
                 // farther than an earlier hit.
                 if (distance < 0f || distance > nearest) continue;
 
-                Vector3 candidateNormal = toLocalNormal.MultiplyVector(Vector3.Cross(edgeOne, edgeTwo)).normalized;
+                Vector3 candidateNormal = normalToWorld.MultiplyVector(Vector3.Cross(edgeOne, edgeTwo)).normalized;
                 // Rejects surfaces steeper than about 57 degrees from vertical-up (cos ≈ 0.55),
                 // plus downward-facing triangles.
                 if (candidateNormal.y < 0.55f) continue;

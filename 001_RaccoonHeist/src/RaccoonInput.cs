@@ -41,7 +41,7 @@ namespace RaccoonHeist
         private enum WestAction { None, Reload, Interact, VehicleExit, RideExit }
         private WestAction westAction;
         private bool westHoldUsed;
-        private float interactStarted = -1f;
+        private float westPressTime = -1f;
         private Gamepad lastPad;
 
         public bool UsingController { get; private set; }
@@ -199,11 +199,10 @@ namespace RaccoonHeist
                         ControllerSettings.MoveDeadzone,
                         ControllerSettings.OuterDeadzone);
                     Drive = Move;
-                    Vector2 stick = AimStick = HeistControllerSettings.Deadzone(
+                    Look = AimStick = HeistControllerSettings.Deadzone(
                         pad.rightStick.ReadUnprocessedValue(),
                         ControllerSettings.LookDeadzone,
                         ControllerSettings.OuterDeadzone);
-                    Look = stick;
                     LookIsPointer = false;
                 }
                 AimPointerDelta = UsingController
@@ -282,7 +281,7 @@ namespace RaccoonHeist
                 bool westPressed = pad?.buttonWest.wasPressedThisFrame == true;
                 if (westPressed)
                 {
-                    interactStarted = Time.unscaledTime;
+                    westPressTime = Time.unscaledTime;
                     westAction = RideControls ? WestAction.RideExit
                         : VehicleControls ? WestAction.VehicleExit
                         : InteractionAvailable?.Invoke() == true ? WestAction.Interact
@@ -291,11 +290,11 @@ namespace RaccoonHeist
                 }
                 bool westStillHeld = pad?.buttonWest.isPressed == true;
                 bool westReleased = pad?.buttonWest.wasReleasedThisFrame == true &&
-                    interactStarted >= 0f;
+                    westPressTime >= 0f;
                 // Long press fires once per hold and only for exits; for exits a long hold reports
                 // as ReloadPressed and a short tap as InteractPressed.
-                bool westHeldNow = westStillHeld && !westHoldUsed && interactStarted >= 0f &&
-                    Time.unscaledTime - interactStarted >= ControllerSettings.LongPressSeconds &&
+                bool westHeldNow = westStillHeld && !westHoldUsed && westPressTime >= 0f &&
+                    Time.unscaledTime - westPressTime >= ControllerSettings.LongPressSeconds &&
                     (westAction == WestAction.VehicleExit || westAction == WestAction.RideExit);
                 westHoldUsed |= westHeldNow;
                 ReloadPressed = Keyboard.current?.tKey.wasPressedThisFrame == true || westHeldNow ||
@@ -313,7 +312,7 @@ namespace RaccoonHeist
                 // before the tracking started.
                 if (!westStillHeld)
                 {
-                    interactStarted = -1f;
+                    westPressTime = -1f;
                     westAction = WestAction.None; westHoldUsed = false;
                 }
                 SwitchWeaponPressed = Keyboard.current?.qKey.wasPressedThisFrame == true ||
@@ -381,7 +380,7 @@ namespace RaccoonHeist
             sprintToggle = crouchToggle = triggerFire = triggerAim = false;
             westAction = WestAction.None;
             westHoldUsed = false;
-            interactStarted = -1f;
+            westPressTime = -1f;
             requireRelease = true;
             Haptics.Stop();
         }
