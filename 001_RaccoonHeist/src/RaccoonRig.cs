@@ -240,10 +240,10 @@ namespace RaccoonHeist
                 for (int i = 0; i < spine.Length; i++)
                 {
                     if (spine[i] == null) continue;
-                    float phase = 1f / Mathf.Max(1, spine.Length);
+                    float share = 1f / Mathf.Max(1, spine.Length);
                     // Each spine bone takes an equal share, 1/n, so the whole chain sums to the
                     // full turn and crouch angles.
-                    spine[i].rotation = Quaternion.AngleAxis(anticipation * spineTurn * phase * groundedWeight, transform.up) * Quaternion.AngleAxis(squeeze * 9f * phase, transform.right) * spine[i].rotation;
+                    spine[i].rotation = Quaternion.AngleAxis(anticipation * spineTurn * share * groundedWeight, transform.up) * Quaternion.AngleAxis(squeeze * 9f * share, transform.right) * spine[i].rotation;
                 }
             }
             bool stepping = pivotSteps && motor.IsGrounded && motor.Speed < 0.5f && Mathf.Abs(motor.TurnRate) > 25f && (!motor.HybridLocomotion || motor.Motion != RaccoonMotor.MotionMode.Climb);
@@ -309,8 +309,8 @@ namespace RaccoonHeist
                     if (tread != null && tread.TryGetTreadContact(hit.point, out var exactContact)) hit.point = exactContact;
                     rot = Quaternion.Slerp(rot, Quaternion.FromToRotation(Vector3.up, hit.normal) * rot, w);
                     leg.paw.rotation = rot;
-                    float support = SoleSupportHeight(leg, hit.normal, Mathf.Max(pawClearance, leg.soleHeight));
-                    pos.y = Mathf.Lerp(pos.y, hit.point.y + support, w);
+                    float clearance = SoleSupportHeight(leg, hit.normal, Mathf.Max(pawClearance, leg.soleHeight));
+                    pos.y = Mathf.Lerp(pos.y, hit.point.y + clearance, w);
                 }
                 pos.y += weaponPawLifts[i] * w;
                 var up = leg.upper.localRotation; var mid = leg.middle.localRotation; var low = leg.lower.localRotation;
@@ -453,10 +453,10 @@ namespace RaccoonHeist
                 leg.planted = true;
             }
 
-            Vector3 localCurrent = leg.paw.position;
-            Vector3 requestedCorrection = Vector3.ClampMagnitude(target - localCurrent, maxPawCorrection);
+            Vector3 pawPosition = leg.paw.position;
+            Vector3 requestedCorrection = Vector3.ClampMagnitude(target - pawPosition, maxPawCorrection);
             leg.correction = Vector3.Lerp(leg.correction, requestedCorrection, 1f - Mathf.Exp(-30f * dt));
-            Vector3 desired = localCurrent + leg.correction * pawIK * groundedWeight;
+            Vector3 desired = pawPosition + leg.correction * pawIK * groundedWeight;
             if (terrainAdaptation)
             {
                 // Keep the measured ray candidate able to lift through overhangs, but do not permit

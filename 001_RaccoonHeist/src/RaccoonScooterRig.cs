@@ -45,7 +45,7 @@ namespace RaccoonHeist
         Quaternion[] rotations;
         Vector3 bodyScale;
         Vector3 follow, followVelocity;
-        float steering, work, crouch, brake, airborne, landing, phaseClock;
+        float steering, pushWeight, crouch, brake, airborne, landing, phaseClock;
         bool initialized, wasGrounded;
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace RaccoonHeist
 
         public void ResetMotion()
         {
-            steering = work = crouch = brake = airborne = landing = phaseClock = 0f;
+            steering = pushWeight = crouch = brake = airborne = landing = phaseClock = 0f;
             follow = followVelocity = Vector3.zero;
             wasGrounded = true;
             RestorePose();
@@ -121,11 +121,11 @@ namespace RaccoonHeist
             // While pushing, the phase comes from the caller; otherwise the stroke runs on to
             // completion over at least 0.3 s so the foot never freezes mid-air.
             if (pushing && grounded && !braking) phaseClock = phase;
-            else if (work > 0f) phaseClock = Mathf.Min(1f, phaseClock + dt / Mathf.Max(.3f, pushPeriod));
+            else if (pushWeight > 0f) phaseClock = Mathf.Min(1f, phaseClock + dt / Mathf.Max(.3f, pushPeriod));
             phase = phaseClock;
             // Keeps the push layer on until a stroke that has started reaches its end, then fades
             // it out over 0.1 s.
-            work = Mathf.MoveTowards(work, grounded && !braking && (pushing || (phase > 0f && phase < .999f)) ? 1f : 0f, dt * 10f);
+            pushWeight = Mathf.MoveTowards(pushWeight, grounded && !braking && (pushing || (phase > 0f && phase < .999f)) ? 1f : 0f, dt * 10f);
             crouch = Mathf.Lerp(crouch, grounded ? Mathf.Clamp01(charge) : 0f, smoothing);
             brake = Mathf.Lerp(brake, braking ? Mathf.Clamp01(speed / 2f) : 0f, smoothing);
             airborne = Mathf.MoveTowards(airborne, grounded ? 0f : 1f, dt * 12f);
@@ -137,9 +137,9 @@ namespace RaccoonHeist
             var settle = Mathf.Max(landing, Mathf.Clamp01(recovery / .22f));
             // Ramps up as the foot engages (0.04-0.18) and eases off over release (0.48-0.72),
             // matching the PushTarget stages.
-            var drivePulse = Pulse(phase, .04f, .18f, .48f, .72f) * work;
+            var drivePulse = Pulse(phase, .04f, .18f, .48f, .72f) * pushWeight;
             var drive = Ease(Mathf.InverseLerp(.18f, .5f, phase)) * drivePulse;
-            var brakePulse = Pulse(phase, 0f, .07f, .09f, .18f) * work;
+            var brakePulse = Pulse(phase, 0f, .07f, .09f, .18f) * pushWeight;
             var trickAir = airborne * (tailwhip ? Pulse(trickProgress, 0f, .13f, .76f, 1f) : Mathf.Sin(Mathf.Clamp01(airTime / .62f) * Mathf.PI) * .3f);
             Pelvis.position += Support.TransformVector(new Vector3(drivePulse * .022f - brakePulse * .013f + steering * .012f,
                 -drivePulse * PushCompression - crouch * .045f - settle * .03f - brake * .018f + trickAir * .035f + Mathf.Sin(time * 2.2f) * .002f,
@@ -166,15 +166,15 @@ namespace RaccoonHeist
                 if (i >= 2)
                 {
                     target += Support.TransformVector(new Vector3(i == 2 ? -trickAir * .03f : trickAir * .045f, trickAir * .18f, -trickAir * .035f));
-                    if (i == 3 && work > 0f)
+                    if (i == 3 && pushWeight > 0f)
                     {
                         var rest = Support.InverseTransformPoint(limb.Contact.position);
                         var push = PushTarget(rest, phase, groundNormal, out var pitch, out var curl);
-                        // work blends from the deck stance into the push path, so turning the push
+                        // pushWeight blends from the deck stance into the push path, so turning the push
                         // on or off causes no pop.
-                        target = Vector3.Lerp(target, Support.TransformPoint(push), work);
-                        blendedPitch = pitch * work;
-                        blendedCurl = curl * work;
+                        target = Vector3.Lerp(target, Support.TransformPoint(push), pushWeight);
+                        blendedPitch = pitch * pushWeight;
+                        blendedCurl = curl * pushWeight;
                     }
                 }
                 Fit(limb, target, Support.TransformDirection(limb.Bend));
@@ -184,7 +184,7 @@ namespace RaccoonHeist
                 limb.Toe.localRotation = Quaternion.AngleAxis(blendedCurl, limb.ToeAxis) * limb.Toe.localRotation;
                 // Only runs on the ground: it lifts the foot when a sole point would sink within 2
                 // mm of the road.
-                if (i == 3 && work > 0f && grounded) ClearRoad(limb, groundNormal);
+                if (i == 3 && pushWeight > 0f && grounded) ClearRoad(limb, groundNormal);
             }
             for (var i = 0; i < Tail.Length; i++)
                 Rotate(Tail[i], new Vector3(-drive * 1.1f + trickAir * 2f, -follow.y * .2f - steering * 2f + Mathf.Sin(time * 2.5f - i * .55f) * .7f, -follow.z * .2f));
@@ -239,14 +239,14 @@ namespace RaccoonHeist
             var height = rest.y + .025f;
             var back = rest.z + PushTravel * .35f;
             var ready = new Vector3(PushWidth, height, back);
-            var normalized = Support.InverseTransformDirection(normal);
+            var localNormal = Support.InverseTransformDirection(normal);
             var distance = Vector3.Dot(normal, transform.position - Support.position);
             var engage = new Vector3(PushWidth, 0f, back);
             // Solves the road plane for y at this x and z, with the ankle GroundAnkleHeight above
             // it; the divisor floor of 0.5 keeps slopes steeper than 60 degrees from blowing up.
-            engage.y = (distance + GroundAnkleHeight - normalized.x * engage.x - normalized.z * engage.z) / Mathf.Max(.5f, normalized.y);
+            engage.y = (distance + GroundAnkleHeight - localNormal.x * engage.x - localNormal.z * engage.z) / Mathf.Max(.5f, localNormal.y);
             var end = engage + Vector3.back * PushTravel;
-            end.y = (distance + GroundAnkleHeight - normalized.x * end.x - normalized.z * end.z) / Mathf.Max(.5f, normalized.y);
+            end.y = (distance + GroundAnkleHeight - localNormal.x * end.x - localNormal.z * end.z) / Mathf.Max(.5f, localNormal.y);
             var release = end + new Vector3(.005f, .04f, -.015f);
             var reach = new Vector3(PushWidth, rest.y + .075f, rest.z + .025f);
             pitch = curl = 0f;

@@ -303,12 +303,12 @@ namespace RaccoonHeist
             // Each segment is aimed at the next one, so the last tail bone only follows.
             for (int i = 0; i + 1 < Tail.Length; i++)
             {
-                float fade = Mathf.Sin(time * 2.6f - i * 0.55f) * 0.04f;
+                float sway = Mathf.Sin(time * 2.6f - i * 0.55f) * 0.04f;
                 // The tail base follows compression and steering, and each further segment lags
                 // behind the one before it.
                 Vector3 tailTarget = i == 0 ? new Vector3(compression * 10f, -tailSteering * 12f + pelvisAngles.z * 0.55f, 0f) : tailAngles[i - 1];
                 StepSpring(ref tailAngles[i], ref tailVelocities[i], tailTarget, 11f - i, 0.58f, 20f, dt);
-                Vector3 worldFlex = Support.TransformDirection(new Vector3(tailAngles[i].y * 0.025f + fade, 0.12f + i * 0.13f + tailAngles[i].x * 0.022f + brakeWeight * TouchPhase + shuvitOpen * 0.25f, -1f));
+                Vector3 worldFlex = Support.TransformDirection(new Vector3(tailAngles[i].y * 0.025f + sway, 0.12f + i * 0.13f + tailAngles[i].x * 0.022f + brakeWeight * 0.18f + shuvitOpen * 0.25f, -1f));
                 Tail[i].rotation = Quaternion.FromToRotation(Tail[i + 1].position - Tail[i].position, worldFlex) * Tail[i].rotation;
             }
 

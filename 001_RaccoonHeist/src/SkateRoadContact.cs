@@ -55,8 +55,8 @@ namespace RaccoonHeist
                 var vertices = contact.Mesh.sharedMesh.vertices;
                 // Maps mesh-space vertices into wheel space so Clearance only needs the wheel's
                 // current matrix.
-                var transform = contact.Wheel.worldToLocalMatrix * contact.Mesh.transform.localToWorldMatrix;
-                for (var i = 0; i < vertices.Length; i++) vertices[i] = transform.MultiplyPoint3x4(vertices[i]);
+                var meshToWheel = contact.Wheel.worldToLocalMatrix * contact.Mesh.transform.localToWorldMatrix;
+                for (var i = 0; i < vertices.Length; i++) vertices[i] = meshToWheel.MultiplyPoint3x4(vertices[i]);
                 contact.Vertices = vertices;
             }
             visualPosition = VisualRoot.localPosition;
@@ -133,10 +133,10 @@ namespace RaccoonHeist
                 var adjust = Mathf.Clamp(.0005f - Clearance(contact, groundPoint, normal), -WheelTravel, WheelTravel);
                 contact.Wheel.position += normal * adjust;
                 var shadow = contact.Shadow;
-                var planar = contact.Wheel.position;
+                var wheelPosition = contact.Wheel.position;
                 // The shadow is projected onto the ground plane and lifted 1 mm to avoid depth
                 // fighting.
-                shadow.position = planar - normal * Vector3.Dot(planar - groundPoint, normal) + normal * .001f;
+                shadow.position = wheelPosition - normal * Vector3.Dot(wheelPosition - groundPoint, normal) + normal * .001f;
                 shadow.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(VisualRoot.forward, normal), normal);
                 shadow.gameObject.SetActive(true);
             }

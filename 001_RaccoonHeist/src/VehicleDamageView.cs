@@ -85,7 +85,7 @@ namespace RaccoonHeist
                 return;
 
             // Health fraction clamped to 0..1. For example, 30 of 120 health gives 0.25.
-            float upkeep = Mathf.Clamp01(state.Health.AsFloat / config.Damage.MaximumHealth.AsFloat);
+            float healthFraction = Mathf.Clamp01(state.Health.AsFloat / config.Damage.MaximumHealth.AsFloat);
             if (sequence != state.DamageSequence)
             {
                 // Flash only on a hit that landed within the last 0.25 s of simulation time and
@@ -94,11 +94,11 @@ namespace RaccoonHeist
                 if (sequence >= 0 && (frame - state.DamageFrame) * deltaTime < 0.25f)
                     flashUntil = Time.time + 0.09f;
                 sequence = state.DamageSequence;
-                if (upkeep < 1f)
+                if (healthFraction < 1f)
                     Deform(state);
             }
 
-            float wear = 1f - upkeep;
+            float wear = 1f - healthFraction;
             if (Explosion != null)
                 Explosion.Present(state, frame, deltaTime);
             // The flash holds full strength for the first 0.03 s of its 0.09 s window, then fades
@@ -111,11 +111,11 @@ namespace RaccoonHeist
             {
                 previousWear = wear;
                 // Scrape wear ramps in only for the last 30% of wear. Wear 0.85 gives 0.5.
-                float repaint = Mathf.InverseLerp(0.7f, 1f, wear);
+                float scrape = Mathf.InverseLerp(0.7f, 1f, wear);
                 foreach (Panel panel in panels)
                 {
                     panel.Renderer.GetPropertyBlock(properties);
-                    properties.SetVector(Wear, new Vector4(wear, wear, repaint, 1f));
+                    properties.SetVector(Wear, new Vector4(wear, wear, scrape, 1f));
                     properties.SetFloat(Flash, flash);
                     panel.Renderer.SetPropertyBlock(properties);
                 }
@@ -124,12 +124,12 @@ namespace RaccoonHeist
             }
 
             // Zero above SmokeHealthFraction and 1 at zero health. With a fraction of 0.5 and
-            // upkeep 0.25, this gives 0.5.
-            float smokeAmount = Mathf.InverseLerp(config.Damage.SmokeHealthFraction.AsFloat, 0f, upkeep);
-            float fireAmount = upkeep <= config.Damage.FireHealthFraction.AsFloat
-                ? Mathf.InverseLerp(config.Damage.FireHealthFraction.AsFloat, 0f, upkeep)
+            // healthFraction 0.25, this gives 0.5.
+            float smokeAmount = Mathf.InverseLerp(config.Damage.SmokeHealthFraction.AsFloat, 0f, healthFraction);
+            float fireAmount = healthFraction <= config.Damage.FireHealthFraction.AsFloat
+                ? Mathf.InverseLerp(config.Damage.FireHealthFraction.AsFloat, 0f, healthFraction)
                 : 0f;
-            if (upkeep <= 0f)
+            if (healthFraction <= 0f)
             {
                 // After the wreck, fire fades over the 3 s before WreckBurnSeconds and smoke over
                 // the 12 s after it. With WreckBurnSeconds = 10, fire is gone at 10 s and smoke at
@@ -244,19 +244,19 @@ namespace RaccoonHeist
                 for (int index = 0; index < panel.Triangles.Length; index += 3)
                 {
                     Vector3 origin = panel.ToVehicle.MultiplyPoint3x4(panel.Deformed[panel.Triangles[index]]);
-                    Vector3 alongX = panel.ToVehicle.MultiplyPoint3x4(panel.Deformed[panel.Triangles[index + 1]]) - origin;
-                    Vector3 alongZ = panel.ToVehicle.MultiplyPoint3x4(panel.Deformed[panel.Triangles[index + 2]]) - origin;
+                    Vector3 edgeOne = panel.ToVehicle.MultiplyPoint3x4(panel.Deformed[panel.Triangles[index + 1]]) - origin;
+                    Vector3 edgeTwo = panel.ToVehicle.MultiplyPoint3x4(panel.Deformed[panel.Triangles[index + 2]]) - origin;
                     Vector3 probe = EnginePosition - origin;
                     // Near-zero means the triangle is edge-on seen from above, and it has no
                     // usable hit.
-                    float determinant = alongX.x * alongZ.z - alongX.z * alongZ.x;
+                    float determinant = edgeOne.x * edgeTwo.z - edgeOne.z * edgeTwo.x;
                     if (Mathf.Abs(determinant) < 0.000001f)
                         continue;
-                    float u = (probe.x * alongZ.z - probe.z * alongZ.x) / determinant;
-                    float v = (alongX.x * probe.z - alongX.z * probe.x) / determinant;
+                    float u = (probe.x * edgeTwo.z - probe.z * edgeTwo.x) / determinant;
+                    float v = (edgeOne.x * probe.z - edgeOne.z * probe.x) / determinant;
                     // Barycentric test: the hit lies inside the triangle, edges included.
                     if (u >= 0f && v >= 0f && u + v <= 1f)
-                        highest = Mathf.Max(highest, origin.y + alongX.y * u + alongZ.y * v);
+                        highest = Mathf.Max(highest, origin.y + edgeOne.y * u + edgeTwo.y * v);
                 }
             }
 

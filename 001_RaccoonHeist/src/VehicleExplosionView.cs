@@ -145,10 +145,10 @@ namespace RaccoonHeist
                     assembly.Transform.SetParent(pool, false);
                     assemblyList.Add(assembly);
                 }
-                var transform = new GameObject(source.name).transform;
-                transform.SetParent(assembly.Transform, false);
-                var filter = transform.gameObject.AddComponent<MeshFilter>();
-                var renderer = transform.gameObject.AddComponent<MeshRenderer>();
+                var copyTransform = new GameObject(source.name).transform;
+                copyTransform.SetParent(assembly.Transform, false);
+                var filter = copyTransform.gameObject.AddComponent<MeshFilter>();
+                var renderer = copyTransform.gameObject.AddComponent<MeshRenderer>();
                 Renderer original = source.GetComponent<Renderer>();
                 Material[] shared = original.sharedMaterials;
                 for (int materialIndex = 0; materialIndex < shared.Length; materialIndex++)
@@ -186,7 +186,7 @@ namespace RaccoonHeist
                     Source = source, Original = original,
                     WasHidden = original.forceRenderingOff,
                     Copy = renderer, Filter = filter,
-                    Transform = transform, Assembly = assembly
+                    Transform = copyTransform, Assembly = assembly
                 };
             }
             assemblies = assemblyList.ToArray();
@@ -219,9 +219,9 @@ namespace RaccoonHeist
 
         ParticleSystem Particles(string label, Material material, int count)
         {
-            var gameObject = new GameObject(label);
-            gameObject.transform.SetParent(pool, false);
-            var system = gameObject.AddComponent<ParticleSystem>();
+            var holder = new GameObject(label);
+            holder.transform.SetParent(pool, false);
+            var system = holder.AddComponent<ParticleSystem>();
             // AddComponent starts a ParticleSystem; stop and clear it so the
             // pooled resources never appear as a spurious explosion at startup.
             system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -250,7 +250,7 @@ namespace RaccoonHeist
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, .5f),
                         new GradientAlphaKey(0f, 1f) });
             color.color = gradient;
-            var renderer = gameObject.GetComponent<ParticleSystemRenderer>();
+            var renderer = holder.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             return system;
@@ -272,28 +272,28 @@ namespace RaccoonHeist
             pool.position = topCenter; flash.transform.position = topCenter;
             for (int i = 0; i < assemblies.Length; i++)
             {
-                Assembly part = assemblies[i];
+                Assembly assembly = assemblies[i];
                 // Bounds of the whole assembly (a door, for example), not
                 // merely of one panel.
-                Bounds assemblyBounds = new Bounds(part.Source.position,
+                Bounds assemblyBounds = new Bounds(assembly.Source.position,
                                                    Vector3.zero);
                 foreach (Part child in parts)
-                    if (child.Assembly == part)
+                    if (child.Assembly == assembly)
                         assemblyBounds.Encapsulate(child.Original.bounds);
                 // The centre is taken in the view's local space and replayed against the simulated
                 // explosion pose, so the debris starts where the simulation placed the vehicle
                 // even if the view lags.
                 Vector3 localCenter = base.transform.InverseTransformPoint(
                     assemblyBounds.center);
-                part.Position = origin + attitude * localCenter;
-                part.Rotation = attitude;
+                assembly.Position = origin + attitude * localCenter;
+                assembly.Rotation = attitude;
                 // The detached root is first placed at the visible centre so the children copy
                 // their current world pose beneath it; Pose then moves the whole assembly to the
                 // simulated start.
-                part.Transform.SetPositionAndRotation(
+                assembly.Transform.SetPositionAndRotation(
                     assemblyBounds.center, base.transform.rotation);
                 foreach (Part child in parts)
-                    if (child.Assembly == part)
+                    if (child.Assembly == assembly)
                     {
                         // Copy the original mesh and its world pose.
                         child.Filter.sharedMesh = child.Source.sharedMesh;
@@ -312,15 +312,15 @@ namespace RaccoonHeist
                 if (outward.sqrMagnitude < .1f) outward = attitude * Vector3.forward;
                 // Index modulo spreads speeds, for example i = 5 gives outward 3.5 + 2 = 5.5 and
                 // upward 5 + 1 = 6.
-                part.Velocity = inherited + outward * (3.5f + i % 3) +
+                assembly.Velocity = inherited + outward * (3.5f + i % 3) +
                                 Vector3.up * (5f + i % 4);
-                part.Spin = new Vector3(100f + i * 37f, 80f - i * 29f,
+                assembly.Spin = new Vector3(100f + i * 37f, 80f - i * 29f,
                                         140f + i * 17f);
                 // The collision radius is 45% of the assembly's half-diagonal, clamped to
                 // 0.15..0.55; half-extents of 1 by 0.5 by 0.1 give about 0.50.
-                part.Radius = Mathf.Clamp(assemblyBounds.extents.magnitude *
+                assembly.Radius = Mathf.Clamp(assemblyBounds.extents.magnitude *
                                           .45f, .15f, .55f);
-                Pose(part);
+                Pose(assembly);
             }
             foreach (Part part in parts)
             {
@@ -383,18 +383,18 @@ namespace RaccoonHeist
             // Advance in fixed steps toward the elapsed time, at most twelve
             // per frame, so the debris path does not depend on frame rate.
             int targetSteps = Mathf.FloorToInt(Mathf.Min(age, 10f) * 12f);
-            int processed = 12;
+            int stepBudget = 12;
             // At most twelve steps run per frame, so after a long hitch the debris catches up over
             // several frames instead of stalling one.
-            while (simulatedSteps < targetSteps && processed-- > 0)
+            while (simulatedSteps < targetSteps && stepBudget-- > 0)
             {
-                foreach (Assembly part in assemblies) Simulate(part);
+                foreach (Assembly assembly in assemblies) Simulate(assembly);
                 simulatedSteps++;
             }
             // Copies fade in over seconds 8 to 10 and are disabled once fully faded.
             float faded = Mathf.SmoothStep(0f, 1f,
                                            Mathf.InverseLerp(8f, 10f, age));
-            foreach (Assembly part in assemblies) Pose(part);
+            foreach (Assembly assembly in assemblies) Pose(assembly);
             foreach (Part part in parts)
             {
                 part.Copy.GetPropertyBlock(properties);
@@ -405,15 +405,15 @@ namespace RaccoonHeist
             if (age >= 10f) { active = false; flash.intensity = 0f; }
         }
 
-        void Simulate(Assembly part)
+        void Simulate(Assembly assembly)
         {
             // A resting assembly stops here, with no gravity or ray casts, until the presentation
             // is reset.
-            if (part.Velocity.sqrMagnitude < .005f) return;
-            part.Velocity += Vector3.down * (9.81f * Step);
-            Vector3 motion = part.Velocity * Step;
+            if (assembly.Velocity.sqrMagnitude < .005f) return;
+            assembly.Velocity += Vector3.down * (9.81f * Step);
+            Vector3 motion = assembly.Velocity * Step;
             int count = Physics.SphereCastNonAlloc(
-                part.Position, part.Radius, motion.normalized, contacts,
+                assembly.Position, assembly.Radius, motion.normalized, contacts,
                 motion.magnitude, GroundMask, QueryTriggerInteraction.Ignore);
             int nearest = -1;
             float nearestDistance = float.PositiveInfinity;
@@ -428,22 +428,22 @@ namespace RaccoonHeist
             {
                 // The part stops 1 cm short of the contact so the next cast does not start inside
                 // the surface.
-                part.Position += motion.normalized *
+                assembly.Position += motion.normalized *
                                  Mathf.Max(0f, nearestDistance - .01f);
                 // Bounce keeps 30% of the reflected velocity; below a squared speed of 0.5 it
                 // settles to rest.
-                part.Velocity = Vector3.Reflect(
-                    part.Velocity, contacts[nearest].normal) * .3f;
-                part.Spin *= .45f;
-                if (part.Velocity.sqrMagnitude < .5f) part.Velocity = Vector3.zero;
+                assembly.Velocity = Vector3.Reflect(
+                    assembly.Velocity, contacts[nearest].normal) * .3f;
+                assembly.Spin *= .45f;
+                if (assembly.Velocity.sqrMagnitude < .5f) assembly.Velocity = Vector3.zero;
             }
-            else part.Position += motion;
-            part.Rotation = Quaternion.Euler(part.Spin * Step) * part.Rotation;
+            else assembly.Position += motion;
+            assembly.Rotation = Quaternion.Euler(assembly.Spin * Step) * assembly.Rotation;
         }
 
-        static void Pose(Assembly part)
+        static void Pose(Assembly assembly)
         {
-            part.Transform.SetPositionAndRotation(part.Position, part.Rotation);
+            assembly.Transform.SetPositionAndRotation(assembly.Position, assembly.Rotation);
         }
 
         public void ResetPresentation()

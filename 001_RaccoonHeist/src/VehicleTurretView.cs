@@ -54,7 +54,7 @@ namespace RaccoonHeist {
 				head.AddComponent<MeshFilter>().sharedMesh = ProjectileMesh; head.AddComponent<MeshRenderer>().sharedMaterial = ProjectileMaterial; head.SetActive(false); heads[i] = head.transform;
 			}
 			flash = Particles("Roof muzzle flash", MachineFeedback.FlashMaterial, 48); sparks = Particles("Roof impact sparks", MachineFeedback.SparkMaterial, 128); smoke = Particles("Roof smoke", MachineFeedback.SmokeMaterial, 96);
-			blast = Particles("Faceted heavy explosion", HeavyFeedback.ExplosionMaterial, 48); var shape = blast.GetComponent<ParticleSystemRenderer>(); shape.renderMode = ParticleSystemRenderMode.Mesh; shape.mesh = ExplosionMesh;
+			blast = Particles("Faceted heavy explosion", HeavyFeedback.ExplosionMaterial, 48); var blastRenderer = blast.GetComponent<ParticleSystemRenderer>(); blastRenderer.renderMode = ParticleSystemRenderMode.Mesh; blastRenderer.mesh = ExplosionMesh;
 			for (var i = 0; i < lights.Length; i++) {
 				var point = new GameObject(i == 0 ? "Roof muzzle light" : "Impact light " + i); point.transform.SetParent(pool, false); var light = point.AddComponent<Light>(); lights[i] = light;
 				light.type = LightType.Point; light.renderMode = LightRenderMode.ForcePixel; light.shadows = LightShadows.Hard; light.shadowCustomResolution = 256; light.shadowBias = 0.025f; light.shadowNormalBias = 0.08f; light.enabled = false;
@@ -228,8 +228,8 @@ namespace RaccoonHeist {
 			var muzzleScreen = Vehicle.ChaseCamera.WorldToScreenPoint(state.WeaponAimPoint.ToUnityVector3());
 			// The crosshair turns orange when the point the gun actually aims at is behind the
 			// camera or more than 24 scaled pixels from the screen aim.
-			var point = muzzleScreen.z <= 0f || new Vector2(muzzleScreen.x - aim.x, muzzleScreen.y - aim.y).sqrMagnitude > 24f * 24f * scale * scale;
-			var previous = GUI.color; GUI.color = Vehicle.WeaponReady && !point ? Color.white : new Color(1f, .65f, .2f);
+			var offTarget = muzzleScreen.z <= 0f || new Vector2(muzzleScreen.x - aim.x, muzzleScreen.y - aim.y).sqrMagnitude > 24f * 24f * scale * scale;
+			var previous = GUI.color; GUI.color = Vehicle.WeaponReady && !offTarget ? Color.white : new Color(1f, .65f, .2f);
 			var spread = (state.WeaponMode == 1 ? 10 : 5) * scale + reticleKick * scale;
 			GUI.DrawTexture(new Rect(screenX - spread - 7f * scale, screenY - scale, 7f * scale, 2f * scale), Texture2D.whiteTexture);
 			GUI.DrawTexture(new Rect(screenX + spread, screenY - scale, 7f * scale, 2f * scale), Texture2D.whiteTexture);

@@ -122,7 +122,7 @@ namespace RaccoonHeist
                     startSize=UnityEngine.Random.Range(.07f,.1f),
                     startLifetime=UnityEngine.Random.Range(.6f,.9f),
                     rotation=UnityEngine.Random.Range(0,360),
-                    startColor=(Color32)Color.Lerp(
+                    startColor=Color.Lerp(
                         new Color(.64f,.69f,.67f,.28f),new Color(.52f,.73f,.57f,.24f),progress)
                 },1);
             }

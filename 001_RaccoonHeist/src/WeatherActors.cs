@@ -114,9 +114,9 @@ namespace RaccoonHeist
             if (!settings.Enabled) coat.Wet = 0f;
             else if (coat.Sampled)
             {
-                var storm = weather.Rain > 0.01f ? coat.Exposure : 0f;
-                var adaptation = storm > coat.Wet ? Mathf.Max(0.15f, weather.Rain) / 8f : 1f / Mathf.Max(10f, settings.DryingSeconds);
-                coat.Wet = Mathf.MoveTowards(coat.Wet, storm, dt * adaptation);
+                var targetWet = weather.Rain > 0.01f ? coat.Exposure : 0f;
+                var adaptation = targetWet > coat.Wet ? Mathf.Max(0.15f, weather.Rain) / 8f : 1f / Mathf.Max(10f, settings.DryingSeconds);
+                coat.Wet = Mathf.MoveTowards(coat.Wet, targetWet, dt * adaptation);
             }
             if (Mathf.Abs(coat.AppliedWet - coat.Wet) < 0.001f) return;
             coat.AppliedWet = coat.Wet;

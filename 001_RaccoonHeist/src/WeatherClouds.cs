@@ -85,9 +85,9 @@ namespace RaccoonHeist
                     // Clouds beyond 360 units fade out and are gone at 450, hiding the pool edge
                     // where cells wrap around.
                     presence *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(360f, 450f, distance));
-                    var present = renderers[index];
-                    present.enabled = settings.Enabled && presence > 0.001f;
-                    if (!present.enabled) continue;
+                    var cloudRenderer = renderers[index];
+                    cloudRenderer.enabled = settings.Enabled && presence > 0.001f;
+                    if (!cloudRenderer.enabled) continue;
                     // The Min guards the case where the hash returns exactly 1.
                     var shapeIndex = Mathf.Min(shapes.Length - 1, (int)(WeatherSample.Hash(seed, 191) * shapes.Length));
                     var shape = shapes[shapeIndex];

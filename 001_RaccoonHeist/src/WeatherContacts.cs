@@ -32,7 +32,7 @@ namespace RaccoonHeist
         /// <summary>
         /// The fourth component is 1/160, the reciprocal of Span (128 × 1.25).
         /// </summary>
-        internal Vector4 Bounds => new Vector4(center.x * CellSize, center.y * CellSize, Span, 1f / 160f);
+        internal Vector4 Bounds => new Vector4(center.x * CellSize, center.y * CellSize, Span, 1f / Span);
 
         internal WeatherExposure(int layerMask)
         {
@@ -114,10 +114,9 @@ namespace RaccoonHeist
                 Sample(Index(x, z), x, z);
                 nearUpdates++;
             }
-            const int Budget = RefreshBudget;
             // A slow round-robin pass recasts 64 slots every frame, so geometry that moves inside
             // the window is picked up within about 256 frames.
-            for (var i = 0; i < Budget; i++)
+            for (var i = 0; i < RefreshBudget; i++)
             {
                 var index = cursor;
                 cursor = (cursor + 1) % heights.Length;
@@ -411,13 +410,13 @@ namespace RaccoonHeist
                 }
                 if (track.FeetWet < .03f && weather.Puddles < .01f)
                     continue;
-                for (var wheel = 0;
-                    wheel < Mathf.Min(4, track.Rig.PawCount) && queryBudget > 0; wheel++)
+                for (var paw = 0;
+                    paw < Mathf.Min(4, track.Rig.PawCount) && queryBudget > 0; paw++)
                 {
-                    if (!track.Rig.TryGetPawSole(wheel, out var soleWorld))
+                    if (!track.Rig.TryGetPawSole(paw, out var soleWorld))
                         continue;
                     var on = TryWater(soleWorld, player.transform, .25f, .45f, out var ground)
-                        && soleWorld.y - ground.point.y < (track.Touching[wheel] ? .075f : .045f)
+                        && soleWorld.y - ground.point.y < (track.Touching[paw] ? .075f : .045f)
                         && soleWorld.y - ground.point.y > -.08f;
                     if (on)
                     {
@@ -425,10 +424,10 @@ namespace RaccoonHeist
                         if (puddle) track.FeetWet = 1f;
                         // A new contact, or a sole that has slid more than 18 cm, counts as a
                         // step, so a paw resting on one spot does not print over and over.
-                        var moved = !track.Touching[wheel] || (ground.point - track.Last[wheel]).sqrMagnitude > .18f * .18f;
+                        var moved = !track.Touching[paw] || (ground.point - track.Last[paw]).sqrMagnitude > .18f * .18f;
                         // Primed keeps the first contact sampled after a reset from making a
                         // splash or print.
-                        if (track.Primed[wheel] && moved)
+                        if (track.Primed[paw] && moved)
                         {
                             if (puddle && track.RippleIn <= 0f)
                             {
@@ -436,12 +435,12 @@ namespace RaccoonHeist
                                 track.RippleIn = .24f;
                             }
                             else if (!puddle && track.FeetWet > .05f)
-                                particles.Footprint(ground.point, ground.normal, player.transform.forward, track.FeetWet, wheel >= 2);
+                                particles.Footprint(ground.point, ground.normal, player.transform.forward, track.FeetWet, paw >= 2);
                         }
-                        if (moved || !track.Primed[wheel]) track.Last[wheel] = ground.point;
+                        if (moved || !track.Primed[paw]) track.Last[paw] = ground.point;
                     }
-                    track.Touching[wheel] = on;
-                    track.Primed[wheel] = true;
+                    track.Touching[paw] = on;
+                    track.Primed[paw] = true;
                 }
             }
             if (weather.Puddles > .01f)
@@ -525,10 +524,10 @@ namespace RaccoonHeist
             return track;
         }
 
-        private void Wheel(Track track, int wheel, Vector3 sole, Transform root, float tolerance,
+        private void Wheel(Track track, int wheel, Vector3 contact, Transform root, float tolerance,
             float speed, bool vehicle)
         {
-            if (!TryWater(sole, root, .2f, .65f, out var ground) || Mathf.Abs(sole.y - ground.point.y) > tolerance)
+            if (!TryWater(contact, root, .2f, .65f, out var ground) || Mathf.Abs(contact.y - ground.point.y) > tolerance)
                 return;
             var minimum = vehicle ? .28f : .12f;
             var moved = track.Primed[wheel] && (ground.point - track.Last[wheel]).sqrMagnitude > minimum * minimum;
