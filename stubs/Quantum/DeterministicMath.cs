@@ -241,7 +241,7 @@ namespace Photon.Deterministic {
 
     static ulong ISqrt(UInt128 n) {
       if (n == 0) return 0;
-      UInt128 x = n, y = (x + 1) >> 1;
+      UInt128 x, y;
       // Start from a power of two above the root so Newton converges from above.
       int bits = 0; for (var t = n; t > 0; t >>= 1) bits++;
       x = (UInt128)1 << ((bits + 1) / 2);

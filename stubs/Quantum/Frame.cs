@@ -41,7 +41,7 @@ namespace Quantum.Core {
     internal ComponentStore[] stores = new ComponentStore[32];
     internal int[] versions = new int[64];
     internal bool[] alive = new bool[64];
-    internal int entityCapacity;
+    internal int entitySlotCount;
     readonly Stack<int> freeIndices = new Stack<int>();
     readonly List<IntPtr> pendingFree = new List<IntPtr>();
 
@@ -59,7 +59,7 @@ namespace Quantum.Core {
       int index;
       if (freeIndices.Count > 0) index = freeIndices.Pop();
       else {
-        index = entityCapacity++;
+        index = entitySlotCount++;
         if (index >= versions.Length) { Array.Resize(ref versions, versions.Length * 2); Array.Resize(ref alive, alive.Length * 2); }
       }
       versions[index]++;
@@ -67,7 +67,7 @@ namespace Quantum.Core {
       return new EntityRef { Index = index, Version = versions[index] };
     }
 
-    public bool Exists(EntityRef e) => e.Version > 0 && (uint)e.Index < (uint)entityCapacity && alive[e.Index] && versions[e.Index] == e.Version;
+    public bool Exists(EntityRef e) => e.Version > 0 && (uint)e.Index < (uint)entitySlotCount && alive[e.Index] && versions[e.Index] == e.Version;
 
     public bool Destroy(EntityRef e) {
       if (!Exists(e)) return false;
@@ -148,7 +148,7 @@ namespace Quantum.Core {
       if (versions.Length < o.versions.Length) { versions = new int[o.versions.Length]; alive = new bool[o.versions.Length]; }
       Array.Copy(o.versions, versions, o.versions.Length);
       Array.Copy(o.alive, alive, o.alive.Length);
-      entityCapacity = o.entityCapacity;
+      entitySlotCount = o.entitySlotCount;
       if (stores.Length < o.stores.Length) Array.Resize(ref stores, o.stores.Length);
       for (int t = 0; t < stores.Length; t++) {
         var src = t < o.stores.Length ? o.stores[t] : null;
@@ -169,11 +169,11 @@ namespace Quantum.Core {
     /// A deterministic checksum of the entity table and every component's bytes.
     internal ulong ChecksumState(ulong hash) {
       unchecked {
-        for (int i = 0; i < entityCapacity; i++) hash = (hash ^ (ulong)(alive[i] ? versions[i] : 0)) * 1099511628211UL;
+        for (int i = 0; i < entitySlotCount; i++) hash = (hash ^ (ulong)(alive[i] ? versions[i] : 0)) * 1099511628211UL;
         var ordered = Array.FindAll(stores, s => s != null && s.Count > 0);
         Array.Sort(ordered, (a, b) => string.CompareOrdinal(a.Name, b.Name));
         foreach (var s in ordered) {
-          for (int i = 0; i < s.Slots.Length && i < entityCapacity; i++) {
+          for (int i = 0; i < s.Slots.Length && i < entitySlotCount; i++) {
             var p = (byte*)s.Slots[i];
             if (p == null) continue;
             for (int b = 0; b < s.Size; b++) hash = (hash ^ p[b]) * 1099511628211UL;
@@ -257,7 +257,7 @@ namespace Quantum {
       var s = Store<T>(false);
       if (s == null || s.Count == 0) return EntityRef.None;
       if (s.Get(s.SingletonHint) == null || !alive[s.SingletonHint])
-        for (int i = 0; i < entityCapacity && i < s.Slots.Length; i++) if (s.Slots[i] != null && alive[i]) { s.SingletonHint = i; break; }
+        for (int i = 0; i < entitySlotCount && i < s.Slots.Length; i++) if (s.Slots[i] != null && alive[i]) { s.SingletonHint = i; break; }
       return s.Get(s.SingletonHint) != null ? RefAt(s.SingletonHint) : EntityRef.None;
     }
     public EntityRef SetSingleton<T>(T component, EntityRef entity = default) where T : unmanaged, IComponentSingleton {
@@ -338,7 +338,7 @@ namespace Quantum {
     internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1) {
       var s1 = f.Store<T1>(false);
-      while (s1 != null && i < f.entityCapacity) {
+      while (s1 != null && i < f.entitySlotCount) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null) continue;
         e = f.RefAt(k); return true;
@@ -356,7 +356,7 @@ namespace Quantum {
     internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1, out T2* c2) {
       var s1 = f.Store<T1>(false); var s2 = f.Store<T2>(false);
-      while (s1 != null && s2 != null && i < f.entityCapacity) {
+      while (s1 != null && s2 != null && i < f.entitySlotCount) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null || (c2 = (T2*)s2.Get(k)) == null) continue;
         e = f.RefAt(k); return true;
@@ -374,7 +374,7 @@ namespace Quantum {
     internal ComponentFilter(Frame frame) { f = frame; i = 0; }
     public bool NextUnsafe(out EntityRef e, out T1* c1, out T2* c2, out T3* c3) {
       var s1 = f.Store<T1>(false); var s2 = f.Store<T2>(false); var s3 = f.Store<T3>(false);
-      while (s1 != null && s2 != null && s3 != null && i < f.entityCapacity) {
+      while (s1 != null && s2 != null && s3 != null && i < f.entitySlotCount) {
         int k = i++;
         if (!f.alive[k] || (c1 = (T1*)s1.Get(k)) == null || (c2 = (T2*)s2.Get(k)) == null || (c3 = (T3*)s3.Get(k)) == null) continue;
         e = f.RefAt(k); return true;

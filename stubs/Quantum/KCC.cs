@@ -324,7 +324,7 @@ namespace Quantum {
     }
 
     internal static EKCCCollisionType Classify(in KCCData d, FPVector3 normal) {
-      FP ground = d.MaxGroundAngle == 0 ? 60 : d.MaxGroundAngle;
+      FP ground = d.MaxGroundAngle == 0 ? defaults.MaxGroundAngle : d.MaxGroundAngle;
       var y = normal.Y;
       if (y >= FPMath.Cos(ground * FP.Deg2Rad)) return EKCCCollisionType.Ground;
       if (y > FPMath.Sin(d.MaxWallAngle * FP.Deg2Rad)) return EKCCCollisionType.Slope;

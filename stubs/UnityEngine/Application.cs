@@ -26,7 +26,7 @@ namespace UnityEngine {
     public static void Quit() => Quit(0);
     public static void Quit(int exitCode) { if (Engine.QuitRequested) return; Engine.QuitRequested = true; Engine.ExitCode = exitCode; }
     internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
-    internal static void RaiseFocus(bool f) { isFocused = f; }
+    internal static void SetFocused(bool focused) { isFocused = focused; }
     internal static void RaiseLog(string msg, string stack, LogType type) {
       if (Environment.CurrentManagedThreadId == PlayerLoop.s_Context.m_ThreadId) logMessageReceived?.Invoke(msg, stack, type);
     }

@@ -90,7 +90,7 @@ namespace UnityEngine {
     }
 
     static void SetFocus(bool focused) {
-      Application.RaiseFocus(focused);
+      Application.SetFocused(focused);
       PlayerLoop.WithContext(() => { PlayerLoop.SendAll("OnApplicationFocus", focused); return 0; });
     }
     // Sends OnApplicationQuit and Application.quitting, unloads everything (OnDisable/OnDestroy) and writes PlayerPrefs.

@@ -242,29 +242,29 @@ namespace UnityEngine.InputSystem {
     internal static void BeginFrame() {
       double now = Time.realtimeSinceStartupAsDouble;
       lock (s_Tapped) {
-        bool D(object key) => s_Held.Contains(key) || s_Tapped.Contains(key) || (s_Timed.TryGetValue(key, out var until) && until >= now);
-        foreach (var c in s_Keyboard.m_Controls) if (c is KeyControl kc) { kc.m_Prev = kc.m_Value; kc.m_Value = D(kc.keyCode) ? 1 : 0; }
+        bool IsDown(object key) => s_Held.Contains(key) || s_Tapped.Contains(key) || (s_Timed.TryGetValue(key, out var until) && until >= now);
+        foreach (var c in s_Keyboard.m_Controls) if (c is KeyControl kc) { kc.m_Prev = kc.m_Value; kc.m_Value = IsDown(kc.keyCode) ? 1 : 0; }
         var pad = s_Gamepad;
         foreach (GamepadButton b in Enum.GetValues(typeof(GamepadButton))) {
           if (b <= GamepadButton.DpadRight) continue;
-          var bc = pad[b]; bc.m_Prev = bc.m_Value; bc.m_Value = D(b) ? 1 : 0;
+          var bc = pad[b]; bc.m_Prev = bc.m_Value; bc.m_Value = IsDown(b) ? 1 : 0;
         }
         pad.leftTrigger.m_Value = Math.Max(pad.leftTrigger.m_Value, s_LeftTrigger);
         pad.rightTrigger.m_Value = Math.Max(pad.rightTrigger.m_Value, s_RightTrigger);
-        var d = new Vector2((D(GamepadButton.DpadRight) ? 1 : 0) - (D(GamepadButton.DpadLeft) ? 1 : 0), (D(GamepadButton.DpadUp) ? 1 : 0) - (D(GamepadButton.DpadDown) ? 1 : 0));
-        pad.dpad.m_Prev = pad.dpad.m_Value; pad.dpad.m_Value = d;
+        var dpad = new Vector2((IsDown(GamepadButton.DpadRight) ? 1 : 0) - (IsDown(GamepadButton.DpadLeft) ? 1 : 0), (IsDown(GamepadButton.DpadUp) ? 1 : 0) - (IsDown(GamepadButton.DpadDown) ? 1 : 0));
+        pad.dpad.m_Prev = pad.dpad.m_Value; pad.dpad.m_Value = dpad;
         var ls = s_LeftStick;
         bool arrows = false; foreach (var k in s_Timed.Keys) if (k is GamepadButton gb && gb <= GamepadButton.DpadRight && s_Timed[k] >= now) arrows = true;
-        if (arrows && ls == Vector2.zero) ls = d.sqrMagnitude > 1 ? d.normalized : d;
+        if (arrows && ls == Vector2.zero) ls = dpad.sqrMagnitude > 1 ? dpad.normalized : dpad;
         pad.leftStick.m_Prev = pad.leftStick.m_Value; pad.leftStick.m_Value = ls;
         pad.rightStick.m_Prev = pad.rightStick.m_Value; pad.rightStick.m_Value = s_RightStick;
         var m = s_Mouse;
         m.position.m_Prev = m.position.m_Value; m.position.m_Value = s_MousePos;
-        s_MouseDelta += new Vector2((D("LookRight") ? 1 : 0) - (D("LookLeft") ? 1 : 0), (D("LookUp") ? 1 : 0) - (D("LookDown") ? 1 : 0)) * (kLookSpeed * Time.unscaledDeltaTime);
+        s_MouseDelta += new Vector2((IsDown("LookRight") ? 1 : 0) - (IsDown("LookLeft") ? 1 : 0), (IsDown("LookUp") ? 1 : 0) - (IsDown("LookDown") ? 1 : 0)) * (kLookSpeed * Time.unscaledDeltaTime);
         m.delta.m_Prev = m.delta.m_Value; m.delta.m_Value = s_MouseDelta; s_MouseDelta = Vector2.zero;
-        m.leftButton.m_Prev = m.leftButton.m_Value; m.leftButton.m_Value = D("MouseLeft") ? 1 : 0;
-        m.rightButton.m_Prev = m.rightButton.m_Value; m.rightButton.m_Value = D("MouseRight") ? 1 : 0;
-        m.middleButton.m_Prev = m.middleButton.m_Value; m.middleButton.m_Value = D("MouseMiddle") ? 1 : 0;
+        m.leftButton.m_Prev = m.leftButton.m_Value; m.leftButton.m_Value = IsDown("MouseLeft") ? 1 : 0;
+        m.rightButton.m_Prev = m.rightButton.m_Value; m.rightButton.m_Value = IsDown("MouseRight") ? 1 : 0;
+        m.middleButton.m_Prev = m.middleButton.m_Value; m.middleButton.m_Value = IsDown("MouseMiddle") ? 1 : 0;
         s_Tapped.Clear();
         var expired = new List<object>(); foreach (var kv in s_Timed) if (kv.Value < now) expired.Add(kv.Key);
         foreach (var k in expired) s_Timed.Remove(k);
