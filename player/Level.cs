@@ -76,9 +76,8 @@ namespace RaccoonHeist.Player {
         new NavMeshTriangle { A = a, B = c, C = b }, new NavMeshTriangle { A = a, B = d, C = c },
         new NavMeshTriangle { A = e, B = b, C = f }, new NavMeshTriangle { A = e, B = a, C = b },
       } };
-      var zombieViews = new AssetRef<EntityView>[] { Prefabs.Zombie };
       Horde = new HeistHordeConfig {
-        Name = "ShopCoop Horde", ZombieViews = zombieViews, RegularVariants = 1,
+        Name = "ShopCoop Horde", ZombieViews = new AssetRef<EntityView>[] { Prefabs.Zombie }, RegularVariants = 1,
         SpawnPoints = new[] { new FPVector3(16, 0, 16), new FPVector3(-2, 0, 18), new FPVector3(18, 0, -12), new FPVector3(-4, 0, -32) },
         SpawnZones = new[] { 0, 0, 0, 1 },
         SpawnRegions = new[] {
@@ -105,12 +104,12 @@ namespace RaccoonHeist.Player {
         Name = "ShopCoop World", Controller = controller, PlayerView = Prefabs.Raccoon, ContentVersion = "shopcoop-1",
         Spawns = new[] { new FPVector3(0, 0, 0), new FPVector3(2, 0, 0), new FPVector3(4, 0, 0), new FPVector3(6, 0, 0) },
         Vehicles = new[] {
-          new HeistVehicleDefinition { Prototype = (AssetRef<EntityPrototype>)car, Config = Car, Position = new FPVector3(24, 0, 0), Rotation = FPQuaternion.Identity },
-          new HeistVehicleDefinition { Prototype = (AssetRef<EntityPrototype>)car, Config = Van, Position = new FPVector3(24, 0, -10), Rotation = FPQuaternion.Euler(0, -90, 0) },
+          new HeistVehicleDefinition { Prototype = car, Config = Car, Position = new FPVector3(24, 0, 0), Rotation = FPQuaternion.Identity },
+          new HeistVehicleDefinition { Prototype = car, Config = Van, Position = new FPVector3(24, 0, -10), Rotation = FPQuaternion.Euler(0, -90, 0) },
         },
         VehicleStations = new[] { new HeistVehicleStationDefinition {
           Position = new FPVector3(20, 0, 20), SpawnPosition = new FPVector3(26, 0, 20), SpawnRotation = FPQuaternion.Identity, Range = 3,
-          Choices = new[] { new HeistVehicleChoice { Name = "HATCHBACK", Prototype = (AssetRef<EntityPrototype>)car, Config = Car } },
+          Choices = new[] { new HeistVehicleChoice { Name = "HATCHBACK", Prototype = car, Config = Car } },
         } },
         Rides = new[] {
           new HeistRideDefinition { Prototype = ride, Config = Skateboard, Position = new FPVector3(-3, 0, 4), Rotation = FPQuaternion.Identity },

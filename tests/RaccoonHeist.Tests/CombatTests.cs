@@ -25,7 +25,7 @@ namespace RaccoonHeist.Tests
             var motor = new HeistMotor { Steps = new StepUpProcessor { StepHeight = HeistMath.F(250) }, Snap = new GroundSnapProcessor { SnapDistance = HeistMath.F(250) } };
             var level = new HeistWorld
             {
-                Controller = new KCCSettings { Radius = HeistMath.F(230), Height = HeistMath.F(620), Layer = 8, Processors = new AssetRef<KCCProcessor>[] { motor } },
+                Controller = new KCCSettings { Radius = HeistMath.F(230), Height = HeistMath.F(620), Layer = RaccoonLevel.RaccoonLayer, Processors = new AssetRef<KCCProcessor>[] { motor } },
                 Spawns = new[] { FPVector3.Zero, new FPVector3(2, 0, 0), new FPVector3(20, 0, 0), new FPVector3(30, 0, 0) },
                 Horde = Config,
                 BulletPrototype = new EntityPrototype { Components = new ComponentPrototype[] { new Quantum.Prototypes.HeistBulletPrototype() } },

@@ -63,9 +63,9 @@ namespace RaccoonHeist.Tests {
       Assert.True(level.Frame.Get<PhysicsCollider3D>(item).Enabled);
       Assert.False(level.Frame.Get<PhysicsBody3D>(item).IsKinematic);
       // Put down on the ground at the first spot probed ahead: 0.4 m plus the item's depth.
-      var pose = level.Frame.Get<Transform3D>(item).Position;
-      Assert.Equal((feet.Z + HeistMath.F(550)).AsFloat, pose.Z.AsFloat, 1);
-      Assert.Equal(.15f, pose.Y.AsFloat, 2);
+      var rest = level.Frame.Get<Transform3D>(item).Position;
+      Assert.Equal((feet.Z + HeistMath.F(550)).AsFloat, rest.Z.AsFloat, 1);
+      Assert.Equal(.15f, rest.Y.AsFloat, 2);
     }
 
     static StaticCollider3D Box(FPVector3 center, FPVector3 extents) => new StaticCollider3D { Position = center, Rotation = FPQuaternion.Identity, Shape = Shape3D.CreateBox(extents) };

@@ -72,10 +72,10 @@ namespace RaccoonHeist.Tests {
       var camera = Camera(-40, 40, 10, true);
       camera.Pause = 1;
       // One sweep of an 80° arc at a peak of 10°/s takes 80π/20 s.
-      var movement = 80 * FP.Pi / 20;
-      Assert.Equal(40, HeistSecurity.Sweep(camera, movement + FP._0_50).AsFloat, 2);
-      Assert.Equal(0, HeistSecurity.Sweep(camera, movement + 1 + movement / 2).AsFloat, 1);
-      Assert.Equal(-40, HeistSecurity.Sweep(camera, 2 * movement + FP._1 + FP._0_50).AsFloat, 2);
+      var sweepSeconds = 80 * FP.Pi / 20;
+      Assert.Equal(40, HeistSecurity.Sweep(camera, sweepSeconds + FP._0_50).AsFloat, 2);
+      Assert.Equal(0, HeistSecurity.Sweep(camera, sweepSeconds + 1 + sweepSeconds / 2).AsFloat, 1);
+      Assert.Equal(-40, HeistSecurity.Sweep(camera, 2 * sweepSeconds + FP._1 + FP._0_50).AsFloat, 2);
     }
   }
 }

@@ -24,8 +24,8 @@ namespace RaccoonHeist.Tests
 
         static QuantumGame Start(HeistWorld world)
         {
-            var ground = new Map { StaticColliders3D = new[] { new StaticCollider3D { Rotation = FPQuaternion.Identity, Shape = new Shape3D { Type = Shape3DType.Plane } } } };
-            var game = new QuantumGame(new RuntimeConfig { HeistWorld = world, Map = ground });
+            var map = new Map { StaticColliders3D = new[] { new StaticCollider3D { Rotation = FPQuaternion.Identity, Shape = new Shape3D { Type = Shape3DType.Plane } } } };
+            var game = new QuantumGame(new RuntimeConfig { HeistWorld = world, Map = map });
             game.Start();
             return game;
         }
