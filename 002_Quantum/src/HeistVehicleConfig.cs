@@ -79,10 +79,10 @@ public class HeistVehicleConfig : AssetObject {
   /// </summary>
   public bool UsesSteps => BoardingSteps != null && BoardingSteps.Length >= 6;
   /// <summary>
-  /// Negative sides use the left path only when it has at least two points. Otherwise both sides
+  /// Negative sides use the left path only when it has at least six points. Otherwise both sides
   /// share BoardingSteps.
   /// </summary>
-  public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length > 1 ? LeftBoardingSteps : BoardingSteps;
+  public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length >= 6 ? LeftBoardingSteps : BoardingSteps;
   /// <summary>
   /// EntrySides is a bit mask: bit 1 allows the left side (negative) and bit 2 the right. The
   /// default of 3 allows both sides, and 0 blocks entry.
@@ -105,7 +105,7 @@ public class HeistVehicleConfig : AssetObject {
   /// The hop phase ends later when step 4 sits higher and earlier when the transfer is longer. A
   /// zero transfer duration or a zero TransferTimeScale divides by zero.
   /// </summary>
-  public FP CabHopEnd(int side) => F(260) + (F(300) + Steps(side)[4].Y * F(100)) / (HeistVehicles.TransferDurationFor(side,1) * TransferTimeScale);
+  public FP CabHopEnd(int side) => F(260) + (F(300) + Steps(side)[4].Y * F(100)) / (HeistVehicles.TransferDurationFor(side,HeistVehicles.Entering) * TransferTimeScale);
   /// <summary>
   /// Piecewise climb over normalised progress, in this order: walk to step 0, pause, arc hop to
   /// step 2, settle to the grip point, move to step 3, then slide into the seat. Each phase begins

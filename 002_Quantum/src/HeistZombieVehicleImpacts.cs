@@ -1,263 +1,3 @@
-namespace Quantum
-{
-	using System;
-	using Photon.Deterministic;
-	using Quantum.Core;
-
-	[Serializable]
-	public unsafe class HeistDoorDefinition {
-		public FPVector3 Position;
-		public FPVector3 Center;
-		public FPVector3 Extents;
-		public FPQuaternion Rotation;
-		public FP OpeningAngle;
-		public FP OpeningSpeed;
-		public FP ClosingSpeed;
-		public FP Response;
-		public FP HoldTime;
-		public FP PushReach;
-		public Boolean Locked;
-		public Int32 Layer;
-		public Int32 UnlockRoute = -1;
-		public Int32[] FrameColliders = Array.Empty<Int32>();
-	}
-	[Serializable]
-	public unsafe class HeistCameraDefinition {
-		public FPVector3 Origin;
-		public FPQuaternion Heading;
-		public FP Aim;
-		public FP Tilt;
-		public FP Start;
-		public FP End;
-		public FP Speed;
-		public FP Pause;
-		public FP Phase;
-		public FP HorizontalFov;
-		public FP VerticalFov;
-		public FP Range;
-		public FP Near;
-		public Boolean CustomLimits;
-		public Int32 ObstructionMask;
-		public Int32[] IgnoredColliders = Array.Empty<Int32>();
-	}
-	[Serializable]
-	public unsafe class HeistConveyorDefinition {
-		public Int32 StaticCollider;
-		public FPVector3 Velocity;
-	}
-}
-namespace Quantum.Prototypes
-{
-	using System;
-	using Photon.Deterministic;
-	using Quantum;
-	using Quantum.Core;
-
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistAmmoDrop))]
-	public unsafe class HeistAmmoDropPrototype : ComponentPrototype<Quantum.HeistAmmoDrop>
-	{
-		public FP Remaining;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistAmmoDrop component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistAmmoDrop result, in PrototypeMaterializationContext context = default) {
-			result.Remaining = this.Remaining;
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistBullet))]
-	public unsafe class HeistBulletPrototype : ComponentPrototype<Quantum.HeistBullet>
-	{
-		public MapEntityId Owner;
-		public MapEntityId Vehicle;
-		public AssetRef<Quantum.HeistVehicleConfig> VehicleConfig;
-		public Int32 Mode;
-		public Int32 Weapon;
-		public FP DamageScale;
-		public FPVector3 Position;
-		public FPVector3 Velocity;
-		public FP Remaining;
-		public Int32 ShotSequence;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistBullet component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistBullet result, in PrototypeMaterializationContext context = default) {
-			PrototypeValidator.FindMapEntity(this.Owner, context, out result.Owner);
-			PrototypeValidator.FindMapEntity(this.Vehicle, context, out result.Vehicle);
-			result.VehicleConfig = this.VehicleConfig;
-			result.Mode = this.Mode;
-			result.Weapon = this.Weapon;
-			result.DamageScale = this.DamageScale;
-			result.Position = this.Position;
-			result.Velocity = this.Velocity;
-			result.Remaining = this.Remaining;
-			result.ShotSequence = this.ShotSequence;
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistCamera))]
-	public unsafe class HeistCameraPrototype : ComponentPrototype<Quantum.HeistCamera>
-	{
-		[ArrayLength(4)]
-		public FP[] Exposure = new FP[4];
-		public Int32 Index;
-		public FP Yaw;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistCamera component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistCamera result, in PrototypeMaterializationContext context = default) {
-			result.Index = this.Index;
-			result.Yaw = this.Yaw;
-			for (int i = 0, count = PrototypeValidator.CheckLength(this.Exposure, 4, in context); i < count; ++i)
-			{
-				*result.Exposure.GetPointer(i) = this.Exposure[i];
-			}
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistContent))]
-	public unsafe class HeistContentPrototype : ComponentPrototype<Quantum.HeistContent>
-	{
-		public Int32 DefinitionId;
-		public FP Health;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistContent component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistContent result, in PrototypeMaterializationContext context = default) {
-			result.DefinitionId = this.DefinitionId;
-			result.Health = this.Health;
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistDoor))]
-	public unsafe class HeistDoorPrototype : ComponentPrototype<Quantum.HeistDoor>
-	{
-		public Int32 Index;
-		public FP Angle;
-		public FP Target;
-		public FP AngularVelocity;
-		public FP Hold;
-		public QBoolean Locked;
-		public QBoolean Blocked;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistDoor component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistDoor result, in PrototypeMaterializationContext context = default) {
-			result.Index = this.Index;
-			result.Angle = this.Angle;
-			result.Target = this.Target;
-			result.AngularVelocity = this.AngularVelocity;
-			result.Hold = this.Hold;
-			result.Locked = this.Locked;
-			result.Blocked = this.Blocked;
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistHorde))]
-	public unsafe class HeistHordePrototype : ComponentPrototype<Quantum.HeistHorde>
-	{
-		public Int32 Wave;
-		public Int32 Phase;
-		public Int32 ToSpawn;
-		public Int32 Alive;
-		public Int32 Kills;
-		public Int32 Serial;
-		public Int32 WaveStartFrame;
-		public FP Clock;
-		public FP SpawnClock;
-		public Int32 OpenRegions;
-		public Int32 UnlockedRoutes;
-		public Int32 UnlockSequence;
-		public Int32 LastUnlock;
-		public Int32 CompletedGateRequirements;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistHorde component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistHorde result, in PrototypeMaterializationContext context = default) {
-			result.Wave = this.Wave;
-			result.Phase = this.Phase;
-			result.ToSpawn = this.ToSpawn;
-			result.Alive = this.Alive;
-			result.Kills = this.Kills;
-			result.Serial = this.Serial;
-			result.WaveStartFrame = this.WaveStartFrame;
-			result.Clock = this.Clock;
-			result.SpawnClock = this.SpawnClock;
-			result.OpenRegions = this.OpenRegions;
-			result.UnlockedRoutes = this.UnlockedRoutes;
-			result.UnlockSequence = this.UnlockSequence;
-			result.LastUnlock = this.LastUnlock;
-			result.CompletedGateRequirements = this.CompletedGateRequirements;
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistLoot))]
-	public unsafe class HeistLootPrototype : ComponentPrototype<Quantum.HeistLoot>
-	{
-		public Int32 Index;
-		public MapEntityId Carrier;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistLoot component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistLoot result, in PrototypeMaterializationContext context = default) {
-			result.Index = this.Index;
-			PrototypeValidator.FindMapEntity(this.Carrier, context, out result.Carrier);
-		}
-	}
-	[Serializable]
-	[PrototypeAttribute(typeof(Quantum.HeistMeleeState))]
-	public unsafe class HeistMeleeStatePrototype : ComponentPrototype<Quantum.HeistMeleeState>
-	{
-		public QBoolean Active;
-		public QBoolean Buffered;
-		public Int32 Sequence;
-		public Int32 Variant;
-		public Int32 StartFrame;
-		public FP Elapsed;
-		public FP ComboGrace;
-		public FPVector3 Facing;
-		public MapEntityId Hit;
-		public override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
-			var casted = (Frame)f;
-			Quantum.HeistMeleeState component = default;
-			Materialize(casted, ref component, in context);
-			return casted.Set(entity, component) == SetResult.ComponentAdded;
-		}
-		public void Materialize(Frame frame, ref Quantum.HeistMeleeState result, in PrototypeMaterializationContext context = default) {
-			result.Active = this.Active;
-			result.Buffered = this.Buffered;
-			result.Sequence = this.Sequence;
-			result.Variant = this.Variant;
-			result.StartFrame = this.StartFrame;
-			result.Elapsed = this.Elapsed;
-			result.ComboGrace = this.ComboGrace;
-			result.Facing = this.Facing;
-			PrototypeValidator.FindMapEntity(this.Hit, context, out result.Hit);
-		}
-	}
-}
 namespace Quantum {
   using System;
   using Photon.Deterministic;
@@ -268,11 +8,11 @@ namespace Quantum {
     private const Int32 DeadState = 4;
     private const Int32 KnockdownState = 5;
     private const Int32 GetUpState = 6;
-    private const Int32 RaccoonKind = 2;
+    private const Int32 BossKind = 2;
 
     public override void Update(Frame frame) {
       HeistHordeConfig config = HeistHordeSystem.Config(frame);
-      if (config == null || frame.GetSingleton<HeistHorde>().Phase == 3) {
+      if (config == null || frame.GetSingleton<HeistHorde>().Phase == HeistHordeSystem.GameOver) {
         return;
       }
 
@@ -305,7 +45,7 @@ namespace Quantum {
           // second, so each contact hits only once.
           if (zombie->State == DeadState ||
               zombie->VehicleImpactCooldown > (FP)0 ||
-              !Contact(*transform, carConfig, zombiePose->Position, zombie->Kind == RaccoonKind, travel, out FP fraction, out FPVector3 point, out FPVector3 contactNormal) ||
+              !Contact(*transform, carConfig, zombiePose->Position, zombie->Kind == BossKind, travel, out FP fraction, out FPVector3 point, out FPVector3 contactNormal) ||
               fraction > environmentFraction) {
             continue;
           }
@@ -341,9 +81,9 @@ namespace Quantum {
             knockback = (knockback + transform->Rotation * FPVector3.Right * sideScale * HeistMath.F(550)).Normalized;
           }
           Hit(frame, zombieEntity, vehicle->Driver, point, knockback, closing, config, windscreenSmash);
-          // The car takes 4 + 0.5*closing damage, tripled for raccoons. For example, a closing
-          // speed of 10 gives 9, or 27 against a raccoon.
-          HeistVehicleDamage.Apply(frame, entity, ((FP)4 + closing * HeistMath.F(500)) * (zombie->Kind == RaccoonKind ? 3 : 1), point);
+          // The car takes 4 + 0.5*closing damage, tripled for bosses. For example, a closing
+          // speed of 10 gives 9, or 27 against a boss.
+          HeistVehicleDamage.Apply(frame, entity, ((FP)4 + closing * HeistMath.F(500)) * (zombie->Kind == BossKind ? 3 : 1), point);
         }
       }
     }
@@ -443,12 +183,12 @@ namespace Quantum {
       zombie->ImpactOffset = point - frame.Get<Transform3D>(target).Position;
       zombie->ImpactOverHood = overHood;
       zombie->ImpactSpeed = speed;
-      FP mass = zombie->Kind == RaccoonKind ? HeistMath.F(850) : FP._1;
+      FP launchScale = zombie->Kind == BossKind ? HeistMath.F(850) : FP._1;
       // The horizontal speed is 0.4x (hood) or 1.15x the closing speed, clamped to 3..32. The
-      // upward speed is clamped to 2.5..8. Both are scaled by 0.85 for raccoons. For example, a
+      // upward speed is clamped to 2.5..8. Both are scaled by 0.85 for bosses. For example, a
       // non-hood hit at speed 10 gives 11.5 across and 4.2 up.
-      zombie->ImpactVelocity = direction * FPMath.Clamp(speed * (overHood ? HeistMath.F(400) : HeistMath.F(1150)), (FP)3, (FP)32) * mass +
-                               FPVector3.Up * FPMath.Clamp(overHood ? HeistMath.F(1500) + speed * HeistMath.F(400) : 1 + speed * HeistMath.F(320), HeistMath.F(2500), (FP)8) * mass;
+      zombie->ImpactVelocity = direction * FPMath.Clamp(speed * (overHood ? HeistMath.F(400) : HeistMath.F(1150)), (FP)3, (FP)32) * launchScale +
+                               FPVector3.Up * FPMath.Clamp(overHood ? HeistMath.F(1500) + speed * HeistMath.F(400) : 1 + speed * HeistMath.F(320), HeistMath.F(2500), (FP)8) * launchScale;
       zombie->KnockbackVelocity = zombie->ImpactVelocity;
       zombie->VehicleImpactCooldown = config.VehicleKnockdownTime + config.VehicleGetUpTime + FP._1;
       // Dead zombies still get impact data for presentation, but they keep their state, collider
@@ -465,7 +205,7 @@ namespace Quantum {
       PhysicsCollider3D* collider = frame.Unsafe.GetPointer<PhysicsCollider3D>(target);
       // The collider shrinks to a low trigger sphere so the downed body doesn't block cars or
       // players while ragdolled.
-      collider->Shape = Shape3D.CreateSphere(zombie->Kind == RaccoonKind ? HeistMath.F(500) : HeistMath.F(350), FPVector3.Up * HeistMath.F(350));
+      collider->Shape = Shape3D.CreateSphere(zombie->Kind == BossKind ? HeistMath.F(500) : HeistMath.F(350), FPVector3.Up * HeistMath.F(350));
       collider->IsTrigger = true;
     }
 
@@ -529,13 +269,13 @@ namespace Quantum {
       while (vehicles.Next(out EntityRef _, out HeistVehicle vehicle, out Transform3D carTransform)) {
         // A zero sweep only tests for overlap, so the zombie waits 0.2 s and tries again while any
         // car sits on it.
-        if (Contact(carTransform, frame.FindAsset<HeistVehicleConfig>(vehicle.Config), pose->Position, zombie->Kind == RaccoonKind, FPVector3.Zero, out _, out _, out _)) {
+        if (Contact(carTransform, frame.FindAsset<HeistVehicleConfig>(vehicle.Config), pose->Position, zombie->Kind == BossKind, FPVector3.Zero, out _, out _, out _)) {
           zombie->Clock = HeistMath.F(200);
           return;
         }
       }
-      FP radius = zombie->Kind == RaccoonKind ? HeistMath.F(420) : HeistMath.F(280);
-      FP height = zombie->Kind == RaccoonKind ? HeistMath.F(2300) : HeistMath.F(1750);
+      FP radius = zombie->Kind == BossKind ? HeistMath.F(420) : HeistMath.F(280);
+      FP height = zombie->Kind == BossKind ? HeistMath.F(2300) : HeistMath.F(1750);
       // The standing capsule is raised by 0.03 so the floor it rests on doesn't count as blocking.
       // Any static that isn't a zombie delays getting up.
       Shape3D shape = Shape3D.CreateCapsule(radius, height / 2 - radius, FPVector3.Up * (height / 2 + HeistMath.F(30)));
